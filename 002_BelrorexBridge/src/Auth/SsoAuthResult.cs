@@ -1,0 +1,12 @@
+namespace Belrorex.Bridge.Auth;
+
+/// <summary>
+/// Represents the result of an SSO authentication operation.
+/// </summary>
+public record SsoAuthResult(
+    bool Success,
+    string? UserId,
+    string? Email,
+    string? OrgId,
+    string? ErrorMessage,
+    Dictionary<string, string>? AdditionalClaims) { }

@@ -1,0 +1,3 @@
+using Belrorex.Core.Domain;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,4 @@
+using Belrorex.Core;
+using Belrorex.Flock.Core.Defs;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,4 @@
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Unimed;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,1 @@
+namespace Belrorex.Bridge.Contracts;

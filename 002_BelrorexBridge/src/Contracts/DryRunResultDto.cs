@@ -1,0 +1,3 @@
+using Belrorex.Flock.Transitions;
+
+namespace Belrorex.Bridge.Contracts;

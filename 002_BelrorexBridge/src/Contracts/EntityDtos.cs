@@ -1,0 +1,4 @@
+using Belrorex.Flock.Core;
+using Belrorex.Flock.Core.Entities;
+
+namespace Belrorex.Bridge.Contracts;

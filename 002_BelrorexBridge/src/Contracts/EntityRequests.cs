@@ -1,0 +1,3 @@
+using Belrorex.Flock.Core.Entities;
+
+namespace Belrorex.Bridge.Contracts;

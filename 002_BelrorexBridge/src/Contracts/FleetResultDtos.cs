@@ -1,0 +1,5 @@
+using Belrorex.Core.Domain;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Belrorex.Core.Generation;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,3 @@
+using Belrorex.Core.Vendors.Unimed;
+
+namespace Belrorex.Bridge.Contracts;

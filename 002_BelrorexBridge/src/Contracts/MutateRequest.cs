@@ -1,0 +1,7 @@
+using Belrorex.Core;
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+using Belrorex.Flock.Mutators;
+
+namespace Belrorex.Bridge.Contracts;

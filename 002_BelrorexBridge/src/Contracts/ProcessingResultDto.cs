@@ -1,0 +1,3 @@
+using Belrorex.Core.Processing;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,3 @@
+using Belrorex.Loft.Replay;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,3 @@
+using Belrorex.Flock.Core.Model;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,3 @@
+using Belrorex.Core;
+
+namespace Belrorex.Bridge.Contracts;

@@ -1,0 +1,5 @@
+using Belrorex.Bridge.Contracts;
+using Belrorex.Bridge.Factory;
+using Belrorex.Flock.Core.Defs;
+
+namespace Belrorex.Bridge.Endpoints;

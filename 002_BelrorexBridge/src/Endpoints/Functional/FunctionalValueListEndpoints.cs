@@ -1,0 +1,4 @@
+using Belrorex.Bridge.Contracts;
+using Belrorex.Loft.Capture;
+
+namespace Belrorex.Bridge.Endpoints.Functional;

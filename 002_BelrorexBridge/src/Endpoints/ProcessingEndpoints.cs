@@ -1,0 +1,13 @@
+using System.Text.Json;
+using Belrorex.Bridge.Contracts;
+using Belrorex.Core;
+using Belrorex.Core.Factory;
+using Belrorex.Core.Generation;
+using Belrorex.Core.Processing;
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+using Belrorex.Flock.Core;
+using Belrorex.Flock.Validation;
+
+namespace Belrorex.Bridge.Endpoints;

@@ -1,0 +1,9 @@
+using Belrorex.Bridge.Contracts;
+using Belrorex.Bridge.Services;
+using Belrorex.Core.Factory;
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+using Belrorex.Flock.Core.Defs;
+
+namespace Belrorex.Bridge.Endpoints;

@@ -1,0 +1,3 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Belrorex.Bridge.Endpoints;

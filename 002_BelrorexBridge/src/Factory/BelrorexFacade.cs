@@ -1,0 +1,3 @@
+using Belrorex.Core.Vendors;
+
+namespace Belrorex.Bridge.Factory;

@@ -1,0 +1,1 @@
+using Belrorex.Flock.Core.Model;

@@ -1,0 +1,4 @@
+using System.Collections.Concurrent;
+using Belrorex.Core.Generation;
+
+namespace Belrorex.Bridge.Services;

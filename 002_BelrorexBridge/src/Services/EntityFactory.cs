@@ -1,0 +1,9 @@
+using System.Text.Json;
+using Belrorex.Core.Factory;
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+using Belrorex.Core.Vendors.Unimed.Functional;
+using Belrorex.Flock.Core.Model;
+
+namespace Belrorex.Bridge.Services;

@@ -1,0 +1,4 @@
+using Belrorex.Core.Domain;
+using Belrorex.Core.Vendors.Externals;
+
+namespace Belrorex.Bridge.Services;

@@ -1,0 +1,3 @@
+using Belrorex.Core.Processing.Signals;
+
+namespace Belrorex.Bridge.Services;

@@ -1,0 +1,11 @@
+using Belrorex.Core;
+using Belrorex.Core.Factory;
+using Belrorex.Core.Generation;
+using Belrorex.Core.Processing;
+using Belrorex.Core.Processing.Signals;
+using Belrorex.Core.Vendors;
+using Belrorex.Core.Vendors.Example;
+using Belrorex.Core.Vendors.Unimed;
+using Belrorex.Flock.Validation;
+
+namespace Belrorex.Bridge.Services;

@@ -1,0 +1,3 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace Belrorex.Bridge.Signals;

@@ -1,0 +1,3 @@
+using Belrorex.Core.Workflows;
+
+namespace Belrorex.Bridge.Signals;
