@@ -1,0 +1,44 @@
+namespace Belrorex.Core;
+
+/// <summary>
+/// The outcome of an operation that returns no value: success, or failure with an <see cref="Core.Error"/>.
+/// </summary>
+public class Result
+{
+    protected Result(bool isSuccess, Error? error)
+    {
+        IsSuccess = isSuccess;
+        Error = error!;
+    }
+
+    public bool IsSuccess { get; }
+
+    public bool IsFailure => !IsSuccess;
+
+    /// <summary>The error of a failed result; null when the result is a success.</summary>
+    public Error Error { get; }
+
+    public static Result Success() => new(true, null);
+
+    public static Result Failure(Error error) => new(false, error ?? throw new ArgumentNullException(nameof(error)));
+}
+
+/// <summary>
+/// The outcome of an operation that returns a <typeparamref name="T"/> on success.
+/// </summary>
+public sealed class Result<T> : Result
+{
+    private readonly T _value;
+
+    private Result(T value) : base(true, null) => _value = value;
+
+    private Result(Error error) : base(false, error) => _value = default!;
+
+    /// <summary>The value of a successful result.</summary>
+    /// <exception cref="InvalidOperationException">The result is a failure.</exception>
+    public T Value => IsSuccess ? _value : throw new InvalidOperationException($"A failed result has no value: {Error}");
+
+    public static Result<T> Success(T value) => new(value);
+
+    public static new Result<T> Failure(Error error) => new(error ?? throw new ArgumentNullException(nameof(error)));
+}
