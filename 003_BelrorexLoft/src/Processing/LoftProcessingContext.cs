@@ -6,14 +6,6 @@ using Belrorex.Loft.Ingestion;
 
 namespace Belrorex.Loft.Processing;
 
-public enum LoftPipelinePhase
-{
-    PreValidation,
-    PostValidation,
-    ValidationFailure,
-    PostMetrics
-}
-
 public sealed class LoftProcessingContext
 {
     /// <summary>

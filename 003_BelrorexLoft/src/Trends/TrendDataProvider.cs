@@ -3,22 +3,6 @@ using Belrorex.Loft.Metrics;
 namespace Belrorex.Loft.Trends;
 
 /// <summary>
-/// Trend data point — a timestamped metric value.
-/// </summary>
-public record TrendDataPoint(DateTime Timestamp, double Value);
-
-/// <summary>
-/// Available trend metrics.
-/// </summary>
-public enum TrendMetric
-{
-    Volume,        // messages processed
-    ErrorCount,    // errors
-    ErrorRate,     // errors / messages, as a percentage
-    SuccessCount   // successes
-}
-
-/// <summary>
 /// Provides trend data for any site metric.
 /// Extracts data from hourly metrics and groups by time period (hour or day).
 /// </summary>

@@ -23,7 +23,7 @@ public interface IAlertCaseRepository
     /// stale edit can be refused instead of silently overwriting a newer change.
     /// </summary>
     Task<Result<AlertCaseRecord>> AcknowledgeAsync(Guid alertId, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
-    Task<Result<AlertCaseRecord>> AssignAsync(Guid alertId, AlertAssignee assignee, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
+    Task<Result<AlertCaseRecord>> AssignAsync(Guid alertId, AlertAssignee? assignee, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     Task<Result<AlertCaseRecord>> SetStatusAsync(Guid alertId, AlertCaseStatus status, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     Task<Result<AlertNoteRecord>> AddNoteAsync(Guid alertId, string body, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     /// <summary>

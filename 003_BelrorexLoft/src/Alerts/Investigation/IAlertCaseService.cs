@@ -15,7 +15,7 @@ public interface IAlertCaseService : IAlertHistorySink
     Task<Result<IReadOnlyList<AlertActivityRecord>>> GetActivityAsync(Guid alertId, CancellationToken cancellationToken = default);
     Task<Result<AlertEvidenceRecord>> GetEvidenceAsync(Guid occurrenceId, bool reveal, string actorId, CancellationToken cancellationToken = default);
     Task<Result<AlertCaseRecord>> AcknowledgeAsync(Guid alertId, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
-    Task<Result<AlertCaseRecord>> AssignAsync(Guid alertId, AlertAssignee assignee, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
+    Task<Result<AlertCaseRecord>> AssignAsync(Guid alertId, AlertAssignee? assignee, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     Task<Result<AlertCaseRecord>> SetStatusAsync(Guid alertId, AlertCaseStatus status, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     Task<Result<AlertNoteRecord>> AddNoteAsync(Guid alertId, string body, string actorId, long expectedVersion, CancellationToken cancellationToken = default);
     /// <summary>
