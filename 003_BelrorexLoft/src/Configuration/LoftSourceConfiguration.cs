@@ -1,10 +1,25 @@
 using Microsoft.Extensions.Logging;
 using Belrorex.Core;
-using Belrorex.Loft.Commissioning.Onboarding.Compiler;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
 namespace Belrorex.Loft.Configuration;
+
+/// <summary>
+/// The source configuration file (<c>sources.yaml</c>): the message sources and an optional default
+/// collection identity for all of them.
+/// </summary>
+public class LoftSourceConfiguration
+{
+    [YamlMember(Alias = "sources")]
+    public List<SourceDefinition> Sources { get; set; } = new();
+
+    /// <summary>
+    /// Collection identity that applies to every source without its own <c>collection</c> block.
+    /// </summary>
+    [YamlMember(Alias = "collection")]
+    public CollectionIdentityDefinition? Collection { get; set; }
+}
 
 public interface ISourceConfigurationLoader
 {

@@ -299,9 +299,9 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
     {
         return new IngestedMessage(
             InterfaceId: _options.InterfaceId,
-            Content: row.Content,
+            RawContent: row.Content,
             SourceType: SourceType,
-            FormatHint: null,
+            FilePath: null,
             ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: row.Metadata);
     }

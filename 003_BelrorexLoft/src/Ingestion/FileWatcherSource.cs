@@ -141,10 +141,10 @@ public sealed class FileWatcherSource : IMessageSource, IAsyncDisposable, IHealt
 
         var message = new IngestedMessage(
             InterfaceId: _options.InterfaceId,
-            RawPayload: content,
+            RawContent: content,
             SourceType: SourceType,
-            SourceId: filePath,
-            IngestedAt: DateTimeOffset.UtcNow,
+            FilePath: filePath,
+            ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: new Dictionary<string, string>
             {
                 ["file_name"] = Path.GetFileName(filePath)

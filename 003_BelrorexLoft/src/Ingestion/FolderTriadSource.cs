@@ -159,9 +159,9 @@ public sealed class FolderTriadSource : IMessageSource, IAsyncDisposable, IHealt
 
         var message = new IngestedMessage(
             InterfaceId: _options.InterfaceId,
-            Content: content ?? string.Empty,
+            RawContent: content ?? string.Empty,
             SourceType: SourceType,
-            SourceIdentifier: filePath,
+            FilePath: filePath,
             ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: metadata)
         {

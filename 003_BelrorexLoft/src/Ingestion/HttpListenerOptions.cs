@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
-using Belrorex.Core.Domain;
 
 namespace Belrorex.Loft.Ingestion;
 
@@ -14,4 +13,5 @@ public record HttpListenerOptions(
     string? TlsCertificatePath = null,
     string? Username = null,
     string? Password = null,
-    int MaxConcurrent = 100);
+    int MaxConcurrent = 100,
+    string? TlsCertificatePassword = null);

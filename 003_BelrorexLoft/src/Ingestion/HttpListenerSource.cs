@@ -10,27 +10,6 @@ using Microsoft.Extensions.Logging;
 namespace Belrorex.Loft.Ingestion;
 
 /// <summary>
-/// Configuration options for the HTTP listener ingestion source.
-/// </summary>
-/// <param name="Name">Human-readable name for this listener instance.</param>
-/// <param name="InterfaceId">Logical interface identifier.</param>
-/// <param name="Port">TCP port to listen on for incoming requests.</param>
-/// <param name="TlsCertificatePath">Optional path to TLS certificate (PFX) for HTTPS.</param>
-/// <param name="TlsCertificatePassword">Optional password for the TLS certificate.</param>
-/// <param name="MaxConcurrent">Maximum concurrent request processing (for rate limiting).</param>
-/// <param name="Username">Optional username for HTTP Basic auth (null = no auth).</param>
-/// <param name="Password">Optional password for HTTP Basic auth.</param>
-public sealed record HttpListenerOptions(
-    string Name,
-    string InterfaceId,
-    int Port = 8080,
-    string? TlsCertificatePath = null,
-    string? TlsCertificatePassword = null,
-    int MaxConcurrent = 50,
-    string? Username = null,
-    string? Password = null);
-
-/// <summary>
 /// HTTP request/response source for receiving messages over HTTP/HTTPS.
 /// Supports HL7 (via HTTP POST) and FHIR (via HTTP POST).
 /// Includes optional TLS and HTTP Basic authentication.
@@ -162,8 +141,8 @@ public sealed class HttpListenerSource : IMessageSource, IAsyncDisposable, IHeal
                 InterfaceId: _options.InterfaceId,
                 RawContent: body,
                 SourceType: "http",
-                SourceAddress: null,
-                ReceivedUtc: DateTimeOffset.UtcNow,
+                FilePath: null,
+                ReceivedAt: DateTimeOffset.UtcNow,
                 Metadata: new Dictionary<string, string>
                 {
                     ["format"] = format,

@@ -427,9 +427,9 @@ public sealed class MirthApiSource : IMessageSource
 
         return new IngestedMessage(
             InterfaceId: interfaceId,
-            Content: content,
+            RawContent: content,
             SourceType: SourceType,
-            ContentType: null,
+            FilePath: null,
             ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: metadata);
     }

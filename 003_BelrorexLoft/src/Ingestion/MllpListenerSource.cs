@@ -268,7 +268,7 @@ public sealed class MllpListenerSource : IMessageSource, IAsyncDisposable
                         _options.InterfaceId,
                         hl7Content,
                         SourceType,
-                        SourceId: null,
+                        FilePath: null,
                         DateTimeOffset.UtcNow,
                         metadata);
 

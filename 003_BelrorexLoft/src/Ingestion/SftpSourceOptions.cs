@@ -1,7 +1,4 @@
 using System.Threading.Channels;
-using Belrorex.Core.Engine;
-using Belrorex.Loft.Audit;
-using Belrorex.Loft.Queue;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 

@@ -203,11 +203,11 @@ public sealed class TcpDirectSource : IMessageSource, IAsyncDisposable
 
                     var msg = new IngestedMessage(
                         InterfaceId: _options.InterfaceId,
-                        Payload: payload,
+                        RawContent: payload,
                         SourceType: SourceType,
-                        SourceIdentifier: null,
+                        FilePath: null,
                         ReceivedAt: DateTimeOffset.UtcNow,
-                        Headers: new Dictionary<string, string>
+                        Metadata: new Dictionary<string, string>
                         {
                             ["remote_endpoint"] = remoteEndpoint,
                             ["connection_id"] = connectionId.ToString(),
