@@ -89,7 +89,7 @@ public sealed partial class BulkExporter : IBulkExporter
 
         if (error is not null)
         {
-            return Result<ExportResult>.Failure(error.Value);
+            return Result<ExportResult>.Failure(error);
         }
 
         var requested = new HashSet<string>(request.Resources, StringComparer.Ordinal);

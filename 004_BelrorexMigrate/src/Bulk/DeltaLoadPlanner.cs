@@ -91,7 +91,7 @@ public sealed class DeltaLoadPlanner
                 Error.Validation(
                     "Delta load (--since) cannot run: source views have conflicting " +
                     "watermark declarations. " + string.Join("; ", conflicting),
-                    field: "Since"));
+                    recordIdentifier: "Since"));
         }
 
         if (unsupported.Count > 0)
@@ -102,7 +102,7 @@ public sealed class DeltaLoadPlanner
                     string.Join("; ", unsupported) +
                     ". Re-run without --since for a full export, or narrow --resources " +
                     "to views that declare a watermark.",
-                    field: "Since"));
+                    recordIdentifier: "Since"));
         }
 
         return Result<IReadOnlyDictionary<string, DeltaWindow>>.Success(windows);

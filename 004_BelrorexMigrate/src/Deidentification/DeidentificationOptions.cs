@@ -11,7 +11,7 @@ namespace Belrorex.Migrate.Deidentification
     /// <param name="Salt">The salt used for cryptographic operations in de-identification</param>
     /// <param name="DateShift">The time shift to apply to dates during de-identification</param>
     public sealed record DeidentificationOptions(
-        string Salt,
+        string? Salt,
         TimeSpan DateShift)
     {
         /// <summary>

@@ -17,14 +17,9 @@ public sealed class ExportDeidentifier : IExportDeidentifier
     /// <summary>
     /// The service receives compact single-line JSON, matching the NDJSON form the export writes.
     /// </summary>
-    private static readonly FhirJsonSerializer Serializer = new(
-        new SerializerSettings
-        {
-            Pretty = false,
-            AppendNewLine = false,
-        });
+    private static readonly FhirJsonSerializer Serializer = new();
 
-    private static readonly FhirJsonParser Parser = new();
+    private static readonly FhirJsonDeserializer Parser = new();
 
     private readonly IDeIdentificationService _service;
     private readonly DeIdentificationContext _sharedContext;
@@ -66,7 +61,7 @@ public sealed class ExportDeidentifier : IExportDeidentifier
 
         // The service works on serialized text, so each resource is round-tripped through FHIR
         // JSON and parsed back as a new object.
-        var serialized = Serializer.SerializeToString(resource);
+        var serialized = Serializer.SerializeToString(resource, pretty: false);
         // Every call uses the same context, which keeps one patient's identifiers and date shifts
         // consistent across resource types; the context is not thread-safe, so calls must not run
         // in parallel.
@@ -79,6 +74,6 @@ public sealed class ExportDeidentifier : IExportDeidentifier
                 $"'{resource.TypeName}': {deidentified.Error}");
         }
 
-        return Parser.Parse<Resource>(deidentified.Value!);
+        return Parser.DeserializeResource(deidentified.Value!);
     }
 }

@@ -15,5 +15,5 @@ public sealed record MigrateRunCommand(
     bool Resume,
     bool DryRun,
     string SourceAdapter,
-    string RunId,
+    string RunId = "",
     int Parallelism = 1);

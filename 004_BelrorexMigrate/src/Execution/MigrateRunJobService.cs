@@ -231,7 +231,7 @@ public sealed class MigrateRunJobService
                 _outcome = outcome;
                 _events.Add(new MigrateRunEvent(
                     _events.Count + 1,
-                    outcome.State is MigrateRunState.Completed or MigrateRunState.CompletedWithErrors ? MigrateRunEventKind.Completed
+                    outcome.State is MigrateRunState.Completed or MigrateRunState.CompletedWithFailures ? MigrateRunEventKind.Completed
                     : outcome.State == MigrateRunState.Cancelled ? MigrateRunEventKind.Cancelled
                     : MigrateRunEventKind.Failed,
                     _updatedAt,
@@ -268,6 +268,6 @@ public sealed class MigrateRunJobService
         }
 
         private bool IsTerminal(MigrateRunState state)
-            => state is MigrateRunState.Completed or MigrateRunState.CompletedWithErrors or MigrateRunState.Failed or MigrateRunState.Cancelled;
+            => state is MigrateRunState.Completed or MigrateRunState.CompletedWithFailures or MigrateRunState.Failed or MigrateRunState.Cancelled;
     }
 }

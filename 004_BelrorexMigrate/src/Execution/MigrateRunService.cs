@@ -157,6 +157,7 @@ public sealed class MigrateRunService : IMigrateRunService
                         source,
                         probeDirectory,
                         ["Patient"],
+                        Since: null, Deidentify: false, DeidentificationSalt: null, DeidentificationDateShift: null, Resume: false, SourceAdapter: string.Empty,
                         DryRun: true,
                         BatchSize: 1000,
                         RunId: $"connection-probe-{Guid.NewGuid():N}"),
@@ -257,7 +258,7 @@ public sealed class MigrateRunService : IMigrateRunService
             return new MigrateRunOutcome(
                 state,
                 state is MigrateRunState.CompletedWithFailures ? 4 : 0,
-                result);
+                result, null, null);
         }
         catch (OperationCanceledException)
         {
@@ -360,7 +361,7 @@ public sealed class MigrateRunService : IMigrateRunService
         var message = error.Message ?? "The migration engine returned an unknown error.";
         // An error tied to the Since value is the caller's input problem, so it maps to
         // InvalidCommand before any text matching.
-        if (string.Equals(error.Context, "Since", StringComparison.Ordinal))
+        if (string.Equals(error.Details, "Since", StringComparison.Ordinal))
         {
             return Failed(MigrateRunErrorCode.InvalidCommand, message, 1, command);
         }
@@ -387,7 +388,7 @@ public sealed class MigrateRunService : IMigrateRunService
 
         // Only errors whose context is "exception" count as run failures; any other unclassified
         // error is treated as an invalid command.
-        var exitCode = string.Equals(error.Context, "exception", StringComparison.Ordinal) ? 5 : 1;
+        var exitCode = string.Equals(error.Details, "exception", StringComparison.Ordinal) ? 5 : 1;
         return Failed(
             exitCode == 1 ? MigrateRunErrorCode.InvalidCommand : MigrateRunErrorCode.RunFailed,
             message,

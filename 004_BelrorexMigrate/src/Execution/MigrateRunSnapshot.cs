@@ -12,12 +12,12 @@ public sealed record MigrateRunSnapshot(
     MigrateRunOutcome? Outcome)
 {
     /// <summary>
-    /// A run is finished once it completed, with or without warnings, failed or was cancelled; any
+    /// A run is finished once it completed, with or without row failures, failed or was cancelled; any
     /// other state counts as active.
     /// </summary>
     public bool IsTerminal =>
         State is MigrateRunState.Completed
-            or MigrateRunState.CompletedWithWarnings
+            or MigrateRunState.CompletedWithFailures
             or MigrateRunState.Failed
             or MigrateRunState.Cancelled;
 }

@@ -47,4 +47,4 @@ public sealed record MigrateRunEvent(
     int Sequence,
     MigrateRunEventKind Kind,
     DateTimeOffset OccurredAt,
-    MigrateRunOutcome Outcome);
+    MigrateRunOutcome? Outcome);

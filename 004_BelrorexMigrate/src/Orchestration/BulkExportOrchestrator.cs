@@ -268,7 +268,7 @@ public sealed class BulkExportOrchestrator : IBulkExportOrchestrator
             resumed, originalDeidentificationContext, recoveryProtector, _outputStreams);
         try
         {
-            var bulkExporter = new BulkExporter(_rowSourceFactory, pipeline, sessionProvider: session, deltaPlanner: _deltaPlanner);
+            var bulkExporter = new BulkExporter(_rowSourceFactory, pipeline, recovery: session, deltaPlanner: _deltaPlanner);
             Core.Result<ExportResult> exportResult = await bulkExporter.ExportAsync(request, cancellationToken).ConfigureAwait(false);
 
             if (exportResult.IsFailure)
@@ -287,9 +287,9 @@ public sealed class BulkExportOrchestrator : IBulkExportOrchestrator
             }
 
             var checkpointSummary = new CheckpointSummary(
-                Enabled: true,
+                Completed: true,
                 Resumed: resumed,
-                FilePath: ".checkpoint.json");
+                LastCheckpointPath: ".checkpoint.json");
 
             var report = reporter.Build(
                 exportRunId,

@@ -14,4 +14,4 @@ public sealed record OrchestratedExportResult(
     ExportResult ExportResult,
     ReconciliationReport ReconciliationReport,
     string ReconciliationPath,
-    string CheckpointPath);
+    string? CheckpointPath);

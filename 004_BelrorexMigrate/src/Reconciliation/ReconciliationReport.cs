@@ -52,11 +52,8 @@ public sealed record ReconciliationReport
     public required CheckpointSummary Checkpoint { get; init; }
 
     /// <summary>
-    /// Per-container disposition during the run, populated when the
-    /// source declared one or more containers. Always present, even
-    /// for basic-tier sources that have no containers — in that case
-    /// it is an empty summary.
+    /// Per-view watermarks of an incremental (<c>--since</c>) run;
+    /// <c>null</c> for a full export.
     /// </summary>
-    public DeltaExportSummary Delta { get; init; } =
-        new DeltaExportSummary([], DeltaWindow.Unbounded);
+    public DeltaExportSummary? Delta { get; init; }
 }

@@ -70,7 +70,7 @@ public sealed class ReconciliationReporter : IReconciliationReporter
                 RowsRead:        System.Threading.Interlocked.Read(in pair.Value.RowsRead),
                 ResourcesEmitted: System.Threading.Interlocked.Read(in pair.Value.ResourcesEmitted),
                 Failures:        System.Threading.Interlocked.Read(in pair.Value.Failures),
-                NdjsonFile:      pair.Key + ".ndjson"),
+                NdjsonPath:      pair.Key + ".ndjson"),
             System.StringComparer.Ordinal);
 
         // ToArray takes a point-in-time copy, so later enqueues do not change the returned
@@ -109,12 +109,12 @@ public sealed class ReconciliationReporter : IReconciliationReporter
         System.Threading.Interlocked.Increment(ref counts.Failures);
 
         _failures.Enqueue(new FailureEntry(
-            ResourceType:  resourceType,
-            SourceRowKey:  sourceRowKey,
+            Resource:      resourceType,
+            RowKey:        sourceRowKey,
             ErrorCode:     string.IsNullOrEmpty(error.Code) ? "UNKNOWN" : error.Code,
             ErrorMessage:  error.Message ?? string.Empty,
             ViewName:      viewName,
-            LoggedAt:      System.DateTimeOffset.UtcNow));
+            Timestamp:     System.DateTimeOffset.UtcNow));
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ public sealed class ReconciliationReporter : IReconciliationReporter
                 RowsRead:        System.Threading.Interlocked.Read(in mutable.RowsRead),
                 ResourcesEmitted: System.Threading.Interlocked.Read(in mutable.ResourcesEmitted),
                 Failures:        System.Threading.Interlocked.Read(in mutable.Failures),
-                NdjsonFile:      ndjsonFile);
+                NdjsonPath:      ndjsonFile);
         }
 
         return new ReconciliationReport

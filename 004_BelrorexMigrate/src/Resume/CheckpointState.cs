@@ -59,7 +59,7 @@ public sealed record CheckpointState
     /// <summary>
     /// Flat-file recovery history + pending operator decision.
     /// </summary>
-    public ExportRecoveryState Recovery { get; init; } = ExportRecoveryState.Empty;
+    public ExportRecoveryState? Recovery { get; init; }
 
     /// <summary>
     /// How many rows to skip on resume for a given view. Zero if the view

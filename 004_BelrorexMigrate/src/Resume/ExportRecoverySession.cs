@@ -72,7 +72,7 @@ public sealed class ExportRecoverySession : IAsyncDisposable
         if (deidentification is not null && protector is null) throw new ArgumentNullException(nameof(protector));
         _keyId = state.Recovery?.Deidentification?.KeyId;
         _progress = new(state.PerView, StringComparer.Ordinal);
-        _sourceDigests = new(state.Recovery?.SourceDigests ?? new(), StringComparer.Ordinal);
+        _sourceDigests = new(state.Recovery?.SourceDigests ?? new Dictionary<string, string>(), StringComparer.Ordinal);
     }
 
     public DateTimeOffset StartedAt => _state.StartedAt;
@@ -277,10 +277,10 @@ public sealed class ExportRecoverySession : IAsyncDisposable
         // else in this state and not to itself.
         var next = _state with
         {
-            PerView = new(_progress, StringComparer.Ordinal),
+            PerView = new Dictionary<string, ViewCheckpoint>(_progress, StringComparer.Ordinal),
             Recovery = _state.Recovery! with
             {
-                Outputs = outputs, SourceDigests = new(_sourceDigests, StringComparer.Ordinal),
+                Outputs = outputs, SourceDigests = new Dictionary<string, string>(_sourceDigests, StringComparer.Ordinal),
                 Reconciliation = _reporter.Snapshot(), Deidentification = null,
                 Delta = _request.Since is { } since ? _deltaTracker!.Snapshot(since, _deltaPlan!) : null
             },

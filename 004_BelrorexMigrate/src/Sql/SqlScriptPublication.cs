@@ -42,6 +42,7 @@ public sealed class SqlScriptPublication
             directory,
             $".{Path.GetFileName(destination)}.{Environment.ProcessId}.{Guid.NewGuid():N}.tmp");
         FileStream? temporary = null;
+        SqlScriptSummary written;
 
         try
         {
@@ -59,6 +60,7 @@ public sealed class SqlScriptPublication
                 // When rendering fails, the destination is untouched and the finally block deletes
                 // the partial temporary file.
                 if (!result.IsSuccess) return result;
+                written = result.Value;
                 await writer.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
 
@@ -70,7 +72,7 @@ public sealed class SqlScriptPublication
 
             // Atomic rename: the destination wins exactly once and never becomes a partly-written SQL transaction.
             File.Move(temporaryPath, destination, overwrite: true);
-            return Result<SqlScriptSummary>.Success(new SqlScriptSummary
+            return Result<SqlScriptSummary>.Success(written with
             {
                 OutputPath = destination,
                 SourceFingerprints = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)

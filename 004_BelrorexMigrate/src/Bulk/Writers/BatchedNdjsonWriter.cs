@@ -17,12 +17,7 @@ public sealed class BatchedNdjsonWriter :
     /// <summary>
     /// Compact output keeps each resource on one line. The writer adds the newline itself.
     /// </summary>
-    private static readonly Hl7.Fhir.Serialization.FhirJsonSerializer Serializer = new Hl7.Fhir.Serialization.FhirJsonSerializer(
-        new Hl7.Fhir.Serialization.SerializerSettings
-        {
-            Pretty = false,
-            AppendNewLine = false
-        });
+    private static readonly Hl7.Fhir.Serialization.FhirJsonSerializer Serializer = new Hl7.Fhir.Serialization.FhirJsonSerializer();
 
     private readonly System.IO.Stream stream;
     private readonly bool ownsStream;
@@ -457,5 +452,5 @@ public sealed class BatchedNdjsonWriter :
         this.buffer.Clear();
     }
 
-    private static System.Threading.Tasks.Task<string> SerializeAsync(Resource resource) => System.Threading.Tasks.Task.FromResult(Serializer.SerializeToString(resource));
+    private static System.Threading.Tasks.Task<string> SerializeAsync(Resource resource) => System.Threading.Tasks.Task.FromResult(Serializer.SerializeToString(resource, pretty: false));
 }

@@ -48,7 +48,7 @@ public sealed class CentricityMedicationRequestTransformer : IResourceTransforme
         var status = CentricityMedicationRequestStatusMap.Map(
             stopDate: row.Get<DateTime?>("STOPDATE"),
             change: row.Get<int?>("CHANGE"),
-            stopReasonRaw: row.Get<string>("STOPREASON"));
+            stopReason: row.Get<string>("STOPREASON"));
 
         var medicationRequest = new MedicationRequest
         {
