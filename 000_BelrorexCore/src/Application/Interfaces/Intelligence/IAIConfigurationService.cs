@@ -1,0 +1,17 @@
+using Belrorex.Core.Domain.Intelligence;
+
+namespace Belrorex.Core.Application.Interfaces.Intelligence;
+
+/// <summary>Loads and stores the AI configuration of the deployment.</summary>
+public interface IAIConfigurationService
+{
+    /// <summary>The configuration in force, read fresh on each call.</summary>
+    Task<Result<AIProviderConfiguration>> LoadConfigurationAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Stores the hosted model key, workspace scope and the administrator's authorization of verified projections.</summary>
+    Task<Result> SetVerifiedProjectionAuthorizationAsync(
+        string model,
+        string workspaceId,
+        bool authorized,
+        CancellationToken cancellationToken = default);
+}
