@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Belrorex.Core.Domain.Conformance.Readiness;
-using Belrorex.Loft.Commissioning.Persistence;
 
 namespace Belrorex.Loft.Commissioning;
 

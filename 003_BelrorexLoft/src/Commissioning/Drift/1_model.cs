@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Belrorex.Core.Domain.Tiers;
 
 namespace Belrorex.Loft.Commissioning.Drift;
 

@@ -2,26 +2,6 @@ using Belrorex.Core.Domain.Conformance.Readiness;
 
 namespace Belrorex.Loft.Commissioning.Health;
 
-/// <summary>The outcome of one health observation of one assertion.</summary>
-public enum HealthObservationOutcome
-{
-    /// <summary>The assertion's promise holds.</summary>
-    Pass = 0,
-    /// <summary>The promise is currently not met (absence-shaped: not yet reached, not broken).</summary>
-    NotMet = 1,
-    /// <summary>The probe could not observe the promise (unreachable / authz).</summary>
-    Indeterminate = 2,
-}
-
-/// <summary>The two distinct drift kinds the doctrine separates.</summary>
-public enum HealthAlertKind
-{
-    /// <summary>An assertion the accepted handoff declared is not holding - declared-versus-observed drift, presented as ENFORCEMENT drift (DD-09).</summary>
-    EnforcementDrift = 0,
-    /// <summary>An assertion the handoff accepted with downstream obligations is not progressing (absence-shaped) - presented as DELIVERY drift, distinctly from enforcement/posture drift (DD-09).</summary>
-    DeliveryDrift = 1,
-}
-
 /// <summary>One probe observation of one commissioned assertion.</summary>
 /// <param name="AssertionId">The assertion observed.</param>
 /// <param name="FamilyId">Its family (used for absence-vs-violation classification).</param>

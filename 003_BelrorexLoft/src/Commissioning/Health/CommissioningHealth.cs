@@ -1,5 +1,3 @@
-using Belrorex.Loft.Commissioning.CoverageProbes;
-
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>Health view of one prior-auth stage: reachability, outcome counts and median latency.</summary>

@@ -1,5 +1,3 @@
-using Belrorex.Core.Validation;
-
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>What running one commission's health assertions produced.</summary>

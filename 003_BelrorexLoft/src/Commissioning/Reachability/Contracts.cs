@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Belrorex.Loft.Commissioning.Drift;
-using Belrorex.Loft.Capacity;
 
 namespace Belrorex.Loft.Commissioning.Reachability;
 

@@ -3,7 +3,6 @@ using System.Net;
 using Npgsql;
 using Microsoft.Data.SqlClient;
 using Belrorex.Core;
-using Belrorex.Loft.Persistence;
 
 namespace Belrorex.Loft.Commissioning.Reachability;
 

@@ -1,5 +1,4 @@
 using Belrorex.Core;
-using Belrorex.Core.Services.Alerting;
 using Belrorex.Loft.Commissioning.Drift;
 
 namespace Belrorex.Loft.Commissioning.Reachability;

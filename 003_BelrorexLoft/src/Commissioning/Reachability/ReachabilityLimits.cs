@@ -1,7 +1,4 @@
-using Belrorex.Core.Services.Alerting;
 using Belrorex.Loft.Commissioning.Drift;
-using Belrorex.Loft.Configuration;
-using Belrorex.Loft.Secrets;
 
 namespace Belrorex.Loft.Commissioning.Reachability;
 

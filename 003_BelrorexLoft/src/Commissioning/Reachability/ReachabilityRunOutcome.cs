@@ -1,8 +1,5 @@
 using Belrorex.Core;
-using Belrorex.Core.Services.Alerting;
 using Belrorex.Loft.Commissioning.Drift;
-using Belrorex.Loft.Configuration;
-using Belrorex.Loft.Secrets;
 
 namespace Belrorex.Loft.Commissioning.Reachability;
 

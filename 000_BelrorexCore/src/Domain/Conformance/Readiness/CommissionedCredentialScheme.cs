@@ -14,8 +14,11 @@ public enum CommissionedCredentialScheme
     /// <summary>A bearer token presented in the Authorization header.</summary>
     Bearer,
 
-    /// <summary>An OAuth 2.0 client-credentials grant (SMART backend services included).</summary>
-    OAuthClientCredentials,
+    /// <summary>An OAuth 2.0 client-credentials grant with a client secret.</summary>
+    ClientCredentials,
+
+    /// <summary>Requests signed with a client key (for example a SMART backend-services client assertion).</summary>
+    SignedRequest,
 
     /// <summary>A client certificate presented during the TLS handshake.</summary>
     MutualTls

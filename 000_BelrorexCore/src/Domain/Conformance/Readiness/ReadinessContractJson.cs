@@ -5,7 +5,7 @@ namespace Belrorex.Core.Domain.Conformance.Readiness;
 
 /// <summary>
 /// The one set of JSON rules every readiness contract is written and read with: camel-case
-/// names, enums as their names, and no indentation, so the same value always has the same bytes.
+/// names, enums as kebab-case names (<c>mutual-tls</c>), and no indentation, so the same value always has the same bytes.
 /// </summary>
 public static class ReadinessContractJson
 {
@@ -20,7 +20,7 @@ public static class ReadinessContractJson
             PropertyNameCaseInsensitive = true,
             WriteIndented = false,
         };
-        options.Converters.Add(new JsonStringEnumConverter(allowIntegerValues: false));
+        options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.KebabCaseLower, allowIntegerValues: false));
         options.MakeReadOnly(populateMissingResolver: true);
         return options;
     }
