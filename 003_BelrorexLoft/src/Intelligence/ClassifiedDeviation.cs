@@ -1,4 +1,3 @@
-using Belrorex.Core.Canon.Models;
 
 namespace Belrorex.Loft.Intelligence;
 

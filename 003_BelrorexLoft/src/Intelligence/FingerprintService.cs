@@ -22,7 +22,7 @@ public sealed class FingerprintService : IFingerprintService
     /// <summary>
     /// Records a classified deviation, creating or updating a fingerprint.
     /// </summary>
-    public async Task<(bool isNew, DeviationFingerprint fingerprint)> RecordDeviationAsync(
+    public async Task<(bool WasNew, DeviationFingerprint Fingerprint)> RecordDeviationAsync(
         ClassifiedDeviation deviation,
         string interfaceId,
         CancellationToken ct = default)

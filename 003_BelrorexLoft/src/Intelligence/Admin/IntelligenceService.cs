@@ -1,5 +1,4 @@
 using Belrorex.Loft.Intelligence.Models;
-using Belrorex.Loft.Intelligence.Storage;
 using Belrorex.Loft.Intelligence.Telemetry;
 using Microsoft.Extensions.Logging;
 

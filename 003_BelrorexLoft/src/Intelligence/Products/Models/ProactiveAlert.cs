@@ -1,5 +1,4 @@
 using System;
-using Belrorex.Core.Intelligence.Models;
 
 namespace Belrorex.Loft.Intelligence.Products.Models;
 
