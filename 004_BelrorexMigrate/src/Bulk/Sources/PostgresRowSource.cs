@@ -75,8 +75,9 @@ public sealed class PostgresRowSource : IRowSource
             for (int i = 0; i < fieldCount; i++)
             {
                 // DBNull becomes null so consumers see a plain missing value rather than a
-                // provider sentinel.
-                columns[names[i]] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                // provider sentinel. Npgsql reads a date column as DateOnly; rows carry DateTime.
+                object? value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                columns[names[i]] = value is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : value;
             }
 
             yield return new ResourceRow(viewName, columns);
