@@ -78,7 +78,7 @@ public sealed class YamlSourceConfigurationWriter : ISourceConfigurationWriter
             using var writer = new StringWriter();
             // Anchors and aliases are not generated, so the saved file spells out every node in
             // full.
-            document.Save(writer, assignAnchorsAndAliases: false);
+            document.Save(writer, assignAnchors: false);
             File.WriteAllText(ConfigPath, writer.ToString());
         }
         catch (Exception e)
