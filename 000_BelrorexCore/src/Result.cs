@@ -21,6 +21,9 @@ public class Result
     public static Result Success() => new(true, null);
 
     public static Result Failure(Error error) => new(false, error ?? throw new ArgumentNullException(nameof(error)));
+
+    /// <summary>A failure that carries only a message, under the code <see cref="Result{T}.FailureCode"/>.</summary>
+    public static Result Failure(string message) => Failure(Error.Create(Result<Unit>.FailureCode, message));
 }
 
 /// <summary>

@@ -68,7 +68,7 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
 
             await using var conn = await _dataSource.OpenConnectionAsync(ct);
             await using var cmd = new NpgsqlCommand(sql, conn);
-            cmd.Parameters.AddRange([.. parameters]);
+            cmd.Parameters.AddRange(parameters.ToArray());
 
             var dataPoints = new List<TimeSeriesDataPoint>();
             await using var reader = await cmd.ExecuteReaderAsync(ct);
@@ -136,7 +136,7 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
 
             await using var conn = await _dataSource.OpenConnectionAsync(ct);
             await using var cmd = new NpgsqlCommand(sql, conn);
-            cmd.Parameters.AddRange([.. parameters]);
+            cmd.Parameters.AddRange(parameters.ToArray());
 
             var items = new List<TopNItem>();
             // Ranks start at 1 and follow read order, so tied values still get distinct
@@ -228,7 +228,7 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
 
             await using var conn = await _dataSource.OpenConnectionAsync(ct);
             await using var cmd = new NpgsqlCommand(sql, conn);
-            cmd.Parameters.AddRange([.. parameters]);
+            cmd.Parameters.AddRange(parameters.ToArray());
 
             var rows = new List<FilteredRow>();
             await using var reader = await cmd.ExecuteReaderAsync(ct);

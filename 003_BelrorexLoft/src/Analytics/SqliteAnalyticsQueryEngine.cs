@@ -2,7 +2,6 @@ using System.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Belrorex.Core;
-using Belrorex.Loft.Analytics.Schema;
 
 namespace Belrorex.Loft.Analytics;
 

@@ -18,7 +18,7 @@ public record AuditLogEntry
     /// <summary>
     /// The user who performed the action.
     /// </summary>
-    public Guid ActorId { get; init; }
+    public Guid UserId { get; init; }
 
     /// <summary>
     /// Human-readable display name of the actor.
@@ -33,17 +33,17 @@ public record AuditLogEntry
     /// <summary>
     /// Category of administrative action.
     /// </summary>
-    public required string ActionType { get; init; }
+    public string? ActionType { get; init; }
 
     /// <summary>
     /// Type of entity the action targeted.
     /// </summary>
-    public string? TargetType { get; init; }
+    public string? ResourceType { get; init; }
 
     /// <summary>
     /// Unique identifier of the entity the action targeted.
     /// </summary>
-    public string? TargetId { get; init; }
+    public string? ResourceId { get; init; }
 
     /// <summary>
     /// Human-readable name of the target entity.
@@ -59,6 +59,11 @@ public record AuditLogEntry
     /// JSON snapshot of the resource state after the action.
     /// </summary>
     public string? AfterState { get; init; }
+
+    /// <summary>
+    /// Structured details of the action, stored as JSON.
+    /// </summary>
+    public Dictionary<string, object>? Details { get; init; }
 
     /// <summary>
     /// IP address of the client that triggered the action.
@@ -78,7 +83,7 @@ public record AuditLogEntry
     /// <summary>
     /// Timestamp when the action occurred.
     /// </summary>
-    public DateTime Timestamp { get; init; }
+    public DateTime CreatedAt { get; init; }
 }
 
 /// <summary>
@@ -90,13 +95,13 @@ public record AuditLogQuery
     /// Filters left null are not applied; set ones combine to narrow the result.
     /// </summary>
     public Guid? OrgId { get; init; }
-    public Guid? ActorId { get; init; }
-    public string? ActionType { get; init; }
-    public string? TargetType { get; init; }
+    public Guid? UserId { get; init; }
+    public string? Action { get; init; }
+    public string? ResourceType { get; init; }
     public string? TargetId { get; init; }
     public string? Severity { get; init; }
     /// <summary>
-    /// From and To bound the entry Timestamp.
+    /// From and To bound the entry CreatedAt.
     /// </summary>
     public DateTime? From { get; init; }
     public DateTime? To { get; init; }

@@ -11,7 +11,7 @@ public interface IRbacService
     /// Resolve the effective role for a user within an organization.
     /// Checks interface-scoped assignment first, then org-level, then returns null.
     /// </summary>
-    Task<LoftRole?> GetEffectiveRoleAsync(Guid userId, Guid orgId, Guid? interfaceId = null, CancellationToken ct = default);
+    Task<LoftRole?> GetEffectiveRoleAsync(Guid userId, Guid orgId, Guid? interfaceId = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Check whether a user has at least the required role in an organization.
@@ -26,7 +26,7 @@ public interface IRbacService
     /// <summary>
     /// Revoke a role assignment for a user within an organization.
     /// </summary>
-    Task<Result> RevokeRoleAsync(Guid userId, Guid orgId, Guid? scopeInterfaceId, CancellationToken ct = default);
+    Task<Result> RevokeRoleAsync(Guid userId, Guid orgId, Guid? scopeInterfaceId = null, CancellationToken ct = default);
 
     /// <summary>
     /// Get all active role assignments for an organization.

@@ -990,6 +990,7 @@ public static class LoftServiceCollectionExtensions
             return services;
         }
 
+        services.AddHostedService<PostgresEnterpriseSchemaInitializer>();
         services.AddScoped<IEnterpriseRepository, PostgresEnterpriseRepository>();
         services.AddScoped<IRbacService, RbacService>();
         services.AddScoped<IAuditService, AuditService>();

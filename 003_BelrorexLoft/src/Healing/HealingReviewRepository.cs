@@ -45,7 +45,7 @@ public sealed class HealingReviewRepository(
         // object overwrite what the database held.
         cmd.CommandText = """
             INSERT OR REPLACE INTO healing_rules
-                (id, interface_id, deviation_fingerprint, rule_type, rule_definition,
+                (id, interface_id, deviation_fingerprint_key, rule_type, rule_definition_json,
                  state, priority, description, created_at, approved_at, expires_at, approved_by,
                  monitoring_count, monitoring_pass_count, retired_at)
             VALUES
@@ -58,7 +58,7 @@ public sealed class HealingReviewRepository(
         cmd.Parameters.AddWithValue("@fingerprint", rule.DeviationFingerprintKey);
         cmd.Parameters.AddWithValue("@ruleType", rule.RuleType);
         cmd.Parameters.AddWithValue("@definition", rule.RuleDefinitionJson);
-        cmd.Parameters.AddWithValue("@state", (int)rule.State);
+        cmd.Parameters.AddWithValue("@state", rule.State.ToString());
         cmd.Parameters.AddWithValue("@priority", rule.Priority);
         cmd.Parameters.AddWithValue("@description", (object?)rule.Description ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@createdAt", rule.CreatedAt.ToString("o"));
@@ -92,13 +92,13 @@ public sealed class HealingReviewRepository(
         cmd.CommandText = """
             UPDATE healing_rules
             SET state = @state,
-                approved_at = CASE WHEN @state IN (1, 2) THEN @now ELSE approved_at END,
+                approved_at = CASE WHEN @state IN ('Approved', 'AutoApproved') THEN @now ELSE approved_at END,
                 approved_by = CASE WHEN @approvedBy IS NOT NULL THEN @approvedBy ELSE approved_by END,
-                retired_at = CASE WHEN @state = 5 THEN @now ELSE retired_at END
+                retired_at = CASE WHEN @state = 'Retired' THEN @now ELSE retired_at END
             WHERE id = @id
             """;
         cmd.Parameters.AddWithValue("@id", ruleId);
-        cmd.Parameters.AddWithValue("@state", (int)state);
+        cmd.Parameters.AddWithValue("@state", state.ToString());
         // Timestamps are stored as round-trip "o" text. String comparisons in SQL order them
         // correctly only while every writer uses this same format and the same DateTimeKind; a mix
         // of UTC and local values would compare by text, not by instant.
@@ -114,7 +114,7 @@ public sealed class HealingReviewRepository(
     {
         await using var scope = await OpenScopeAsync(ct);
         await using var cmd = scope.Connection.CreateCommand();
-        cmd.CommandText = "UPDATE healing_rules SET rule_definition = @def WHERE id = @id";
+        cmd.CommandText = "UPDATE healing_rules SET rule_definition_json = @def WHERE id = @id";
         cmd.Parameters.AddWithValue("@id", ruleId);
         cmd.Parameters.AddWithValue("@def", newDefinition);
         await cmd.ExecuteNonQueryAsync(ct);
@@ -435,10 +435,10 @@ public sealed class HealingReviewRepository(
     {
         Id = reader.GetString(reader.GetOrdinal("id")),
         InterfaceId = reader.GetString(reader.GetOrdinal("interface_id")),
-        DeviationFingerprintKey = reader.GetString(reader.GetOrdinal("deviation_fingerprint")),
+        DeviationFingerprintKey = reader.GetString(reader.GetOrdinal("deviation_fingerprint_key")),
         RuleType = reader.GetString(reader.GetOrdinal("rule_type")),
-        RuleDefinitionJson = reader.GetString(reader.GetOrdinal("rule_definition")),
-        State = (HealingRuleState)reader.GetInt32(reader.GetOrdinal("state")),
+        RuleDefinitionJson = reader.GetString(reader.GetOrdinal("rule_definition_json")),
+        State = Enum.Parse<HealingRuleState>(reader.GetString(reader.GetOrdinal("state"))),
         Priority = reader.GetInt32(reader.GetOrdinal("priority")),
         Description = reader.IsDBNull(reader.GetOrdinal("description")) ? null : reader.GetString(reader.GetOrdinal("description")),
         CreatedAt = DateTime.Parse(reader.GetString(reader.GetOrdinal("created_at")), null, System.Globalization.DateTimeStyles.RoundtripKind),
@@ -508,10 +508,10 @@ public sealed class HealingReviewRepository(
         CREATE TABLE IF NOT EXISTS healing_rules (
             id                      TEXT NOT NULL PRIMARY KEY,
             interface_id            TEXT NOT NULL,
-            deviation_fingerprint   TEXT NOT NULL,
+            deviation_fingerprint_key TEXT NOT NULL,
             rule_type               TEXT NOT NULL,
-            rule_definition         TEXT NOT NULL,
-            state                   INTEGER NOT NULL DEFAULT 0,
+            rule_definition_json    TEXT NOT NULL,
+            state                   TEXT NOT NULL DEFAULT 'Proposed',
             priority                INTEGER NOT NULL DEFAULT 0,
             description             TEXT,
             created_at              TEXT NOT NULL,

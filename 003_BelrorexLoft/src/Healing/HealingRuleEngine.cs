@@ -85,12 +85,12 @@ public sealed class HealingRuleEngine : IHealingRuleEngine
             return (null!, null!, null!);
 
         // Single-entry map from observed to expected, e.g. observed "X", expected "Y" serializes
-        // as {"field":…,"valueMap":{"X":"Y"}}.
+        // as {"fieldPath":…,"mappings":{"X":"Y"}}.
         var valueMap = new Dictionary<string, string>
         {
             [fp.ObservedPattern] = fp.ExpectedPattern
         };
-        var ruleJson = JsonSerializer.Serialize(new { field = fp.FieldPath, valueMap });
+        var ruleJson = JsonSerializer.Serialize(new { fieldPath = fp.FieldPath, mappings = valueMap });
         return ("FieldValueMap", ruleJson, $"Remap {fp.FieldPath}: {fp.ObservedPattern} -> {fp.ExpectedPattern}");
     }
 
@@ -102,9 +102,9 @@ public sealed class HealingRuleEngine : IHealingRuleEngine
             // The target is always yyyyMMdd, whatever format was observed or expected.
             var ruleJson = JsonSerializer.Serialize(new
             {
-                field = fp.FieldPath,
-                targetFormat = "date",
-                dateFormat = "yyyyMMdd"
+                fieldPath = fp.FieldPath,
+                normalizationType = "date",
+                targetFormat = "yyyyMMdd"
             });
             return ("FormatNormalization", ruleJson, $"Normalize date format on {fp.FieldPath}");
         }
@@ -120,7 +120,7 @@ public sealed class HealingRuleEngine : IHealingRuleEngine
         // Entries are trimmed but empty ones are kept, so "MSH, PID ,PV1" gives
         // ["MSH","PID","PV1"] and "MSH,,PID" keeps an empty entry.
         var segmentOrder = fp.ExpectedPattern.Split(',', StringSplitOptions.TrimEntries);
-        var ruleJson = JsonSerializer.Serialize(new { segmentOrder });
+        var ruleJson = JsonSerializer.Serialize(new { expectedOrder = segmentOrder });
         return ("SegmentReorder", ruleJson, $"Reorder segments to: {fp.ExpectedPattern}");
     }
 
@@ -128,7 +128,7 @@ public sealed class HealingRuleEngine : IHealingRuleEngine
     {
         // A missing observed pattern still yields a rule, with an empty string as the default.
         var defaultValue = fp.ObservedPattern ?? string.Empty;
-        var ruleJson = JsonSerializer.Serialize(new { field = fp.FieldPath, defaultValue });
+        var ruleJson = JsonSerializer.Serialize(new { fieldPath = fp.FieldPath, defaultValue });
         return ("FieldDefaultInjection", ruleJson, $"Inject default value on {fp.FieldPath} when empty");
     }
 

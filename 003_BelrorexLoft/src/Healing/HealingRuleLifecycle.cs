@@ -5,7 +5,7 @@ using Belrorex.Loft.Healing.Models;
 namespace Belrorex.Loft.Healing;
 
 /// <summary>
-/// Manages rule lifecycle transitions: Draft → Approved → Monitoring → Active → Retired.
+/// Manages rule lifecycle transitions: Proposed → Approved → Monitoring → Active → Retired.
 /// </summary>
 public sealed class HealingRuleLifecycle : IHealingRuleLifecycle
 {
@@ -29,7 +29,7 @@ public sealed class HealingRuleLifecycle : IHealingRuleLifecycle
     }
 
     /// <summary>
-    /// Only Draft rules can be approved, and approval moves straight on to Monitoring.
+    /// Only Proposed rules can be approved, and approval moves straight on to Monitoring.
     /// </summary>
     public async Task<Result<HealingRule>> ApproveAsync(string ruleId, string approvedBy, CancellationToken ct = default)
     {
@@ -37,7 +37,7 @@ public sealed class HealingRuleLifecycle : IHealingRuleLifecycle
         if (rule is null)
             return Result<HealingRule>.Failure("Rule not found");
 
-        if (rule.State != HealingRuleState.Draft)
+        if (rule.State != HealingRuleState.Proposed)
             return Result<HealingRule>.Failure($"Cannot approve rule in state {rule.State}");
 
         // Check max active rules per interface
@@ -70,7 +70,7 @@ public sealed class HealingRuleLifecycle : IHealingRuleLifecycle
         if (rule is null)
             return Result<HealingRule>.Failure("Rule not found");
 
-        // Any state except Retired can be retired, including Draft.
+        // Any state except Retired can be retired, including Proposed.
         if (rule.State == HealingRuleState.Retired)
             return Result<HealingRule>.Failure("Rule is already retired");
 

@@ -1,20 +1,6 @@
 namespace Belrorex.Loft.Healing.Models;
 
 /// <summary>
-/// Represents the runtime lifecycle state of a healing rule.
-/// </summary>
-public enum HealingRuleState
-{
-    Proposed,
-    Approved,
-    Monitoring,
-    Active,
-    Suspended,
-    Expired,
-    Retired
-}
-
-/// <summary>
 /// Represents a healing rule — a transformation rule tied to a deviation fingerprint
 /// of an interface, with its lifecycle state and approval details.
 /// </summary>
