@@ -133,7 +133,7 @@ public sealed class SqliteAnalyticsAggregationService : BackgroundService
         cmd.Transaction = transaction;
         cmd.CommandText = $"""
             INSERT OR REPLACE INTO analytics_aggregation_watermark (table_name, last_processed_bucket)
-            SELECT @table, latest FROM ({maxBucketSql} AS latest) WHERE latest IS NOT NULL
+            SELECT @table, latest FROM (SELECT ({maxBucketSql}) AS latest) WHERE latest IS NOT NULL
             """;
         cmd.Parameters.AddWithValue("@table", table);
         await cmd.ExecuteNonQueryAsync(ct);
