@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Domain.DeIdentification;
-using Belrorex.Core.Domain.Processing.Interfaces;
 
 namespace Belrorex.Bridge.Endpoints;
 

@@ -3,7 +3,6 @@ using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Application.Interfaces;
 using Belrorex.Core.Application.Interfaces.VendorIntelligence;
-using Belrorex.Core.Domain.FactoryModel;
 using Belrorex.Core.Domain.Validation;
 using System.Text.Json;
 
