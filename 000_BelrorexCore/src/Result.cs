@@ -21,6 +21,21 @@ public class Result
     public static Result Success() => new(true, null);
 
     public static Result Failure(Error error) => new(false, error ?? throw new ArgumentNullException(nameof(error)));
+
+    /// <summary>A failure described only by a message (code <see cref="FailureCode"/>).</summary>
+    public static Result Failure(string message) => Failure(Error.Create(FailureCode, message));
+
+    /// <summary>A success carrying <paramref name="value"/>.</summary>
+    public static Result<T> Success<T>(T value) => Result<T>.Success(value);
+
+    /// <summary>A failure of a value-returning operation.</summary>
+    public static Result<T> Failure<T>(Error error) => Result<T>.Failure(error);
+
+    /// <summary>A failure of a value-returning operation, described only by a message (code <see cref="FailureCode"/>).</summary>
+    public static Result<T> Failure<T>(string message) => Result<T>.Failure(Error.Create(FailureCode, message));
+
+    /// <summary>The error code of failures created from a message alone.</summary>
+    public const string FailureCode = "FAILURE";
 }
 
 /// <summary>

@@ -53,19 +53,20 @@ public class AuditMiddleware
             {
                 Id = Guid.NewGuid(),
                 OrgId = orgId,
-                UserId = userId,
+                ActorId = userId,
                 Action = $"{context.Request.Method} {path}",
-                ResourceType = ExtractResourceType(path),
-                ResourceId = ExtractResourceId(path),
-                Details = new Dictionary<string, object>
+                ActionType = context.Request.Method,
+                TargetType = ExtractResourceType(path),
+                TargetId = ExtractResourceId(path),
+                AfterState = JsonSerializer.Serialize(new Dictionary<string, object>
                 {
                     ["statusCode"] = context.Response.StatusCode,
                     ["method"] = context.Request.Method,
                     ["path"] = path,
-                },
+                }),
                 IpAddress = context.Connection.RemoteIpAddress?.ToString(),
                 UserAgent = context.Request.Headers.UserAgent.ToString(),
-                CreatedAt = DateTime.UtcNow
+                Timestamp = DateTime.UtcNow
             };
 
             await auditService.LogAsync(entry);

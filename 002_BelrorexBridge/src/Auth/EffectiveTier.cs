@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Belrorex.Core.Common.Types;
 
-public sealed class EffectiveTier : IEffectiveTier
+public sealed class EffectiveTier : IEffectiveTier, Belrorex.Bridge.Telemetry.ITelemetryTierResolver
 {
     private readonly TenantContext _tenant;
     private readonly IAuthProvider _authProvider;

@@ -47,9 +47,9 @@ public sealed class FreeTierCapFilter : IEndpointFilter
         http.Response.Headers["X-RateLimit-Remaining"] = status.Remaining.ToString();
         http.Response.Headers["X-RateLimit-Reset"] = status.ResetsAt.ToString("O");
 
-        // Reaching Throttle does not reject yet. The request proceeds while the device still has
-        // over-cap allowance, and levels other than Throttle always proceed.
-        if (status.Level == CapLevel.Throttle)
+        // Reaching Capped does not reject yet. The request proceeds while the device still has
+        // over-cap allowance, and levels other than Capped always proceed.
+        if (status.Level == CapLevel.Capped)
         {
             var deviceIdentity = http.RequestServices.GetRequiredService<IDeviceIdentityProvider>();
             var throttle = http.RequestServices.GetRequiredService<FreeTierThrottle>();

@@ -4,9 +4,9 @@ namespace Belrorex.Bridge.Auth;
 /// Represents the result of an SSO authentication operation.
 /// </summary>
 public record SsoAuthResult(
-    bool Success,
+    bool IsSuccess,
     string? UserId,
     string? Email,
     string? OrgId,
     string? ErrorMessage,
-    Dictionary<string, string>? AdditionalClaims) { }
+    Dictionary<string, string>? AdditionalClaims = null) { }

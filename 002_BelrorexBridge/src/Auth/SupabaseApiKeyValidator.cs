@@ -54,7 +54,7 @@ public class SupabaseApiKeyValidator : IApiKeyValidator
         // returning the key info.
         await updateCmd.ExecuteNonQueryAsync();
 
-        return new ApiKeyInfo(UserId: userId, OrgId: orgId, Plan: string.Empty);
+        return new ApiKeyInfo(UserId: userId, OrgId: orgId, Email: string.Empty);
     }
 
     public static string ComputeSha256(string input)

@@ -49,7 +49,7 @@ public class SupabaseAuthProvider : IAuthProvider
             Username: _tenantContext.Email?.Split('@')[0] ?? _tenantContext.UserId ?? "unknown",
             Email: _tenantContext.Email ?? "",
             Tier: tier,
-            ActivatedAt: DateTimeOffset.MinValue,
+            ActivationDate: DateTimeOffset.MinValue,
             Preferences: new Dictionary<string, string>());
 
         return Task.FromResult<UserProfile?>(profile);

@@ -1,3 +1,4 @@
+using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services;
 using Belrorex.Bridge.Services.FleetSync;
 
@@ -37,8 +38,8 @@ public static class FleetEndpoints
                 BridgeVersion: request.BridgeVersion,
                 ListenerCount: request.ListenerCount,
                 Status: AgentStatus.Healthy,
-                FirstSeen: now,
-                LastHeartbeat: now);
+                LastHeartbeat: now,
+                RegisteredAt: now);
 
             await repo.UpsertAgentAsync(agent, ct);
 
@@ -72,7 +73,7 @@ public static class FleetEndpoints
             var pendingCommands = await repo.GetPendingCommandsAsync(payload.AgentId, ct);
             var response = new HeartbeatResponse(
                 Acknowledged: true,
-                PendingCommands: pendingCommands.Count > 0
+                PendingCommandIds: pendingCommands.Count > 0
                     ? pendingCommands.Select(c => c.CommandId).ToList()
                     : null);
 
@@ -212,14 +213,14 @@ public static class FleetEndpoints
 
             var summary = new FleetSummary(
                 TotalAgents: agents.Count,
-                TotalListeners: agents.Sum(a => a.ListenerCount),
-                AlertsLast24h: recentAlerts.Count,
-                UptimePct: Math.Round(
+                TotalInterfaces: agents.Sum(a => a.ListenerCount),
+                AlertsLast24Hours: recentAlerts.Count,
+                OverallHealthPercentage: Math.Round(
                     agents.Count > 0
                         ? (double)statuses.GetValueOrDefault(AgentStatus.Healthy, 0) / agents.Count * 100
                         : 100.0,
                     1),
-                AgentStatuses: statuses);
+                AgentsByStatus: statuses);
 
             return Results.Ok(summary);
         });

@@ -5,8 +5,8 @@ public sealed record EntitlementMapping(
 	string Product,
 	string Tier,
 	IReadOnlyList<string> Capabilities,
-	int MinimumQuantity,
-	int MaximumQuantity
+	int MinimumQuantity = 1,
+	int MaximumQuantity = int.MaxValue
 );
 
 public sealed record ProductRequirement(string Product, string Capability);

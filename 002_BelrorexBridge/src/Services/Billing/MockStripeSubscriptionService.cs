@@ -29,10 +29,10 @@ public class MockStripeSubscriptionService : IStripeSubscriptionService
         return new SubscriptionInfoResponse(
             Tier: tier,
             Status: status,
-            CancelAtPeriodEnd: false,
-            TrialExpired: false,
-            CurrentPeriodStart: null,
-            CurrentPeriodEnd: null,
+            AnnualBilling: false,
+            CptAddonActive: false,
+            TrialEnd: null,
+            GracePeriodEnd: null,
             DaysRemaining: 0);
     }
 

@@ -80,8 +80,8 @@ public class StripeSubscriptionService : IStripeSubscriptionService
         return new SubscriptionInfoResponse(
             Tier: tier,
             Status: fact?.Status ?? "none",
-            CancelAtPeriodEnd: fact?.Tier.EndsWith("-annual", StringComparison.Ordinal) == true,
-            TrialExpired: false,
+            AnnualBilling: fact?.Tier.EndsWith("-annual", StringComparison.Ordinal) == true,
+            CptAddonActive: false,
             fact?.TrialEnd?.UtcDateTime,
             fact?.GracePeriodEnd?.UtcDateTime,
             DaysRemaining: daysRemaining);

@@ -154,10 +154,10 @@ public class FleetSyncBackgroundService : BackgroundService
         var aggregate = new DailyAggregate(
             AgentId: "unknown",
             Date: date,
-            InterfaceStats: new Dictionary<string, int>(),
-            AlertCounts: new Dictionary<string, int>(),
-            HealthSummary: new Dictionary<string, int>(),
-            Trends: new Dictionary<string, double>());
+            MessageCountsByType: new Dictionary<string, int>(),
+            ErrorCountsByCategory: new Dictionary<string, int>(),
+            AlertCountsBySeverity: new Dictionary<string, int>(),
+            ListenerUptimePercentages: new Dictionary<string, double>());
 
         var result = await _fleetSync.PushDailyAggregateAsync(aggregate, ct);
         if (result.IsFailure)

@@ -54,15 +54,15 @@ public class FleetSyncService : IFleetSyncService
         if (!fleet.Enabled)
             return Result.Failure<AgentRegistration>("Fleet sync is disabled. Enable it via FleetSync.Enabled = true.");
 
-        // ConfigVersion is always 0 here. The agent version is this assembly's version, or
+        // ListenerCount is always 0 here. The agent version is this assembly's version, or
         // "unknown" when the assembly has none.
         var request = new RegisterAgentRequest(
             Environment.MachineName,
             RuntimeInformation.OSDescription,
             Environment.Version.ToString(),
             typeof(FleetSyncService).Assembly.GetName().Version?.ToString() ?? "unknown",
-            ConfigVersion: 0,
-            OrgApiKey: fleet.ApiKey);
+            ListenerCount: 0,
+            ApiKey: fleet.ApiKey);
 
         // Only HttpRequestException is caught. Cancellation and a response body that is not valid
         // JSON propagate to the caller.
@@ -115,11 +115,11 @@ public class FleetSyncService : IFleetSyncService
 
         // Uptime is Environment.TickCount64, the milliseconds since the machine started, cut to
         // whole seconds. For example, 90,061,500 ms is sent as 90061. Status is always Healthy and
-        // ConfigVersion is always 0.
+        // ListenerCount is always 0.
         var payload = new HeartbeatPayload(
             agentId,
             typeof(FleetSyncService).Assembly.GetName().Version?.ToString() ?? "unknown",
-            ConfigVersion: 0,
+            ListenerCount: 0,
             AgentStatus.Healthy,
             Environment.TickCount64 / 1000);
 

@@ -1,5 +1,3 @@
-using Belrorex.Flock;
-
 namespace Belrorex.Bridge.Services.FleetSync;
 
 /// <summary>
@@ -36,4 +34,4 @@ public record HeartbeatPayload(
 /// </summary>
 public record HeartbeatResponse(
     bool Acknowledged,
-    IReadOnlyList<string> PendingCommandIds);
+    IReadOnlyList<string>? PendingCommandIds = null);

@@ -1,4 +1,3 @@
-using Belrorex.Bridge.Features.Mcp;
 using Belrorex.Core.Common.Types;
 
 namespace Belrorex.Bridge.Services.Mcp;

@@ -26,6 +26,8 @@ public enum UsageIdempotentRecordOutcome
 {
     Recorded,
     AlreadyRecorded,
+    /// <summary>The write was refused (blank key) or failed; nothing was recorded.</summary>
+    Failed,
 }
 
 /// <summary>

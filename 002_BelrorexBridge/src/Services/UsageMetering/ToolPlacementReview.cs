@@ -1,9 +1,5 @@
 namespace Belrorex.Bridge.Services.UsageMetering;
 
-/// <summary>One tool's unique-session reach (adopt/drop/retune/archive evidence).</summary>
-/// <param name="ToolName">Sanitized tool name.</param>
-/// <param name="UniqueSessions">Distinct backend sessions that used the tool in the window.</param>
-public record ToolReach(string ToolName, long UniqueSessions);
 
 /// <summary>A tool's describe→call conversion (discovery vs trust evidence).</summary>
 public record DescribeToCallConversion(

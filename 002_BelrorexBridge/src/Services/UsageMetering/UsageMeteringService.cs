@@ -93,11 +93,11 @@ public sealed class UsageMeteringService : IUsageMeteringService
             cmd.Parameters.AddWithValue("@idempotencyKey", idempotencyKey.Trim());
 
             // OR IGNORE turns a constraint conflict into zero affected rows, which is reported as
-            // AlreadyExists rather than as an error.
+            // AlreadyRecorded rather than as an error.
             var affected = await cmd.ExecuteNonQueryAsync();
             return affected == 1
-                ? UsageIdempotentRecordOutcome.RecordedNewRow
-                : UsageIdempotentRecordOutcome.AlreadyExists;
+                ? UsageIdempotentRecordOutcome.Recorded
+                : UsageIdempotentRecordOutcome.AlreadyRecorded;
         }
         catch (Exception ex)
         {

@@ -1,4 +1,4 @@
-namespace Belrorex.Core.Common.Types;
+namespace Belrorex.Core.Application.Services.Licensing;
 
 /// <summary>
 /// Source of the current time, so time-dependent checks (cache and licence expiry) can be driven

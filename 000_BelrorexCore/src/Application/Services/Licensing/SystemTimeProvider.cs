@@ -1,4 +1,4 @@
-namespace Belrorex.Core.Common.Types;
+namespace Belrorex.Core.Application.Services.Licensing;
 
 /// <summary>
 /// <see cref="ITimeProvider"/> over the system clock.
