@@ -39,10 +39,10 @@ public sealed class BaselineComputationEngine
                 : 0.0).ToArray();
 
             hourlyStats[(dow, hour)] = new HourlyBaselineStats(
-                AverageThroughput: Mean(throughputs),
-                StdDevThroughput: StdDev(throughputs),
-                AverageErrorRate: Mean(errorRates),
-                StdDevErrorRate: StdDev(errorRates),
+                VolumeMean: Mean(throughputs),
+                VolumeStdDev: StdDev(throughputs),
+                ErrorRateMean: Mean(errorRates),
+                ErrorRateStdDev: StdDev(errorRates),
                 SampleCount: bucket.Count);
         }
 
@@ -53,11 +53,11 @@ public sealed class BaselineComputationEngine
         var baseline = new InterfaceBaseline(
             InterfaceId: interfaceId,
             ComputedAt: DateTime.UtcNow,
-            IsComplete: isComplete,
+            IsValid: isComplete,
             DataPointCount: hourlyData.Count,
-            DataRangeStart: minHour,
-            DataRangeEnd: maxHour,
-            HourlyStats: hourlyStats);
+            WindowStart: minHour,
+            WindowEnd: maxHour,
+            AllBuckets: hourlyStats);
 
         return Belrorex.Core.Result<InterfaceBaseline>.Success(baseline);
     }

@@ -34,8 +34,8 @@ public sealed class BaselineRefreshService : BackgroundService
         IBaselineRepository repository,
         BaselineComputationEngine engine,
         ILogger<BaselineRefreshService> logger,
-        ILoftMetricsStore? metricsStore,
-        BaselineOptions? options,
+        ILoftMetricsStore? metricsStore = null,
+        BaselineOptions? options = null,
         TimeOnly? refreshTime = null)
     {
         _repository = repository;

@@ -1,6 +1,7 @@
 namespace Belrorex.Loft.Intelligence;
 
 using Belrorex.Core.Domain.Validation;
+using Belrorex.Loft.Intelligence.Shape;
 
 public sealed class DeviationClassifier : IDeviationClassifier
 {
@@ -179,7 +180,7 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessMissingSegmentSeverity(segment),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = segment,
             };
         }
@@ -197,7 +198,7 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessNewSegmentSeverity(segment),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = segment,
             };
         }
@@ -215,7 +216,7 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessSegmentReorderSeverity(segment),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = segment,
             };
         }
@@ -231,7 +232,7 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessFieldSeverity(location, DeviationType.ValueSetChange),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = Hl7FieldCriticality.ExtractSegmentName(location),
             };
         }
@@ -249,7 +250,7 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessFieldSeverity(location, DeviationType.FieldFormatChange),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = Hl7FieldCriticality.ExtractSegmentName(location),
             };
         }
@@ -278,13 +279,22 @@ public sealed class DeviationClassifier : IDeviationClassifier
                 Severity = AssessFieldSeverity(location, DeviationType.FieldFormatChange),
                 Description = issue.Message,
                 ExpectedPattern = issue.ExpectedValue,
-                ObservedPattern = issue.ActualValue,
+                ObservedPattern = ShapeOf(issue.ActualValue),
                 AffectedSegment = Hl7FieldCriticality.ExtractSegmentName(location),
             };
         }
 
         return null;
     }
+
+    private static readonly ShapeValueNormalizer ValueShapes = new();
+
+    /// <summary>
+    /// The structural pattern of an observed value (digits and letters folded to runs), so the
+    /// fingerprint recognises the same fault whatever value triggered it.
+    /// </summary>
+    private static string? ShapeOf(string? actualValue) =>
+        string.IsNullOrEmpty(actualValue) ? actualValue : ValueShapes.Normalize(actualValue);
 
     private static DeviationSeverity AssessMissingSegmentSeverity(string segmentName)
     {

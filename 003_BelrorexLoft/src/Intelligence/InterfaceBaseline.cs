@@ -44,23 +44,23 @@ public sealed class InterfaceBaseline
     public DateTime WindowEnd { get; }
 
     public InterfaceBaseline(
-        string interfaceId,
-        DateTime computedAt,
-        bool isValid,
-        int dataPointCount,
-        DateTime windowStart,
-        DateTime windowEnd,
-        IReadOnlyDictionary<(int DayOfWeek, int Hour), HourlyBaselineStats> hourlyStats)
+        string InterfaceId,
+        DateTime ComputedAt,
+        bool IsValid,
+        int DataPointCount,
+        DateTime WindowStart,
+        DateTime WindowEnd,
+        IReadOnlyDictionary<(int DayOfWeek, int Hour), HourlyBaselineStats> AllBuckets)
     {
-        InterfaceId = interfaceId;
-        ComputedAt = computedAt;
-        IsValid = isValid;
-        DataPointCount = dataPointCount;
-        WindowStart = windowStart;
-        WindowEnd = windowEnd;
+        this.InterfaceId = InterfaceId;
+        this.ComputedAt = ComputedAt;
+        this.IsValid = IsValid;
+        this.DataPointCount = DataPointCount;
+        this.WindowStart = WindowStart;
+        this.WindowEnd = WindowEnd;
         // The dictionary is kept by reference, not copied, so later changes by the caller show
         // through AllBuckets.
-        _hourlyStats = hourlyStats;
+        _hourlyStats = AllBuckets;
     }
 
     /// <summary>

@@ -28,9 +28,9 @@ public sealed record MetricProvenance(
         // store, table, denominator and caveats as the register.
         return new MetricProvenance(
             RegisterRow: row.Id,
-            MetricName: row.Name,
+            MetricName: row.Label,
             Store: row.Store,
-            Table: row.Table,
+            Table: row.Binding,
             Window: window ?? row.Window,
             Denominator: row.Denominator,
             Caveats: row.Caveats);

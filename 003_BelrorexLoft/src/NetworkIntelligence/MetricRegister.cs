@@ -4,9 +4,9 @@ namespace Belrorex.Loft.NetworkIntelligence;
 
 public sealed record MetricRegisterRow(
     string Id,
-    string Name,
+    string Label,
     string Store,
-    string Table,
+    string Binding,
     string Window,
     string Denominator,
     IReadOnlyList<string> Caveats);

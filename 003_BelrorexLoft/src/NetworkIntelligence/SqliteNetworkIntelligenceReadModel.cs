@@ -237,7 +237,7 @@ public sealed class SqliteNetworkIntelligenceReadModel : INetworkIntelligenceRea
                     kv.Value.Days.Count))
                 .ToList();
 
-            profiles.Add(new InterfaceDiurnalProfile(interfaceId, _groups.GroupFor(interfaceId), diurnal, distinctDays, SampleIsIndicative: distinctDays >= 7));
+            profiles.Add(new InterfaceDiurnalProfile(interfaceId, _groups.GroupFor(interfaceId), diurnal, distinctDays, HasSufficientHistory: distinctDays >= 7));
         }
 
         return Result<DiurnalReport>.Success(new DiurnalReport(
@@ -371,7 +371,7 @@ public sealed class SqliteNetworkIntelligenceReadModel : INetworkIntelligenceRea
                 }
 
                 // A leaf counts as muted once its distinct tokens reach the per-interface cap, the
-                // same threshold GetCodeDistributionAsync uses for TokenCapped.
+                // same threshold GetCodeDistributionAsync uses for AtTokenCap.
                 await using (var cmd = intel.CreateCommand())
                 {
                     cmd.CommandText =
@@ -512,7 +512,7 @@ public sealed class SqliteNetworkIntelligenceReadModel : INetworkIntelligenceRea
             entries,
             totalOccurrences,
             values.Count,
-            TokenCapped: values.Count >= TokenCapFor(query.InterfaceId),
+            AtTokenCap: values.Count >= TokenCapFor(query.InterfaceId),
             learningStartedAt,
             MetricProvenance.From(register)));
     }

@@ -45,12 +45,12 @@ public class ValidationAccuracyScorer : IValidationAccuracyScorer
                 : failureRate * (1.0 - (double)failureStats.HealedCount / Math.Max(1, failureStats.FailingInstallations));
 
             var accuracy = 1.0 - falsePositiveRate;
-            // Any vendor convention rate is over 0.5, so it always gets SuppressNoisyRule.
+            // Any vendor convention rate is over 0.5, so it always gets DisableForVendor.
             var recommendation = falsePositiveRate > VendorConventionThreshold
-                ? AccuracyRecommendation.SuppressNoisyRule
+                ? AccuracyRecommendation.DisableForVendor
                 : falsePositiveRate > FalsePositiveThreshold
-                    ? AccuracyRecommendation.CalibrateThresholds
-                    : AccuracyRecommendation.None;
+                    ? AccuracyRecommendation.AdjustForVendor
+                    : AccuracyRecommendation.Keep;
 
             var score = new ValidationAccuracyScore
             {
@@ -63,7 +63,7 @@ public class ValidationAccuracyScorer : IValidationAccuracyScorer
             };
             scores.Add(score);
 
-            if (recommendation != AccuracyRecommendation.None)
+            if (recommendation != AccuracyRecommendation.Keep)
             {
                 _logger.LogInformation(
                     "Validation accuracy: {Rule} for {Vendor} FP rate={FpRate:P1}, recommendation={Rec}",

@@ -233,7 +233,7 @@ internal sealed class FhirShapeExtractor : IMessageShapeExtractor
             case JsonValueKind.Number:
             case JsonValueKind.True:
             case JsonValueKind.False:
-                acc.AddLeaf(path, ScalarText(element), sysCtx: null);
+                acc.AddLeaf(path, ScalarText(element), declaredSystem: null);
                 break;
             // Null / Undefined contribute nothing.
         }
