@@ -91,8 +91,11 @@ public sealed class CorrelationMigrationRunner
         /// DbUp format strings go straight through as message templates, so its placeholders are
         /// treated as structured log arguments.
         /// </summary>
-        public void WriteInformation(string format, params object[] args) => _logger.LogInformation(format, args);
-        public void WriteWarning(string format, params object[] args) => _logger.LogWarning(format, args);
-        public void WriteError(string format, params object[] args) => _logger.LogError(format, args);
+        public void LogTrace(string format, params object[] args) => _logger.LogTrace(format, args);
+        public void LogDebug(string format, params object[] args) => _logger.LogDebug(format, args);
+        public void LogInformation(string format, params object[] args) => _logger.LogInformation(format, args);
+        public void LogWarning(string format, params object[] args) => _logger.LogWarning(format, args);
+        public void LogError(string format, params object[] args) => _logger.LogError(format, args);
+        public void LogError(Exception ex, string format, params object[] args) => _logger.LogError(ex, format, args);
     }
 }

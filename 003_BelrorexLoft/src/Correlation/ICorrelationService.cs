@@ -15,7 +15,7 @@ public interface ICorrelationService
     /// <summary>
     /// Detects potential gaps in message flow (e.g., ADT^A03 but no RAD result).
     /// </summary>
-    IAsyncEnumerable<MissingMessage> DetectGapsAsync(
+    IAsyncEnumerable<SequenceGap> DetectGapsAsync(
         GapDetectionQuery query,
         CancellationToken cancellationToken = default);
 

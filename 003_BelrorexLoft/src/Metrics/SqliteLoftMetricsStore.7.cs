@@ -6,7 +6,6 @@ using Belrorex.Loft.Acceptance;
 using Belrorex.Loft.Alerts;
 using Belrorex.Loft.Flow;
 using Belrorex.Loft.Provenance;
-using Belrorex.Loft.Storage;
 
 namespace Belrorex.Loft.Metrics
 {
@@ -96,7 +95,7 @@ namespace Belrorex.Loft.Metrics
         /// rows. Nothing here opens a transaction, so each count is read on its own and the totals
         /// may span concurrent writes.
         /// </summary>
-        async Task<AcceptanceSeriesCensus> IAcceptanceMetricsStore.ReadSeriesCensusAsync(CancellationToken ct)
+        async Task<AcceptanceSeriesCensus> IAcceptanceMetricsStore.GetAcceptanceCensusAsync(int seriesBudget)
         {
             // Keys use ordinal comparison, so standards that differ only in case stay separate
             // entries.
@@ -125,7 +124,7 @@ namespace Belrorex.Loft.Metrics
             return new AcceptanceSeriesCensus
             {
                 SeriesCount = total,
-                SeriesBudget = _acceptanceRules.SeriesBudget,
+                SeriesBudget = seriesBudget,
                 SeriesByStandard = byStandard,
                 PendingCount = await CountRowsAsync("loft_acceptance_pending"),
                 HourlyRowCount = await CountRowsAsync("loft_acceptance_hourly"),

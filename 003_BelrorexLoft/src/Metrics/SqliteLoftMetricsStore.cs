@@ -221,7 +221,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
             // partial writes behind.
             ct.ThrowIfCancellationRequested();
             transaction.Commit();
-            return pending is null ? AcceptanceRecordingResult.Unmatched : AcceptanceRecordingResult.Recorded;
+            return pending is null ? AcceptanceRecordingResult.Unmatched : AcceptanceRecordingResult.Matched;
         });
 
     public Task<long> BeginCoveragePassAsync(DateTime atUtc, CancellationToken ct = default) => RunLockedAsync(async () =>

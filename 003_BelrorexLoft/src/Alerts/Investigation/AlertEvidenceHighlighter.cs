@@ -1,7 +1,6 @@
 namespace Belrorex.Loft.Alerts.Investigation;
 
 using System.Text.Json;
-using Belrorex.Shared.Support;
 
 /// <summary>
 /// Locatorから stored content 上の UTF-16 spans を求める。

@@ -122,9 +122,7 @@ public sealed class AcceptanceRecordingStage : ILoftProcessingStage
             signal.Outcome,
             signal.ReasonCode,
             ct);
-        if (result is AcceptanceRecordingResult.PendingBudgetFull or
-            AcceptanceRecordingResult.ReceiptsFull or
-            AcceptanceRecordingResult.SeriesBudgetFull)
+        if (result is AcceptanceRecordingResult.CapacityRejected)
         {
             // Rejections caused by capacity are logged every time, unlike the one-time dispatch
             // warning.
