@@ -54,7 +54,7 @@ namespace Belrorex.Loft.Acceptance
             if (bucket.Unacknowledged >= _rules.MinimumUnacknowledgedToAlert
                 && bucket.UnacknowledgedRate >= _rules.UnacknowledgedRatioThreshold)
             {
-                return Finding(baseline, bucket, hour, topReasonCode, AcceptanceFindingKind.UnacknowledgedDispatch,
+                return Finding(baseline, bucket, hour, topReasonCode, AcceptanceFindingKind.AcknowledgementAbsent,
                     $"{describe}: {bucket.Unacknowledged} of {bucket.Dispatched} dispatch(es) went unanswered past the " +
                     $"{_rules.AcknowledgementDeadline.TotalMinutes:F0}-minute deadline " +
                     $"({Percent(bucket.UnacknowledgedRate)})");

@@ -117,7 +117,7 @@ public sealed class CcdaAcceptanceDetector : IAcceptanceDetector
         // Without an errorCode the reason falls back to the status, e.g. "XDS-Failure"; an
         // unrecognised status text passes through unchanged after the prefix strip.
         var reason = _reasonCodes.Normalize(sourceCode ?? "XDS-" + status);
-        return new AcceptanceSignal(outcome, reason, SourceCode: null, CorrelationId: correlationId, DeliveryId: null);
+        return new AcceptanceSignal(outcome, reason, Responder: null, AcknowledgedCorrelationId: correlationId, AcknowledgedClassHint: null);
     }
 
     public DispatchExpectation? ReadDispatch(string content)

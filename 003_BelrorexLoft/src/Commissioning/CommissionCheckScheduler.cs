@@ -31,7 +31,7 @@ public sealed class CommissionCheckScheduler : ICommissionCheckScheduler
         {
             var limit = inventory.Limits.Count > 0 ? inventory.Limits[0] : null;
             return new LoftScheduleDecision(
-                LoftScheduleAction.NotApplicable,
+                LoftScheduleAction.Blocked,
                 limit?.Code,
                 limit?.Detail ?? "The commissioning authorizes no assertions.",
                 null,
@@ -77,9 +77,9 @@ public sealed class CommissionCheckScheduler : ICommissionCheckScheduler
         }
 
         return new LoftScheduleDecision(
-            LoftScheduleAction.RunCheck,
-            reason: null,
-            detail: $"{inventory.Monitored.Count} of {inventory.CommissionedAssertionCount} " +
+            LoftScheduleAction.Run,
+            Code: null,
+            Detail: $"{inventory.Monitored.Count} of {inventory.CommissionedAssertionCount} " +
                     "commissioned assertions are authorized.",
             null,
             inventory.Monitored.Count);

@@ -5,7 +5,7 @@ namespace Belrorex.Loft.Commissioning;
 /// </summary>
 public sealed record LoftScheduleDecision(
     LoftScheduleAction Action,
-    string Code,
+    string? Code,
     string? Detail,
     DateTimeOffset? NextEligibleAtUtc,
     int AuthorizedAssertionCount);

@@ -46,4 +46,4 @@ public sealed record ObservabilityPane(
     string Title,
     PaneClass Class,
     ObservationOrigin Origin,
-    bool FeedsAlerts);
+    bool ContainsPhi);

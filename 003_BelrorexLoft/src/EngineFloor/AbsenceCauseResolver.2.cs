@@ -26,6 +26,6 @@ public enum ResolutionConfidence
     /// Ordered by evidence strength, lowest first.
     /// </summary>
     Insufficient = 0,
-    Partial = 1,
-    Corroborated = 2
+    Probable = 1,
+    Confirmed = 2
 }

@@ -22,7 +22,7 @@ namespace Belrorex.Loft.EngineFloor;
 /// <see cref="Confidence"/> is <see cref="ResolutionConfidence.Definite"/>
 /// on NAMED second-order evidence; an evidence-short verdict is FORCED to
 /// an explicit <see cref="AbsenceCause.Unresolved"/> verdict stating WHAT
-/// is missing (<see cref="MissingSignals"/>) and the single re-engagement
+/// is missing (<see cref="UnobservedSignals"/>) and the single re-engagement
 /// Question whose answer would settle certainty. <em>Short or contradictory
 /// evidence never yields a clean cause and never an invented one.</em></para>
 ///
@@ -50,10 +50,10 @@ namespace Belrorex.Loft.EngineFloor;
 /// (<see cref="AbsenceSignalKind.PackageIndicatorsSilent"/> →
 /// <see cref="AbsenceSignalKind.WorkerProcessDown"/>) — not bare silence.
 /// Never null; empty on an insufficient verdict.</param>
-/// <param name="Contributing">Strictly-lower causes the DAG says contribute
+/// <param name="ContributingFactors">Strictly-lower causes the DAG says contribute
 /// (the dominant cause drags its own contributors into scope). Never null;
 /// empty when the verdict names none or is insufficient.</param>
-/// <param name="MissingSignals">Under
+/// <param name="UnobservedSignals">Under
 /// <see cref="ResolutionConfidence.Insufficient"/>, the named missing
 /// evidence that caps the verdict — the specifics the re-engagement Question
 /// and the operator must weigh. Never null; empty under any non-insufficient
@@ -64,16 +64,15 @@ public sealed record AbsenceResolution(
     string Reason,
     ResolutionConfidence Confidence,
     IReadOnlyList<string> CitedSignals,
-    IReadOnlyList<AbsenceCause> Contributing,
-    IReadOnlyList<string> MissingSignals)
+    IReadOnlyList<AbsenceCause> ContributingFactors,
+    IReadOnlyList<string> UnobservedSignals)
 {
     /// <summary>
     /// <strong>THE UNKNOWN-IS-LOCAL-DEFECT INVARIANT</strong> (P9.1,
     /// chaos-reconcile captain scenario 1): false exactly when this verdict
-    /// EXCUSES the local flock — the cause is one of
+    /// EXCUSES the local flock — the cause is
     /// <see cref="AbsenceCause.PartnerSilent"/> (remote response
-    /// awaited) / <see cref="AbsenceCause.LocalIndicatorsSilent"/> (local
-    /// package indicators down). Every other cause
+    /// awaited). Every other cause
     /// (<see cref="AbsenceCause.LocalFaulted"/>,
     /// <see cref="AbsenceCause.FileChannelQuiet"/>,
     /// <see cref="AbsenceCause.MissingData"/>, the unexplained
@@ -86,5 +85,5 @@ public sealed record AbsenceResolution(
     /// presuming the partner silent is exactly the closer-word presumption.
     /// </summary>
     public bool NamesALocalFault =>
-        Cause is not (AbsenceCause.PartnerSilent or AbsenceCause.LocalIndicatorsSilent);
+        Cause is not AbsenceCause.PartnerSilent;
 }

@@ -10,5 +10,6 @@ public enum ChannelRunState
     Started = 1,
     Stopped = 2,
     Paused = 3,
-    Undeployed = 4
+    Undeployed = 4,
+    Disabled = 5
 }

@@ -38,21 +38,21 @@ public sealed record EngineFloorSnapshot(
     public IReadOnlyList<string> ObservedSignals()
     {
         var observed = new List<string>();
-        if (Reachability.Reachable is not null) observed.Add("host_reachability");
-        if (Process.Running is not null) observed.Add("engine_process_liveness");
-        if (Runtime.HeapUsedFraction is not null) observed.Add("engine_heap_utilization");
-        if (Runtime.GcPauseInWindow is not null) observed.Add("engine_gc_pause");
+        if (Reachability.Reachable.HasValue) observed.Add("host_reachability");
+        if (Process.Running.HasValue) observed.Add("engine_process_liveness");
+        if (Runtime.HeapUsedFraction.HasValue) observed.Add("engine_heap_utilization");
+        if (Runtime.GcPauseInWindow.HasValue) observed.Add("engine_gc_pause");
         // Either the used fraction or the OOM-kill count is enough to count host memory pressure
         // as observed.
-        if (Memory.UsedFraction is not null || Memory.OomKillsInWindow is not null) observed.Add("host_memory_pressure");
+        if (Memory.UsedFraction.HasValue || Memory.OomKillsInWindow.HasValue) observed.Add("host_memory_pressure");
         // Counts if any single path has a free fraction, so an empty path list leaves path
         // capacity missing.
-        if (Paths.Any(p => p.FreeFraction is not null)) observed.Add("engine_path_capacity");
+        if (Paths.Any(p => p.FreeFraction.HasValue)) observed.Add("engine_path_capacity");
         // Channel state uses the Unknown enum value rather than null to mean not observed.
-        if (Channel.State != ChannelState.Unknown) observed.Add("engine_channel_state");
-        if (Channel.Depth is not null) observed.Add("engine_queue_depth");
-        if (Channel.OldestMessageAge is not null) observed.Add("engine_oldest_message_age");
-        if (Cpu.UsedFraction is not null) observed.Add("host_cpu_saturation");
+        if (Channel.State != ChannelRunState.Unknown) observed.Add("engine_channel_state");
+        if (Channel.Depth.HasValue) observed.Add("engine_queue_depth");
+        if (Channel.OldestMessageAge.HasValue) observed.Add("engine_oldest_message_age");
+        if (Cpu.UsedFraction.HasValue) observed.Add("host_cpu_saturation");
         return observed;
     }
 
@@ -64,11 +64,11 @@ public sealed record EngineFloorSnapshot(
         var observed = ObservedSignals().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A zero-depth queue legitimately has no oldest message; the read
         // succeeded, so the age is established-absent, not missing.
-        if (Channel.Depth is 0) observed.Add("engine_oldest_message_age");
-        // Only signals from FloorSignals.All on the Engine surface are reported, so an observed
+        if (Channel.Depth.HasValue && Channel.Depth.Value == 0) observed.Add("engine_oldest_message_age");
+        // Only signals from FloorSignals.All on the Pane surface are reported, so an observed
         // name outside that list never affects the result.
         return FloorSignals.All
-            .Where(s => s.Surface == FloorSignalSurface.Engine && !observed.Contains(s.Signal))
+            .Where(s => s.Surface == FloorSignalSurface.Pane && !observed.Contains(s.Signal))
             .Select(s => s.Signal)
             .ToList();
     }

@@ -1,9 +1,3 @@
-using Belrorex.Core;
-using Belrorex.Loft.Alerting;
-using Belrorex.Loft.Correlation;
-using Belrorex.Loft.Verification;
-using Belrorex.Loft.Watch;
-
 namespace Belrorex.Loft.EngineFloor;
 
 /// <summary>How a channel's queue is moving.</summary>

@@ -62,12 +62,12 @@ public sealed class ChangeAttributionService : IChangeAttributionService
         var deploymentScoped = ToCandidates(evidence.DeploymentMarkers, incidentAtUtc);
 
         // Found candidates decide the verdict whatever the store says about coverage. With none,
-        // Uncovered means the window was recorded but held only baselines, future-dated rows or
+        // NoChangeInWindow means the window was recorded but held only baselines, future-dated rows or
         // nothing, and NotCovered means the store did not cover it.
         var verdict = interfaceScoped.Count + deploymentScoped.Count > 0
-            ? ChangeAttributionVerdict.Covered
+            ? ChangeAttributionVerdict.Attributed
             : evidence.Covered
-                ? ChangeAttributionVerdict.Uncovered
+                ? ChangeAttributionVerdict.NoChangeInWindow
                 : ChangeAttributionVerdict.NotCovered;
 
         return new ChangeAttribution

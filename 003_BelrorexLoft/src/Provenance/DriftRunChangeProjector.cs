@@ -20,7 +20,7 @@ public sealed class DriftRunChangeProjector : IDriftRunChangeProjector
     {
         // Only evaluated runs whose sweep belongs to the same commission are projected; anything
         // else yields no markers.
-        if (run.Outcome != MetadataDriftRunOutcome.Evaluated || run.Sweep is null || !string.Equals(run.CommissionId, run.Sweep.CommissionId, StringComparison.Ordinal))
+        if (run.Outcome != MetadataDriftRunOutcome.Swept || run.Sweep is null || !string.Equals(run.CommissionId, run.Sweep.CommissionId, StringComparison.Ordinal))
             return Array.Empty<ChangeMarker>();
         var markers = new List<ChangeMarker>();
         foreach (var alert in run.Alerts)

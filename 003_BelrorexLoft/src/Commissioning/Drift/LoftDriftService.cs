@@ -109,12 +109,12 @@ public sealed class LoftDriftService : ILoftDriftService
         }
 
         var decision = _scheduler.Decide(commission, nowUtc);
-        if (decision.Action != LoftScheduleAction.Execute)
+        if (decision.Action != LoftScheduleAction.Run)
             return Record(new MetadataDriftRunRecord
             {
                 CommissionId = commission.CommissionId,
                 Outcome = decision.Action == LoftScheduleAction.Wait
-                    ? MetadataDriftRunOutcome.Deferred
+                    ? MetadataDriftRunOutcome.Waiting
                     : MetadataDriftRunOutcome.Blocked,
                 AttemptedAtUtc = nowUtc,
                 ScheduleCode = decision.Code,

@@ -56,9 +56,9 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
                 Outcome: HealthObservationOutcome.NotObservable,
                 Detail: "No export job is in view for this commissioning, so Bulk health cannot be "
                     + "observed without starting one, which monitoring does not do.",
-                RequestLatency: TimeSpan.Zero,
-                QueuedJobCount: null,
-                AppealTypeUri: null))];
+                Latency: TimeSpan.Zero,
+                BacklogDepth: null,
+                Code: null))];
         }
 
         // Patience is three check intervals, so a job must be seen in progress across several
@@ -102,9 +102,9 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
                 FamilyId: Family,
                 Outcome: HealthObservationOutcome.Drifted,
                 Detail: outcome,
-                RequestLatency: NoRequestLatency,
-                QueuedJobCount: backlog,
-                AppealTypeUri: "LOFT_HEALTH_BULK_JOB_ERRORED");
+                Latency: NoRequestLatency,
+                BacklogDepth: backlog,
+                Code: "LOFT_HEALTH_BULK_JOB_ERRORED");
         }
 
         // An expired retention counts as missing only for jobs not yet complete. A completed job
@@ -122,9 +122,9 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
                 Outcome: HealthObservationOutcome.Drifted,
                 Detail: $"Export job '{missing.JobId}' is no longer retrievable"
                         + $"{(missing.ExpiresAtUtc is { } expiresAt ? $"; its declared retention ended at {expiresAt:O}." : ".")}",
-                RequestLatency: NoRequestLatency,
-                QueuedJobCount: backlog,
-                AppealTypeUri: "LOFT_HEALTH_BULK_JOB_EXPIRED");
+                Latency: NoRequestLatency,
+                BacklogDepth: backlog,
+                Code: "LOFT_HEALTH_BULK_JOB_EXPIRED");
         }
 
         BulkJobStatus? stuck = jobs.FirstOrDefault(job =>
@@ -138,9 +138,9 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
                 Detail: $"Export job '{stuck.JobId}' has been in progress for "
                         + $"{(nowUtc - stuck.StartedAtUtc).TotalMinutes:0} minutes, past the "
                         + $"{stuckAfter.TotalMinutes:0}-minute commissioned patience.",
-                RequestLatency: NoRequestLatency,
-                QueuedJobCount: backlog,
-                AppealTypeUri: "LOFT_HEALTH_BULK_JOB_STUCK");
+                Latency: NoRequestLatency,
+                BacklogDepth: backlog,
+                Code: "LOFT_HEALTH_BULK_JOB_STUCK");
         }
 
         // Holding means no job errored, went missing or got stuck. Jobs still in progress inside
@@ -151,8 +151,8 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
             FamilyId: Family,
             Outcome: HealthObservationOutcome.Holding,
             Detail: $"{completed} of {jobs.Count} export jobs in view completed without error entries.",
-            RequestLatency: NoRequestLatency,
-            QueuedJobCount: backlog,
-            AppealTypeUri: null);
+            Latency: NoRequestLatency,
+            BacklogDepth: backlog,
+            Code: null);
     }
 }

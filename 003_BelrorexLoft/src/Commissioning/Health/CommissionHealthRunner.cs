@@ -52,7 +52,7 @@ public sealed class CommissionHealthRunner
         var decision  = _scheduler.Decide(commission, nowUtc);
         var inventory = _authorizer.Authorize(commission, nowUtc);
 
-        if (decision.Action != LoftScheduleAction.Proceed)
+        if (decision.Action != LoftScheduleAction.Run)
         {
             // A skipped run observes nothing and hands back the commission unchanged, so no check
             // start is recorded and the schedule is not advanced.

@@ -150,7 +150,7 @@ public sealed class DataCoverageHealthProbe : ICommissionHealthProbe
                     assertion.AssertionId, Family, HealthObservationOutcome.Drifted,
                     $"The commissioned search on {target.ResourceType}.{target.SearchParameter} " +
                     $"answered HTTP {response.StatusCode}; it was honored at commissioning.",
-                    response.Elapsed, FailureCode: "LOFT_HEALTH_SEARCH_REGRESSION")
+                    response.Elapsed, Code: "LOFT_HEALTH_SEARCH_REGRESSION")
                 : new HealthObservation(
                     assertion.AssertionId, Family, HealthObservationOutcome.NotObservable,
                     $"The endpoint answered HTTP {response.StatusCode}.", response.Elapsed);
@@ -173,7 +173,7 @@ public sealed class DataCoverageHealthProbe : ICommissionHealthProbe
             return new HealthObservation(
                 assertion.AssertionId, Family, HealthObservationOutcome.Drifted,
                 $"The response to a {target.ResourceType} search is not a readable FHIR Bundle.",
-                response.Elapsed, FailureCode: "LOFT_HEALTH_SCHEMA_DRIFT");
+                response.Elapsed, Code: "LOFT_HEALTH_SCHEMA_DRIFT");
 
         // Checked before the entries, so a non-searchset Bundle is reported for its type even if
         // its entries also mismatch.
@@ -182,7 +182,7 @@ public sealed class DataCoverageHealthProbe : ICommissionHealthProbe
                 assertion.AssertionId, Family, HealthObservationOutcome.Drifted,
                 $"A {target.ResourceType} search returned a Bundle of type " +
                 $"'{bundle.BundleType ?? "(absent)"}' rather than a searchset.",
-                response.Elapsed, FailureCode: "LOFT_HEALTH_SCHEMA_DRIFT");
+                response.Elapsed, Code: "LOFT_HEALTH_SCHEMA_DRIFT");
 
         // Any single entry of another resource type is drift; the detail gives the count, such as
         // "1 of 1 entries".
@@ -191,7 +191,7 @@ public sealed class DataCoverageHealthProbe : ICommissionHealthProbe
                 assertion.AssertionId, Family, HealthObservationOutcome.Drifted,
                 $"{bundle.MismatchedEntryTypes} of {bundle.EntryCount} entries in a {target.ResourceType} " +
                 $"search are a different resource type.",
-                response.Elapsed, FailureCode: "LOFT_HEALTH_SCHEMA_DRIFT");
+                response.Elapsed, Code: "LOFT_HEALTH_SCHEMA_DRIFT");
 
         // Emptiness is checked last, so an empty Bundle has already passed the searchset check.
         if (bundle.IsEmpty)
@@ -206,7 +206,7 @@ public sealed class DataCoverageHealthProbe : ICommissionHealthProbe
                     : $"{target.ResourceType} returned no instances; the assertion was " +
                       $"{assertion.LastStatus.ToString().ToLowerInvariant()} at commissioning.",
                 response.Elapsed,
-                FailureCode: isSearchAssertion
+                Code: isSearchAssertion
                     ? "LOFT_HEALTH_SEARCH_REGRESSION"
                     : "LOFT_HEALTH_RESOURCE_ABSENT");
         }

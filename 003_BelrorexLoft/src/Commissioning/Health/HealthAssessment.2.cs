@@ -76,5 +76,5 @@ public sealed record BudgetVerdict(
     AssertionHealthState State,
     HealthAlertKind? Kind,
     string? Code,
-    string Detail,
+    string? Detail,
     int ConfirmingObservations);

@@ -8,7 +8,7 @@ public sealed record CommissionHealthRunResult(
     IReadOnlyList<HealthObservation> Observations,
     IReadOnlyList<CommissionHealthAlert> Alerts,
     IReadOnlyList<LoftCoverageLimit> Limits,
-    LoftCommission Commission);
+    LoftCommission NextCheckStateAfterRun);
 
 /// <summary>
 /// The resource a validator assertion is about, parsed best-effort from its id:

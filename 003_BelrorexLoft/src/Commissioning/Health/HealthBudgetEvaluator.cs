@@ -96,9 +96,9 @@ public sealed class HealthBudgetEvaluator
                     // The open breach is carried unchanged — its code does not move while
                     // the partner stays out of conformance.
                     newState with { OpenAlertCode = prior.OpenAlertCode },
-                    Action: null,
-                    AlertCode: null,
-                    AlertDetail: null,
+                    Kind: null,
+                    Code: null,
+                    Detail: null,
                     newConsecutiveDrift);
             }
 
@@ -106,7 +106,7 @@ public sealed class HealthBudgetEvaluator
             // third opens the alert.
             if (newConsecutiveDrift < _policy.ConsecutiveObservationsToAlert)
             {
-                return new BudgetVerdict(newState, Action: null, AlertCode: null, AlertDetail: null, newConsecutiveDrift);
+                return new BudgetVerdict(newState, Kind: null, Code: null, Detail: null, newConsecutiveDrift);
             }
 
             return new BudgetVerdict(
@@ -130,15 +130,15 @@ public sealed class HealthBudgetEvaluator
                 newState with { OpenAlertCode = null },
                 HealthAlertKind.Recovered,
                 prior.OpenAlertCode,
-                AlertDetail: $"{newConsecutiveHolding} consecutive observations hold; the open alert is closed.",
+                Detail: $"{newConsecutiveHolding} consecutive observations hold; the open alert is closed.",
                 newConsecutiveHolding);
         }
 
         return new BudgetVerdict(
             newState with { OpenAlertCode = prior.OpenAlertCode },
-            Action: null,
-            AlertCode: null,
-            AlertDetail: null,
+            Kind: null,
+            Code: null,
+            Detail: null,
             newConsecutiveHolding);
     }
 

@@ -107,7 +107,7 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                     AssertionId: assertion.AssertionId,
                     FamilyId: Family,
                     Outcome: HealthObservationOutcome.NotObservable,
-                    Summary: "No prior-authorization traffic is in view for this commissioning, "
+                    Detail: "No prior-authorization traffic is in view for this commissioning, "
                              + "and monitoring does not submit authorization requests to create some.",
                     Latency: TimeSpan.Zero))
                 .ToList();
@@ -141,7 +141,7 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                 AssertionId: assertion.AssertionId,
                 FamilyId: Family,
                 Outcome: HealthObservationOutcome.NotObservable,
-                Summary: $"The {Prose(stage)} stage is not in view for this commissioning.",
+                Detail: $"The {Prose(stage)} stage is not in view for this commissioning.",
                 Latency: TimeSpan.Zero);
         }
 
@@ -153,7 +153,7 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                 AssertionId: assertion.AssertionId,
                 FamilyId: Family,
                 Outcome: HealthObservationOutcome.NotObservable,
-                Summary: $"The {Prose(stage)} stage could not be exercised; "
+                Detail: $"The {Prose(stage)} stage could not be exercised; "
                          + $"it was {assertion.LastStatus.ToString().ToLowerInvariant()} at commissioning.",
                 Latency: observed.MedianLatency,
                 Code: "LOFT_HEALTH_WORKFLOW_STEP_UNAVAILABLE");
@@ -167,10 +167,10 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                 AssertionId: assertion.AssertionId,
                 FamilyId: Family,
                 Outcome: HealthObservationOutcome.Holding,
-                Summary: $"{observed.PendedCount} of {observed.ObservedCount} requests are pended "
+                Detail: $"{observed.PendedCount} of {observed.ObservedCount} requests are pended "
                          + $"at the {Prose(stage)} stage.",
                 Latency: observed.MedianLatency,
-                PendedCount: observed.PendedCount);
+                BacklogDepth: observed.PendedCount);
         }
 
         // Decision-breakdown shift, from post-adjudication data. Held back
@@ -194,11 +194,11 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                         AssertionId: assertion.AssertionId,
                         FamilyId: Family,
                         Outcome: HealthObservationOutcome.Drifted,
-                        Summary: $"The denial rate moved from {Percent(baseline.DenialRate)} at "
+                        Detail: $"The denial rate moved from {Percent(baseline.DenialRate)} at "
                                  + $"commissioning to {Percent(denialRate)} over {decided} decided "
                                  + "requests.",
                         Latency: observed.MedianLatency,
-                        PendedCount: observed.PendedCount,
+                        BacklogDepth: observed.PendedCount,
                         Code: "LOFT_HEALTH_PRIOR_AUTH_DECISION_SHIFT");
                 }
             }
@@ -216,11 +216,11 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
                         AssertionId: assertion.AssertionId,
                         FamilyId: Family,
                         Outcome: HealthObservationOutcome.Drifted,
-                        Summary: $"The error rate moved from {Percent(baseline.ErrorRate)} at "
+                        Detail: $"The error rate moved from {Percent(baseline.ErrorRate)} at "
                                  + $"commissioning to {Percent(errorRate)} over {observedCount} "
                                  + "requests.",
                         Latency: observed.MedianLatency,
-                        PendedCount: observed.PendedCount,
+                        BacklogDepth: observed.PendedCount,
                         Code: "LOFT_HEALTH_PRIOR_AUTH_DECISION_SHIFT");
                 }
             }
@@ -230,10 +230,10 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
             AssertionId: assertion.AssertionId,
             FamilyId: Family,
             Outcome: HealthObservationOutcome.Holding,
-            Summary: $"The {Prose(stage)} stage is reachable over {observed.ObservedCount} "
+            Detail: $"The {Prose(stage)} stage is reachable over {observed.ObservedCount} "
                      + "observed requests.",
             Latency: observed.MedianLatency,
-            PendedCount: observed.PendedCount);
+            BacklogDepth: observed.PendedCount);
     }
 
     /// <summary>

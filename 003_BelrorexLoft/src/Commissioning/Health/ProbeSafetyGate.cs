@@ -53,9 +53,9 @@ public sealed class ProbeSafetyGate
         // Read-only probes are always admitted. A mutating probe is admitted only when the
         // environment is not one of the production tokens, so an unrecognized environment name
         // admits it.
-        if (probe.Effect == ProbeEffect.ReadOnly || !IsProduction(endpoint))
+        if (probe.Effect == ProbeEffect.Read || !IsProduction(endpoint))
         {
-            return new ProbeAdmission(Allowed: true, Limit: null);
+            return new ProbeAdmission(Permitted: true, Limit: null);
         }
 
         // The refusal is returned as a limit rather than thrown, so the runner can record that the
@@ -65,6 +65,6 @@ public sealed class ProbeSafetyGate
             $"Family '{probe.FamilyId}' would write to endpoint '{endpoint.EndpointId}', "
             + $"which is commissioned as {endpoint.Environment}. Monitoring observes; it does not "
             + "create far-side state on a live system.");
-        return new ProbeAdmission(Allowed: false, Limit: limit);
+        return new ProbeAdmission(Permitted: false, Limit: limit);
     }
 }

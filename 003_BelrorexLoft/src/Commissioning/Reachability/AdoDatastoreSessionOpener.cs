@@ -39,7 +39,7 @@ public sealed class AdoDatastoreSessionOpener : IDatastoreSessionOpener
         {
             // Any provider other than SqlServer is opened with Npgsql. Construction alone parses
             // the string, so a malformed one fails here before any network use.
-            connection = admitted.Provider == EngineDatastoreProviderKind.SqlServer
+            connection = admitted.Provider == DatastoreProvider.SqlServer
                 ? new Microsoft.Data.SqlClient.SqlConnection(admitted.ConnectionString)
                 : new Npgsql.NpgsqlConnection(admitted.ConnectionString);
         }

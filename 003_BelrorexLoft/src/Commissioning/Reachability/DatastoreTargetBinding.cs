@@ -21,6 +21,91 @@ public sealed class DatastoreTargetBinding
     }
 
     /// <summary>
+    /// Binds the datastore credential to the declared target. The credential's secret is the
+    /// provider's connection string; it is admitted only when it names the declared provider's
+    /// single host and port, authenticates with an explicit password as the credential's user,
+    /// and takes no alternate route (failover partner, named instance, host list) and no ambient
+    /// authentication (integrated security, password file). Anything else is refused before any
+    /// connection is attempted.
+    /// </summary>
+    public Result<BoundDatastoreConnection> Bind(LoftDependency dependency, DependencyCredential credential)
+    {
+        ArgumentNullException.ThrowIfNull(dependency);
+        ArgumentNullException.ThrowIfNull(credential);
+
+        if (dependency.Provider is not { } provider)
+        {
+            return Refused();
+        }
+
+        var declared = _targets.ResolveHostPort(dependency);
+        if (declared.IsFailure)
+        {
+            return Result<BoundDatastoreConnection>.Failure(declared.Error);
+        }
+
+        var address = declared.Value;
+        var declaredHost = NormalizeHost(address.Host);
+        try
+        {
+            if (provider == DatastoreProvider.Postgres)
+            {
+                var builder = new NpgsqlConnectionStringBuilder(credential.Secret);
+                if (NormalizeHost(builder.Host) != declaredHost || builder.Port != address.Port
+                    || !HasValue(builder, "Password") || HasValue(builder, "Passfile")
+                    || HasValue(builder, "Integrated Security")
+                    || HasValue(builder, "Username") && !UserMatches(credential, builder.Username!))
+                {
+                    return Refused();
+                }
+
+                if (!HasValue(builder, "Username"))
+                {
+                    builder.Username = credential.UserName;
+                }
+
+                return Result<BoundDatastoreConnection>.Success(
+                    new BoundDatastoreConnection(provider, address, builder.ConnectionString));
+            }
+
+            var sql = new SqlConnectionStringBuilder(credential.Secret);
+            var dataSource = sql.DataSource.Trim();
+            if (dataSource.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase))
+            {
+                dataSource = dataSource[4..];
+            }
+
+            var comma = dataSource.LastIndexOf(',');
+            var host = comma >= 0 ? dataSource[..comma] : dataSource;
+            var port = 1433;
+            if (comma >= 0 && !int.TryParse(dataSource[(comma + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out port))
+            {
+                return Refused();
+            }
+
+            if (host.Contains('\\') || NormalizeHost(host) != declaredHost || port != address.Port
+                || !HasValue(sql, "Password") || sql.IntegratedSecurity
+                || HasValue(sql, "Failover Partner") || sql.Authentication != SqlAuthenticationMethod.NotSpecified
+                || HasValue(sql, "User ID") && !UserMatches(credential, sql.UserID))
+            {
+                return Refused();
+            }
+
+            if (!HasValue(sql, "User ID"))
+            {
+                sql.UserID = credential.UserName;
+            }
+
+            return Result<BoundDatastoreConnection>.Success(
+                new BoundDatastoreConnection(provider, address, sql.ConnectionString));
+        }
+        catch (Exception exception) when (exception is ArgumentException or FormatException or KeyNotFoundException)
+        {
+            return Refused();
+        }
+    }
+
+    /// <summary>
     /// A credential without a user name matches any user.
     /// </summary>
     private static bool UserMatches(DependencyCredential credential, string user)

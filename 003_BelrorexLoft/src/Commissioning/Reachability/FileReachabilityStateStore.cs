@@ -84,7 +84,7 @@ public sealed class FileReachabilityStateStore : IReachabilityStateStore
             throttle.CommissionId != expected.CommissionId ||
             record.CommissionId != expected.CommissionId ||
             record.Sweep?.CommissionId != expected.CommissionId ||
-            record.Outcome != ReachabilityOutcome.Fault ||
+            record.Outcome != ReachabilityRunOutcome.Swept ||
             !_admission.Baseline(baseline, expected.CommissionId) ||
             baseline.SchemaVersion != 2 || !_admission.Run(record, expected.CommissionId) ||
             baseline.ObservedAtUtc != record.AttemptedAtUtc ||

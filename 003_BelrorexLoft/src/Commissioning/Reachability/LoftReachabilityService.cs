@@ -75,10 +75,10 @@ public sealed class LoftReachabilityService : ILoftReachabilityService
         }
 
         var decision = _scheduler.Decide(commission, nowUtc);
-        // Any action other than Proceed or Wait is recorded as a policy denial. Both outcomes are
+        // Any action other than Run or Wait is recorded as a policy denial. Both outcomes are
         // still saved as the last run, so status reports show why no sweep happened. No attempt is
         // charged and no credential is read.
-        if (decision.Action != LoftScheduleAction.Proceed)
+        if (decision.Action != LoftScheduleAction.Run)
         {
             // These early records carry no sweep, and nothing else in the state is changed.
             return Record(new ReachabilityRunRecord
@@ -86,7 +86,7 @@ public sealed class LoftReachabilityService : ILoftReachabilityService
                 CommissionId = commission.CommissionId,
                 Outcome = decision.Action == LoftScheduleAction.Wait
                     ? ReachabilityRunOutcome.Waiting
-                    : ReachabilityRunOutcome.DeniedByPolicy,
+                    : ReachabilityRunOutcome.Blocked,
                 AttemptedAtUtc = nowUtc,
                 ScheduleCode = decision.Code,
                 ScheduleDetail = decision.Detail,
@@ -135,7 +135,7 @@ public sealed class LoftReachabilityService : ILoftReachabilityService
         // The attempt is charged only if the stored commissioning still equals the one the
         // schedule decision was made against. A stale copy fails here before any credential is
         // read or any probe runs.
-        var attempt = _commissions.SaveIfUnchanged(started, expectedExisting: commission);
+        var attempt = _commissions.SaveIfUnchanged(started, expected: commission);
         if (attempt.IsFailure) return Result<ReachabilityRunRecord>.Failure(attempt.Error!);
 
         // The credential lifetime is the probe lifetime, and the only place

@@ -86,8 +86,8 @@ internal sealed class ReachabilityAdmission
         if (value.NextEligibleAtUtc is { } next
             && (value.Outcome != ReachabilityRunOutcome.Waiting || !Timestamp(next) || next < value.AttemptedAtUtc))
             return false;
-        // Only an Observed run carries a sweep, and every other outcome must carry none.
-        return value.Outcome == ReachabilityRunOutcome.Observed
+        // Only a Swept run carries a sweep, and every other outcome must carry none.
+        return value.Outcome == ReachabilityRunOutcome.Swept
             ? value.Sweep is { } sweep && Sweep(sweep, id, value.AttemptedAtUtc)
             : value.Sweep is null;
     }

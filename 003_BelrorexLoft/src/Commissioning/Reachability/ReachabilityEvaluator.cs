@@ -61,7 +61,7 @@ public sealed class ReachabilityEvaluator : IReachabilityEvaluator
         // Admission checks come first, and the count must equal the declaration count, so a
         // missing reading or an extra reading fails the whole sweep before any state is read.
         if (!_admission.Declarations(commission.Dependencies) ||
-            !_admission.Observations(observations, nowUtc, initialize: false) ||
+            !_admission.Observations(observations, nowUtc, legacy: false) ||
             observations.Count != commission.Dependencies.Count)
         {
             return Result<PreparedReachabilitySweep>.Failure(Error.Create("LOFT_REACHABILITY_INPUT_INVALID", "A sweep requires unique valid declarations and exactly one well-formed reading per dependency."));

@@ -21,7 +21,7 @@ public sealed record ReachabilityStateSnapshot
 
     public DependencyReachabilityBaseline? Baseline { get; init; }
 
-    public DriftThrottleState Throttle { get; init; } = new();
+    public DriftThrottleState? Throttle { get; init; }
 
     public ReachabilityRunRecord? LastRun { get; init; }
 }

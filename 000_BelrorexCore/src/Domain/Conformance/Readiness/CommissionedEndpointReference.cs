@@ -8,6 +8,9 @@ public sealed record CommissionedEndpointReference
     /// <summary>The endpoint's identifier.</summary>
     public required string EndpointId { get; init; }
 
+    /// <summary>A human label for the endpoint.</summary>
+    public required string Label { get; init; }
+
     /// <summary>The endpoint's base URL.</summary>
     public required string BaseUrl { get; init; }
 

@@ -103,7 +103,7 @@ public sealed class TransportPostureDriftMonitor : IMetadataDriftMonitor
                 Signal = "LOFT_DRIFT_TLS_PROTOCOL_CHANGED",
                 Classification = Downgraded(before.NegotiatedProtocol, now.NegotiatedProtocol)
                     ? MetadataDriftClassification.Breaking
-                    : MetadataDriftClassification.NonBreaking,
+                    : MetadataDriftClassification.Benign,
                 Summary = $"The negotiated TLS protocol changed from {Show(before.NegotiatedProtocol)} "
                     + $"to {Show(now.NegotiatedProtocol)}.",
                 Subject = "tls protocol",
@@ -148,7 +148,7 @@ public sealed class TransportPostureDriftMonitor : IMetadataDriftMonitor
                     : "LOFT_DRIFT_CERTIFICATE_RENEWED",
                 Classification = trustChange
                     ? MetadataDriftClassification.Breaking
-                    : MetadataDriftClassification.NonBreaking,
+                    : MetadataDriftClassification.Benign,
                 Summary = trustChange
                     ? $"The certificate changed subject or issuer: {Show(before.CertificateSubject)} "
                         + $"issued by {Show(before.CertificateIssuer)} became {Show(now.CertificateSubject)} "
