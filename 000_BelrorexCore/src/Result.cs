@@ -58,8 +58,5 @@ public sealed class Result<T> : Result
     public static new Result<T> Failure(Error error) => new(error ?? throw new ArgumentNullException(nameof(error)));
 
     /// <summary>A failure that carries only a message, under the code <see cref="FailureCode"/>.</summary>
-    public static Result<T> Failure(string message) => Failure(Error.Create(FailureCode, message));
-
-    /// <summary>The error code of failures created from a message alone.</summary>
-    public const string FailureCode = "FAILURE";
+    public static new Result<T> Failure(string message) => Failure(Error.Create(FailureCode, message));
 }
