@@ -43,7 +43,6 @@ using Belrorex.Core.Application.Services.Intelligence;
 using Belrorex.Core.Application.Services.Workflow;
 using Belrorex.Loft.Data;
 using Belrorex.Loft.Security;
-using Belrorex.Flock;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -52,6 +51,14 @@ public class Program
 {
     private static async Task Main(string[] args)
     {
+        // Service mode (--service [--config path]): the Windows Service / systemd host instead of the web host.
+        var serviceArgs = Belrorex.Bridge.Services.ServiceHost.ServiceArgParser.Parse(args);
+        if (serviceArgs.IsServiceMode)
+        {
+            await Belrorex.Bridge.Services.ServiceHost.ServiceModeHost.RunAsync(serviceArgs, args);
+            return;
+        }
+
         var sentryDsn = Environment.GetEnvironmentVariable("SENTRY_DSN");
 
         // Kestrel bind mode:
@@ -268,6 +275,8 @@ public class Program
             builder.Services.AddHostedService<BackgroundTelemetryForwarder>();
         }
 
+        builder.Services.AddBridgeServices(builder.Configuration, builder.Environment);
+
         // Build the application
         var app = builder.Build();
         var startTime = DateTime.UtcNow;
@@ -353,6 +362,7 @@ public class Program
         McpConsumerEndpoints.MapMcpConsumerEndpoints(app);
         FoundryCloneEndpoints.MapFoundryCloneEndpoints(app);
         EngineEndpoints.MapEngineBuilderEndpoints(app);
+        app.MapBridgeEndpoints();
 
         var listenUrl = Environment.GetEnvironmentVariable("ASPNETCORE_URLS") ?? "http://localhost:5000";
         app.Lifetime.ApplicationStarted.Register(() =>

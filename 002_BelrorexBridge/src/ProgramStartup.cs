@@ -1,13 +1,57 @@
-using Microsoft.Extensions.Options;
+using Belrorex.Bridge.Auth;
 using Belrorex.Bridge.Endpoints;
-using Belrorex.Bridge.Factory;
-using Belrorex.Bridge.Services;
-using Belrorex.Bridge.Signals;
-using Belrorex.Core;
-using Belrorex.Flock.Core;
-using Belrorex.Flock.Core.Model;
-using Belrorex.Flock.Modules.Comms;
-using Belrorex.Flock.Validation;
-using Belrorex.Core.Settings;
+using Belrorex.Bridge.Hubs;
 
 namespace Belrorex.Bridge;
+
+/// <summary>
+/// Maps the Bridge's route groups and hubs and applies the middleware <c>Program.Main</c> configures.
+/// Relative route groups are mounted under <c>/api</c>; the feature, fleet and OpenAPI routes map
+/// their own paths.
+/// </summary>
+public static class ProgramStartup
+{
+    /// <summary>Applies the middleware, then maps every route group and hub.</summary>
+    public static WebApplication MapBridgeEndpoints(this WebApplication app)
+    {
+        // CORS (the default policy), then sign-in, the tenant's claims and entitlement, then authorization.
+        app.UseCors();
+        // Waiting for AddBelrorexAuth (Auth/AuthServiceExtensions.cs, which waits for Loft Enterprise):
+        //   app.UseAuthentication();
+        //   app.UseTenantContext();
+        //   app.UseSubscriptionRefresh();
+        //   app.UseAuthorization();
+
+        var api = app.MapGroup("/api");
+        // Waiting for parts that do not compile yet (one line each, under /api):
+        //   api.MapAuthEndpoints(); api.MapBillingEndpoints(); api.MapTelemetryEndpoints(); api.MapToolUsageEndpoints();
+        //   api.MapMcpEndpoints();
+        //   api.MapSsoEndpoints(); api.MapAdminEndpoints(); api.MapAuditEndpoints(); api.MapObservabilityEndpoints();
+        //   api.MapGenerateEndpoints(); api.MapValidateEndpoints(); api.MapDiffEndpoints(); api.MapDeidentifyEndpoints();
+        //   api.MapClinicalChecksEndpoints(); api.MapHl7CatalogEndpoints(); api.MapHl7SchemaEndpoints(); api.MapLookupEndpoints();
+        //   api.MapCatalogEndpoints(); api.MapArtifactEndpoints(); api.MapVendorProfileEndpoints(); api.MapVendorAnalysisEndpoints();
+        //   api.MapCapabilityEndpoints(); api.MapLockSessionEndpoints(); api.MapRecipeEndpoints(); api.MapRunEndpoints();
+        //   api.MapDataPackageEndpoints(); api.MapScopeEndpoints(); api.MapConformEndpoints(); api.MapConformApplicabilityEndpoints();
+        //   api.MapConformProjectEndpoints(); api.MapConformHandoffEndpoints(); api.MapFlockEndpoints(); api.MapMigrateEndpoints();
+        //   api.MapLoftEndpoints(); api.MapLoftSilencesEndpoints(); api.MapLoftRulesEndpoints(); api.MapLoftPartnersEndpoints();
+        //   api.MapLoftPartnerEndpoints(); api.MapLoftSourcesEndpoints(); api.MapLoftDashboardEndpoints();
+        //   api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftExportEndpoints(); api.MapAnalyticsEndpoints();
+        //   api.MapComplianceEndpoints(); api.MapTraceEndpoints(); api.MapLoftIntelligenceEndpoints();
+        //   api.MapLoftNetworkIntelligenceEndpoints(); api.MapIntelligenceEndpoints(); api.MapHealingEndpoints();
+        //   api.MapLoftCommissionDriftEndpoints(); api.MapLoftRecognitionEndpoints(); api.MapAiTriageEndpoints();
+        //   api.MapAiNarrationEndpoints(); api.MapInvestigationLocalBindingEndpoints(); api.MapAiChatEndpoints();
+        //   api.MapAiChatStreamEndpoints(); api.MapAiAgentEndpoints(); api.MapAiAgentStreamEndpoints(); api.MapAiAgentRunEndpoints();
+        //   api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenCapabilityEndpoints();
+        //   api.MapLumenPlaybookEndpoints(); api.MapLumenJourneyEndpoints(); api.MapLumenTopologyEndpoints();
+        //   api.MapLumenAdminEndpoints(); api.MapOnDeviceModelsEndpoints(); api.MapOnDeviceModelPullStreamEndpoints();
+        //   app.MapBridgeOpenApi();
+
+        app.MapFeatureEndpoints();
+        app.MapFleetEndpoints();
+
+        app.MapHub<LoftHub>("/hubs/loft");
+        app.MapHub<LoftDashboardHub>("/hubs/loft-dashboard");
+        app.MapHub<LoftIntelligenceHub>("/hubs/loft-intelligence");
+        return app;
+    }
+}
