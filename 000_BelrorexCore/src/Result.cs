@@ -22,8 +22,20 @@ public class Result
 
     public static Result Failure(Error error) => new(false, error ?? throw new ArgumentNullException(nameof(error)));
 
-    /// <summary>A failure that carries only a message, under the code <see cref="Result{T}.FailureCode"/>.</summary>
-    public static Result Failure(string message) => Failure(Error.Create(Result<Unit>.FailureCode, message));
+    /// <summary>A failure described only by a message (code <see cref="FailureCode"/>).</summary>
+    public static Result Failure(string message) => Failure(Error.Create(FailureCode, message));
+
+    /// <summary>A success carrying <paramref name="value"/>.</summary>
+    public static Result<T> Success<T>(T value) => Result<T>.Success(value);
+
+    /// <summary>A failure of a value-returning operation.</summary>
+    public static Result<T> Failure<T>(Error error) => Result<T>.Failure(error);
+
+    /// <summary>A failure of a value-returning operation, described only by a message (code <see cref="FailureCode"/>).</summary>
+    public static Result<T> Failure<T>(string message) => Result<T>.Failure(Error.Create(FailureCode, message));
+
+    /// <summary>The error code of failures created from a message alone.</summary>
+    public const string FailureCode = "FAILURE";
 }
 
 /// <summary>
@@ -46,8 +58,5 @@ public sealed class Result<T> : Result
     public static new Result<T> Failure(Error error) => new(error ?? throw new ArgumentNullException(nameof(error)));
 
     /// <summary>A failure that carries only a message, under the code <see cref="FailureCode"/>.</summary>
-    public static Result<T> Failure(string message) => Failure(Error.Create(FailureCode, message));
-
-    /// <summary>The error code of failures created from a message alone.</summary>
-    public const string FailureCode = "FAILURE";
+    public static new Result<T> Failure(string message) => Failure(Error.Create(FailureCode, message));
 }
