@@ -23,7 +23,7 @@ public enum ClockSkewClass
 {
     Aligned,
     Late,
-    Stale,
+    Excessive,
     Ahead
 }
 

@@ -16,8 +16,8 @@ public sealed class CollectionCapacityModel
     public CollectionCapacityModel(CollectionCapacityInputs? inputs = null)
     {
         _inputs = inputs ?? new CollectionCapacityInputs(
-            PointsPerIdentityPerMinute: 48,
-            BytesPerPoint: 1.0,
+            PointsPerIdentityPerMinute: 1.0,
+            BytesPerPoint: 48,
             HourlyRetentionDays: 7,
             DailyRetentionDays: 90,
             RawRetentionDays: 365,

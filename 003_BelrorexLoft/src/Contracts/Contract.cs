@@ -23,5 +23,9 @@ public enum DriftKind
     /// </summary>
     Error = 0,
     BreakingChange = 1,
-    VersionCandidate = 2
+    VersionCandidate = 2,
+    /// <summary>
+    /// An isolated deviation: routed as a normal alert, the locked contract is left as it is.
+    /// </summary>
+    Alert = 3
 }

@@ -21,5 +21,11 @@ public enum CostBasis
     /// <summary>
     /// Labor cost model based on org's fully-loaded labor rates (FTE × blended rate).
     /// </summary>
-    Labor
+    Labor,
+
+    /// <summary>
+    /// The basis is not recorded (a catch stored before the basis column existed, or an unknown
+    /// value).
+    /// </summary>
+    Unknown
 }

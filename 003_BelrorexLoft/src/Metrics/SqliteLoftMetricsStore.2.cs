@@ -179,7 +179,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
 
             return new LoftMetrics
             {
-                TotalProcessed = reader.GetInt64(0),
+                TotalMessagesProcessed = reader.GetInt64(0),
                 TotalErrors = reader.GetInt64(1),
                 TotalSuccesses = reader.GetInt64(2),
                 LastMessageAt = reader.IsDBNull(3) ? null : reader.GetDateTime(3),

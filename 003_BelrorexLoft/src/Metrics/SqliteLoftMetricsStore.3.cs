@@ -13,7 +13,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
 {
     /// <summary>
     /// Column order must match the SELECT that feeds this reader. Unknown category or cost-basis
-    /// text maps to OpsError or CostBasis.Unknown instead of throwing, so rows written with newer
+    /// text maps to Other or CostBasis.Unknown instead of throwing, so rows written with newer
     /// enum names still load.
     /// </summary>
     private static LoftCatch MapCatch(DbDataReader reader)
@@ -22,7 +22,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         {
             CatchId = reader.GetString(0),
             Timestamp = ReadInstant(reader.GetString(1)),
-            Category = Enum.TryParse(reader.GetString(2), out CatchCategory category) ? category : CatchCategory.OpsError,
+            Category = Enum.TryParse(reader.GetString(2), out CatchCategory category) ? category : CatchCategory.Other,
             Severity = reader.GetString(3),
             FilePath = reader.IsDBNull(4) ? null : reader.GetString(4),
             MessageType = reader.IsDBNull(5) ? null : reader.GetString(5),

@@ -77,7 +77,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         }
         // The unlisted count comes from the lifetime COUNT(*), not from the rows read. For
         // example, 500 stored with a budget of 100 gives 100 listed and 400 unlisted.
-        return new FlowSeriesCensus(stored, keys.Count, Math.Max(0, stored - keys.Count), keys.AsReadOnly(), identityTruncated);
+        return await GetFlowSeriesCensusAsyncImpl(seriesBudget);
     });
 
     /// <summary>
@@ -339,11 +339,9 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
             var trackedSubjects = await CountTrackedSubjectsAsync(ct, transaction);
             var visibleTrackedSubjects = Math.Min(Math.Max(0, subjectBudget), trackedSubjects);
             var hasCoverage = await HasCoverageCoreAsync(null, DateTime.MinValue, DateTime.MaxValue, ct, transaction, true);
-            return new ChangeMarkerCensus(
-                trackedSubjects,
-                visibleTrackedSubjects,
-                Math.Max(0, trackedSubjects - visibleTrackedSubjects),
-                trackedSubjects == 0 && !hasCoverage);
+            // The full census reads its own snapshot, so this read transaction ends first.
+            await transaction.DisposeAsync();
+            return await CountChangeMarkersAsync(subjectBudget, ct);
         });
 
     public Task<int> PurgeChangeMarkersOlderThanAsync(TimeSpan retention, CancellationToken ct = default) =>

@@ -85,8 +85,10 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         };
         // The rollup counts run after the reader closes, since the first command's scope ends
         // before them.
-        census.HourlyRowCount = await CountRowsAsync("loft_flow_hourly");
-        census.DailyRowCount = await CountRowsAsync("loft_flow_daily");
-        return census;
+        return census with
+        {
+            HourlyRowCount = await CountRowsAsync("loft_flow_hourly"),
+            DailyRowCount = await CountRowsAsync("loft_flow_daily")
+        };
     }
 }

@@ -18,7 +18,7 @@ public record TradingPartner
     /// Defaults to a contact whose fields are all null, not to null.
     /// </summary>
     public TradingPartnerContact PrimaryContact { get; init; } = new();
-    public TradingPartnerSla Sla { get; init; } = new();
+    public TradingPartnerSla? Sla { get; init; }
     public DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; init; }
     public bool AutoDetected { get; init; } = false;

@@ -75,12 +75,12 @@ public sealed class IntelligencePipelineStage : ILoftProcessingStage
         {
             try
             {
-                // A one-message snapshot: success rate is all-or-nothing, 0 when any error was
-                // counted, otherwise 100.0.
+                // A one-message snapshot: error rate is all-or-nothing, 100.0 when any error was
+                // counted, otherwise 0.
                 var sample = new MetricsSnapshot(
                     capturedInterfaceId, DateTime.UtcNow,
-                    TotalMessages: 1, ErrorCount: capturedErrorCount,
-                    SuccessRate: capturedErrorCount > 0 ? 0 : 100.0);
+                    MessageVolume: 1, ErrorCount: capturedErrorCount,
+                    ErrorRate: capturedErrorCount > 0 ? 100.0 : 0);
                 var deviations = await _baselineService.CheckAgainstStoredBaselineAsync(
                     sample, intelligenceConfig.ToBaselineOptions()).ConfigureAwait(false);
 
@@ -97,7 +97,7 @@ public sealed class IntelligencePipelineStage : ILoftProcessingStage
                 // fingerprint step; any exception ends the whole batch and is only logged at debug
                 // level.
                 foreach (var deviation in _deviationClassifier.Classify(
-                             capturedInterfaceId, capturedContent, issues: capturedIssues)
+                             capturedInterfaceId, capturedContent, baseline: null!, validationErrors: capturedIssues)
                          .Concat(deviations.SelectMany(bd =>
                              _deviationClassifier.ClassifyFromBaselineDeviation(capturedInterfaceId, bd)))
                          .Concat(fieldDeviations))

@@ -45,6 +45,23 @@ public sealed class VersionTokenPolicy
         return id is null || subject.InterfaceId is not null && iface is null ? null : subject with { InterfaceId = iface, SubjectId = id };
     }
     /// <summary>
+    /// True for a normalized subject that names both its interface and its subject id.
+    /// </summary>
+    public bool HasValidSubject(ChangeSubject subject)
+        => subject is not null && !string.IsNullOrEmpty(subject.InterfaceId) && !string.IsNullOrEmpty(subject.SubjectId);
+    /// <summary>
+    /// Re-normalizes a token that may come from outside this policy: a digest must be a
+    /// well-formed digest (it is lowercased), a literal is normalized as raw text again.
+    /// </summary>
+    public bool TryNormalize(VersionToken version, out VersionToken normalized)
+    {
+        normalized = version is null ? null
+            : version.Kind == VersionTokenKind.Digest
+                ? (IsDigest(version.Value) ? new VersionToken(version.Value.ToLowerInvariant(), VersionTokenKind.Digest) : null)
+                : Normalize(version.Value);
+        return normalized is not null;
+    }
+    /// <summary>
     /// A digest is exactly "sha256:" plus 64 hex digits; MaxLiteralLength doubles as the hex length
     /// of a SHA-256 hash.
     /// </summary>

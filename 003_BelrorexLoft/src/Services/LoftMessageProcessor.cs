@@ -123,7 +123,7 @@ public class LoftMessageProcessor : ILoftProcessor
             SourceType: "file_watcher",
             FilePath: filePath,
             ReceivedAt: DateTimeOffset.UtcNow,
-            Properties: new Dictionary<string, string> { ["file_name"] = Path.GetFileName(filePath) });
+            Metadata: new Dictionary<string, string> { ["file_name"] = Path.GetFileName(filePath) });
 
         return await ProcessMessageAsync(message, options, cancellationToken);
     }

@@ -39,10 +39,10 @@ public class ChangePointAlertRule : ITrendAlertRule
         if (dataPoints.Count < CusumParameters.MinimumDataPoints)
         {
             return new TrendAlertEvaluation(
-                IsTriggered: false,
+                ShouldAlert: false,
                 RuleType: RuleType,
                 Severity: Severity,
-                Reason: "Insufficient data for change point detection");
+                Summary: "Insufficient data for change point detection");
         }
 
         var result = _detector.Detect(dataPoints, Metric, CusumParameters);
@@ -53,10 +53,10 @@ public class ChangePointAlertRule : ITrendAlertRule
         if (significantChanges.Count == 0)
         {
             return new TrendAlertEvaluation(
-                IsTriggered: false,
+                ShouldAlert: false,
                 RuleType: RuleType,
                 Severity: Severity,
-                Reason: "No change points detected");
+                Summary: "No change points detected");
         }
 
         // Use the most recent significant change point
@@ -69,21 +69,21 @@ public class ChangePointAlertRule : ITrendAlertRule
         // negative baseline reports 0 instead of dividing by it.
         var context = new TrendContext(
             Direction: latest.Direction,
-            ChangePercent: latest.PreChangeMean > 0
+            PercentDeviation: latest.PreChangeMean > 0
                 ? (latest.PostChangeMean - latest.PreChangeMean) / latest.PreChangeMean * 100
                 : 0,
             BaselineValue: latest.PreChangeMean,
             CurrentValue: latest.PostChangeMean,
-            RecentValues: recentValues,
+            SparklineData: recentValues,
             Description: $"{Metric} regime change detected at {latest.DetectedAt:yyyy-MM-dd HH:mm}: " +
                          $"shifted from {latest.PreChangeMean:F1} to {latest.PostChangeMean:F1} " +
                          $"(magnitude: {latest.Magnitude:F2}, direction: {latest.Direction})");
 
         return new TrendAlertEvaluation(
-            IsTriggered: true,
+            ShouldAlert: true,
             RuleType: RuleType,
             Severity: Severity,
-            Reason: context.Description,
-            TrendContext: context);
+            Summary: context.Description,
+            Context: context);
     }
 }

@@ -61,7 +61,7 @@ public class ChangePointDetector : IChangePointDetector
                     DetectedAt: sorted[i].Timestamp,
                     Magnitude: cumSumPos,
                     Direction: TrendDirection.Increasing,
-                    CusumValue: cumSumPos,
+                    CumulativeSumValue: cumSumPos,
                     PreChangeMean: preMean,
                     PostChangeMean: postMean));
 
@@ -79,7 +79,7 @@ public class ChangePointDetector : IChangePointDetector
                     DetectedAt: sorted[i].Timestamp,
                     Magnitude: cumSumNeg,
                     Direction: TrendDirection.Decreasing,
-                    CusumValue: cumSumNeg,
+                    CumulativeSumValue: cumSumNeg,
                     PreChangeMean: preMean,
                     PostChangeMean: postMean));
 

@@ -76,10 +76,10 @@ public class TrendAlertRule : ITrendAlertRule
         var recentValues = data.TakeLast(24).Select(p => p.Value).ToList();
         var context = new TrendContext(
             Direction: direction,
-            DeviationFromAveragePercent: deviationPercent,
-            LongTermAverage: currentLongAvg,
-            ShortTermAverage: currentShortAvg,
-            RecentDataPoints: recentValues,
+            PercentDeviation: deviationPercent,
+            BaselineValue: currentLongAvg,
+            CurrentValue: currentShortAvg,
+            SparklineData: recentValues,
             Description: $"{Metric} {ShortWindowDays}d SMA ({currentShortAvg:F1}) is {Math.Abs(deviationPercent):F1}% {(deviationPercent < 0 ? "below" : "above")} {LongWindowDays}d SMA ({currentLongAvg:F1})");
 
         return new TrendAlertEvaluation(

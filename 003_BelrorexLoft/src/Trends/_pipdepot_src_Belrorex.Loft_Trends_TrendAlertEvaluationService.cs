@@ -11,5 +11,5 @@ public record TrendAlertEvaluation(
     string RuleType,
     string Severity,
     string Summary,
-    TrendContext Context
+    TrendContext? Context = null
 );

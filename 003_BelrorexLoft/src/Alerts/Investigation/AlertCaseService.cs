@@ -77,7 +77,7 @@ public sealed partial class AlertCaseService : IAlertCaseService, IAlertHistoryS
         var interfaceName = HumanizeInterface(interfaceId);
         // Only the delivery-transport class is treated as failed delivery. Every other class
         // reports success and an accepted acknowledgement.
-        var deliveryState = alertClass == AlertCaseClass.DeliveryTransport ? AlertDeliveryState.Failed : AlertDeliveryState.Success;
+        var deliveryState = alertClass == AlertCaseClass.DeliveryTransport ? AlertDeliveryState.Failed : AlertDeliveryState.Delivered;
         // The finding id is derived from rule, location and message, so re-ingesting the same
         // alert yields the same finding id rather than a duplicate.
         var finding = new AlertFindingRecord {
@@ -110,7 +110,7 @@ public sealed partial class AlertCaseService : IAlertCaseService, IAlertHistoryS
             MessageType=headers.MessageType ?? alert.MessageType,
             Standard=raw?.StartsWith("MSH",StringComparison.Ordinal)==true?"HL7 v2":InferStandard(alert.MessageType,raw), StandardVersion=headers.Version,
             Transport=alertClass==AlertCaseClass.DeliveryTransport?"MLLP":InferTransport(alert.FilePath),
-            DeliveryState=deliveryState, AcknowledgementState=deliveryState==AlertDeliveryState.Failed?AlertAcknowledgementState.Failed:AlertAcknowledgementState.Accepted,
+            DeliveryState=deliveryState, AcknowledgementState=deliveryState==AlertDeliveryState.Failed?AlertAcknowledgementState.Unknown:AlertAcknowledgementState.Accepted,
             EvidenceFormat=InferEvidenceFormat(raw), EvidenceContent=raw, Findings=[finding]
         };
     }
