@@ -27,7 +27,7 @@ public static class LoftAlertingServiceCollectionExtensions
             // GetService rather than GetRequiredService, so the registry is built with null
             // collaborators if these services are removed.
             var deduplicator = sp.GetService<IAlertDeduplicator>();
-            var registry = new AlertProviderRegistry(deduplicator: deduplicator, scrubber: sp.GetService<IAlertEgressScrubber>());
+            var registry = new AlertProviderRegistry(deduplicator: deduplicator, egressScrubber: sp.GetService<IAlertEgressScrubber>());
             // The console provider is registered on every registry built here, so alerts always
             // reach standard error.
             registry.Register(new ConsoleAlertProvider(Console.Error)); // Always available as baseline
