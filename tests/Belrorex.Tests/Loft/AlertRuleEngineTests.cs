@@ -24,6 +24,9 @@ public class AlertRuleEngineTests
         var context = new ErrorRateContext { ErrorRate = 12 };
         var services = new ServiceCollection().AddLogging().AddLoftAlerting();
         services.AddSingleton<IRuleEvaluationContext>(context);
+        // Firing and recovery share one incident key; with no dedup window the recovery that
+        // follows at once is delivered too.
+        services.AddSingleton<IAlertDeduplicator>(new AlertDeduplicator(TimeSpan.Zero));
         using var provider = services.BuildServiceProvider();
         var file = Path.Combine(Directory.CreateTempSubdirectory("loft-rules").FullName, "alerts.jsonl");
         provider.GetRequiredService<IAlertProviderRegistry>().Register(new FileAlertProvider(file));
