@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using Belrorex.Core.Fishing.Evidence;
 
 namespace Belrorex.Loft.Evidence;
 

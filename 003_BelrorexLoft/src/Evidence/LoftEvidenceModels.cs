@@ -1,5 +1,3 @@
-using Belrorex.Decode.Processing;
-
 namespace Belrorex.Loft.Evidence;
 
 public sealed record LoftEvidencePackRequest
