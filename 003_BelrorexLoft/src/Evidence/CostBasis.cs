@@ -11,15 +11,20 @@ public enum CostBasis
     /// Built-in per-category USD cost model based on industry
     /// wrong-patient/wrong-medication cost studies.
     /// </summary>
-    VendorDefaultMatrix,
+    AnchorVendorDefault,
 
     /// <summary>
     /// Org-tunable cost matrix overriding vendor defaults with customer-specific figures.
     /// </summary>
-    CustomerTunedMatrix,
+    AnchorConfigured,
 
     /// <summary>
     /// Labor cost model based on org's fully-loaded labor rates (FTE × blended rate).
     /// </summary>
-    Labor
+    Labor,
+
+    /// <summary>
+    /// The basis was not recorded or could not be read back.
+    /// </summary>
+    Unknown
 }

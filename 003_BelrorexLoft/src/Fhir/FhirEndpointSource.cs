@@ -168,10 +168,10 @@ public sealed class FhirEndpointSource : IMessageSource
 
         return new IngestedMessage(
             InterfaceId: _options.ResolvedInterfaceId,
-            Content: content,
+            RawContent: content,
             SourceType: SourceType,
-            SourceReference: null,
-            ReceivedAtUtc: DateTimeOffset.UtcNow,
+            FilePath: null,
+            ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: metadata);
     }
 
@@ -209,10 +209,10 @@ public sealed class FhirEndpointSource : IMessageSource
 
         return new IngestedMessage(
             InterfaceId: _options.ResolvedInterfaceId,
-            Content: content,
+            RawContent: content,
             SourceType: SourceType,
-            SourceReference: null,
-            ReceivedAtUtc: DateTimeOffset.UtcNow,
+            FilePath: null,
+            ReceivedAt: DateTimeOffset.UtcNow,
             Metadata: metadata);
     }
 }
