@@ -11,12 +11,12 @@ public enum CostBasis
     /// Built-in per-category USD cost model based on industry
     /// wrong-patient/wrong-medication cost studies.
     /// </summary>
-    VendorDefaultMatrix,
+    AnchorVendorDefault,
 
     /// <summary>
     /// Org-tunable cost matrix overriding vendor defaults with customer-specific figures.
     /// </summary>
-    CustomerTunedMatrix,
+    AnchorConfigured,
 
     /// <summary>
     /// Labor cost model based on org's fully-loaded labor rates (FTE × blended rate).
@@ -24,8 +24,7 @@ public enum CostBasis
     Labor,
 
     /// <summary>
-    /// The basis is not recorded (a catch stored before the basis column existed, or an unknown
-    /// value).
+    /// The basis was not recorded or could not be read back.
     /// </summary>
     Unknown
 }
