@@ -1,4 +1,3 @@
 using Belrorex.Core.Vendors;
-using Belrorex.Flock.Core.Defs;
 
 namespace Belrorex.Bridge.Contracts;

@@ -1,3 +1,2 @@
-using Belrorex.Flock.Transitions;
 
 namespace Belrorex.Bridge.Contracts;

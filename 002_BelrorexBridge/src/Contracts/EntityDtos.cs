@@ -1,4 +1,2 @@
-using Belrorex.Flock.Core;
-using Belrorex.Flock.Core.Entities;
 
 namespace Belrorex.Bridge.Contracts;

@@ -1,3 +1,2 @@
-using Belrorex.Flock.Core.Entities;
 
 namespace Belrorex.Bridge.Contracts;

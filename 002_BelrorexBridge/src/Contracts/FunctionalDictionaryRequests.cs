@@ -1,6 +1,5 @@
 using Belrorex.Core.Factory.Functional;
 using Belrorex.Core.Vendors.Unimed.Functional;
-using Belrorex.Flock.Core.Defs;
 using Belrorex.Loft.Capture;
 using Belrorex.Loft.Replay;
 using Belrorex.Loft.Scenarios;

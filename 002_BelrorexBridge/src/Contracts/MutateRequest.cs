@@ -2,6 +2,5 @@ using Belrorex.Core;
 using Belrorex.Core.Vendors;
 using Belrorex.Core.Vendors.Example;
 using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Flock.Mutators;
 
 namespace Belrorex.Bridge.Contracts;

@@ -1,3 +1,2 @@
-using Belrorex.Flock.Core.Model;
 
 namespace Belrorex.Bridge.Contracts;

@@ -1,6 +1,5 @@
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Models;
-using Belrorex.Flock.Protocol;
 using Belrorex.Loft.Authentication;
 using Belrorex.Loft.Intelligence;
 using Belrorex.Loft.Metrics;

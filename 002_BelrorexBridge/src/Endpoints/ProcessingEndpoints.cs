@@ -7,7 +7,5 @@ using Belrorex.Core.Processing;
 using Belrorex.Core.Vendors;
 using Belrorex.Core.Vendors.Example;
 using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Flock.Core;
-using Belrorex.Flock.Validation;
 
 namespace Belrorex.Bridge.Endpoints;

@@ -1,4 +1,3 @@
 using Belrorex.Core;
-using Belrorex.Flock.Core;
 
 namespace Belrorex.Bridge.Endpoints;

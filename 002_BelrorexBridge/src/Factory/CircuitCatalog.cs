@@ -1,4 +1,3 @@
 using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Flock.Core.Defs;
 
 namespace Belrorex.Bridge.Factory;

@@ -1,8 +1,5 @@
 using Belrorex.Bridge.Contracts;
 using Belrorex.Loft.Schema;
-using Belrorex.Flock.Core;
-using Belrorex.Flock.Core.Entities;
-using Belrorex.Flock.Core.Generate;
 using Belrorex.Core.Domain;
 using Belrorex.Core.Factory;
 using Belrorex.Core.Vendors;

@@ -4,6 +4,5 @@ using Belrorex.Core.Vendors;
 using Belrorex.Core.Vendors.Example;
 using Belrorex.Core.Vendors.Unimed;
 using Belrorex.Core.Vendors.Unimed.Functional;
-using Belrorex.Flock.Core.Model;
 
 namespace Belrorex.Bridge.Services;

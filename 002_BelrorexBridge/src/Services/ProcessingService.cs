@@ -6,6 +6,5 @@ using Belrorex.Core.Processing.Signals;
 using Belrorex.Core.Vendors;
 using Belrorex.Core.Vendors.Example;
 using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Flock.Validation;
 
 namespace Belrorex.Bridge.Services;

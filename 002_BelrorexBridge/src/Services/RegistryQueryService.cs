@@ -1,4 +1,3 @@
 using Belrorex.Core.Factory;
-using Belrorex.Flock.Core.Defs;
 
 namespace Belrorex.Bridge.Services;

@@ -5,6 +5,5 @@ using Belrorex.Core.Vendors.Example;
 using Belrorex.Core.Vendors.Unimed;
 using Belrorex.Core.Workflows;
 using Belrorex.Core.Workflows.Steps;
-using Belrorex.Flock.Core.Model;
 
 namespace Belrorex.Bridge.Endpoints.Functional;
