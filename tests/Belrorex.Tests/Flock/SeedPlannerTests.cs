@@ -31,7 +31,7 @@ public class SeedPlannerTests
         Assert.Equal(population.Diagnoses.Count(), diagnoses.Rows.Count);
         Assert.Contains("id", patients.Returned);
 
-        var patientIndex = patients.Table.Name == "patients" ? plan.Tables.ToList().IndexOf(patients) : -1;
+        var patientIndex = plan.Tables.ToList().IndexOf(patients);
         foreach (var row in diagnoses.Rows)
         {
             // The database assigns patients.id, so the row points at the patients row of its own patient.
