@@ -183,11 +183,17 @@ public static class SeedPlanner
             return ColumnValues.TryCoerce((source.ItemId ?? ColumnValues.NewGuid(random)).ToString("N"), column, out var text) ? text : null;
         }
 
+        var learned = profile?.Columns.FirstOrDefault(c => string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase));
         if (source.Patient is not null
             && ColumnValues.TryCoerce(PopulationColumnMap.Value(table.Classification, column.Name, source), column, out var value) && value is not null)
+        {
+            // A one-letter code (sex) is written in the learned vocabulary when one learned value starts with it ("F" → "female").
+            if (value is string { Length: 1 } code && learned?.Values.FirstOrDefault(v => v.Value.StartsWith(code, StringComparison.OrdinalIgnoreCase)) is { } word
+                && ColumnValues.TryCoerce(word.Value, column, out var spelled))
+                return spelled;
             return value;
+        }
 
-        var learned = profile?.Columns.FirstOrDefault(c => string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase));
         if (learned is not null)
         {
             if (column.IsNullable && learned.NullFraction > 0 && random.NextDouble() < learned.NullFraction)
