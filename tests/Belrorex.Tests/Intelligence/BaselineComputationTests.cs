@@ -34,7 +34,7 @@ public class BaselineComputationTests : IDisposable
         Assert.True(computed.Value.IsValid);
 
         var tuesdayTen = new DateTime(2026, 3, 24, 10, 0, 0, DateTimeKind.Utc);
-        var spike = await service.CheckAgainstStoredBaselineAsync(new MetricsSnapshot("adt-in", tuesdayTen, 500, 2, 0.4));
+        var spike = await service.CheckAgainstStoredBaselineAsync(new MetricsSnapshot("adt-in", tuesdayTen, 500, 10, 2.0));
         var normal = await service.CheckAgainstStoredBaselineAsync(new MetricsSnapshot("adt-in", tuesdayTen, 100, 2, 2.0));
 
         var deviation = Assert.Single(spike);
