@@ -72,7 +72,7 @@ public sealed class ConfiguredInterfaceGroupResolver : IInterfaceGroupResolver
             .ToList();
 
         // True for zero or one group, whatever that group is named.
-        return new InterfaceGroupReport(grouped, OnlyDefaultGroup: grouped.Count <= 1);
+        return new InterfaceGroupReport(grouped, IsSingleTenant: grouped.Count <= 1);
     }
 
     private IReadOnlyList<SourceDefinition> LoadSources()
