@@ -73,7 +73,9 @@ public sealed class OpenAiCompatibleProviderClient : IAIProviderClient, IStreami
                 return Result<AnalysisResult>.Failure(ProviderError(response, text));
 
             var root = JsonNode.Parse(text);
-            var content = root?["choices"]?[0]?["message"]?["content"]?.GetValue<string>();
+            var content = root?["choices"] is JsonArray { Count: > 0 } choices
+                ? choices[0]?["message"]?["content"]?.GetValue<string>()
+                : null;
             if (content is null)
                 return Result<AnalysisResult>.Failure(Error.Create("AI_PROVIDER_BAD_RESPONSE",
                     $"AI provider '{ProviderId}' answered without a message."));
@@ -161,7 +163,7 @@ public sealed class OpenAiCompatibleProviderClient : IAIProviderClient, IStreami
                 if (node?["usage"] is { } usage && usage.GetValueKind() == JsonValueKind.Object)
                     tokens = TotalTokens(usage);
 
-                var delta = node?["choices"]?[0]?["delta"]?["content"];
+                var delta = node?["choices"] is JsonArray { Count: > 0 } choices ? choices[0]?["delta"]?["content"] : null;
                 if (delta is not null && delta.GetValueKind() == JsonValueKind.String &&
                     delta.GetValue<string>() is { Length: > 0 } text)
                     yield return AiStreamChunk.Text(text);
