@@ -82,7 +82,7 @@ public static class LoftServiceCollectionExtensions
         // This resolves only if ILoftMetricsStore is registered, and it fails at resolution time
         // if it is missing.
         services.TryAddSingleton<IAcceptanceMetricsStore>(sp =>
-            sp.GetRequiredService<ILoftMetricsStore>());
+            (IAcceptanceMetricsStore)sp.GetRequiredService<ILoftMetricsStore>());
 
         // TryAddEnumerable skips a detector whose implementation type is already registered, so
         // calling this more than once leaves five detectors, not ten; each message format gets
@@ -526,7 +526,10 @@ public static class LoftServiceCollectionExtensions
             // Engine and extractor are singletons, so the scoped facade wraps shared instances.
             var engine = sp.GetRequiredService<IComplianceReportEngine>();
             var extractor = sp.GetRequiredService<IComplianceDataExtractor>();
-            return new ComplianceReportService(engine, extractor);
+            // Reports read the period's raw messages through the Loft repository (when one is
+            // registered) and are kept under the configuration's OutputDirectory.
+            return new ComplianceReportService(engine, extractor, sp.GetServices<IReportRenderer>(),
+                sp.GetService<ILoftRepository>(), sp.GetService<ComplianceConfiguration>() ?? new ComplianceConfiguration());
         });
 
         return services;
@@ -841,12 +844,18 @@ public static class LoftServiceCollectionExtensions
             // AddLoftEnterprise's detection, look for this registration.
             services.AddSingleton(_ => new Npgsql.NpgsqlDataSourceBuilder(config.PostgresConnectionString).Build());
             services.AddSingleton<ILoftRepository, PostgresLoftRepository>();
+            // Schema first (when RunMigrationsOnStartup is set): hosted services start in order.
+            services.AddHostedService<LoftMigrationHostedService>();
             services.AddHostedService<MetricsAggregationService>();
         }
         else
         {
-            // Fall back to SQLite for Repository when no Postgres connection string
-            var sqlitePath = config.SqliteDbPath ?? Path.Combine(
+            // Fall back to SQLite for Repository when no Postgres connection string. The
+            // repository keeps its own file (loft.db) beside SqliteDbPath: the metrics store in
+            // SqliteDbPath has a loft_alerts table of another shape.
+            var sqlitePath = config.SqliteDbPath is not null
+                ? Path.Combine(Path.GetDirectoryName(config.SqliteDbPath) ?? "", "loft.db")
+                : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 ".belrorex", "loft.db");
 
@@ -1295,7 +1304,7 @@ public static class LoftServiceCollectionExtensions
         // Plain AddScoped adds these stages again on every call, unlike the TryAddEnumerable
         // stages elsewhere.
         services.AddScoped<ILoftProcessingStage, Processing.IntelligencePipelineStage>();
-        services.AddScoped<ILoftProcessingStage, Processing.ChannelRecognitionStage>();
+        services.AddScoped<ILoftProcessingStage, Processing.Stages.ChannelRecognitionStage>();
 
         services.AddSingleton<IRemediationRepository>(sp =>
         {
