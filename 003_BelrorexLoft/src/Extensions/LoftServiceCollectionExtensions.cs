@@ -122,6 +122,8 @@ public static class LoftServiceCollectionExtensions
         services.TryAddScoped<ILoftBaselineDriftService, LoftBaselineDriftService>();
         services.TryAddScoped<ILoftEvidencePackAssembler, EvidencePackAssembler>();
         services.TryAddScoped<ILoftRemediationDraftService, LoftRemediationDraftService>();
+        // The assembler and the drafter stamp their artifacts with the clock; a host's own wins.
+        services.TryAddSingleton(TimeProvider.System);
         // Plain AddScoped, unlike the lines above: calling this method twice adds a second
         // executor registration, and a single resolution then returns the last one added.
         services.AddScoped<IAgentToolExecutor, LoftAgentToolExecutor>();
@@ -801,6 +803,10 @@ public static class LoftServiceCollectionExtensions
             registry.Register(new ConsoleAlertProvider(Console.Error));
             return registry;
         });
+        // The alert history (the case service, registered below) and the escalation service that
+        // the processing stages and drift monitoring take from the alerting setup.
+        services.TryAddSingleton<IAlertHistorySink>(sp => sp.GetRequiredService<IAlertCaseService>());
+        services.TryAddSingleton<IAlertEscalationService>(_ => new AlertEscalationService());
 
         // Determine database path
         var dbPath = config.SqliteDbPath ?? Path.Combine(
@@ -1677,14 +1683,17 @@ public static class LoftServiceCollectionExtensions
     /// Registers the Mirth HTTP client. Kept separate from AddLoft so Mirth-specific wiring stays out
     /// of the core LOFT service graph.
     /// </summary>
-    public static IServiceCollection AddLoftMirthClient(this IServiceCollection services)
+    public static IServiceCollection AddLoftMirthClient(this IServiceCollection services, MirthClientOptions options)
     {
+        // The typed client takes the server address and credentials from these options.
+        services.AddSingleton(options);
         services.AddHttpClient<IMirthClient, MirthRestClient>();
         return services;
     }
 
-    public static IServiceCollection AddLoftRhapsodyClient(this IServiceCollection services)
+    public static IServiceCollection AddLoftRhapsodyClient(this IServiceCollection services, RhapsodyClientOptions options)
     {
+        services.AddSingleton(options);
         services.AddHttpClient<IRhapsodyClient, RhapsodyRestClient>();
         return services;
     }
