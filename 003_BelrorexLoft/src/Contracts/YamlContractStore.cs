@@ -1,4 +1,5 @@
 using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.Converters;
 using YamlDotNet.Serialization.NamingConventions;
 
 namespace Belrorex.Loft.Contracts;
@@ -15,9 +16,11 @@ public sealed class YamlContractStore : IContractStore
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly ISerializer _serializer = new SerializerBuilder()
         .WithNamingConvention(UnderscoredNamingConvention.Instance)
+        .WithTypeConverter(new DateTimeOffsetConverter())
         .Build();
     private readonly IDeserializer _deserializer = new DeserializerBuilder()
         .WithNamingConvention(UnderscoredNamingConvention.Instance)
+        .WithTypeConverter(new DateTimeOffsetConverter())
         .IgnoreUnmatchedProperties()
         .Build();
 

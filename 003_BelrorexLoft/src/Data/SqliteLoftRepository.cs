@@ -564,7 +564,10 @@ SET messages_total    = excluded.messages_total,
         var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync(ct);
         await using var pragma = conn.CreateCommand();
-        pragma.CommandText = "PRAGMA busy_timeout=5000;";
+        // Pooled connections keep the migration runner's foreign_keys=ON; like the PostgreSQL
+        // schema, messages are recorded whether or not their interface is registered, so the
+        // repository's connections leave foreign keys unenforced.
+        pragma.CommandText = "PRAGMA busy_timeout=5000; PRAGMA foreign_keys=OFF;";
         await pragma.ExecuteNonQueryAsync(ct);
         return conn;
     }
