@@ -42,6 +42,7 @@ using Belrorex.Core.Application.Services;
 using Belrorex.Core.Application.Services.Intelligence;
 using Belrorex.Core.Application.Services.Workflow;
 using Belrorex.Loft.Data;
+using Belrorex.Loft.Intelligence;
 using Belrorex.Loft.Security;
 using System.Reflection;
 using System.Text.Json;

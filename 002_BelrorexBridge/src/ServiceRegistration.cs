@@ -6,6 +6,19 @@ using Belrorex.Bridge.Services.Mcp;
 using Belrorex.Bridge.Services.Supabase;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Bridge.Telemetry;
+using Belrorex.Core.Application.Interfaces;
+using Belrorex.Core.Application.Interfaces.Data;
+using Belrorex.Core.Application.Interfaces.Generation;
+using Belrorex.Core.Application.Interfaces.Semantic;
+using Belrorex.Core.Application.Interfaces.VendorIntelligence;
+using Belrorex.Core.Application.Services.DeIdentification;
+using Belrorex.Core.Application.Services.Semantic;
+using Belrorex.Core.Application.Services.Validation;
+using Belrorex.Core.Application.Services.VendorIntelligence;
+using Belrorex.Core.Domain.DeIdentification;
+using Belrorex.Core.Infrastructure.Data;
+using Belrorex.Core.Services.MessageGeneration;
+using Belrorex.Loft.Intelligence.Telemetry;
 
 namespace Belrorex.Bridge;
 
@@ -55,6 +68,18 @@ public static class ServiceRegistration
         services.Configure<PostHogTelemetryOptions>(configuration.GetSection("PostHog"));
         services.AddSingleton<IVinBatchEgress, VinBatchEgress>();
 
+        // Core services the engine, gateway, /v3 and Foundry-clone routes use (TryAdd: the /api route
+        // groups need the same ones).
+        services.TryAddSingleton<IDiagnosisDataSource, Icd10DiagnosisDataSource>();
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IMessageGenerationPlugin, HL7MessageGenerationPlugin>());
+        services.TryAddSingleton<IVendorProfileService, VendorProfileService>();
+        services.TryAddSingleton<ISemanticCheckRunner, SemanticCheckRunner>();
+        services.TryAddSingleton<IMessageValidationService, MessageValidationService>();
+        services.TryAddSingleton<IDeIdentificationService, DeIdentificationService>();
+        services.TryAddSingleton<IPhiDetector, PhiDetector>();
+        services.TryAddSingleton<ITelemetryDeIdentifier, TelemetryDeIdentifier>();
+        services.TryAddSingleton<IMessageTemplateExtractor, MessageTemplateExtractor>();
+
         // Waiting for parts that do not compile yet (the integrator brings each in as it lands):
         //   Loft Enterprise (SsoProviderFactory, IEnterpriseRepository):
         //     services.AddBelrorexAuth(configuration, environment);
@@ -63,7 +88,7 @@ public static class ServiceRegistration
         //   OpenAPI (BridgeOpenApi.cs):
         //     services.AddBridgeOpenApi();
         //   Loft's AddLoft… registrations (003_BelrorexLoft/src/Extensions), with local files under the data folder:
-        //     var dataPath = Configuration.LoftPersistenceExtensions.DataPath(configuration);
+        //     var dataPath = Configuration.BridgeDataFolder.DataPath(configuration);
         //     services.AddLoftAnalytics(Path.Combine(dataPath, "loft", "metrics.db"));
         //     services.AddLoftReporting(Path.Combine(dataPath, "loft", "metrics.db"));
         //     services.AddLoftCompliance();

@@ -10,18 +10,6 @@ namespace Belrorex.Bridge.Configuration;
 /// </summary>
 public static class LoftPersistenceExtensions
 {
-    /// <summary>The setting naming the folder local state lives in.</summary>
-    public const string DataPathKey = "Belrorex:DataPath";
-
-    /// <summary>The data folder: <c>Belrorex:DataPath</c>, or ~/.belrorex by default.</summary>
-    public static string DataPath(IConfiguration configuration)
-    {
-        var configured = configuration[DataPathKey];
-        return string.IsNullOrWhiteSpace(configured)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".belrorex")
-            : configured;
-    }
-
     /// <summary>The Loft data settings the configuration names.</summary>
     public static LoftDataConfiguration LoftDataConfiguration(IConfiguration configuration)
     {
@@ -33,7 +21,7 @@ public static class LoftPersistenceExtensions
         }
 
         return string.IsNullOrWhiteSpace(postgres)
-            ? new LoftDataConfiguration { SqliteDbPath = Path.Combine(DataPath(configuration), "loft", "metrics.db") }
+            ? new LoftDataConfiguration { SqliteDbPath = Path.Combine(BridgeDataFolder.DataPath(configuration), "loft", "metrics.db") }
             : new LoftDataConfiguration { PostgresConnectionString = postgres };
     }
 
