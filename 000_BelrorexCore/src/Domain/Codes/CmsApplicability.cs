@@ -9,8 +9,8 @@ public enum CmsApplicability
     /// <summary>The requirement does not reach the payer type.</summary>
     NotApplicable,
 
-    /// <summary>Required, but the payer type may apply for an exemption.</summary>
-    ExemptionAvailable,
+    /// <summary>Required, but the payer type may apply for an exception.</summary>
+    ExceptionAvailable,
 
     /// <summary>The matrix gives no (or no usable) answer.</summary>
     Undetermined,

@@ -36,7 +36,7 @@ public sealed record CmsPayerType(string Id, string Name);
 /// <summary>One cell of the matrix.</summary>
 /// <param name="Api">The API id.</param>
 /// <param name="PayerType">The payer type id.</param>
-/// <param name="Status"><c>required</c>, <c>not-applicable</c> or <c>exemption-available</c>.</param>
+/// <param name="Status"><c>required</c>, <c>not-applicable</c> or <c>exception-available</c>.</param>
 /// <param name="ComplianceDate">The date the requirement applies from.</param>
 /// <param name="Note">A reader's note.</param>
 public sealed record CmsApplicabilityCell(string Api, string PayerType, string Status, DateOnly? ComplianceDate, string? Note);
