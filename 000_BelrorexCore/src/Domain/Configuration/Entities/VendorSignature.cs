@@ -6,6 +6,9 @@ public sealed record VendorSignature
     /// <summary>Vendor name.</summary>
     public required string Name { get; init; }
 
+    /// <summary>The vendor's software version, when the messages tell it.</summary>
+    public string? Version { get; init; }
+
     /// <summary>Confidence between 0 and 1.</summary>
     public double Confidence { get; init; }
 
