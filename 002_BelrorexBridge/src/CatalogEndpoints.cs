@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Belrorex.Bridge;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Application.Interfaces.Catalog;
