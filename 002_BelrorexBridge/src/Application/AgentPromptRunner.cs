@@ -1,6 +1,7 @@
 namespace Belrorex.Bridge.Application;
 
 using System.Text.Json;
+using Belrorex.Bridge.Contracts;
 
 public record ChatWorkspaceContext
 {

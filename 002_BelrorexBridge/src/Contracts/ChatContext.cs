@@ -1,3 +1,5 @@
+using Belrorex.Bridge.Application;
+
 namespace Belrorex.Bridge.Contracts;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Belrorex.Bridge.Configuration;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
-using Belrorex.Core.Domain.Enums;
 using Belrorex.Core.Domain.Intelligence;
 using Belrorex.Loft.Alerts.Investigation;
 using Belrorex.Loft.AI;

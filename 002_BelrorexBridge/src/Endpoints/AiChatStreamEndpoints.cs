@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
+using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Domain.Intelligence;
 using Belrorex.Loft.AI;
@@ -61,7 +62,7 @@ public static class AiChatStreamEndpoints
                     request,
                     alertCaseService,
                     cancellationToken);
-                if (!analysisRequestResult.IsValid)
+                if (!analysisRequestResult.Ok)
                 {
                     httpContext.Response.StatusCode = StatusCodes.Status400BadRequest;
                     await WriteFrameAsync(httpContext, new ChatStreamFrame
@@ -72,7 +73,7 @@ public static class AiChatStreamEndpoints
                     return;
                 }
 
-                var analysisRequest = analysisRequestResult.Request!;
+                var analysisRequest = analysisRequestResult.Request;
 
                 // If the provider stream ends without a Done chunk, a terminal frame is written
                 // instead, so the client always receives a last frame with Done = true.

@@ -14,7 +14,7 @@ namespace Belrorex.Core.Application.Services.Intelligence;
 /// <c>POST {endpoint}/v1/chat/completions</c> with a bearer key, whole answers or server-sent events
 /// when <c>"stream": true</c>. Untrusted context goes in its own message, marked as data.
 /// </summary>
-public sealed class OpenAiCompatibleProviderClient : IAIProviderClient, IStreamingAIProvider
+public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, IStreamingAIProvider
 {
     private readonly AIProviderSettings _settings;
     private readonly HttpClient _httpClient;

@@ -13,4 +13,16 @@ public sealed record ToolTurn
 
     /// <summary>Result of the executed call; null before execution.</summary>
     public string? Result { get; init; }
+
+    /// <summary>The provider's id of the call, echoed with its result; null for calls without one.</summary>
+    public string? CallId { get; init; }
+
+    /// <summary>Whether the executed call succeeded; null before execution.</summary>
+    public AgentToolExecutionStatus? ExecutionStatus { get; init; }
+
+    /// <summary>Summary of the artifact verification receipt, when the tool produced an artifact.</summary>
+    public string? Verification { get; init; }
+
+    /// <summary>Status of the artifact verification receipt, when the tool produced an artifact.</summary>
+    public string? VerificationStatus { get; init; }
 }
