@@ -1,8 +1,10 @@
 using Microsoft.AspNetCore.Mvc;
+using Belrorex.Bridge.Agent;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Application.Interfaces.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
+using AgentRunRequest = Belrorex.Bridge.Agent.AgentRunRequest;
 
 namespace Belrorex.Bridge;
 
@@ -59,8 +61,8 @@ public static class AiAgentEndpoints
             // Record the agent run as a usage event.
             await metering.RecordEventAsync(
                 "ai_tokens_used",
-                units: Math.Clamp(result.Value.Steps.Count, 1, MeteredStepCeiling),
-                metadataJson: System.Text.Json.JsonSerializer.Serialize(
+                count: Math.Clamp(result.Value.Steps.Count, 1, MeteredStepCeiling),
+                metadata: System.Text.Json.JsonSerializer.Serialize(
                     new { source = "ai_agent" }));
 
             return Results.Ok(ApiResponse<AgentRunResponse>.Ok(

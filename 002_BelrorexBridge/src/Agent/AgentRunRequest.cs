@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Belrorex.Bridge.Contracts;
 
 namespace Belrorex.Bridge.Agent;
 

@@ -8,6 +8,9 @@ using Microsoft.AspNetCore.Routing;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.AgentRuns;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
+using AgentRunRequest = Belrorex.Bridge.Agent.AgentRunRequest;
+using AgentRunSnapshotResponse = Belrorex.Bridge.Features.AiAgent.AgentRunSnapshotResponse;
+using AgentStreamFrame = Belrorex.Bridge.Features.AiAgent.AgentStreamFrame;
 
 namespace Belrorex.Bridge.Services;
 

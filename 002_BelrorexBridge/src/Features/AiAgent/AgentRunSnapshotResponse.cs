@@ -1,3 +1,5 @@
+using Belrorex.Bridge.Contracts;
+
 namespace Belrorex.Bridge.Features.AiAgent;
 
 /// <summary>

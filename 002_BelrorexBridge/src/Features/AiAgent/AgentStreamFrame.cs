@@ -1,3 +1,6 @@
+using Belrorex.Bridge.Agent;
+using Belrorex.Bridge.Contracts;
+
 namespace Belrorex.Bridge.Features.AiAgent;
 
 /// <summary>

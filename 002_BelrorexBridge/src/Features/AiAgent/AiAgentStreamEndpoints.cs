@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
+using Belrorex.Bridge.Agent;
 using Belrorex.Bridge.Services.UsageMetering;
 using Belrorex.Core.Application.Interfaces.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence.Agent;

@@ -1,3 +1,4 @@
+using Belrorex.Bridge.Features.AiAgent;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
 
 namespace Belrorex.Bridge.Services.AgentRuns;

@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Channels;
+using Belrorex.Bridge.Contracts;
+using Belrorex.Bridge.Features.AiAgent;
 
 namespace Belrorex.Bridge.Services.AgentRuns;
 

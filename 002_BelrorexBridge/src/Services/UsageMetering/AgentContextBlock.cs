@@ -1,6 +1,8 @@
 using System.Text;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
-using Belrorex.Core.Contracts.Intelligence;
+using Belrorex.Bridge.Agent;
+using Belrorex.Bridge.Contracts;
+using Belrorex.Bridge.Endpoints;
 
 namespace Belrorex.Bridge.Services.UsageMetering;
 
