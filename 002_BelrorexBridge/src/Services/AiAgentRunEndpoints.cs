@@ -9,7 +9,9 @@ using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services.AgentRuns;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
 using AgentRunRequest = Belrorex.Bridge.Agent.AgentRunRequest;
+using AgentRunListResponse = Belrorex.Bridge.Features.AiAgent.AgentRunListResponse;
 using AgentRunSnapshotResponse = Belrorex.Bridge.Features.AiAgent.AgentRunSnapshotResponse;
+using AgentRunSummaryResponse = Belrorex.Bridge.Features.AiAgent.AgentRunSummaryResponse;
 using AgentStreamFrame = Belrorex.Bridge.Features.AiAgent.AgentStreamFrame;
 
 namespace Belrorex.Bridge.Services;
