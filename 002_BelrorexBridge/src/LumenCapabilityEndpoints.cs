@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Belrorex.Bridge.Contracts;
+using Belrorex.Bridge.Endpoints;
 using Belrorex.Core.Application.Interfaces.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence.Capabilities;
 

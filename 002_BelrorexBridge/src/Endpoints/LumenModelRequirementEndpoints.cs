@@ -1,6 +1,4 @@
-using Belrorex.Core.Application.Common;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
-using Belrorex.Core.Application.Services.Intelligence.Agent.Providers;
 using Belrorex.Core.Application.Services.Intelligence.Agent.Playbooks;
 
 namespace Belrorex.Bridge.Endpoints;

@@ -5,8 +5,8 @@ public sealed record LumenModelRequirements
 {
     public IReadOnlyList<LumenModelCapabilityClass> RequiredCapabilities { get; init; } = [];
 
-    /// <summary>Smallest context window the model must have; null when any will do.</summary>
-    public int? MinimumContextTokens { get; init; }
+    /// <summary>Smallest context window the model must have; 0 when any will do.</summary>
+    public int MinimumContextTokens { get; init; }
 
     public bool Chat => RequiredCapabilities.Contains(LumenModelCapabilityClass.Chat);
     public bool StructuredOutput => RequiredCapabilities.Contains(LumenModelCapabilityClass.StructuredOutput);

@@ -23,4 +23,13 @@ public sealed record LumenPlaybookStep
 
     /// <summary>Execution bands the step's capability can run in.</summary>
     public IReadOnlyList<string> SupportedBands { get; init; } = [];
+
+    /// <summary>True when the run pauses after this step for the user to review.</summary>
+    public bool Checkpoint { get; init; }
+
+    /// <summary>What the step still does when no model is available (engine only); null when it cannot run then.</summary>
+    public string? EngineOnlyDegradation { get; init; }
+
+    /// <summary>True when the playbook can finish without this step.</summary>
+    public bool Optional { get; init; }
 }
