@@ -235,7 +235,9 @@ public sealed class MigrateRunService : IMigrateRunService
             command.Resume
                 ? ResumePolicy.ResumeFromCheckpoint
                 : ResumePolicy.RequireFreshOutput,
-            command.RunId);
+            // A resumed run keeps the export id of its checkpoint (each job start gets a fresh run
+            // id, which would never match it); a blank id lets the orchestrator name the run.
+            command.Resume || string.IsNullOrWhiteSpace(command.RunId) ? null : command.RunId);
 
         try
         {
