@@ -506,8 +506,8 @@ public static class LoftServiceCollectionExtensions
         services.AddSingleton<ILabTurnaroundReport, LabTurnaroundReport>();
         services.AddSingleton<IComplianceReportEngine, ComplianceReportEngine>();
 
-        // The compliance scheduler runs only when a cron expression is set; AddLoftIntelligence
-        // calls this without a config, so no schedule runs from that path.
+        // The compliance scheduler runs only when a cron expression is set; the default
+        // configuration (also what AddLoftIntelligence passes) carries the weekly Monday 06:00 run.
         if (!string.IsNullOrEmpty(effectiveConfig.CronExpression))
         {
             services.AddHostedService<ComplianceScheduler>();
