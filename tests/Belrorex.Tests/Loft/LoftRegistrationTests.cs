@@ -59,6 +59,8 @@ public class LoftRegistrationTests
         bridge.AddLoftMirthClient(new MirthClientOptions { BaseUrl = "http://127.0.0.1:8443", Auth = new MirthAuth.Basic("u", "p") });
         bridge.AddLoftRhapsodyClient(new RhapsodyClientOptions { BaseUrl = "http://127.0.0.1:8444", Auth = new RhapsodyAuth.StaticToken("t") });
         bridge.AddLoftDeploymentProfile(Path.Combine(root, "profile.yaml"));
+        bridge.AddLoftAlerting();
+        bridge.AddLoftMllpClient();
         await ResolveAllAsync(bridge);
     }
 
