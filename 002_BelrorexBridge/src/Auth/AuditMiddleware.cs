@@ -53,11 +53,11 @@ public class AuditMiddleware
             {
                 Id = Guid.NewGuid(),
                 OrgId = orgId,
-                ActorId = userId,
+                UserId = userId,
                 Action = $"{context.Request.Method} {path}",
                 ActionType = context.Request.Method,
-                TargetType = ExtractResourceType(path),
-                TargetId = ExtractResourceId(path),
+                ResourceType = ExtractResourceType(path),
+                ResourceId = ExtractResourceId(path),
                 AfterState = JsonSerializer.Serialize(new Dictionary<string, object>
                 {
                     ["statusCode"] = context.Response.StatusCode,
@@ -66,7 +66,7 @@ public class AuditMiddleware
                 }),
                 IpAddress = context.Connection.RemoteIpAddress?.ToString(),
                 UserAgent = context.Request.Headers.UserAgent.ToString(),
-                Timestamp = DateTime.UtcNow
+                CreatedAt = DateTime.UtcNow
             };
 
             await auditService.LogAsync(entry);

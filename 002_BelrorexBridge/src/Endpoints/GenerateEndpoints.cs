@@ -199,7 +199,7 @@ public static class GenerateEndpoints
 
             // First pass: Steering with AI
             var aiSteerResult = await aiProvider.AnalyzeForTriageAsync(prompt,
-                taskType: "hl7_refinement",
+                "hl7_refinement",
                 cancellationToken);
 
             if (aiSteerResult.IsFailure)
@@ -266,7 +266,7 @@ public static class GenerateEndpoints
                                         $"Do NOT wrap in markdown or add conversational text.";
 
                     var healResult = await aiProvider.AnalyzeForTriageAsync(healPrompt,
-                        taskType: "hl7_healing",
+                        "hl7_healing",
                         cancellationToken);
 
                     // A failed heal call keeps the previous message and still uses up one retry.
