@@ -1,3 +1,1 @@
-using Belrorex.Core.Vendors;
-
 namespace Belrorex.Bridge.Contracts;

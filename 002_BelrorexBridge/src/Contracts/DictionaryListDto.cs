@@ -1,3 +1,1 @@
-using Belrorex.Core.Vendors.Unimed;
-
 namespace Belrorex.Bridge.Contracts;

@@ -1,5 +1,1 @@
-using Belrorex.Core.Domain;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
-
 namespace Belrorex.Bridge.Contracts;

@@ -1,6 +1,3 @@
-using Belrorex.Core.Domain;
 using Belrorex.Core.Generation;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Contracts;

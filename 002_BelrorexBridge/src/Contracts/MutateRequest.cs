@@ -1,6 +1,3 @@
 using Belrorex.Core;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Contracts;

@@ -1,27 +1,6 @@
 namespace Belrorex.Bridge.Contracts;
 
 /// <summary>
-/// Response model for organization SLA violations.
-/// </summary>
-public record OrgSlaViolationsResponse
-{
-    /// <summary>
-    /// Organization ID
-    /// </summary>
-    public Guid OrgId { get; init; }
-
-    /// <summary>
-    /// Total violations across the organization (last 30 days)
-    /// </summary>
-    public int TotalViolations { get; init; }
-
-    /// <summary>
-    /// All violations for the organization
-    /// </summary>
-    public IReadOnlyList<SlaViolationResponse> Violations { get; init; } = [];
-}
-
-/// <summary>
 /// Response model for SLA violations.
 /// </summary>
 public record SlaViolationResponse

@@ -1,3 +1,1 @@
-using Belrorex.Core.Processing;
-
 namespace Belrorex.Bridge.Contracts;

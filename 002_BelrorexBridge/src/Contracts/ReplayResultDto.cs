@@ -1,3 +1,1 @@
-using Belrorex.Loft.Replay;
-
 namespace Belrorex.Bridge.Contracts;

@@ -1,11 +1,6 @@
 using System.Text.Json;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Core;
-using Belrorex.Core.Factory;
 using Belrorex.Core.Generation;
-using Belrorex.Core.Processing;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Endpoints;

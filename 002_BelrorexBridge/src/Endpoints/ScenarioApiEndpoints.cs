@@ -1,9 +1,5 @@
 using System.Text.Json;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Loft.Scenarios;
 
 namespace Belrorex.Bridge.Endpoints;

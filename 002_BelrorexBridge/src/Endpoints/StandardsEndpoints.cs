@@ -1,6 +1,3 @@
 using Belrorex.Bridge.Contracts;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Endpoints;

@@ -1,4 +1,1 @@
-using Belrorex.Core.Domain;
-using Belrorex.Core.Vendors.Externals;
-
 namespace Belrorex.Bridge.Services;

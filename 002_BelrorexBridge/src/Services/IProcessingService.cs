@@ -1,3 +1,1 @@
-using Belrorex.Core.Processing.Signals;
-
 namespace Belrorex.Bridge.Services;

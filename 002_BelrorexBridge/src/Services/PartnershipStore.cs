@@ -2,9 +2,5 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Belrorex.Bridge.Configuration;
-using Belrorex.Core.Domain;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Externals;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Services;

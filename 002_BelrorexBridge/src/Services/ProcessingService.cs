@@ -1,10 +1,4 @@
 using Belrorex.Core;
-using Belrorex.Core.Factory;
 using Belrorex.Core.Generation;
-using Belrorex.Core.Processing;
-using Belrorex.Core.Processing.Signals;
-using Belrorex.Core.Vendors;
-using Belrorex.Core.Vendors.Example;
-using Belrorex.Core.Vendors.Unimed;
 
 namespace Belrorex.Bridge.Services;

@@ -1,3 +1,1 @@
-using Belrorex.Core.Factory;
-
 namespace Belrorex.Bridge.Services;

@@ -1,5 +1,4 @@
 using Belrorex.Bridge.Signals;
 using Belrorex.Core;
-using Belrorex.Core.Processing;
 
 namespace Belrorex.Bridge.Services;

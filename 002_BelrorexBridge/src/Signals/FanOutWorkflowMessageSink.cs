@@ -1,3 +1,1 @@
-using Belrorex.Core.Workflows;
-
 namespace Belrorex.Bridge.Signals;

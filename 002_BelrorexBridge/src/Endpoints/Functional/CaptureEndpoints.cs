@@ -1,13 +1,5 @@
 using System.Text.Json;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Services;
-using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Core.Workflows;
-using Belrorex.Core.Workflows.Steps;
-using Belrorex.Loft;
-using Belrorex.Loft.Scenarios.Runs;
-using Belrorex.Loft.Capture;
-using Belrorex.Loft.Replay;
-using Belrorex.Loft.Scenarios;
 
 namespace Belrorex.Bridge.Endpoints.Functional;

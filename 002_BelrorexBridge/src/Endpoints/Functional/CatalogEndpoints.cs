@@ -1,4 +1,1 @@
-using Belrorex.Core.Vendors.Unimed;
-using Belrorex.Core.Vendors.Unimed.Functional;
-
 namespace Belrorex.Bridge.Endpoints.Functional;

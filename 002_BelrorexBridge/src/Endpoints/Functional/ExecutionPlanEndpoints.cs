@@ -1,4 +1,3 @@
 using Belrorex.Bridge.Services;
-using Belrorex.Core.Factory.Functional;
 
 namespace Belrorex.Bridge.Endpoints.Functional;

@@ -1,4 +1,3 @@
 using Belrorex.Bridge.Contracts;
-using Belrorex.Loft.Capture;
 
 namespace Belrorex.Bridge.Endpoints.Functional;
