@@ -82,7 +82,7 @@ public static class LoftServiceCollectionExtensions
         // This resolves only if ILoftMetricsStore is registered, and it fails at resolution time
         // if it is missing.
         services.TryAddSingleton<IAcceptanceMetricsStore>(sp =>
-            sp.GetRequiredService<ILoftMetricsStore>());
+            (IAcceptanceMetricsStore)sp.GetRequiredService<ILoftMetricsStore>());
 
         // TryAddEnumerable skips a detector whose implementation type is already registered, so
         // calling this more than once leaves five detectors, not ten; each message format gets
@@ -122,6 +122,8 @@ public static class LoftServiceCollectionExtensions
         services.TryAddScoped<ILoftBaselineDriftService, LoftBaselineDriftService>();
         services.TryAddScoped<ILoftEvidencePackAssembler, EvidencePackAssembler>();
         services.TryAddScoped<ILoftRemediationDraftService, LoftRemediationDraftService>();
+        // The assembler and the drafter stamp their artifacts with the clock; a host's own wins.
+        services.TryAddSingleton(TimeProvider.System);
         // Plain AddScoped, unlike the lines above: calling this method twice adds a second
         // executor registration, and a single resolution then returns the last one added.
         services.AddScoped<IAgentToolExecutor, LoftAgentToolExecutor>();
@@ -504,8 +506,8 @@ public static class LoftServiceCollectionExtensions
         services.AddSingleton<ILabTurnaroundReport, LabTurnaroundReport>();
         services.AddSingleton<IComplianceReportEngine, ComplianceReportEngine>();
 
-        // The compliance scheduler runs only when a cron expression is set; AddLoftIntelligence
-        // calls this without a config, so no schedule runs from that path.
+        // The compliance scheduler runs only when a cron expression is set; the default
+        // configuration (also what AddLoftIntelligence passes) carries the weekly Monday 06:00 run.
         if (!string.IsNullOrEmpty(effectiveConfig.CronExpression))
         {
             services.AddHostedService<ComplianceScheduler>();
@@ -526,7 +528,10 @@ public static class LoftServiceCollectionExtensions
             // Engine and extractor are singletons, so the scoped facade wraps shared instances.
             var engine = sp.GetRequiredService<IComplianceReportEngine>();
             var extractor = sp.GetRequiredService<IComplianceDataExtractor>();
-            return new ComplianceReportService(engine, extractor);
+            // Reports read the period's raw messages through the Loft repository (when one is
+            // registered) and are kept under the configuration's OutputDirectory.
+            return new ComplianceReportService(engine, extractor, sp.GetServices<IReportRenderer>(),
+                sp.GetService<ILoftRepository>(), sp.GetService<ComplianceConfiguration>() ?? new ComplianceConfiguration());
         });
 
         return services;
@@ -798,6 +803,10 @@ public static class LoftServiceCollectionExtensions
             registry.Register(new ConsoleAlertProvider(Console.Error));
             return registry;
         });
+        // The alert history (the case service, registered below) and the escalation service that
+        // the processing stages and drift monitoring take from the alerting setup.
+        services.TryAddSingleton<IAlertHistorySink>(sp => sp.GetRequiredService<IAlertCaseService>());
+        services.TryAddSingleton<IAlertEscalationService>(_ => new AlertEscalationService());
 
         // Determine database path
         var dbPath = config.SqliteDbPath ?? Path.Combine(
@@ -841,12 +850,18 @@ public static class LoftServiceCollectionExtensions
             // AddLoftEnterprise's detection, look for this registration.
             services.AddSingleton(_ => new Npgsql.NpgsqlDataSourceBuilder(config.PostgresConnectionString).Build());
             services.AddSingleton<ILoftRepository, PostgresLoftRepository>();
+            // Schema first (when RunMigrationsOnStartup is set): hosted services start in order.
+            services.AddHostedService<LoftMigrationHostedService>();
             services.AddHostedService<MetricsAggregationService>();
         }
         else
         {
-            // Fall back to SQLite for Repository when no Postgres connection string
-            var sqlitePath = config.SqliteDbPath ?? Path.Combine(
+            // Fall back to SQLite for Repository when no Postgres connection string. The
+            // repository keeps its own file (loft.db) beside SqliteDbPath: the metrics store in
+            // SqliteDbPath has a loft_alerts table of another shape.
+            var sqlitePath = config.SqliteDbPath is not null
+                ? Path.Combine(Path.GetDirectoryName(config.SqliteDbPath) ?? "", "loft.db")
+                : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 ".belrorex", "loft.db");
 
@@ -1295,7 +1310,7 @@ public static class LoftServiceCollectionExtensions
         // Plain AddScoped adds these stages again on every call, unlike the TryAddEnumerable
         // stages elsewhere.
         services.AddScoped<ILoftProcessingStage, Processing.IntelligencePipelineStage>();
-        services.AddScoped<ILoftProcessingStage, Processing.ChannelRecognitionStage>();
+        services.AddScoped<ILoftProcessingStage, Processing.Stages.ChannelRecognitionStage>();
 
         services.AddSingleton<IRemediationRepository>(sp =>
         {
@@ -1668,14 +1683,17 @@ public static class LoftServiceCollectionExtensions
     /// Registers the Mirth HTTP client. Kept separate from AddLoft so Mirth-specific wiring stays out
     /// of the core LOFT service graph.
     /// </summary>
-    public static IServiceCollection AddLoftMirthClient(this IServiceCollection services)
+    public static IServiceCollection AddLoftMirthClient(this IServiceCollection services, MirthClientOptions options)
     {
+        // The typed client takes the server address and credentials from these options.
+        services.AddSingleton(options);
         services.AddHttpClient<IMirthClient, MirthRestClient>();
         return services;
     }
 
-    public static IServiceCollection AddLoftRhapsodyClient(this IServiceCollection services)
+    public static IServiceCollection AddLoftRhapsodyClient(this IServiceCollection services, RhapsodyClientOptions options)
     {
+        services.AddSingleton(options);
         services.AddHttpClient<IRhapsodyClient, RhapsodyRestClient>();
         return services;
     }
