@@ -252,7 +252,7 @@ public static class LoftEndpoints
             Guid id,
             [FromServices] IAlertCaseService alerts) =>
         {
-            var evidence = await alerts.GetEvidenceAsync(id, explicitAccess: false, actorId: "local-operator");
+            var evidence = await alerts.GetEvidenceAsync(id, reveal: false, actorId: "local-operator");
             return ToReadResult(evidence);
         });
 
@@ -261,7 +261,7 @@ public static class LoftEndpoints
             [FromBody] AlertVersionCommand request,
             [FromServices] IAlertCaseService alerts) =>
         {
-            var evidence = await alerts.GetEvidenceAsync(id, explicitAccess: true, request.ActorId);
+            var evidence = await alerts.GetEvidenceAsync(id, reveal: true, request.ActorId);
             return ToCommandResult(evidence);
         });
 

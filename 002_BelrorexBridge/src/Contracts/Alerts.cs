@@ -37,14 +37,6 @@ public record AlertSavedViewCommand
     public int? Limit { get; init; }
 }
 
-public record AlertBulkTarget
-{
-    /// <summary>
-    /// Because this is required, a target without AlertId fails to deserialize.
-    /// </summary>
-    public required long AlertId { get; init; }
-}
-
 public record AlertBulkCommand
 {
     public required string Action { get; init; }

@@ -1,10 +1,7 @@
 using Belrorex.Bridge.Contracts;
 using Belrorex.Bridge.Models;
-using Belrorex.Loft.Authentication;
 using Belrorex.Loft.Intelligence;
 using Belrorex.Loft.Metrics;
-using Belrorex.Loft.Operations;
-using Belrorex.Loft.Server;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Belrorex.Bridge.Endpoints;
@@ -146,8 +143,8 @@ public static class LoftIntelligenceEndpoints
             }
 
             // The record copy changes only Status and keeps counts, timestamps and the remediation
-            // link. Any status, including Active, is accepted.
-            var reopened = fp with { Status = FingerprintStatus.Active };
+            // link. Any status, including Open, is accepted.
+            var reopened = fp with { Status = FingerprintStatus.Open };
             await fingerprintRepo.SaveFingerprintAsync(reopened);
             return Results.Ok(ApiResponse<bool>.Ok(true));
         })

@@ -260,22 +260,22 @@ public class LoftMonitoringService(
 
         try
         {
-            var result = await acceptanceSweep.SweepAsync(settledHour, nowUtc, cancellationToken: cancellationToken);
+            var result = await acceptanceSweep.SweepAsync(settledHour, nowUtc, ct: cancellationToken);
             // The hour is recorded only after SweepAsync returns, so a failed sweep is retried for
             // the same hour on the next tick. The flow sweep records its hour before calling and
             // does not retry.
             _lastAcceptanceSweptHour = settledHour;
 
             var firingNow = new HashSet<string>(StringComparer.Ordinal);
-            // Each Received finding yields three keys, one per other kind, by copying the finding
+            // Each Healthy finding yields three keys, one per other kind, by copying the finding
             // with only Kind changed. The episode key uses Kind and Key alone.
-            foreach (var finding in result.Findings.Where(f => f.Kind == AcceptanceFindingKind.Received))
+            foreach (var finding in result.Findings.Where(f => f.Kind == AcceptanceFindingKind.Healthy))
             {
                 foreach (var other in new[]
                 {
-                    AcceptanceFindingKind.Candidate,
-                    AcceptanceFindingKind.Acknowledged,
-                    AcceptanceFindingKind.Retrying,
+                    AcceptanceFindingKind.RejectionSpike,
+                    AcceptanceFindingKind.AcknowledgementAbsent,
+                    AcceptanceFindingKind.AcknowledgementSlow,
                 })
                 {
                     firingNow.Add(AcceptanceEpisodeKey(finding with { Kind = other }));
@@ -283,8 +283,8 @@ public class LoftMonitoringService(
             }
 
             // Unlike the other sweeps, this clears the latches whose keys are in firingNow. A
-            // Received finding for a key releases the Candidate, Acknowledged and Retrying
-            // episodes of that same key, and every other latch stays set whatever this sweep
+            // Healthy finding for a key releases the RejectionSpike, AcknowledgementAbsent and
+            // AcknowledgementSlow episodes of that same key, and every other latch stays set whatever this sweep
             // returns.
             foreach (var key in _acceptanceLatch.ActiveKeys.Where(firingNow.Contains).ToList())
             {
