@@ -49,7 +49,7 @@ public sealed class LoftInterfaceWatchService(
     /// <summary>
     /// Brings the running watchers in line with the interfaces the manager lists now.
     /// </summary>
-    internal async Task ReconcileAsync(CancellationToken cancellationToken)
+    public async Task ReconcileAsync(CancellationToken cancellationToken)
     {
         IReadOnlyList<InterfaceResponse> interfaces;
         try
@@ -58,7 +58,7 @@ public sealed class LoftInterfaceWatchService(
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            logger.LogError(ex, "Could not list Loft interfaces; watchers left as they are");
+            logger.LogWarning(ex, "Could not list Loft interfaces; watchers left as they are until the next round");
             return;
         }
 
