@@ -40,7 +40,8 @@ public class LoftInterfaceWatchTests
         // No PID-3, PID-5 or PV1: the message fails validation.
         await File.WriteAllTextAsync(Path.Combine(inbox, "a.hl7"),
             "MSH|^~\\&|LAB|HOSP|EHR|HOSP|20240101120000||ADT^A01|MSG0001|P|2.5\rEVN|A01|20240101120000\rPID|1\r");
-        for (var i = 0; i < 100 && (await store.GetMetricsAsync()).TotalMessagesProcessed == 0; i++)
+        // Metrics are recorded before the alert, so wait for the alert.
+        for (var i = 0; i < 100 && (await store.GetRecentAlertsAsync(TimeSpan.FromHours(1))).Count == 0; i++)
             await Task.Delay(100);
 
         var metrics = await store.GetMetricsAsync();
