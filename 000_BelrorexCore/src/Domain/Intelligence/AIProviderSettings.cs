@@ -20,4 +20,7 @@ public sealed record AIProviderSettings
 
     /// <summary>Request timeout in seconds.</summary>
     public int TimeoutSeconds { get; init; } = 120;
+
+    /// <summary>The last capability test of this provider; null when it was never tested.</summary>
+    public CapabilityProbeRecord? CapabilityProbe { get; init; }
 }

@@ -14,4 +14,10 @@ public interface IAIConfigurationService
         string workspaceId,
         bool authorized,
         CancellationToken cancellationToken = default);
+
+    /// <summary>Stores the result of a capability test of <paramref name="providerId"/>; later loads carry it on that provider's settings.</summary>
+    Task<Result> SaveCapabilityProbeAsync(
+        string providerId,
+        CapabilityProbeRecord record,
+        CancellationToken cancellationToken = default);
 }

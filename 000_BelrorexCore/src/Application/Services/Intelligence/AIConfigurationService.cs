@@ -8,7 +8,7 @@ namespace Belrorex.Core.Application.Services.Intelligence;
 /// <summary>
 /// The AI configuration from the application's settings (section <c>AI</c>, so environment
 /// variables such as <c>AI__Providers__local__Endpoint</c> work too), plus the hosted-inference
-/// values an administrator stores, kept in a JSON file (<c>AI:StatePath</c>, default
+/// values an administrator stores and the providers' capability test records, kept in a JSON file (<c>AI:StatePath</c>, default
 /// <c>~/.belrorex/ai-settings.json</c>).
 /// </summary>
 /// <remarks>
@@ -78,6 +78,9 @@ public sealed class AIConfigurationService : IAIConfigurationService
         var state = await ReadStateAsync(cancellationToken).ConfigureAwait(false);
         if (state.IsFailure)
             return Result<AIProviderConfiguration>.Failure(state.Error);
+        foreach (var (id, probe) in state.Value.CapabilityProbes)
+            if (providers.TryGetValue(id, out var probed))
+                providers[id] = probed with { CapabilityProbe = probe };
         if (!string.IsNullOrWhiteSpace(state.Value.WorkspaceId) &&
             !AIProviderConfiguration.IsValidInferenceWorkspaceScope(state.Value.WorkspaceId))
             return Result<AIProviderConfiguration>.Failure(Error.Create(
@@ -107,12 +110,49 @@ public sealed class AIConfigurationService : IAIConfigurationService
         await _stateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var state = new StoredState
+            var current = await ReadStateAsync(cancellationToken).ConfigureAwait(false);
+            var state = (current.IsSuccess ? current.Value : new StoredState()) with
             {
                 HostedInferenceModel = model,
                 WorkspaceId = workspaceId,
                 OffDeviceVerifiedProjectionsAuthorized = authorized,
             };
+            return await WriteStateAsync(state, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _stateLock.Release();
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task<Result> SaveCapabilityProbeAsync(
+        string providerId,
+        CapabilityProbeRecord record,
+        CancellationToken cancellationToken = default)
+    {
+        await _stateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var current = await ReadStateAsync(cancellationToken).ConfigureAwait(false);
+            if (current.IsFailure)
+                return Result.Failure(current.Error);
+            var probes = new Dictionary<string, CapabilityProbeRecord>(current.Value.CapabilityProbes, StringComparer.OrdinalIgnoreCase)
+            {
+                [providerId] = record,
+            };
+            return await WriteStateAsync(current.Value with { CapabilityProbes = probes }, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _stateLock.Release();
+        }
+    }
+
+    private async Task<Result> WriteStateAsync(StoredState state, CancellationToken cancellationToken)
+    {
+        try
+        {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_statePath))!);
             var temp = _statePath + ".tmp";
             await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(state, StateOptions), cancellationToken).ConfigureAwait(false);
@@ -122,10 +162,6 @@ public sealed class AIConfigurationService : IAIConfigurationService
         catch (IOException ex)
         {
             return Result.Failure(Error.Create("AI_SETTINGS_WRITE_FAILED", $"The AI settings could not be stored: {ex.Message}"));
-        }
-        finally
-        {
-            _stateLock.Release();
         }
     }
 
@@ -154,5 +190,6 @@ public sealed class AIConfigurationService : IAIConfigurationService
         public string? HostedInferenceModel { get; init; }
         public string? WorkspaceId { get; init; }
         public bool OffDeviceVerifiedProjectionsAuthorized { get; init; }
+        public Dictionary<string, CapabilityProbeRecord> CapabilityProbes { get; init; } = new(StringComparer.OrdinalIgnoreCase);
     }
 }
