@@ -1,5 +1,6 @@
 using Belrorex.Core;
 using Belrorex.Core.Configuration;
+using Belrorex.Contracts;
 
 namespace Belrorex.Bridge;
 

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Belrorex.Bridge.Api;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Core.Application.Interfaces.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence;

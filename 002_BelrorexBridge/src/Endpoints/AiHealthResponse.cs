@@ -1,3 +1,5 @@
+using Belrorex.Bridge.Api;
+
 namespace Belrorex.Bridge.Endpoints;
 
 /// <summary>

@@ -44,7 +44,7 @@ public sealed class OllamaDaemonLifecycleService : IHostedService
         // The loop starts only when idle-stop is enabled and both spans are positive.
         // PeriodicTimer rejects a zero or negative period, and a zero timeout would attempt a stop
         // on every tick.
-        if (_options is { IdleStopEnabled: true, IdleTimeout: > TimeSpan.Zero, PollInterval: > TimeSpan.Zero })
+        if (_options.IdleStopEnabled && _options.IdleTimeout > TimeSpan.Zero && _options.PollInterval > TimeSpan.Zero)
         {
             var cts = new CancellationTokenSource();
             _pollCts = cts;

@@ -1,3 +1,5 @@
+using Belrorex.Bridge.Endpoints;
+
 namespace Belrorex.Contracts;
 
 public record AgentModeVerdictDto

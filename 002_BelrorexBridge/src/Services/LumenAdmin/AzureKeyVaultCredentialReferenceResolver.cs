@@ -76,7 +76,7 @@ public sealed class AzureKeyVaultCredentialReferenceResolver
             // A mismatched or revoked reference loses every cached version. Failure then records
             // fresh health after the purge removed it.
             await PurgeAsync(reference, cancellationToken);
-            return Failure(reference, validation.Value.Code, validation.Value.Message);
+            return Failure(reference, validation.Code, validation.Message);
         }
 
         // Example: with (v1, 10:00) recorded, (v2, 09:00) and (v2, 10:00) are refused and (v1,

@@ -21,7 +21,7 @@ public sealed class AzureKeyVaultSecretReader : IAzureKeyVaultSecretReader
             var client = new SecretClient(new Uri(descriptor.VaultUri), identity.Value!);
             var result = await client.GetSecretAsync(descriptor.SecretName, version, cancellationToken);
             // Carries the version the vault reports, not the one that was requested.
-            var material = new AzureVaultSecretMaterial(result.Value.Value, result.Value.Properties.Version);
+            var material = new AzureVaultSecretMaterial { Secret = result.Value.Value, Version = result.Value.Properties.Version };
             return Result<AzureVaultSecretMaterial>.Success(material);
         }
         catch (RequestFailedException ex) when (ex.Status == 401 || ex.Status == 403)
