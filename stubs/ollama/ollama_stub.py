@@ -15,7 +15,9 @@ Endpoints (standard library only):
                         "writing manifest", "success"; the tag is then listed by /api/tags.
                         A name without a tag part (no ':') answers {"error": "pull model manifest: file does not exist"}.
     POST /api/generate  {"model", "prompt"} -> {"model", "response", "done": true}; an empty prompt only
-                        "loads" the model; a model that was not pulled gives 404 {"error": "model '...' not found"}.
+                        "loads" the model; a model that was not pulled gives 404 {"error": "model '...' not found"};
+                        "keep_alive": 0 unloads the model instead.
+    GET  /api/ps        -> {"models": [{"name", "model", "size"}...]} of the loaded models.
 """
 import argparse
 import hashlib
@@ -25,6 +27,7 @@ import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PULLED = {}
+LOADED = set()
 
 
 def size_of(tag):
@@ -56,6 +59,8 @@ class Handler(BaseHTTPRequestHandler):
         path = self.path.rstrip("/")
         if path == "/api/version":
             self.send_json(200, {"version": "0.0.0-stub"})
+        elif path == "/api/ps":
+            self.send_json(200, {"models": [{"name": tag, "model": tag, "size": PULLED.get(tag, 0)} for tag in sorted(LOADED)]})
         elif path == "/api/tags":
             self.send_json(200, {"models": [
                 {"name": tag, "model": tag, "size": size, "digest": hashlib.sha256(tag.encode()).hexdigest()}
@@ -73,6 +78,11 @@ class Handler(BaseHTTPRequestHandler):
             if model not in PULLED:
                 self.send_json(404, {"error": f"model '{model}' not found"})
                 return
+            if request.get("keep_alive") in (0, "0", "0s"):
+                LOADED.discard(model)
+                self.send_json(200, {"model": model, "response": "", "done": True, "done_reason": "unload"})
+                return
+            LOADED.add(model)
             prompt = request.get("prompt") or ""
             answer = f"{len(prompt.split())} words received." if prompt else ""
             self.send_json(200, {"model": model, "created_at": time.strftime("%Y-%m-%dT%H:%M:%SZ"),

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -106,7 +105,7 @@ public sealed class LumenPolicySyncService
         var parameters = key.ExportParameters(includePrivateParameters: true);
         using var request = new HttpRequestMessage(HttpMethod.Post, Url("api/lumen/enrollments"))
         {
-            Content = JsonContent.Create(new
+            Content = Json(new
             {
                 tenantId = enrollment.TenantId,
                 displayName = enrollment.DisplayName,
@@ -190,7 +189,7 @@ public sealed class LumenPolicySyncService
         var timestamp = now.ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
         using var request = new HttpRequestMessage(HttpMethod.Post, Url($"api/lumen/devices/{Uri.EscapeDataString(state.Enrollment.DeviceId)}/sync"))
         {
-            Content = JsonContent.Create(new
+            Content = Json(new
             {
                 highestAcceptedRevision = state.HighestAcceptedRevision,
                 proof = new { timestamp, signature = Proof(state, timestamp) },
@@ -373,6 +372,10 @@ public sealed class LumenPolicySyncService
             return Result<JsonElement>.Failure(Error.Create("CONTROL_PLANE_UNAVAILABLE", "The account control plane could not be reached."));
         }
     }
+
+    /// <summary>A JSON body with its length stated (not chunked).</summary>
+    private static StringContent Json(object body) =>
+        new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
     private static string? Text(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String

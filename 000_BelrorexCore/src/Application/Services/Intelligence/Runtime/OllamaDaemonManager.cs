@@ -1,4 +1,5 @@
-using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Belrorex.Core.Application.Interfaces.Intelligence.Runtime;
 using Belrorex.Core.Domain.Intelligence;
@@ -57,10 +58,9 @@ public sealed class OllamaDaemonManager : IOllamaDaemonManager
                 continue;
             try
             {
-                using var response = await _httpClient.PostAsJsonAsync(
-                    new Uri(_baseUri, "api/generate"),
-                    new { model = name, keep_alive = 0 },
-                    cancellationToken).ConfigureAwait(false);
+                using var body = new StringContent(
+                    JsonSerializer.Serialize(new { model = name, keep_alive = 0 }), Encoding.UTF8, "application/json");
+                using var response = await _httpClient.PostAsync(new Uri(_baseUri, "api/generate"), body, cancellationToken).ConfigureAwait(false);
                 released |= response.IsSuccessStatusCode;
             }
             catch (HttpRequestException)
@@ -86,7 +86,7 @@ public sealed class OllamaDaemonManager : IOllamaDaemonManager
                 return null;
             return JsonNode.Parse(await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false));
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException ||
+        catch (Exception ex) when (ex is HttpRequestException or JsonException ||
                                    (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return null;
