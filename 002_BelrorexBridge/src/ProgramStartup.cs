@@ -1,6 +1,11 @@
 using Belrorex.Bridge.Auth;
 using Belrorex.Bridge.Endpoints;
 using Belrorex.Bridge.Hubs;
+using Belrorex.Bridge.Api;
+using Belrorex.Bridge.Configuration;
+using Belrorex.Bridge.Decisions;
+using Belrorex.Bridge.Features.AiAgent;
+using Belrorex.Bridge.Services;
 
 namespace Belrorex.Bridge;
 
@@ -16,35 +21,35 @@ public static class ProgramStartup
     {
         // CORS (the default policy), then sign-in, the tenant's claims and entitlement, then authorization.
         app.UseCors();
-        // Waiting for AddBelrorexAuth (Auth/AuthServiceExtensions.cs, which waits for Loft Enterprise):
-        //   app.UseAuthentication();
-        //   app.UseTenantContext();
-        //   app.UseSubscriptionRefresh();
-        //   app.UseAuthorization();
+        app.UseAuthentication();
+        app.UseTenantContext();
+        app.UseSubscriptionRefresh();
+        app.UseAuthorization();
 
         var api = app.MapGroup("/api");
-        // Waiting for parts that do not compile yet (one line each, under /api):
-        //   api.MapAuthEndpoints(); api.MapBillingEndpoints(); api.MapTelemetryEndpoints(); api.MapToolUsageEndpoints();
-        //   api.MapMcpEndpoints();
-        //   api.MapSsoEndpoints(); api.MapAdminEndpoints(); api.MapAuditEndpoints(); api.MapObservabilityEndpoints();
-        //   api.MapGenerateEndpoints(); api.MapValidateEndpoints(); api.MapDiffEndpoints(); api.MapDeidentifyEndpoints();
-        //   api.MapClinicalChecksEndpoints(); api.MapHl7CatalogEndpoints(); api.MapHl7SchemaEndpoints(); api.MapLookupEndpoints();
-        //   api.MapCatalogEndpoints(); api.MapArtifactEndpoints(); api.MapVendorProfileEndpoints(); api.MapVendorAnalysisEndpoints();
-        //   api.MapCapabilityEndpoints(); api.MapLockSessionEndpoints(); api.MapRecipeEndpoints(); api.MapRunEndpoints();
-        //   api.MapDataPackageEndpoints(); api.MapScopeEndpoints(); api.MapConformEndpoints(); api.MapConformApplicabilityEndpoints();
-        //   api.MapConformProjectEndpoints(); api.MapConformHandoffEndpoints(); api.MapFlockEndpoints(); api.MapMigrateEndpoints();
+        api.MapAuthEndpoints(); api.MapBillingEndpoints(); api.MapTelemetryEndpoints(); api.MapToolUsageEndpoints();
+        api.MapMcpEndpoints(); api.MapSsoEndpoints(); api.MapObservabilityEndpoints();
+        api.MapValidateEndpoints(); api.MapDiffEndpoints(); api.MapDeidentifyEndpoints();
+        api.MapClinicalChecksEndpoints(); api.MapLookupEndpoints();
+        api.MapCatalogEndpoints(); api.MapArtifactEndpoints(); api.MapVendorProfileEndpoints(); api.MapVendorAnalysisEndpoints();
+        api.MapCapabilityEndpoints(); api.MapLockSessionEndpoints(); api.MapRecipeEndpoints(); api.MapRunEndpoints();
+        api.MapDataPackageEndpoints(); api.MapScopeEndpoints(); api.MapConformEndpoints(); api.MapConformApplicabilityEndpoints();
+        api.MapConformProjectEndpoints(); api.MapConformHandoffEndpoints(); api.MapFlockEndpoints(); api.MapMigrateEndpoints();
+        api.MapLoftExportEndpoints(); api.MapAnalyticsEndpoints();
+        api.MapComplianceEndpoints(); api.MapTraceEndpoints();
+        api.MapLoftNetworkIntelligenceEndpoints(); api.MapIntelligenceEndpoints(); api.MapHealingEndpoints();
+        api.MapLoftCommissionDriftEndpoints(); api.MapLoftRecognitionEndpoints(); api.MapAiTriageEndpoints();
+        api.MapInvestigationLocalBindingEndpoints(); api.MapAiChatEndpoints();
+        api.MapAiChatStreamEndpoints(); api.MapAiAgentEndpoints(); api.MapAiAgentStreamEndpoints(); api.MapAiAgentRunEndpoints();
+        api.MapLumenCapabilityEndpoints(); api.MapLumenPlaybookEndpoints(); api.MapLumenJourneyEndpoints(); api.MapLumenTopologyEndpoints();
+        api.MapOnDeviceModelsEndpoints(); api.MapOnDeviceModelPullStreamEndpoints();
+        // Waiting for files that do not compile yet (one line each, under /api):
+        //   api.MapAdminEndpoints(); api.MapAuditEndpoints(); api.MapGenerateEndpoints();
         //   api.MapLoftEndpoints(); api.MapLoftSilencesEndpoints(); api.MapLoftRulesEndpoints(); api.MapLoftPartnersEndpoints();
         //   api.MapLoftPartnerEndpoints(); api.MapLoftSourcesEndpoints(); api.MapLoftDashboardEndpoints();
-        //   api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftExportEndpoints(); api.MapAnalyticsEndpoints();
-        //   api.MapComplianceEndpoints(); api.MapTraceEndpoints(); api.MapLoftIntelligenceEndpoints();
-        //   api.MapLoftNetworkIntelligenceEndpoints(); api.MapIntelligenceEndpoints(); api.MapHealingEndpoints();
-        //   api.MapLoftCommissionDriftEndpoints(); api.MapLoftRecognitionEndpoints(); api.MapAiTriageEndpoints();
-        //   api.MapAiNarrationEndpoints(); api.MapInvestigationLocalBindingEndpoints(); api.MapAiChatEndpoints();
-        //   api.MapAiChatStreamEndpoints(); api.MapAiAgentEndpoints(); api.MapAiAgentStreamEndpoints(); api.MapAiAgentRunEndpoints();
-        //   api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenCapabilityEndpoints();
-        //   api.MapLumenPlaybookEndpoints(); api.MapLumenJourneyEndpoints(); api.MapLumenTopologyEndpoints();
-        //   api.MapLumenAdminEndpoints(); api.MapOnDeviceModelsEndpoints(); api.MapOnDeviceModelPullStreamEndpoints();
-        //   app.MapBridgeOpenApi();
+        //   api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftIntelligenceEndpoints(); api.MapAiNarrationEndpoints();
+        //   api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenAdminEndpoints();
+        app.MapBridgeOpenApi();
 
         app.MapFeatureEndpoints();
         app.MapFleetEndpoints();

@@ -20,6 +20,48 @@ using Belrorex.Core.Infrastructure.Data;
 using Belrorex.Core.Services.MessageGeneration;
 using Belrorex.Loft.Intelligence.Telemetry;
 
+using Belrorex.Bridge.Configuration;
+using Belrorex.Bridge.Services.AgentRuns;
+using Belrorex.Bridge.Services.Investigations;
+using Belrorex.Bridge.Services.Scope;
+using Belrorex.Core.Application.Interfaces.Artifacts;
+using Belrorex.Core.Application.Interfaces.Capability;
+using Belrorex.Core.Application.Interfaces.Catalog;
+using Belrorex.Core.Application.Interfaces.Comparison;
+using Belrorex.Core.Application.Interfaces.Configuration;
+using Belrorex.Core.Application.Interfaces.Conformance;
+using Belrorex.Core.Application.Interfaces.Flock;
+using Belrorex.Core.Application.Interfaces.Intelligence;
+using Belrorex.Core.Application.Interfaces.Recipes;
+using Belrorex.Core.Application.Interfaces.Standards.HL7;
+using Belrorex.Core.Application.Services.Artifacts;
+using Belrorex.Core.Application.Services.Capability;
+using Belrorex.Core.Application.Services.Catalog;
+using Belrorex.Core.Application.Services.Comparison;
+using Belrorex.Core.Application.Services.Configuration;
+using Belrorex.Core.Application.Services.Conformance;
+using Belrorex.Core.Application.Services.Data;
+using Belrorex.Core.Application.Services.Flock;
+using Belrorex.Core.Application.Services.Intelligence;
+using Belrorex.Core.Application.Services.Intelligence.Agent;
+using Belrorex.Core.Application.Services.Intelligence.Agent.Playbooks;
+using Belrorex.Core.Application.Services.Intelligence.Capabilities;
+using Belrorex.Core.Application.Services.Intelligence.ModelManagement;
+using Belrorex.Core.Application.Services.Recipes;
+using Belrorex.Core.Infrastructure.Intelligence.Artifacts;
+using Belrorex.Core.Infrastructure.Standards.FHIR.R4.Validation;
+using Belrorex.Core.Infrastructure.Standards.HL7;
+using Belrorex.Flock.Orchestration;
+using Belrorex.Flock.SchemaLibrary;
+using Belrorex.Loft.Extensions;
+using Belrorex.Migrate.Analysis;
+using Belrorex.Migrate.Bulk.Sources;
+using Belrorex.Migrate.Execution;
+using Belrorex.Migrate.Mapping;
+using Belrorex.Migrate.Mapping.Centricity;
+using Belrorex.Migrate.Mapping.Policies;
+using Belrorex.Migrate.Orchestration;
+using Belrorex.Migrate.Resume;
 namespace Belrorex.Bridge;
 
 /// <summary>
@@ -80,37 +122,96 @@ public static class ServiceRegistration
         services.TryAddSingleton<ITelemetryDeIdentifier, TelemetryDeIdentifier>();
         services.TryAddSingleton<IMessageTemplateExtractor, MessageTemplateExtractor>();
 
-        // Waiting for parts that do not compile yet (the integrator brings each in as it lands):
-        //   Loft Enterprise (SsoProviderFactory, IEnterpriseRepository):
-        //     services.AddBelrorexAuth(configuration, environment);
-        //     services.AddAuthProvider(configuration);
-        //     services.AddSingleton<IApiKeyValidator ...> comes with AddBelrorexAuth.
-        //   OpenAPI (BridgeOpenApi.cs):
-        //     services.AddBridgeOpenApi();
-        //   Loft's AddLoft… registrations (003_BelrorexLoft/src/Extensions), with local files under the data folder:
-        //     var dataPath = Configuration.BridgeDataFolder.DataPath(configuration);
-        //     services.AddLoftAnalytics(Path.Combine(dataPath, "loft", "metrics.db"));
-        //     services.AddLoftReporting(Path.Combine(dataPath, "loft", "metrics.db"));
-        //     services.AddLoftCompliance();
-        //     services.AddLoftComplianceFacade();
-        //     services.AddCorrelation();
-        //     services.AddLoftIntelligence(Path.Combine(dataPath, "loft", "intelligence.db"));
-        //     services.AddLoftIntelligenceAdmin();
-        //     services.AddLoftNetworkIntelligence(Path.Combine(dataPath, "loft", "metrics.db"), Path.Combine(dataPath, "loft", "intelligence.db"));
-        //     services.AddLoftHealingFacade();
-        //     services.AddLoftCommissionDriftMonitoring();
-        //     services.AddLoftTradingPartners(Path.Combine(dataPath, "loft", "metrics.db"));
-        //     services.AddLoftSourceConfiguration();
-        //     services.AddLoftAgentTools();
-        //     services.AddLoftEnterprise();
-        //   Migrate (004_BelrorexMigrate): services.AddCentricityMappers();
-        //     services.AddSingleton<IMigrateRunService, MigrateRunService>(); services.AddSingleton<MigrateRunJobService>();
-        //     services.AddSingleton<MigrateAnalystContextStore>();
-        //   Bridge services whose files wait for the above:
-        //     services.AddSingleton<ILoftInterfaceManager, LoftInterfaceManager>();
-        //     services.AddHostedService<LoftMonitoringService>();
-        //     services.AddSingleton<InvestigationLocalBindingStore>();
-        //     services.AddSingleton<IAIEffectiveSettingsService, HostedInferenceEffectiveSettingsService>();
+        // Sign-in (Supabase JWT or API key), the Loft RBAC policies, the tenant's context, and the
+        // local or cloud identity provider.
+        services.AddBelrorexAuth(configuration, environment);
+        services.AddAuthProvider(configuration);
+
+        // OpenAPI document (served in Development by MapBridgeOpenApi).
+        services.AddBridgeOpenApi();
+
+        // Local state lives under the data folder (Belrorex:DataPath).
+        var dataPath = BridgeDataFolder.DataPath(configuration);
+        var loftPath = Path.Combine(dataPath, "loft");
+
+        // Loft: AddLoft (EnableLoftPersistence) registered the repository, metrics store, alerting,
+        // analytics, reporting, trading partners, correlation and network intelligence; these add
+        // the rest the Loft route groups use.
+        services.AddLoftIntelligence(Path.Combine(loftPath, "intelligence.db"));
+        services.AddLoftCommissionDriftMonitoring(Path.Combine(loftPath, "drift"), Path.Combine(loftPath, "artifact-context"));
+        services.AddLoftSourceConfiguration();
+        services.AddLoftAgentTools();
+        services.AddLoftEnterprise();
+
+        // HL7 tooling.
+        services.TryAddSingleton<IHL7DataProviderFactory, HL7DataProviderFactory>();
+        services.TryAddSingleton<IMessageDiffService, MessageDiffService>();
+        services.TryAddSingleton<ILockSessionService>(new FileLockSessionService(Path.Combine(dataPath, "lock-sessions")));
+        services.TryAddSingleton<ICatalogService, CatalogService>();
+        services.TryAddSingleton<ICapabilitySignalingService, CapabilitySignalingService>();
+        services.TryAddSingleton<IVendorDetectionService, VendorDetectionService>();
+        services.TryAddSingleton<IMultiStandardVendorDetectionService, MultiStandardVendorDetectionService>();
+        services.TryAddTransient<IManifestReplayService, ManifestReplayService>();
+        services.TryAddSingleton<IShareProfileValidator, ShareProfileValidator>();
+        services.TryAddSingleton<IRecipeService, RecipeService>();
+        services.TryAddSingleton<IRecipeStore>(new FileRecipeStore(dataPath));
+        services.TryAddSingleton<IDataPackageManager>(new DataPackageManager(Path.Combine(dataPath, "data")));
+        services.TryAddSingleton<IArtifactCatalogService, ArtifactCatalogService>();
+        services.TryAddSingleton<IScopeService>(new FileScopeService(Path.Combine(dataPath, "scope")));
+
+        // FHIR conformance.
+        services.TryAddSingleton<IFhirIGService, FhirIGService>();
+        services.TryAddSingleton<IConformPackSelector, ConformPackSelector>();
+        services.TryAddSingleton<IConformanceService, FhirConformanceService>();
+        services.TryAddSingleton<ICmsApplicabilityMatrixProvider, CmsApplicabilityMatrixProvider>();
+        services.TryAddSingleton<ICmsApplicabilityMatrixCompiler, CmsApplicabilityMatrixCompiler>();
+        services.TryAddSingleton<IConformProjectStore>(new FileConformProjectStore(Path.Combine(dataPath, "conform", "projects")));
+        services.TryAddSingleton<IConformProjectExporter, ConformProjectExporter>();
+        services.TryAddSingleton<IConformHandoffStore>(new FileConformHandoffStore(Path.Combine(dataPath, "conform", "handoffs")));
+        services.TryAddSingleton<IConformHandoffImporter, ConformHandoffImporter>();
+
+        // Flock.
+        services.TryAddSingleton<ISchemaLibrary, BuiltInSchemaLibrary>();
+        services.TryAddSingleton<IFlockOrchestrator>(sp => new FlockOrchestrator(
+            sp.GetRequiredService<ISchemaLibrary>(), sp.GetRequiredService<IDiagnosisDataSource>(), Path.Combine(dataPath, "flock")));
+        services.TryAddSingleton<IFlockPopulationConfigStore>(new FileFlockPopulationConfigStore(Path.Combine(dataPath, "flock", "configs")));
+
+        // AI: provider settings and resolution, capabilities, artifacts, the agent loop and its runs,
+        // on-device models (Ollama at Ollama:BaseUrl).
+        services.TryAddSingleton<AIConfigurationService>();
+        services.TryAddSingleton<IAIProviderResolver, AIProviderResolver>();
+        services.TryAddSingleton<IJudgeAccessPolicy, JudgeAccessPolicy>();
+        services.TryAddSingleton<IAiProviderErrorJournal, AiProviderErrorJournal>();
+        services.TryAddSingleton<ILumenCapabilityCatalog, LumenCapabilityCatalog>();
+        services.TryAddSingleton<ILumenArtifactStore>(new FileLumenArtifactStore(Path.Combine(dataPath, "lumen", "artifacts")));
+        services.TryAddSingleton<LumenToolResultJsonCodec>();
+        services.TryAddSingleton<ISemanticReviewToolHandler, SemanticReviewToolHandler>();
+        services.TryAddScoped<IAgentLoopService, AgentLoopService>();
+        services.TryAddSingleton(new AgentRunHistoryOptions(Path.Combine(dataPath, "agent-runs.json")));
+        services.TryAddSingleton<AgentRunJobService>();
+        services.TryAddSingleton<LumenPlaybookCatalog>();
+        services.TryAddSingleton<LumenCrossAppJourneyCatalog>();
+        services.TryAddSingleton<IModelManagementService, ModelManagementService>();
+        services.TryAddSingleton<IOnDeviceModelRecommender, OnDeviceModelRecommender>();
+        services.TryAddSingleton<IOllamaModelPuller>(new OllamaModelPuller(new HttpClient(), configuration["Ollama:BaseUrl"] ?? "http://127.0.0.1:11434"));
+        services.TryAddSingleton<IOnDeviceModelSetup, OnDeviceModelSetup>();
+        services.TryAddSingleton<InvestigationLocalBindingStore>();
+        services.TryAddSingleton(TimeProvider.System);
+
+        // Migrate: Centricity mappers and exportables, runs and their jobs, the analyst and its agent tools.
+        services.TryAddSingleton<ISensitiveChartPolicy, RestrictedMetaSecurityPolicy>();
+        services.AddCentricityMappers();
+        services.AddCentricityExportables();
+        services.TryAddSingleton<IRowSourceFactory, RowSourceFactory>();
+        services.TryAddSingleton<IExportCheckpoint, CheckpointStore>();
+        services.TryAddSingleton<IBulkExportOrchestrator, BulkExportOrchestrator>();
+        services.TryAddSingleton<IMigrateRunService, MigrateRunService>();
+        services.TryAddSingleton<MigrateRunJobService>();
+        services.TryAddSingleton<MigrateAnalystContextStore>();
+        services.TryAddSingleton<IMigrateAnalystService, MigrateAnalystService>();
+        services.TryAddSingleton<MigrateAgentToolExecutor>();
+        services.AddScoped<IAgentToolExecutor>(sp => sp.GetRequiredService<MigrateAgentToolExecutor>());
+
         return services;
     }
 }

@@ -176,8 +176,8 @@ public static class AuthServiceExtensions
         {
             services.AddSingleton(new WorkOSClient(new WorkOSOptions { ApiKey = workosApiKey }));
         }
-        // TryAdd leaves any factory registered earlier in place.
-        services.TryAddSingleton<ISsoProviderFactory, SsoProviderFactory>();
+        // TryAdd leaves any factory registered earlier in place. Scoped: it reads the scoped enterprise repository.
+        services.TryAddScoped<ISsoProviderFactory, SsoProviderFactory>();
         return services;
     }
     /// <summary>

@@ -1,3 +1,4 @@
+using Belrorex.Loft.Contracts;
 using Belrorex.Loft.Data;
 using Belrorex.Loft.Extensions;
 
@@ -20,16 +21,31 @@ public static class LoftPersistenceExtensions
             postgres = configuration["Loft:Database:ConnectionString"];
         }
 
+        // The metrics store is SQLite either way, so its file stays under the data folder.
+        var metricsDb = Path.Combine(BridgeDataFolder.DataPath(configuration), "loft", "metrics.db");
         return string.IsNullOrWhiteSpace(postgres)
-            ? new LoftDataConfiguration { SqliteDbPath = Path.Combine(BridgeDataFolder.DataPath(configuration), "loft", "metrics.db") }
-            : new LoftDataConfiguration { PostgresConnectionString = postgres };
+            ? new LoftDataConfiguration { SqliteDbPath = metricsDb }
+            : new LoftDataConfiguration { PostgresConnectionString = postgres, SqliteDbPath = metricsDb };
     }
 
     /// <summary>Registers the Loft repository layer (and the Bridge's Loft settings) from configuration.</summary>
     public static WebApplicationBuilder EnableLoftPersistence(this WebApplicationBuilder builder)
     {
         builder.Services.Configure<LoftConfiguration>(builder.Configuration.GetSection(LoftConfiguration.SectionName));
-        builder.Services.AddLoft(LoftDataConfiguration(builder.Configuration));
+        builder.Services.AddLoftPersistence(builder.Configuration);
         return builder;
+    }
+
+    /// <summary>
+    /// Registers Loft (<c>AddLoft</c>) over the data the configuration names, with its local files under the
+    /// data folder; the web host and the service host both call it.
+    /// </summary>
+    public static IServiceCollection AddLoftPersistence(this IServiceCollection services, IConfiguration configuration)
+    {
+        // AddLoft registers these with their ~/.belrorex defaults unless they are registered first.
+        var loftPath = Path.Combine(BridgeDataFolder.DataPath(configuration), "loft");
+        services.AddLoftNetworkIntelligence(Path.Combine(loftPath, "metrics.db"), Path.Combine(loftPath, "intelligence.db"));
+        services.AddSingleton<IContractStore>(new YamlContractStore(Path.Combine(loftPath, "contracts")));
+        return services.AddLoft(LoftDataConfiguration(configuration));
     }
 }
