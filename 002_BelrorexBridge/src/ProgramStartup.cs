@@ -23,6 +23,7 @@ public static class ProgramStartup
         app.UseCors();
         app.UseAuthentication();
         app.UseTenantContext();
+        app.UseMiddleware<AuditMiddleware>();
         app.UseSubscriptionRefresh();
         app.UseAuthorization();
 
@@ -43,12 +44,11 @@ public static class ProgramStartup
         api.MapAiChatStreamEndpoints(); api.MapAiAgentEndpoints(); api.MapAiAgentStreamEndpoints(); api.MapAiAgentRunEndpoints();
         api.MapLumenCapabilityEndpoints(); api.MapLumenPlaybookEndpoints(); api.MapLumenJourneyEndpoints(); api.MapLumenTopologyEndpoints();
         api.MapOnDeviceModelsEndpoints(); api.MapOnDeviceModelPullStreamEndpoints();
-        // Waiting for files that do not compile yet (one line each, under /api):
-        //   api.MapAdminEndpoints(); api.MapAuditEndpoints(); api.MapGenerateEndpoints();
-        //   api.MapLoftEndpoints(); api.MapLoftSilencesEndpoints(); api.MapLoftRulesEndpoints(); api.MapLoftPartnersEndpoints();
-        //   api.MapLoftPartnerEndpoints(); api.MapLoftSourcesEndpoints(); api.MapLoftDashboardEndpoints();
-        //   api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftIntelligenceEndpoints(); api.MapAiNarrationEndpoints();
-        //   api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenAdminEndpoints();
+        api.MapAdminEndpoints(); api.MapAuditEndpoints(); api.MapGenerateEndpoints();
+        api.MapLoftEndpoints(); api.MapLoftSilencesEndpoints(); api.MapLoftRulesEndpoints(); api.MapLoftPartnersEndpoints();
+        api.MapLoftPartnerEndpoints(); api.MapLoftSourcesEndpoints(); api.MapLoftDashboardEndpoints();
+        api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftIntelligenceEndpoints(); api.MapAiNarrationEndpoints();
+        api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenAdminEndpoints();
         app.MapBridgeOpenApi();
 
         app.MapFeatureEndpoints();

@@ -21,6 +21,14 @@ using Belrorex.Core.Services.MessageGeneration;
 using Belrorex.Loft.Intelligence.Telemetry;
 
 using Belrorex.Bridge.Configuration;
+using Belrorex.Bridge.Services;
+using Belrorex.Bridge.Services.AiHealth;
+using Belrorex.Bridge.Services.HostedInference;
+using Belrorex.Bridge.Services.LumenAdmin;
+using Belrorex.Core.Application.Interfaces.Intelligence.Runtime;
+using Belrorex.Core.Application.Interfaces.Standards;
+using Belrorex.Core.Application.Services.Intelligence.Runtime;
+using Belrorex.Core.Application.Services.Intelligence.Topology;
 using Belrorex.Bridge.Services.AgentRuns;
 using Belrorex.Bridge.Services.Investigations;
 using Belrorex.Bridge.Services.Scope;
@@ -49,6 +57,7 @@ using Belrorex.Core.Application.Services.Intelligence.Capabilities;
 using Belrorex.Core.Application.Services.Intelligence.ModelManagement;
 using Belrorex.Core.Application.Services.Recipes;
 using Belrorex.Core.Infrastructure.Intelligence.Artifacts;
+using Belrorex.Core.Infrastructure.Standards.FHIR.R4;
 using Belrorex.Core.Infrastructure.Standards.FHIR.R4.Validation;
 using Belrorex.Core.Infrastructure.Standards.HL7;
 using Belrorex.Flock.Orchestration;
@@ -80,6 +89,15 @@ public static class ServiceRegistration
         services.AddHttpClient();
         services.AddMemoryCache();
 
+        // Local state lives under the data folder (Belrorex:DataPath); the settings below name files in it
+        // unless they are set.
+        var dataPath = BridgeDataFolder.DataPath(configuration);
+        var loftPath = Path.Combine(dataPath, "loft");
+        Directory.CreateDirectory(dataPath);
+        configuration["Loft:InterfaceRegistryPath"] ??= Path.Combine(loftPath, "interfaces.json");
+        configuration["LumenAdmin:StatePath"] ??= Path.Combine(dataPath, "lumen", "managed-state.json");
+        configuration["LumenCredentials:DescriptorPath"] ??= Path.Combine(dataPath, "lumen", "credential-references.json");
+
         // Billing and entitlements. Without a Stripe secret the offline stand-in answers (unpaid
         // unless the local licence says otherwise).
         services.AddSingleton<EntitlementCapabilityContract>();
@@ -98,6 +116,8 @@ public static class ServiceRegistration
 
         // Usage metering: local SQLite counters, daily caps, tool-usage counters and their consent gate.
         services.AddUsageMetering();
+        services.AddSingleton(sp => new UsageMeteringDb(
+            $"Data Source={Path.Combine(dataPath, "usage.db")}", sp.GetRequiredService<ILogger<UsageMeteringDb>>()));
 
         // MCP tool advertisement.
         services.AddSingleton<IMcpToolAdvertiser, McpToolAdvertiser>();
@@ -112,13 +132,9 @@ public static class ServiceRegistration
 
         // Core services the engine, gateway, /v3 and Foundry-clone routes use (TryAdd: the /api route
         // groups need the same ones).
-        services.TryAddSingleton<IDiagnosisDataSource, Icd10DiagnosisDataSource>();
+        services.AddLoftHostServices(configuration);
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IMessageGenerationPlugin, HL7MessageGenerationPlugin>());
-        services.TryAddSingleton<IVendorProfileService, VendorProfileService>();
-        services.TryAddSingleton<ISemanticCheckRunner, SemanticCheckRunner>();
-        services.TryAddSingleton<IMessageValidationService, MessageValidationService>();
         services.TryAddSingleton<IDeIdentificationService, DeIdentificationService>();
-        services.TryAddSingleton<IPhiDetector, PhiDetector>();
         services.TryAddSingleton<ITelemetryDeIdentifier, TelemetryDeIdentifier>();
         services.TryAddSingleton<IMessageTemplateExtractor, MessageTemplateExtractor>();
 
@@ -130,16 +146,12 @@ public static class ServiceRegistration
         // OpenAPI document (served in Development by MapBridgeOpenApi).
         services.AddBridgeOpenApi();
 
-        // Local state lives under the data folder (Belrorex:DataPath).
-        var dataPath = BridgeDataFolder.DataPath(configuration);
-        var loftPath = Path.Combine(dataPath, "loft");
-
         // Loft: AddLoft (EnableLoftPersistence) registered the repository, metrics store, alerting,
         // analytics, reporting, trading partners, correlation and network intelligence; these add
         // the rest the Loft route groups use.
         services.AddLoftIntelligence(Path.Combine(loftPath, "intelligence.db"));
         services.AddLoftCommissionDriftMonitoring(Path.Combine(loftPath, "drift"), Path.Combine(loftPath, "artifact-context"));
-        services.AddLoftSourceConfiguration();
+        services.AddLoftIngestion();
         services.AddLoftAgentTools();
         services.AddLoftEnterprise();
 
@@ -149,7 +161,6 @@ public static class ServiceRegistration
         services.TryAddSingleton<ILockSessionService>(new FileLockSessionService(Path.Combine(dataPath, "lock-sessions")));
         services.TryAddSingleton<ICatalogService, CatalogService>();
         services.TryAddSingleton<ICapabilitySignalingService, CapabilitySignalingService>();
-        services.TryAddSingleton<IVendorDetectionService, VendorDetectionService>();
         services.TryAddSingleton<IMultiStandardVendorDetectionService, MultiStandardVendorDetectionService>();
         services.TryAddTransient<IManifestReplayService, ManifestReplayService>();
         services.TryAddSingleton<IShareProfileValidator, ShareProfileValidator>();
@@ -178,14 +189,9 @@ public static class ServiceRegistration
 
         // AI: provider settings and resolution, capabilities, artifacts, the agent loop and its runs,
         // on-device models (Ollama at Ollama:BaseUrl).
-        services.TryAddSingleton<AIConfigurationService>();
-        services.TryAddSingleton<IAIProviderResolver, AIProviderResolver>();
-        services.TryAddSingleton<IJudgeAccessPolicy, JudgeAccessPolicy>();
-        services.TryAddSingleton<IAiProviderErrorJournal, AiProviderErrorJournal>();
+        services.TryAddSingleton<AiProviderErrorJournal>();
+        services.TryAddSingleton<IAiProviderErrorJournal>(sp => sp.GetRequiredService<AiProviderErrorJournal>());
         services.TryAddSingleton<ILumenCapabilityCatalog, LumenCapabilityCatalog>();
-        services.TryAddSingleton<ILumenArtifactStore>(new FileLumenArtifactStore(Path.Combine(dataPath, "lumen", "artifacts")));
-        services.TryAddSingleton<LumenToolResultJsonCodec>();
-        services.TryAddSingleton<ISemanticReviewToolHandler, SemanticReviewToolHandler>();
         services.TryAddScoped<IAgentLoopService, AgentLoopService>();
         services.TryAddSingleton(new AgentRunHistoryOptions(Path.Combine(dataPath, "agent-runs.json")));
         services.TryAddSingleton<AgentRunJobService>();
@@ -212,6 +218,67 @@ public static class ServiceRegistration
         services.TryAddSingleton<MigrateAgentToolExecutor>();
         services.AddScoped<IAgentToolExecutor>(sp => sp.GetRequiredService<MigrateAgentToolExecutor>());
 
+        // Loft monitoring in the Bridge: the interface registry, the sweeps that push to the hubs, a file
+        // watcher per active interface.
+        services.TryAddSingleton<ILoftInterfaceManager, LoftInterfaceManager>();
+        services.AddHostedService<LoftMonitoringService>();
+        services.AddHostedService<LoftInterfaceWatchService>();
+        services.TryAddSingleton<ITriageNarrationService, TriageNarrationService>();
+
+        // AI health, capability probes, effective settings, hosted inference, topology admission, the
+        // local Ollama daemon, managed (Lumen admin) policy and customer-vault credential references.
+        services.TryAddSingleton<ICapabilityProber, CapabilityProber>();
+        services.TryAddSingleton<EffectiveAISettingsService>();
+        services.TryAddSingleton<HostedInferenceActivationResolver>();
+        services.TryAddSingleton<IHostedInferenceSettingsService, HostedInferenceSettingsService>();
+        services.TryAddSingleton<IAIEffectiveSettingsService, HostedInferenceEffectiveSettingsService>();
+        services.TryAddSingleton<ILumenTopologyAdmissionService, LumenTopologyAdmissionService>();
+        services.TryAddSingleton<IAiHealthService, AiHealthService>();
+        services.TryAddSingleton<IOllamaActivityMonitor, OllamaActivityMonitor>();
+        services.TryAddSingleton<IOllamaDaemonManager>(new OllamaDaemonManager(new HttpClient(), configuration["Ollama:BaseUrl"] ?? "http://127.0.0.1:11434"));
+        services.TryAddSingleton(OllamaDaemonLifecycleOptions.Default());
+        services.AddHostedService<OllamaDaemonLifecycleService>();
+        var lumenAdmin = configuration.GetSection(LumenAdminConfiguration.SectionName).Get<LumenAdminConfiguration>() ?? new();
+        services.TryAddSingleton(lumenAdmin);
+        services.TryAddSingleton(configuration.GetSection(LumenCredentialConfiguration.SectionName).Get<LumenCredentialConfiguration>() ?? new());
+        services.TryAddSingleton<LumenManagedStateStore>();
+        services.TryAddSingleton(sp => new LumenPolicySyncService(lumenAdmin, sp.GetRequiredService<LumenManagedStateStore>(), new HttpClient()));
+        services.AddHostedService<LumenPolicySyncBackgroundService>();
+        services.TryAddSingleton<LumenCredentialDescriptorStore>();
+        services.TryAddSingleton<IAzureKeyVaultSecretReader, AzureKeyVaultSecretReader>();
+        services.TryAddSingleton<AzureKeyVaultCredentialReferenceResolver>();
+        services.TryAddSingleton<ICredentialResolutionContextSource, LumenCredentialResolutionContextSource>();
+        services.TryAddSingleton<LumenCredentialStatusService>();
+
+        return services;
+    }
+
+    /// <summary>
+    /// Adds the Core services Loft takes from its host (the web host and the service host): message
+    /// validation and the standard plugins the processor recognises and reads messages with, vendor and PHI
+    /// detection, FHIR validation, and the AI provider settings, resolution and artifacts its AI services use
+    /// (files under the data folder).
+    /// </summary>
+    public static IServiceCollection AddLoftHostServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        var dataPath = BridgeDataFolder.DataPath(configuration);
+        configuration["AI:StatePath"] ??= Path.Combine(dataPath, "ai-settings.json");
+        services.TryAddSingleton<IDiagnosisDataSource, Icd10DiagnosisDataSource>();
+        services.TryAddSingleton<IVendorProfileService, VendorProfileService>();
+        services.TryAddSingleton<ISemanticCheckRunner, SemanticCheckRunner>();
+        services.TryAddSingleton<IMessageValidationService, MessageValidationService>();
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IStandardValidationPlugin, HL7v2StandardPlugin>());
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IStandardHeaderExtractor, HL7v2HeaderExtractor>());
+        services.TryAddSingleton<IVendorDetectionService, VendorDetectionService>();
+        services.TryAddSingleton<IPhiDetector, PhiDetector>();
+        services.TryAddSingleton<IFHIRValidator, FHIRValidator>();
+        services.TryAddSingleton<AIConfigurationService>();
+        services.TryAddSingleton<IAIConfigurationService>(sp => sp.GetRequiredService<AIConfigurationService>());
+        services.TryAddSingleton<IAIProviderResolver, AIProviderResolver>();
+        services.TryAddSingleton<IJudgeAccessPolicy, JudgeAccessPolicy>();
+        services.TryAddSingleton<ISemanticReviewToolHandler, SemanticReviewToolHandler>();
+        services.TryAddSingleton<LumenToolResultJsonCodec>();
+        services.TryAddSingleton<ILumenArtifactStore>(new FileLumenArtifactStore(Path.Combine(dataPath, "lumen", "artifacts")));
         return services;
     }
 }

@@ -1,13 +1,5 @@
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Belrorex.Bridge.Configuration;
-using Belrorex.Core.Application.Interfaces;
-using Belrorex.Core.Application.Interfaces.Data;
-using Belrorex.Core.Application.Interfaces.Semantic;
-using Belrorex.Core.Application.Interfaces.VendorIntelligence;
-using Belrorex.Core.Application.Services.Semantic;
-using Belrorex.Core.Application.Services.Validation;
-using Belrorex.Core.Application.Services.VendorIntelligence;
-using Belrorex.Core.Infrastructure.Data;
+using Belrorex.Loft.Metrics;
 
 namespace Belrorex.Bridge.Services.ServiceHost;
 
@@ -22,20 +14,25 @@ public static class ServiceModeHost
     /// <summary>Builds and runs the service host until it is stopped.</summary>
     public static async Task RunAsync(ServiceArgs serviceArgs, string[] args)
     {
+        using var host = await BuildAsync(serviceArgs, args);
+        await host.RunAsync();
+    }
+
+    /// <summary>Builds the service host and prepares the Loft metrics store it records into.</summary>
+    public static async Task<IHost> BuildAsync(ServiceArgs serviceArgs, string[] args)
+    {
         // A file named with --config must exist; the platform default may be absent (defaults then apply).
         var config = YamlConfigurationProvider.Load(serviceArgs.ResolvedConfigPath, optional: serviceArgs.ConfigPath is null);
-        using var host = Host.CreateDefaultBuilder(args)
+        var host = Host.CreateDefaultBuilder(args)
             .UseServiceMode(serviceArgs)
-            .ConfigureServices((context, services) =>
-            {
-                // The Loft processor validates each message with Core's validation service.
-                services.TryAddSingleton<IDiagnosisDataSource, Icd10DiagnosisDataSource>();
-                services.TryAddSingleton<IVendorProfileService, VendorProfileService>();
-                services.TryAddSingleton<ISemanticCheckRunner, SemanticCheckRunner>();
-                services.TryAddSingleton<IMessageValidationService, MessageValidationService>();
-                services.AddLoftPersistence(context.Configuration).AddServiceHosting(config);
-            })
+            .ConfigureServices((context, services) => services
+                .AddLoftHostServices(context.Configuration)
+                .AddLoftPersistence(context.Configuration)
+                .AddServiceHosting(config))
             .Build();
-        await host.RunAsync();
+        // The store's tables are created before the first message is processed (the web host's
+        // LoftMonitoringService does the same).
+        await host.Services.GetRequiredService<ILoftMetricsStore>().InitializeAsync();
+        return host;
     }
 }

@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Belrorex.Bridge.Services.ServiceHost;
+using Belrorex.Loft.Metrics;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace Belrorex.Tests.Bridge;
+
+/// <summary>Service mode (J5): <c>--service --config FILE.yaml</c> hosts the Loft ingestion, processor, alerting and health listener.</summary>
+public class ServiceModeTests
+{
+    [Fact]
+    public async Task File_watcher_source_feeds_the_processor_which_records_and_alerts_and_the_health_listener_reports_it()
+    {
+        var root = Directory.CreateTempSubdirectory("belrorex-service-").FullName;
+        var inbox = Directory.CreateDirectory(Path.Combine(root, "inbox")).FullName;
+        var port = FreePort();
+        var config = Path.Combine(root, "config.yaml");
+        await File.WriteAllTextAsync(config, $"""
+            loft:
+              health_port: {port}
+              log:
+                path: {Path.Combine(root, "logs")}
+              sources:
+                - name: adt-inbox
+                  type: file_watcher
+                  path: {inbox}
+                  filter: "*.hl7"
+                  interface_id: adt-in
+            """);
+        // The setting comes first: the host's command-line configuration reads "/tmp/…" after --config as a key.
+        string[] args = [$"--Belrorex:DataPath={Path.Combine(root, "data")}", "--service", "--config", config];
+
+        using var host = await ServiceModeHost.BuildAsync(ServiceArgParser.Parse(args), args);
+        await host.StartAsync();
+        try
+        {
+            // An ADT^A01 without EVN and PV1: processed, counted as an error, and alerted on.
+            await File.WriteAllTextAsync(Path.Combine(inbox, "a01.hl7"),
+                "MSH|^~\\&|ADT1|GHH|LAB|GHH|202612131200||ADT^A01|MSG00002|P|2.5\rPID|1||\r");
+
+            using var http = new HttpClient();
+            JsonElement health = default;
+            for (var attempt = 0; attempt < 100; attempt++)
+            {
+                await Task.Delay(100);
+                health = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/health")).RootElement;
+                if (health.GetProperty("metrics").GetProperty("alerts_today").GetInt32() > 0)
+                    break;
+            }
+
+            Assert.Equal("healthy", health.GetProperty("status").GetString());
+            Assert.Equal("active", health.GetProperty("listeners")[0].GetProperty("status").GetString());
+            Assert.Equal(1, health.GetProperty("metrics").GetProperty("messages_today").GetInt32());
+            Assert.Equal(1, health.GetProperty("metrics").GetProperty("alerts_today").GetInt32());
+            var metrics = await host.Services.GetRequiredService<ILoftMetricsStore>().GetMetricsAsync();
+            Assert.Equal(1, metrics.TotalMessagesProcessed);
+            Assert.Equal(0, metrics.TotalSuccesses);
+            Assert.True(File.Exists(Path.Combine(root, "data", "loft", "metrics.db")));
+        }
+        finally
+        {
+            await host.StopAsync();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
