@@ -44,6 +44,7 @@ public static class LoftPersistenceExtensions
     {
         // AddLoft registers these with their ~/.belrorex defaults unless they are registered first.
         var loftPath = Path.Combine(BridgeDataFolder.DataPath(configuration), "loft");
+        services.AddLoftSourceConfiguration(Path.Combine(loftPath, "sources.yaml"));
         services.AddLoftNetworkIntelligence(Path.Combine(loftPath, "metrics.db"), Path.Combine(loftPath, "intelligence.db"));
         services.AddSingleton<IContractStore>(new YamlContractStore(Path.Combine(loftPath, "contracts")));
         return services.AddLoft(LoftDataConfiguration(configuration));

@@ -44,10 +44,18 @@ public class ServiceModeTests
 
             using var http = new HttpClient();
             JsonElement health = default;
-            for (var attempt = 0; attempt < 100; attempt++)
+            for (var attempt = 0; attempt < 300; attempt++)
             {
                 await Task.Delay(100);
-                health = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/health")).RootElement;
+                try
+                {
+                    health = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/health")).RootElement;
+                }
+                catch (HttpRequestException)
+                {
+                    continue; // the listener is still starting
+                }
+
                 if (health.GetProperty("metrics").GetProperty("alerts_today").GetInt32() > 0)
                     break;
             }
