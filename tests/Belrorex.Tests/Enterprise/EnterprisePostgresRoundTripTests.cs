@@ -13,6 +13,7 @@ namespace Belrorex.Tests.Enterprise;
 /// The enterprise services as AddLoftEnterprise joins them, against the PostgreSQL of
 /// <c>BELROREX_TEST_POSTGRES</c>, in a schema of their own that the test drops afterwards.
 /// </summary>
+[Collection(PostgresCollection.Name)]
 public class EnterprisePostgresRoundTripTests
 {
     [PostgresFact]

@@ -8,6 +8,7 @@ using Xunit;
 namespace Belrorex.Tests.Flock;
 
 /// <summary>Connect, learn, generate, dry-run, seed and clean up against the PostgreSQL of <c>BELROREX_TEST_POSTGRES</c>.</summary>
+[Collection(PostgresCollection.Name)]
 public class FlockPostgresRoundTripTests : IAsyncLifetime
 {
     private readonly string _schema = "flock_rt_" + Guid.NewGuid().ToString("N")[..8];
@@ -49,7 +50,8 @@ public class FlockPostgresRoundTripTests : IAsyncLifetime
         Assert.Equal("diagnosis", diagnosesTable!.Classification);
         Assert.Equal("patients", Assert.Single(diagnosesTable.ForeignKeys).ReferencedTable);
 
-        Assert.True((await flock.LearnAsync(100)).IsSuccess);
+        var learned = await flock.LearnAsync(100);
+        Assert.True(learned.IsSuccess, learned.IsFailure ? learned.Error.Message : null);
         Assert.True((await flock.IngestDdlSchemaAsync(Ddl, "postgres")).IsSuccess); // seed only this test's tables
 
         var jobId = (await flock.StartGenerationAsync(new PopulationOptions { Count = 25, Seed = 11 })).Value;

@@ -13,3 +13,13 @@ public sealed class PostgresFactAttribute : FactAttribute
             Skip = $"{Variable} is not set (source .ci/postgres to start PostgreSQL and set it).";
     }
 }
+
+/// <summary>
+/// The classes whose tests share the PostgreSQL database: run one after another, since Flock learns every table in the
+/// database while the others create and drop theirs.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class PostgresCollection
+{
+    public const string Name = "postgres";
+}

@@ -30,6 +30,7 @@ namespace Belrorex.Tests.Migrate;
 /// Migrate's services registered as the program registers them (no AI provider configured, so the
 /// analyst answers with its facts alone); the PostgreSQL one reads the views of centricity-views.sql.
 /// </summary>
+[Collection(PostgresCollection.Name)]
 public class MigrateJobServiceTests : IAsyncLifetime
 {
     private readonly string _schema = "migrate_rt_" + Guid.NewGuid().ToString("N")[..8];
