@@ -31,7 +31,7 @@ public static class ProgramStartup
         api.MapAuthEndpoints(); api.MapBillingEndpoints(); api.MapTelemetryEndpoints(); api.MapToolUsageEndpoints();
         api.MapMcpEndpoints(); api.MapSsoEndpoints(); api.MapObservabilityEndpoints();
         api.MapValidateEndpoints(); api.MapDiffEndpoints(); api.MapDeidentifyEndpoints();
-        api.MapClinicalChecksEndpoints(); api.MapLookupEndpoints();
+        api.MapClinicalChecksEndpoints(); api.MapLookupEndpoints(); api.MapHl7CatalogEndpoints(); api.MapHl7SchemaEndpoints();
         api.MapCatalogEndpoints(); api.MapArtifactEndpoints(); api.MapVendorProfileEndpoints(); api.MapVendorAnalysisEndpoints();
         api.MapCapabilityEndpoints(); api.MapLockSessionEndpoints(); api.MapRecipeEndpoints(); api.MapRunEndpoints();
         api.MapDataPackageEndpoints(); api.MapScopeEndpoints(); api.MapConformEndpoints(); api.MapConformApplicabilityEndpoints();
