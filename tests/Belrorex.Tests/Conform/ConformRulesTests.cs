@@ -82,7 +82,7 @@ public class ConformRulesTests
     };
 
     /// <summary>A FHIR endpoint on 127.0.0.1 that answers fixed JSON bodies by path.</summary>
-    private sealed class FhirListener : IDisposable
+    internal sealed class FhirListener : IDisposable
     {
         private readonly HttpListener _listener = new();
 
