@@ -38,12 +38,9 @@ public class ServiceModeTests
         await host.StartAsync();
         try
         {
-            // An ADT^A01 without EVN and PV1: processed, counted as an error, and alerted on.
-            await File.WriteAllTextAsync(Path.Combine(inbox, "a01.hl7"),
-                "MSH|^~\\&|ADT1|GHH|LAB|GHH|202612131200||ADT^A01|MSG00002|P|2.5\rPID|1||\r");
-
             using var http = new HttpClient();
             JsonElement health = default;
+            var written = false;
             for (var attempt = 0; attempt < 300; attempt++)
             {
                 await Task.Delay(100);
@@ -54,6 +51,15 @@ public class ServiceModeTests
                 catch (HttpRequestException)
                 {
                     continue; // the listener is still starting
+                }
+
+                // The file goes in once the watcher is listening, so its creation is not missed.
+                if (!written && health.GetProperty("listeners")[0].GetProperty("status").GetString() == "active")
+                {
+                    // An ADT^A01 without EVN and PV1: processed, counted as an error, and alerted on.
+                    await File.WriteAllTextAsync(Path.Combine(inbox, "a01.hl7"),
+                        "MSH|^~\\&|ADT1|GHH|LAB|GHH|202612131200||ADT^A01|MSG00002|P|2.5\rPID|1||\r");
+                    written = true;
                 }
 
                 if (health.GetProperty("metrics").GetProperty("alerts_today").GetInt32() > 0)
