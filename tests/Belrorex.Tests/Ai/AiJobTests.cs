@@ -1,0 +1,133 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Belrorex.Tests.Bridge;
+using Xunit;
+
+namespace Belrorex.Tests.Ai;
+
+/// <summary>
+/// The AI routes through the started Bridge (issue 16): J71 the catalogs, J74 on-device models over the Ollama
+/// stand-in, J67 chat over the AI provider stand-in.
+/// </summary>
+public class AiJobTests
+{
+    [Fact]
+    public async Task The_capability_playbook_and_journey_catalogs_are_served()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        var capabilities = await DataAsync(await client.GetAsync("/api/ai/capabilities"));
+        var playbooks = await DataAsync(await client.GetAsync("/api/ai/playbooks?product=loft"));
+        var journeys = await DataAsync(await client.GetAsync("/api/ai/journeys"));
+
+        Assert.Contains(capabilities.GetProperty("capabilities").EnumerateArray(), c => c.GetProperty("id").GetString() == "loft.triage.alert-cluster");
+        Assert.Contains(playbooks.GetProperty("playbooks").EnumerateArray(), p => p.GetProperty("playbookId").GetString() == "loft.playbook.triage-alert-cluster");
+        Assert.All(playbooks.GetProperty("playbooks").EnumerateArray(), p => Assert.Equal("loft", p.GetProperty("product").GetString()));
+        Assert.Equal(JsonValueKind.Array, journeys.GetProperty("journeys").ValueKind);
+    }
+
+    [Fact]
+    public async Task A_model_pulled_through_the_ollama_runtime_is_listed_as_pulled()
+    {
+        const int port = 5263;
+        using var stub = StartStub(Path.Combine("ollama", "ollama_stub.py"), port);
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("Ollama:BaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
+
+            var catalog = await DataAsync(await client.GetAsync("/api/ai/models/catalog"));
+            Assert.Contains(catalog.GetProperty("models").EnumerateArray(), m => m.GetProperty("id").GetString() == "llama3.2-3b");
+
+            var pulled = await DataAsync(await client.PostAsJsonAsync("/api/ai/models/pull", new { modelId = "llama3.2-3b" }));
+            Assert.Equal("llama3.2:3b", pulled.GetProperty("tag").GetString());
+            Assert.True(pulled.GetProperty("active").GetBoolean());
+
+            var streamed = await client.PostAsJsonAsync("/api/ai/models/pull/stream", new { modelId = "qwen2.5-7b" });
+            var lines = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+            Assert.Equal("done", lines[^1].GetProperty("type").GetString());
+            Assert.Equal("qwen2.5:7b", lines[^1].GetProperty("model").GetProperty("tag").GetString());
+
+            var status = await DataAsync(await client.GetAsync("/api/ai/models/status"));
+            Assert.True(status.GetProperty("ollamaAvailable").GetBoolean());
+            Assert.Equal(["llama3.2:3b", "qwen2.5:7b"], status.GetProperty("pulledTags").EnumerateArray().Select(t => t.GetString()).Order());
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task Chat_answers_from_the_provider_whole_and_streamed_and_refuses_an_empty_conversation()
+    {
+        const int port = 5264;
+        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = AiClient(bridge, port);
+            var chat = new { messages = new[] { new { role = "user", content = "hello there" } } };
+
+            var reply = await DataAsync(await client.PostAsJsonAsync("/api/ai/chat", chat));
+            Assert.Equal("stub", reply.GetProperty("providerId").GetString());
+            Assert.Contains("\"hello there\" (2 words", reply.GetProperty("response").GetString());
+
+            var streamed = await client.PostAsJsonAsync("/api/ai/chat-stream", chat);
+            var chunks = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+            Assert.Equal(reply.GetProperty("response").GetString(), string.Concat(chunks.Where(c => c.TryGetProperty("delta", out _)).Select(c => c.GetProperty("delta").GetString())).Trim());
+            Assert.True(chunks[^1].GetProperty("done").GetBoolean());
+
+            var empty = await client.PostAsJsonAsync("/api/ai/chat", new { messages = Array.Empty<object>() });
+            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    private static HttpClient AiClient(BridgeFactory bridge, int port) =>
+        bridge.WithWebHostBuilder(builder => builder.UseSetting("AI:Providers:stub:Endpoint", $"http://127.0.0.1:{port}")).CreateClient();
+
+    private static Process StartStub(string script, int port) =>
+        Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", script)}\" {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+
+    private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        var root = JsonDocument.Parse(body).RootElement;
+        Assert.True(root.GetProperty("success").GetBoolean(), body);
+        return root.GetProperty("data");
+    }
+
+    private static async Task WaitForPortAsync(int port)
+    {
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            try
+            {
+                using var probe = new TcpClient();
+                await probe.ConnectAsync("127.0.0.1", port);
+                return;
+            }
+            catch (SocketException)
+            {
+                await Task.Delay(50);
+            }
+        }
+    }
+
+    private static string RepositoryRoot() => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "..", ".."));
+
+    private static string ThisFile([CallerFilePath] string path = "") => path;
+}
