@@ -95,6 +95,92 @@ public class AiJobTests
         }
     }
 
+    [Fact]
+    public async Task The_agent_answers_whole_and_streamed_from_the_provider()
+    {
+        const int port = 5265;
+        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = AiClient(bridge, port);
+            var run = new { prompt = "hello agent", product = "Loft" };
+
+            var whole = await DataAsync(await client.PostAsJsonAsync("/api/ai/agent", run));
+            Assert.Equal("Completed", whole.GetProperty("status").GetString());
+            Assert.Contains("\"hello agent\" (2 words", whole.GetProperty("finalAnswer").GetString());
+
+            var streamed = await client.PostAsJsonAsync("/api/ai/agent-stream", run);
+            var events = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+            Assert.True(events[^1].GetProperty("done").GetBoolean());
+            Assert.Equal(whole.GetProperty("finalAnswer").GetString(), events[^1].GetProperty("finalAnswer").GetString());
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task A_started_agent_run_completes_and_then_can_be_neither_stopped_nor_resumed()
+    {
+        const int port = 5266;
+        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = AiClient(bridge, port);
+
+            var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello run", product = "Loft" }))).GetProperty("runId").GetString();
+            JsonElement snapshot = default;
+            for (var waited = 0; waited < 200; waited++)
+            {
+                snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
+                if (snapshot.GetProperty("state").GetString() == "Completed")
+                    break;
+                await Task.Delay(50);
+            }
+
+            Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
+            Assert.Contains("\"hello run\"", snapshot.GetProperty("finalAnswer").GetString());
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null)).StatusCode);
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task Health_asks_for_the_capability_test_until_the_probe_grades_the_provider()
+    {
+        const int port = 5267;
+        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = AiClient(bridge, port);
+
+            var before = await DataAsync(await client.GetAsync("/api/ai/health"));
+            Assert.True(before.GetProperty("capability").GetProperty("probeRequired").GetBoolean());
+
+            var probe = await DataAsync(await client.PostAsJsonAsync("/api/ai/config/probe", new { provider = "stub" }));
+            Assert.Equal("native", probe.GetProperty("probe").GetProperty("grade").GetString());
+
+            var after = await DataAsync(await client.GetAsync("/api/ai/health"));
+            Assert.True(after.GetProperty("capability").GetProperty("capable").GetBoolean());
+            Assert.Equal("probe", after.GetProperty("capability").GetProperty("evidence").GetString());
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
     private static HttpClient AiClient(BridgeFactory bridge, int port) =>
         bridge.WithWebHostBuilder(builder => builder.UseSetting("AI:Providers:stub:Endpoint", $"http://127.0.0.1:{port}")).CreateClient();
 
