@@ -12,7 +12,8 @@ namespace Belrorex.Tests.Ai;
 
 /// <summary>
 /// The AI routes through the started Bridge (issue 16): J71 the catalogs, J74 on-device models over the Ollama
-/// stand-in, J67 chat over the AI provider stand-in.
+/// stand-in, J67 chat, J68 the agent, J69 agent runs and J70 health and probe over the AI provider stand-in,
+/// J72 the topology verdict, J73 managed enrollment over the account control-plane stand-in.
 /// </summary>
 public class AiJobTests
 {
@@ -174,6 +175,53 @@ public class AiJobTests
             var after = await DataAsync(await client.GetAsync("/api/ai/health"));
             Assert.True(after.GetProperty("capability").GetProperty("capable").GetBoolean());
             Assert.Equal("probe", after.GetProperty("capability").GetProperty("evidence").GetString());
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task A_free_capability_is_admitted_on_the_free_tier_and_refused_for_another_product()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        var admitted = await DataAsync(await client.PostAsJsonAsync("/api/ai/topology/verdict", new { capabilityId = "loft.triage.alert-cluster", product = "loft", dataClass = "OperationalEvidence", requiredContextTokens = 1000 }));
+        var refused = await DataAsync(await client.PostAsJsonAsync("/api/ai/topology/verdict", new { capabilityId = "loft.triage.alert-cluster", product = "migrate", dataClass = "OperationalEvidence", requiredContextTokens = 1000 }));
+
+        Assert.True(admitted.GetProperty("admitted").GetBoolean());
+        Assert.False(refused.GetProperty("admitted").GetBoolean());
+        Assert.Equal("refused", refused.GetProperty("band").GetString());
+        Assert.Contains(refused.GetProperty("reasons").EnumerateArray(), r => r.GetProperty("code").GetString() == "PRODUCT_MISMATCH");
+    }
+
+    [Fact]
+    public async Task A_device_enrolls_with_the_account_control_plane_syncs_its_policy_and_disconnects()
+    {
+        const int port = 5270;
+        using var stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", "account-control-plane", "account_control_plane_stub.py")}\" {port} --org t1:Acme:acme:admin") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("LumenAdmin:Enabled", "true").UseSetting("LumenAdmin:AccountBaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
+            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "account-token");
+
+            var organizations = await DataAsync(await client.GetAsync("/api/ai/admin/organizations"));
+            Assert.Equal("Acme", organizations[0].GetProperty("name").GetString());
+
+            var enrolled = await DataAsync(await client.PostAsJsonAsync("/api/ai/admin/enrollment/start", new { tenantId = "t1", displayName = "Dev box" }));
+            Assert.Equal("managed", enrolled.GetProperty("managementMode").GetString());
+            Assert.Equal("active", enrolled.GetProperty("deviceStatus").GetString());
+
+            var synced = await DataAsync(await client.PostAsync("/api/ai/admin/sync", null));
+            Assert.Equal(1, synced.GetProperty("policyRevision").GetInt32());
+            Assert.Equal("fresh", synced.GetProperty("policyFreshness").GetString());
+
+            Assert.True((await DataAsync(await client.DeleteAsync("/api/ai/admin/enrollment"))).GetProperty("removed").GetBoolean());
+            Assert.False((await DataAsync(await client.GetAsync("/api/ai/admin/status"))).GetProperty("enrolled").GetBoolean());
         }
         finally
         {

@@ -216,7 +216,7 @@ public sealed class LumenTopologyAdmissionService : ILumenTopologyAdmissionServi
     {
         LumenEntitlement.PlatformEnterprise => tier == SubscriptionTier.Enterprise,
         LumenEntitlement.ProductPaid => tier is not (SubscriptionTier.Free or SubscriptionTier.Community),
-        _ => tier != SubscriptionTier.Free,
+        _ => true,
     };
 
     private static LumenVerdictReason Reason(LumenVerdictReasonCode code, string message, string remedy, string label, string? target = null) =>
