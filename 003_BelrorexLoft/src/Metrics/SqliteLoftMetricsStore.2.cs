@@ -171,7 +171,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         => RunLockedAsync(async () =>
         {
             using var cmd = _connection.CreateCommand();
-            cmd.CommandText = "SELECT total_processed, total_errors, total_successes, last_message_at, last_error_at FROM loft_metrics WHERE id = 1";
+            cmd.CommandText = "SELECT total_processed, total_errors, total_successes, last_message_at, last_error_at, started_at FROM loft_metrics WHERE id = 1";
             using var reader = await cmd.ExecuteReaderAsync();
 
             if (!await reader.ReadAsync())
@@ -184,6 +184,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
                 TotalSuccesses = reader.GetInt64(2),
                 LastMessageAt = reader.IsDBNull(3) ? null : reader.GetDateTime(3),
                 LastErrorAt = reader.IsDBNull(4) ? null : reader.GetDateTime(4),
+                StartedAt = reader.GetDateTime(5),
             };
         });
 

@@ -60,6 +60,124 @@ public class LoftRoutesJobTests
         }
     }
 
+    [Fact]
+    public async Task Status_and_report_summarise_the_interfaces_and_counters_since_start()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-status-").FullName;
+        try
+        {
+            await CreateInterfaceAsync(client, "Stopped", folder);
+
+            var status = await DataAsync(await client.GetAsync("/api/loft/status"));
+            Assert.Equal("healthy", status.GetProperty("overallStatus").GetString());
+            Assert.Equal(0, status.GetProperty("activeInterfaces").GetInt32());
+            Assert.Equal(1, status.GetProperty("stoppedInterfaces").GetInt32());
+
+            using var report = JsonDocument.Parse((await DataAsync(await client.GetAsync("/api/loft/report"))).GetString()!);
+            var summary = report.RootElement.GetProperty("summary");
+            Assert.Equal(0, summary.GetProperty("totalProcessed").GetInt32());
+            Assert.InRange(summary.GetProperty("uptimeSeconds").GetDouble(), 0, 600); // counted from the store's start
+            var text = (await DataAsync(await client.GetAsync("/api/loft/report?format=text"))).GetString()!;
+            Assert.Contains("Total processed : 0", text);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Alert_cases_from_a_watched_invalid_message_move_through_acknowledge_assign_note_resolve_and_bulk()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-alerts-").FullName;
+        try
+        {
+            var id = await CreateInterfaceAsync(client, "A", folder);
+            await client.PutAsJsonAsync($"/api/loft/interfaces/{id}", new { enabled = true });
+            await Task.Delay(TimeSpan.FromSeconds(6)); // the watcher's 5 s round
+            await File.WriteAllTextAsync(Path.Combine(folder, "bad.hl7"), AdtMissingSegments);
+            JsonElement items = default;
+            for (var i = 0; i < 40 && (items.ValueKind != JsonValueKind.Array || items.GetArrayLength() < 2); i++)
+            {
+                await Task.Delay(500);
+                items = (await DataAsync(await client.GetAsync("/api/loft/alerts/workbench"))).GetProperty("items");
+            }
+
+            var legacy = await DataAsync(await client.GetAsync("/api/loft/alerts"));
+            Assert.Equal(2, legacy[0].GetProperty("errorCount").GetInt32());
+            var cases = items.EnumerateArray().Select(c => c.GetProperty("id").GetGuid()).ToList();
+            var first = cases[0];
+
+            var ack = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/acknowledge", new { expectedVersion = 1 }));
+            Assert.Equal("local-operator", ack.GetProperty("acknowledgedBy").GetString());
+            var assigned = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/assign", new { expectedVersion = 2, userId = "local-operator" }));
+            Assert.Equal("local-operator", assigned.GetProperty("assignee").GetProperty("userId").GetString());
+            var note = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/notes", new { expectedVersion = 3, body = "looked" }));
+            Assert.Equal("looked", note.GetProperty("body").GetString());
+            var stale = await client.PostAsJsonAsync($"/api/loft/alerts/{first}/resolve", new { expectedVersion = 3, resolutionCode = "falsePositive", note = "fine" });
+            Assert.Equal(HttpStatusCode.BadRequest, stale.StatusCode);
+            var resolved = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/resolve", new { expectedVersion = 4, resolutionCode = "falsePositive", note = "fine" }));
+            Assert.Equal("Resolved", resolved.GetProperty("status").GetString());
+            Assert.Equal("FalsePositive", resolved.GetProperty("resolutionCode").GetString());
+
+            var bulk = await DataAsync(await client.PostAsJsonAsync("/api/loft/alerts/bulk", new
+            {
+                action = "acknowledge",
+                targets = cases.Skip(1).Select(c => new { id = c, expectedVersion = 1 }).ToList()
+            }));
+            Assert.Equal(cases.Count - 1, bulk.GetArrayLength());
+            Assert.All(bulk.EnumerateArray(), r => Assert.Equal(2, r.GetProperty("version").GetInt64()));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Silence_windows_are_added_listed_as_active_and_removed_by_name()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var now = DateTime.UtcNow;
+
+        var created = await client.PostAsJsonAsync("/api/loft/silences", new
+        {
+            name = "maint", startUtc = now.AddHours(-1), endUtc = now.AddHours(1), reason = "upgrade", affectedRules = new[] { "r1" }
+        });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var listed = await DataAsync(await client.GetAsync("/api/loft/silences"));
+        Assert.True(listed.EnumerateArray().Single(w => w.GetProperty("name").GetString() == "maint").GetProperty("isActive").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync("/api/loft/silences/maint")).StatusCode);
+        Assert.Equal(0, (await DataAsync(await client.GetAsync("/api/loft/silences"))).GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("/api/loft/silences/maint")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Rules_are_created_replaced_by_name_kept_across_reload_and_deleted()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        await client.PostAsJsonAsync("/api/loft/rules", new { name = "r1", type = "error_rate", condition = "rate > 5" });
+        var updated = await client.PostAsJsonAsync("/api/loft/rules", new { name = "r1", type = "error_rate", condition = "rate > 9", enabled = false });
+        Assert.Equal(HttpStatusCode.Created, updated.StatusCode);
+
+        var reload = await DataAsync(await client.PostAsync("/api/loft/rules/reload", null));
+        var rule = await DataAsync(await client.GetAsync("/api/loft/rules/r1"));
+        Assert.Equal("rate > 9", rule.GetProperty("condition").GetString());
+        Assert.False(rule.GetProperty("enabled").GetBoolean());
+        Assert.Equal((await DataAsync(await client.GetAsync("/api/loft/rules"))).GetArrayLength(), reload.GetProperty("count").GetInt32());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync("/api/loft/rules/r1")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/loft/rules/r1")).StatusCode);
+    }
+
     private static async Task<string> CreateInterfaceAsync(HttpClient client, string name, string folder)
     {
         var response = await client.PostAsJsonAsync("/api/loft/interfaces", new { name, directoryPath = folder });
