@@ -178,6 +178,31 @@ public class LoftRoutesJobTests
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/loft/rules/r1")).StatusCode);
     }
 
+    [Fact]
+    public async Task Dashboard_counts_the_interfaces_and_exports_csv_by_type()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-dash-").FullName;
+        try
+        {
+            await CreateInterfaceAsync(client, "Dash", folder);
+
+            var dashboard = await DataAsync(await client.GetAsync("/api/loft/dashboard"));
+            Assert.Equal(1, dashboard.GetProperty("summary").GetProperty("totalInterfaces").GetInt32());
+            Assert.Equal("messages_total", dashboard.GetProperty("throughputSeries").GetProperty("metric").GetString());
+
+            var csv = await client.GetAsync("/api/loft/dashboard/export/csv?type=filtered");
+            Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+            Assert.StartsWith("interface_id,interface_name,messages_total", await csv.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/loft/dashboard/export/csv?type=volume")).StatusCode);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     private static async Task<string> CreateInterfaceAsync(HttpClient client, string name, string folder)
     {
         var response = await client.PostAsJsonAsync("/api/loft/interfaces", new { name, directoryPath = folder });
