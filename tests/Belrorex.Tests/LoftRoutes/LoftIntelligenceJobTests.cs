@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Belrorex.Loft.Intelligence;
 using Belrorex.Tests.Bridge;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -79,5 +80,33 @@ public class LoftIntelligenceJobTests
         var admission = sequences.RootElement.GetProperty("data")[0];
         Assert.Equal("Admission", admission.GetProperty("name").GetString());
         Assert.Equal("ORM^O01", admission.GetProperty("steps")[1].GetProperty("messageType").GetString());
+    }
+    [Fact]
+    public async Task J53_recorded_deviation_is_listed_detailed_suppressed_and_gets_a_remediation()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var (_, fingerprint) = await bridge.Services.GetRequiredService<IFingerprintService>().RecordDeviationAsync(
+            new ClassifiedDeviation
+            {
+                InterfaceId = "adt-in", Type = DeviationType.FieldFormatChange, FieldPath = "PID-7",
+                Severity = DeviationSeverity.Warning, Description = "PID-7 date format changed",
+                ExpectedPattern = "YYYYMMDD", ObservedPattern = "YYYY-MM-DD"
+            }, "adt-in");
+        var key = fingerprint.FingerprintKey;
+
+        using var list = JsonDocument.Parse(await client.GetStringAsync("/api/loft/deviations?interfaceId=adt-in"));
+        using var detail = JsonDocument.Parse(await client.GetStringAsync($"/api/loft/deviations/{key}"));
+        var remediation = await client.PostAsJsonAsync("/api/loft/remediations/generate", new { fingerprintKey = key });
+        var suppressed = await client.PostAsync($"/api/loft/deviations/{key}/suppress", null);
+        using var afterSuppress = JsonDocument.Parse(await client.GetStringAsync($"/api/loft/deviations/{key}"));
+        var baseline = await client.GetAsync("/api/loft/baselines/adt-in");
+
+        Assert.Equal(1, list.RootElement.GetProperty("data").GetProperty("totalCount").GetInt32());
+        Assert.Equal("YYYY-MM-DD", detail.RootElement.GetProperty("data").GetProperty("observedPattern").GetString());
+        Assert.Equal(HttpStatusCode.OK, remediation.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, suppressed.StatusCode);
+        Assert.Equal("Suppressed", afterSuppress.RootElement.GetProperty("data").GetProperty("fingerprint").GetProperty("status").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, baseline.StatusCode);
     }
 }
