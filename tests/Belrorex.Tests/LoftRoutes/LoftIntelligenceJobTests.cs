@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Belrorex.Loft.Intelligence;
 using Belrorex.Tests.Bridge;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -108,5 +109,118 @@ public class LoftIntelligenceJobTests
         Assert.Equal(HttpStatusCode.OK, suppressed.StatusCode);
         Assert.Equal("Suppressed", afterSuppress.RootElement.GetProperty("data").GetProperty("fingerprint").GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.NotFound, baseline.StatusCode);
+    }
+    [Fact]
+    public async Task J54_network_throughput_reads_hourly_metrics_and_gated_views_need_the_intelligence_capability()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var hour = DateTime.UtcNow.AddHours(-3).ToString("yyyy-MM-dd HH:00");
+        using (var command = bridge.Services.GetRequiredService<SqliteConnection>().CreateCommand())
+        {
+            command.CommandText = $"INSERT INTO loft_hourly_metrics VALUES ('{hour}', 'lab-out', 50, 5, 45)";
+            command.ExecuteNonQuery();
+        }
+
+        using var throughput = JsonDocument.Parse(await client.GetStringAsync("/api/loft/network/throughput"));
+        var mix = await client.GetAsync("/api/loft/network/message-mix");
+
+        var lab = throughput.RootElement.GetProperty("data").GetProperty("interfaces")[0];
+        Assert.Equal("lab-out", lab.GetProperty("interfaceId").GetString());
+        Assert.Equal(50, lab.GetProperty("totalMessages").GetInt32());
+        Assert.Equal(10, lab.GetProperty("errorRatePercent").GetDouble());
+        Assert.Equal(HttpStatusCode.PaymentRequired, mix.StatusCode);
+    }
+
+    [Fact]
+    public async Task J55_intelligence_status_is_off_by_default_and_export_writes_the_file()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var path = Path.Combine(bridge.DataPath, "telemetry-export.gz");
+
+        using var status = JsonDocument.Parse(await client.GetStringAsync("/api/loft/intelligence/status"));
+        var export = await client.PostAsJsonAsync("/api/loft/intelligence/export", new { outputPath = path });
+        using var exported = JsonDocument.Parse(await export.Content.ReadAsStringAsync());
+
+        Assert.False(status.RootElement.GetProperty("data").GetProperty("enabled").GetBoolean());
+        Assert.Equal("off", status.RootElement.GetProperty("data").GetProperty("consentLevel").GetString());
+        Assert.Equal(HttpStatusCode.OK, export.StatusCode);
+        Assert.Equal(0, exported.RootElement.GetProperty("data").GetProperty("recordsExported").GetInt32());
+        Assert.True(File.Exists(path));
+    }
+
+    [Fact]
+    public async Task J56_approving_a_healing_rule_that_does_not_exist_is_refused()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        using var rules = JsonDocument.Parse(await client.GetStringAsync("/api/loft/healing/rules"));
+        var approve = await client.PostAsJsonAsync("/api/loft/healing/rules/no-such-rule/approve", new { approvedBy = "ana" });
+
+        Assert.Equal(0, rules.RootElement.GetProperty("data").GetArrayLength());
+        Assert.Equal(HttpStatusCode.BadRequest, approve.StatusCode);
+        Assert.Contains("RULE_NOT_FOUND", await approve.Content.ReadAsStringAsync());
+    }
+    [Fact]
+    public async Task J57_commission_drift_lists_none_and_an_unknown_commission_is_not_found()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        using var all = JsonDocument.Parse(await client.GetStringAsync("/api/loft/commissions/drift"));
+        var unknown = await client.GetAsync("/api/loft/commissions/c-404/drift");
+
+        Assert.Equal(0, all.RootElement.GetProperty("data").GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        Assert.Contains("c-404", await unknown.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task J58_channel_recognition_summarises_no_channels_and_reports_an_unobserved_one()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        using var summary = JsonDocument.Parse(await client.GetStringAsync("/api/v1/loft/channels/recognition"));
+        var unobserved = await client.GetAsync("/api/v1/loft/channels/lab-out/recognition");
+        using var channel = JsonDocument.Parse(await unobserved.Content.ReadAsStringAsync());
+
+        Assert.Equal(0, summary.RootElement.GetProperty("total").GetInt32());
+        Assert.Equal(HttpStatusCode.NotFound, unobserved.StatusCode);
+        Assert.Equal("lab-out", channel.RootElement.GetProperty("interfaceId").GetString());
+        Assert.Equal("no_observations", channel.RootElement.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task J60_local_binding_is_bound_resolved_against_the_artifact_digest_and_unbound()
+    {
+        using var factory = new BridgeFactory();
+        using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("BELROREX_INVESTIGATION_LOCAL_BINDINGS_ENABLED", "true"));
+        var client = bridge.CreateClient();
+        var artifact = Path.Combine(factory.DataPath, "raw.hl7");
+        await File.WriteAllTextAsync(artifact, "MSH|^~\\&|LAB|H|EHR|H|20260101||ORU^R01|1|P|2.5");
+        var digest = "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(artifact)));
+        var bundle = "sha256:" + new string('a', 64);
+        const string handle = "0123456789abcdef0123456789abcdef";
+
+        var bound = await client.PutAsJsonAsync($"/api/investigations/local-bindings/{handle}", new
+        {
+            bundleId = bundle, safeLabel = "Lab feed", environmentLabel = "test", endpoint = "mllp://127.0.0.1:2575",
+            credentialReference = "vault:lab", rawArtifactPath = artifact, rawArtifactDigest = digest, ttlMinutes = 30
+        });
+        var resolved = await client.PostAsJsonAsync($"/api/investigations/local-bindings/{handle}/resolve",
+            new { bundleId = bundle, safeLabel = "Lab feed" });
+        using var resolvedBody = JsonDocument.Parse(await resolved.Content.ReadAsStringAsync());
+        using var unbound = JsonDocument.Parse(await (await client.DeleteAsync($"/api/investigations/local-bindings/{handle}")).Content.ReadAsStringAsync());
+        var afterUnbind = await client.PostAsJsonAsync($"/api/investigations/local-bindings/{handle}/resolve",
+            new { bundleId = bundle, safeLabel = "Lab feed" });
+
+        Assert.Equal(HttpStatusCode.OK, bound.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, resolved.StatusCode);
+        Assert.Equal("mllp://127.0.0.1:2575", resolvedBody.RootElement.GetProperty("data").GetProperty("endpoint").GetString());
+        Assert.False(unbound.RootElement.GetProperty("data").GetProperty("bound").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, afterUnbind.StatusCode);
     }
 }
