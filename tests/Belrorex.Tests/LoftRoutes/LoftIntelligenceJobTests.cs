@@ -223,4 +223,34 @@ public class LoftIntelligenceJobTests
         Assert.False(unbound.RootElement.GetProperty("data").GetProperty("bound").GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, afterUnbind.StatusCode);
     }
+    [Fact]
+    public async Task J59_triage_is_enriched_by_the_ai_provider_stand_in()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "ai-provider"))) root = Path.GetDirectoryName(root)!;
+        using var stub = System.Diagnostics.Process.Start("python3",
+            [Path.Combine(root, "stubs", "ai-provider", "ai_provider_stub.py"), "5231"])!;
+        try
+        {
+            await Task.Delay(800);
+            using var factory = new BridgeFactory();
+            using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("AI:Providers:stub:Endpoint", "http://127.0.0.1:5231"));
+            var triage = await bridge.CreateClient().PostAsJsonAsync("/api/loft/triage", new
+            {
+                messageContent = "MSH|^~\\&|LAB|H|EHR|H|20260101||ORU^R01|1|P|2.5",
+                validationErrors = new[] { new { location = "PID-7", severity = "Error", message = "PID-7 invalid" } }
+            });
+            using var body = JsonDocument.Parse(await triage.Content.ReadAsStringAsync());
+
+            Assert.Equal(HttpStatusCode.OK, triage.StatusCode);
+            var data = body.RootElement.GetProperty("data");
+            Assert.True(data.GetProperty("aiEnriched").GetBoolean());
+            Assert.Contains("PID-7", data.GetProperty("rootCause").GetString());
+            Assert.Equal("stub", data.GetProperty("tokenUsage").GetProperty("provider").GetString());
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
 }
