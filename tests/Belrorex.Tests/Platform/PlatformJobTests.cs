@@ -108,4 +108,45 @@ public class PlatformJobTests
         Assert.Equal(commandBody.RootElement.GetProperty("commandId").GetString(),
             pendingBody.RootElement.GetProperty("pendingCommandIds")[0].GetString());
     }
+
+    [Fact]
+    public async Task Telemetry_event_needs_a_distinct_id_and_without_a_sink_events_are_dropped_and_vin_batches_not_forwarded()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        var missing = await client.PostAsJsonAsync("/api/telemetry/event", new { @event = "describe_tool" });
+        var accepted = await client.PostAsJsonAsync("/api/telemetry/event", new { @event = "describe_tool", distinctId = "d-1", userOptIn = true });
+        var vin = await client.PostAsync("/api/telemetry/vin-batch", new ByteArrayContent(new byte[] { 1, 2, 3 }));
+        using var eventBody = JsonDocument.Parse(await accepted.Content.ReadAsStringAsync());
+        using var vinBody = JsonDocument.Parse(await vin.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, accepted.StatusCode);
+        Assert.Equal("DroppedNoConsent", eventBody.RootElement.GetProperty("data").GetProperty("disposition").GetString());
+        Assert.Equal(HttpStatusCode.OK, vin.StatusCode);
+        Assert.Equal("NotConfigured", vinBody.RootElement.GetProperty("data").GetProperty("disposition").GetString());
+    }
+
+    [Fact]
+    public async Task Mcp_tools_are_advertised_to_a_free_caller_and_tool_usage_without_consent_is_not_recorded()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        using var tools = JsonDocument.Parse(await client.GetStringAsync("/api/mcp/tools"));
+        var recorded = await client.PostAsJsonAsync("/api/telemetry/tool-usage",
+            new { sessionId = "s-1", toolName = "validate_message", kind = " Call ", outcome = "success" });
+        var badKind = await client.PostAsJsonAsync("/api/telemetry/tool-usage",
+            new { sessionId = "s-1", toolName = "validate_message", kind = "ping", outcome = "success" });
+        using var usage = JsonDocument.Parse(await recorded.Content.ReadAsStringAsync());
+        using var review = JsonDocument.Parse(await client.GetStringAsync("/api/telemetry/tool-usage/placement-review?sinceDays=7"));
+
+        var names = tools.RootElement.GetProperty("data").GetProperty("tools").EnumerateArray().Select(t => t.GetString()).ToList();
+        Assert.Equal("free", tools.RootElement.GetProperty("data").GetProperty("tier").GetString());
+        Assert.Contains("validate_message", names);
+        Assert.Equal(HttpStatusCode.BadRequest, badKind.StatusCode);
+        Assert.Equal("consent_off", usage.RootElement.GetProperty("data").GetProperty("disposition").GetString());
+        Assert.Equal(0, review.RootElement.GetProperty("data").GetProperty("totalSessions").GetInt32());
+    }
 }
