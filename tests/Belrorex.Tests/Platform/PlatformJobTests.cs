@@ -149,4 +149,15 @@ public class PlatformJobTests
         Assert.Equal("consent_off", usage.RootElement.GetProperty("data").GetProperty("disposition").GetString());
         Assert.Equal(0, review.RootElement.GetProperty("data").GetProperty("totalSessions").GetInt32());
     }
+
+    [Fact]
+    public async Task Loft_admin_sso_audit_and_observability_routes_refuse_a_caller_who_has_not_signed_in()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+
+        foreach (var path in new[] { "/api/loft/sso/providers", "/api/loft/admin/roles", "/api/loft/audit/",
+                     $"/api/admin/observability/sla/{Guid.NewGuid()}" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(path)).StatusCode);
+    }
 }
