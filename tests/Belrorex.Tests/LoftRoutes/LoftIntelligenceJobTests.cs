@@ -232,7 +232,8 @@ public class LoftIntelligenceJobTests
             [Path.Combine(root, "stubs", "ai-provider", "ai_provider_stub.py"), "5231"])!;
         try
         {
-            await Task.Delay(800);
+            for (var attempt = 0; attempt < 100 && !PortAnswers(5231); attempt++)
+                await Task.Delay(50); // the stand-in is still starting
             using var factory = new BridgeFactory();
             using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("AI:Providers:stub:Endpoint", "http://127.0.0.1:5231"));
             var triage = await bridge.CreateClient().PostAsJsonAsync("/api/loft/triage", new
@@ -251,6 +252,20 @@ public class LoftIntelligenceJobTests
         finally
         {
             stub.Kill();
+        }
+    }
+
+    private static bool PortAnswers(int port)
+    {
+        try
+        {
+            using var probe = new System.Net.Sockets.TcpClient();
+            probe.Connect("127.0.0.1", port);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
         }
     }
 }
