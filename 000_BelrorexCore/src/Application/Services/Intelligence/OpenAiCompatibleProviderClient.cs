@@ -219,11 +219,20 @@ public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, 
         return request;
     }
 
+    private StringContent Body(AnalysisRequest request, bool stream)
+    {
+        var body = RequestBody(RequestMessages(request), request, stream);
+        if (stream)
+            body["stream_options"] = new JsonObject { ["include_usage"] = true };
+
+        return new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+    }
+
     /// <summary>
     /// Messages in order: the system policy, the untrusted context marked as data, earlier turns,
     /// and the prompt as the last user message.
     /// </summary>
-    private StringContent Body(AnalysisRequest request, bool stream)
+    private static JsonArray RequestMessages(AnalysisRequest request)
     {
         var messages = new JsonArray();
         if (!string.IsNullOrWhiteSpace(request.SystemPolicy))
@@ -235,7 +244,12 @@ public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, 
         foreach (var turn in request.Turns ?? [])
             messages.Add(Message(turn.Role is "assistant" or "system" ? turn.Role : "user", turn.Content));
         messages.Add(Message("user", request.Prompt));
+        return messages;
+    }
 
+    /// <summary>The chat-completions body: the messages, the model and the request's sampling limits.</summary>
+    private JsonObject RequestBody(JsonArray messages, AnalysisRequest request, bool stream)
+    {
         var body = new JsonObject { ["messages"] = messages, ["stream"] = stream };
         if (!string.IsNullOrWhiteSpace(_settings.Model))
             body["model"] = _settings.Model;
@@ -243,10 +257,7 @@ public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, 
             body["max_tokens"] = maxTokens;
         if (request.Temperature is { } temperature)
             body["temperature"] = temperature;
-        if (stream)
-            body["stream_options"] = new JsonObject { ["include_usage"] = true };
-
-        return new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+        return body;
     }
 
     private static JsonObject Message(string role, string content) => new() { ["role"] = role, ["content"] = content };
