@@ -1,14 +1,20 @@
 using Belrorex.Bridge;
+using Belrorex.Bridge.Auth;
 using Belrorex.Bridge.Configuration;
+using Belrorex.Core.Application.Services.Licensing;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Belrorex.Tests.Bridge;
 
 /// <summary>
 /// The Bridge as <c>Program.Main</c> builds it, in Development, with its local state in a temporary folder
 /// (<c>Belrorex:DataPath</c>) that is deleted with the factory, and a known JWT signing secret so tests can sign
-/// caller tokens (<see cref="JwtSecret"/>).
+/// caller tokens (<see cref="JwtSecret"/>). The local profile (licence key, dev tier) is kept in that folder too, instead
+/// of the home folder, so tests that sign in don't change the tier other tests see.
 /// </summary>
 public sealed class BridgeFactory : WebApplicationFactory<Program>
 {
@@ -24,6 +30,11 @@ public sealed class BridgeFactory : WebApplicationFactory<Program>
         builder.UseEnvironment("Development");
         builder.UseSetting(BridgeDataFolder.DataPathKey, DataPath);
         builder.UseSetting("Supabase:JwtSecret", JwtSecret);
+        builder.ConfigureTestServices(services => services.AddSingleton<IAuthProvider>(provider => new LocalProfileAuthProvider(
+            provider.GetRequiredService<LicenseKeyValidator>(),
+            provider.GetRequiredService<ITimeProvider>(),
+            provider.GetRequiredService<ILogger<LocalProfileAuthProvider>>(),
+            Path.Combine(DataPath, "profile.json"))));
     }
 
     /// <inheritdoc />
