@@ -19,10 +19,11 @@ public static class ProgramStartup
     /// <summary>Applies the middleware, then maps every route group and hub.</summary>
     public static WebApplication MapBridgeEndpoints(this WebApplication app)
     {
-        // CORS (the default policy), then sign-in, the tenant's claims and entitlement, then authorization.
+        // CORS (the default policy), then sign-in, the tenant's claims, role and entitlement, then authorization.
         app.UseCors();
         app.UseAuthentication();
         app.UseTenantContext();
+        app.UseMiddleware<RbacMiddleware>();
         app.UseMiddleware<AuditMiddleware>();
         app.UseSubscriptionRefresh();
         app.UseAuthorization();
