@@ -1,9 +1,19 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Claims;
+using System.Text;
 using System.Text.Json;
+using Belrorex.Bridge;
+using Belrorex.Loft.Enterprise;
 using Belrorex.Tests.Bridge;
+using Belrorex.Tests.Flock;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
+using Npgsql;
 using Xunit;
 
 namespace Belrorex.Tests.Platform;
@@ -159,5 +169,148 @@ public class PlatformJobTests
         foreach (var path in new[] { "/api/loft/sso/providers", "/api/loft/admin/roles", "/api/loft/audit/",
                      $"/api/admin/observability/sla/{Guid.NewGuid()}" })
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(path)).StatusCode);
+    }
+}
+
+/// <summary>
+/// SSO, RBAC, workspaces and SLA definitions, audit and observability routes (J11, J61-J63), signed in by bearer token
+/// as an org admin, on the Bridge over the PostgreSQL of <c>BELROREX_TEST_POSTGRES</c> (in a schema of its own).
+/// </summary>
+[Collection(PostgresCollection.Name)]
+public class PlatformEnterpriseJobTests
+{
+    [PostgresFact]
+    public async Task Sso_providers_are_configured_per_type_and_deleted_by_type()
+    {
+        await using var org = await AdminBridge.StartAsync();
+
+        var oidc = await org.Client.PostAsJsonAsync("/api/loft/sso/configure",
+            new { providerType = "oidc", displayName = "Hospital IdP", clientId = "c", issuerUrl = "https://idp.example.org" });
+        await org.Client.PostAsJsonAsync("/api/loft/sso/configure", new { providerType = "saml", displayName = "SAML IdP" });
+        var deleted = await org.Client.DeleteAsync("/api/loft/sso/providers/oidc");
+        using var left = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/sso/providers"));
+
+        Assert.Equal(HttpStatusCode.Created, oidc.StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+        Assert.Equal("saml", Assert.Single(left.RootElement.EnumerateArray()).GetProperty("providerType").GetString());
+    }
+
+    [PostgresFact]
+    public async Task Admin_assigns_a_role_creates_a_workspace_with_a_member_and_an_sla_and_the_member_is_no_admin()
+    {
+        await using var org = await AdminBridge.StartAsync();
+        Guid member = Guid.NewGuid(), interfaceId = Guid.NewGuid();
+
+        var role = await org.Client.PostAsJsonAsync("/api/loft/admin/roles", new { userId = member, role = "operator" });
+        using var workspace = JsonDocument.Parse(await (await org.Client.PostAsJsonAsync("/api/loft/admin/workspaces",
+            new { name = "Lab", description = "lab feeds" })).Content.ReadAsStringAsync());
+        var workspaceId = workspace.RootElement.GetProperty("id").GetGuid();
+        var added = await org.Client.PostAsJsonAsync($"/api/loft/admin/workspaces/{workspaceId}/members", new { userId = member });
+        await org.Client.PostAsJsonAsync("/api/loft/admin/sla",
+            new { interfaceId, uptimeTargetPercent = 99.5, maxErrorRatePercent = 2.0, minMessagesPerHour = 10, maxProcessingMs = 500 });
+        using var roles = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/admin/roles"));
+        using var sla = JsonDocument.Parse(await org.Client.GetStringAsync($"/api/loft/admin/sla/{interfaceId}"));
+        using var scope = org.Bridge.Services.CreateScope();
+        var stored = await scope.ServiceProvider.GetRequiredService<IEnterpriseRepository>().GetWorkspaceAsync(workspaceId);
+        var asMember = org.Bridge.CreateClient();
+        asMember.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AdminBridge.Token(member, org.OrgId));
+
+        Assert.Equal(HttpStatusCode.Created, role.StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, added.StatusCode);
+        Assert.Contains(roles.RootElement.EnumerateArray(), r => r.GetProperty("userId").GetGuid() == member && r.GetProperty("role").GetString() == "Operator");
+        Assert.Equal(member, Assert.Single(stored.Value!.MemberIds));
+        Assert.Equal(500, sla.RootElement.GetProperty("maxProcessingMs").GetInt32());
+        Assert.Equal(HttpStatusCode.Forbidden, (await asMember.GetAsync("/api/loft/admin/roles")).StatusCode);
+    }
+
+    [PostgresFact]
+    public async Task Audit_log_records_the_admins_change_and_exports_it_as_csv()
+    {
+        await using var org = await AdminBridge.StartAsync();
+
+        await (await org.Client.PostAsJsonAsync("/api/loft/admin/workspaces", new { name = "Audited" })).Content.ReadAsStringAsync();
+        using var log = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/audit/?resourceType=workspaces"));
+        var csv = await org.Client.GetStringAsync("/api/loft/audit/export");
+
+        var entry = Assert.Single(log.RootElement.EnumerateArray());
+        Assert.Equal("POST /api/loft/admin/workspaces", entry.GetProperty("action").GetString());
+        Assert.Equal(org.AdminId, entry.GetProperty("userId").GetGuid());
+        Assert.StartsWith("Id,OrgId,UserId,Action,", csv);
+        Assert.Contains($"{org.OrgId},{org.AdminId},POST /api/loft/admin/workspaces,workspaces,", csv);
+    }
+
+    [PostgresFact]
+    public async Task Org_sla_overview_measures_each_interface_from_its_hourly_metrics_and_cost_guidance_answers()
+    {
+        await using var org = await AdminBridge.StartAsync();
+        var interfaceId = Guid.NewGuid();
+        using (var scope = org.Bridge.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ISlaService>().CreateDefinitionAsync(new SlaDefinition
+            {
+                Id = Guid.NewGuid(), InterfaceId = interfaceId, OrgId = org.OrgId, UptimeTargetPercent = 99,
+                MaxErrorRatePercent = 2, MinMessagesPerHour = 10, MaxProcessingMs = 500, CreatedBy = org.AdminId,
+            });
+        await using (var db = NpgsqlDataSource.Create(org.ConnectionString))
+        {
+            var insert = db.CreateCommand("INSERT INTO metrics_1h (interface_id, bucket, messages_total, messages_passed, messages_failed, avg_processing_ms) " +
+                                          "VALUES (@i, '2026-12-10T10:00:00Z', 40, 38, 2, 120), (@i, '2026-12-10T11:00:00Z', 20, 20, 0, 80)");
+            insert.Parameters.AddWithValue("i", interfaceId);
+            await insert.ExecuteNonQueryAsync();
+        }
+
+        using var overview = JsonDocument.Parse(await org.Client.GetStringAsync(
+            $"/api/admin/observability/sla/{org.OrgId}?from=2026-12-10T10:00:00Z&to=2026-12-10T12:00:00Z"));
+        using var cost = JsonDocument.Parse(await org.Client.GetStringAsync("/api/admin/observability/metrics/cost"));
+
+        var report = Assert.Single(overview.RootElement.GetProperty("interface_reports").EnumerateArray());
+        Assert.Equal(100.0, report.GetProperty("actualUptimePercent").GetDouble());
+        Assert.Equal(3.3333, report.GetProperty("actualErrorRatePercent").GetDouble());
+        Assert.Equal(30.0, report.GetProperty("avgMessagesPerHour").GetDouble());
+        Assert.Equal(1, overview.RootElement.GetProperty("violating_count").GetInt32());
+        Assert.Equal("customer-managed", cost.RootElement.GetProperty("estimated_monthly").GetProperty("bridge_runtime").GetString());
+    }
+
+    /// <summary>The Bridge over a schema of its own, with a caller signed in as the admin of a new org.</summary>
+    private sealed class AdminBridge : IAsyncDisposable
+    {
+        private readonly string _schema = "platform_" + Guid.NewGuid().ToString("N")[..8];
+        private readonly BridgeFactory _factory = new();
+        public Guid OrgId { get; } = Guid.NewGuid();
+        public Guid AdminId { get; } = Guid.NewGuid();
+        public string ConnectionString { get; private set; } = "";
+        public WebApplicationFactory<Program> Bridge { get; private set; } = null!;
+        public HttpClient Client { get; private set; } = null!;
+
+        public static async Task<AdminBridge> StartAsync()
+        {
+            var org = new AdminBridge();
+            var server = Environment.GetEnvironmentVariable(PostgresFactAttribute.Variable)!;
+            await using (var db = NpgsqlDataSource.Create(server))
+                await db.CreateCommand($"CREATE SCHEMA {org._schema}").ExecuteNonQueryAsync();
+            org.ConnectionString = new NpgsqlConnectionStringBuilder(server) { SearchPath = org._schema }.ConnectionString;
+            org.Bridge = org._factory.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:loft", org.ConnectionString));
+            org.Client = org.Bridge.CreateClient();
+            using (var scope = org.Bridge.Services.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<IRbacService>().AssignRoleAsync(org.AdminId, org.OrgId, LoftRole.Admin, null, org.AdminId);
+            org.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(org.AdminId, org.OrgId));
+            return org;
+        }
+
+        public static string Token(Guid user, Guid org) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        {
+            Subject = new ClaimsIdentity([new Claim("sub", user.ToString()), new Claim("org_id", org.ToString())]),
+            Expires = DateTime.UtcNow.AddMinutes(5),
+            SigningCredentials = new SigningCredentials(
+                new SymmetricSecurityKey(Encoding.UTF8.GetBytes(BridgeFactory.JwtSecret)), SecurityAlgorithms.HmacSha256),
+        });
+
+        public async ValueTask DisposeAsync()
+        {
+            Bridge.Dispose();
+            _factory.Dispose();
+            NpgsqlConnection.ClearAllPools();
+            await using var db = NpgsqlDataSource.Create(Environment.GetEnvironmentVariable(PostgresFactAttribute.Variable)!);
+            await db.CreateCommand($"DROP SCHEMA {_schema} CASCADE").ExecuteNonQueryAsync();
+        }
     }
 }
