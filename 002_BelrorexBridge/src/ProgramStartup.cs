@@ -11,8 +11,8 @@ namespace Belrorex.Bridge;
 
 /// <summary>
 /// Maps the Bridge's route groups and hubs and applies the middleware <c>Program.Main</c> configures.
-/// Relative route groups are mounted under <c>/api</c>; the feature, fleet and OpenAPI routes map
-/// their own paths.
+/// Relative route groups are mounted under <c>/api</c>; the feature and OpenAPI routes map their own
+/// paths.
 /// </summary>
 public static class ProgramStartup
 {
@@ -49,11 +49,10 @@ public static class ProgramStartup
         api.MapLoftEndpoints(); api.MapLoftSilencesEndpoints(); api.MapLoftRulesEndpoints(); api.MapLoftPartnersEndpoints();
         api.MapLoftPartnerEndpoints(); api.MapLoftSourcesEndpoints(); api.MapLoftDashboardEndpoints();
         api.MapLoftDashboardAnalyticsEndpoints(); api.MapLoftIntelligenceEndpoints(); api.MapAiNarrationEndpoints();
-        api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenAdminEndpoints();
+        api.MapAiHealthEndpoints(); api.MapAiCapabilityProbeEndpoints(); api.MapLumenAdminEndpoints(); api.MapFleetEndpoints();
         app.MapBridgeOpenApi();
 
         app.MapFeatureEndpoints();
-        app.MapFleetEndpoints();
 
         app.MapHub<LoftHub>("/hubs/loft");
         app.MapHub<LoftDashboardHub>("/hubs/loft-dashboard");

@@ -87,7 +87,7 @@ public class PlatformJobTests
 
         async Task<string> Register(string host, int listeners)
         {
-            var r = await client.PostAsJsonAsync("/fleet/register",
+            var r = await client.PostAsJsonAsync("/api/fleet/register",
                 new { hostname = host, os = "linux", bridgeVersion = "1.0", listenerCount = listeners, apiKey = "k" });
             using var body = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             return body.RootElement.GetProperty("agentId").GetString()!;
@@ -95,17 +95,17 @@ public class PlatformJobTests
 
         var first = await Register("lab-1", 2);
         var second = await Register("lab-2", 3);
-        var heartbeat = await client.PostAsJsonAsync("/fleet/heartbeat",
+        var heartbeat = await client.PostAsJsonAsync("/api/fleet/heartbeat",
             new { agentId = first, version = "1.1", listenerCount = 4, status = 0, uptimeSeconds = 60 });
-        var aggregate = await client.PostAsJsonAsync("/fleet/aggregate", new
+        var aggregate = await client.PostAsJsonAsync("/api/fleet/aggregate", new
         {
             agentId = second, date = "2026-12-12", messageCountsByType = new Dictionary<string, int> { ["ADT^A01"] = 5 },
             errorCountsByCategory = new Dictionary<string, int>(), alertCountsBySeverity = new Dictionary<string, int>(),
             listenerUptimePercentages = new Dictionary<string, double>()
         });
-        using var summary = JsonDocument.Parse(await client.GetStringAsync("/fleet/summary"));
-        var command = await client.PostAsJsonAsync($"/fleet/agents/{second}/commands", new { command = "restart", reason = "test" });
-        var pending = await client.PostAsJsonAsync("/fleet/heartbeat",
+        using var summary = JsonDocument.Parse(await client.GetStringAsync("/api/fleet/summary"));
+        var command = await client.PostAsJsonAsync($"/api/fleet/agents/{second}/commands", new { command = "restart", reason = "test" });
+        var pending = await client.PostAsJsonAsync("/api/fleet/heartbeat",
             new { agentId = second, version = "1.0", listenerCount = 3, status = 0, uptimeSeconds = 90 });
         using var commandBody = JsonDocument.Parse(await command.Content.ReadAsStringAsync());
         using var pendingBody = JsonDocument.Parse(await pending.Content.ReadAsStringAsync());

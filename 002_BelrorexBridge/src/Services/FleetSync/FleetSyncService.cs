@@ -68,7 +68,7 @@ public class FleetSyncService : IFleetSyncService
         // JSON propagate to the caller.
         try
         {
-            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/fleet/register", request, _json, ct);
+            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/api/fleet/register", request, _json, ct);
             if (!response.IsSuccessStatusCode)
             {
                 var body = await response.Content.ReadAsStringAsync(ct);
@@ -125,7 +125,7 @@ public class FleetSyncService : IFleetSyncService
 
         try
         {
-            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/fleet/heartbeat", payload, _json, ct);
+            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/api/fleet/heartbeat", payload, _json, ct);
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("Heartbeat rejected with status {Status}", response.StatusCode);
@@ -161,7 +161,7 @@ public class FleetSyncService : IFleetSyncService
         {
             try
             {
-                var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/fleet/aggregate", aggregate, _json, ct);
+                var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/api/fleet/aggregate", aggregate, _json, ct);
                 if (response.IsSuccessStatusCode)
                 {
                     _logger.LogDebug("Daily aggregate pushed for {Date}", aggregate.Date);
@@ -214,7 +214,7 @@ public class FleetSyncService : IFleetSyncService
         {
             // The local version travels in the query. The portal answers 204 when nothing is
             // newer, and a returned body is still checked against it below.
-            var url = $"{fleet.BaseUrl}/fleet/config?agentId={Uri.EscapeDataString(agentId)}&currentVersion={fleet.LocalConfigVersion}";
+            var url = $"{fleet.BaseUrl}/api/fleet/config?agentId={Uri.EscapeDataString(agentId)}&currentVersion={fleet.LocalConfigVersion}";
             var response = await _http.GetAsync(url, ct);
 
             // 204 No Content means config is up to date
@@ -254,7 +254,7 @@ public class FleetSyncService : IFleetSyncService
 
         try
         {
-            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/fleet/alerts", alert, _json, ct);
+            var response = await _http.PostAsJsonAsync($"{fleet.BaseUrl}/api/fleet/alerts", alert, _json, ct);
             // Disabled sync counts as success here, but a non-success status or a network error is
             // a Failure the caller sees.
             return response.IsSuccessStatusCode
@@ -282,7 +282,7 @@ public class FleetSyncService : IFleetSyncService
 
         try
         {
-            var url = $"{fleet.BaseUrl}/fleet/commands?agentId={Uri.EscapeDataString(agentId)}";
+            var url = $"{fleet.BaseUrl}/api/fleet/commands?agentId={Uri.EscapeDataString(agentId)}";
             var response = await _http.GetAsync(url, ct);
             // Any non-success status comes back as an empty command list, so the caller cannot
             // tell a portal error from having no commands.
@@ -313,7 +313,7 @@ public class FleetSyncService : IFleetSyncService
         try
         {
             // CommandId is escaped because it forms a path segment.
-            var url = $"{fleet.BaseUrl}/fleet/commands/{Uri.EscapeDataString(result.CommandId)}/result";
+            var url = $"{fleet.BaseUrl}/api/fleet/commands/{Uri.EscapeDataString(result.CommandId)}/result";
             // Under the camelCase policy the anonymous body serializes as { "agentId": ...,
             // "result": {...} }.
             var response = await _http.PostAsJsonAsync(url, new { agentId, result }, _json, ct);
