@@ -4,7 +4,7 @@
 This is NOT a language model. It lets Belrorex's AI jobs run on this machine without a real
 provider: it listens on 127.0.0.1 and answers deterministically from the prompt it is sent.
 
-    python3 stubs/ai-provider/ai_provider_stub.py 8089 [--api-key KEY]
+    python3 stubs/ai-provider/ai_provider_stub.py 8089 [--api-key KEY] [--delay SECONDS]
 
 Point Belrorex at it with the settings
     AI__Providers__stub__Endpoint=http://127.0.0.1:8089   (AI:Providers:stub:Endpoint)
@@ -17,11 +17,13 @@ Endpoints (standard library only):
 
 Answers:
   * With "tools" in the request and the last user message naming one of them, the answer is a
-    tool call of that tool (arguments: any JSON object in the message, else {}).
+    tool call of that tool (arguments: any JSON object in the message, else {}); once the last
+    message is a tool result, the answer is the summary below (the tool has answered).
   * Otherwise the answer is a summary built from the last user message: its first line, its
     length in words and lines, and the HL7 segments / message type it mentions.
 Token counts are words of the prompt and of the answer. With --api-key, requests without
-"Authorization: Bearer KEY" get 401.
+"Authorization: Bearer KEY" get 401. With --delay, each chat completion waits that many seconds
+before it answers (a slow provider, so a run can be stopped while it waits).
 """
 import argparse
 import json
@@ -87,6 +89,7 @@ def tool_call(tools, text):
 
 class Handler(BaseHTTPRequestHandler):
     api_key = None
+    delay = 0.0
     protocol_version = "HTTP/1.1"
 
     def log_message(self, fmt, *args):
@@ -130,9 +133,10 @@ class Handler(BaseHTTPRequestHandler):
             self.send_json(400, {"error": {"message": "body must be JSON with a messages array"}})
             return
 
+        time.sleep(self.delay)
         text = last_user_text(messages)
         prompt_tokens = sum(words(message_text(m)) for m in messages)
-        call = tool_call(request.get("tools"), text)
+        call = None if messages and messages[-1].get("role") == "tool" else tool_call(request.get("tools"), text)
         answer = None if call else summarize(text)
         max_tokens = request.get("max_tokens")
         if answer and isinstance(max_tokens, int) and max_tokens > 0:
@@ -184,8 +188,10 @@ def main():
     parser = argparse.ArgumentParser(description="OpenAI-compatible AI provider stand-in (not a model).")
     parser.add_argument("port", type=int)
     parser.add_argument("--api-key", default=None)
+    parser.add_argument("--delay", type=float, default=0.0, help="seconds each chat completion waits before answering")
     args = parser.parse_args()
     Handler.api_key = args.api_key
+    Handler.delay = args.delay
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     sys.stderr.write(f"ai-provider-stub listening on http://127.0.0.1:{args.port}\n")
     try:
