@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Belrorex.Core.Application.Interfaces.Intelligence.Runtime;
 using Belrorex.Tests.Bridge;
 using Xunit;
 
@@ -42,7 +44,8 @@ public class AiJobTests
         {
             await WaitForPortAsync(port);
             using var bridge = new BridgeFactory();
-            var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("Ollama:BaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
+            var app = bridge.WithWebHostBuilder(builder => builder.UseSetting("Ollama:BaseUrl", $"http://127.0.0.1:{port}"));
+            var client = app.CreateClient();
 
             var catalog = await DataAsync(await client.GetAsync("/api/ai/models/catalog"));
             Assert.Contains(catalog.GetProperty("models").EnumerateArray(), m => m.GetProperty("id").GetString() == "llama3.2-3b");
@@ -50,6 +53,7 @@ public class AiJobTests
             var pulled = await DataAsync(await client.PostAsJsonAsync("/api/ai/models/pull", new { modelId = "llama3.2-3b" }));
             Assert.Equal("llama3.2:3b", pulled.GetProperty("tag").GetString());
             Assert.True(pulled.GetProperty("active").GetBoolean());
+            Assert.NotNull(app.Services.GetRequiredService<IOllamaActivityMonitor>().LastActivityUtc); // the idle stop may now release it
 
             var streamed = await client.PostAsJsonAsync("/api/ai/models/pull/stream", new { modelId = "qwen2.5-7b" });
             var lines = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
@@ -148,6 +152,39 @@ public class AiJobTests
             Assert.Contains("\"hello run\"", snapshot.GetProperty("finalAnswer").GetString());
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null)).StatusCode);
             Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null)).StatusCode);
+        }
+        finally
+        {
+            stub.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task A_run_stopped_while_the_provider_is_still_answering_pauses_and_resumes_to_completion()
+    {
+        const int port = 5268;
+        using var stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", "ai-provider", "ai_provider_stub.py")}\" {port} --delay 2") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        try
+        {
+            await WaitForPortAsync(port);
+            using var bridge = new BridgeFactory();
+            var client = AiClient(bridge, port);
+
+            var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello slow run", product = "Loft" }))).GetProperty("runId").GetString();
+            var stopped = await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null));
+            Assert.Equal("Paused", stopped.GetProperty("state").GetString());
+            Assert.Equal("stopped-by-user", stopped.GetProperty("pauseReason").GetString());
+
+            Assert.Equal("Running", (await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null))).GetProperty("state").GetString());
+            var snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
+            for (var waited = 0; waited < 200 && snapshot.GetProperty("state").GetString() == "Running"; waited++)
+            {
+                await Task.Delay(50);
+                snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
+            }
+
+            Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
+            Assert.Contains("\"hello slow run\"", snapshot.GetProperty("finalAnswer").GetString());
         }
         finally
         {

@@ -1,4 +1,5 @@
 using Belrorex.Core.Application.Interfaces.Intelligence;
+using Belrorex.Core.Application.Interfaces.Intelligence.Runtime;
 using Belrorex.Core.Domain.Intelligence;
 
 namespace Belrorex.Core.Application.Services.Intelligence.ModelManagement;
@@ -7,8 +8,14 @@ namespace Belrorex.Core.Application.Services.Intelligence.ModelManagement;
 public sealed class OnDeviceModelSetup : IOnDeviceModelSetup
 {
     private readonly IOllamaModelPuller _puller;
+    private readonly IOllamaActivityMonitor? _activity;
 
-    public OnDeviceModelSetup(IOllamaModelPuller puller) => _puller = puller;
+    /// <param name="activity">Told when a model is loaded, so the idle stop can release it later.</param>
+    public OnDeviceModelSetup(IOllamaModelPuller puller, IOllamaActivityMonitor? activity = null)
+    {
+        _puller = puller;
+        _activity = activity;
+    }
 
     /// <inheritdoc />
     public async Task<Result<ModelInfo>> PullAndActivateAsync(
@@ -28,6 +35,7 @@ public sealed class OnDeviceModelSetup : IOnDeviceModelSetup
         var loaded = await _puller.LoadAsync(model.Tag, cancellationToken).ConfigureAwait(false);
         if (loaded.IsFailure)
             return Result<ModelInfo>.Failure(loaded.Error);
+        _activity?.RecordActivity();
 
         return Result<ModelInfo>.Success(new ModelInfo
         {
