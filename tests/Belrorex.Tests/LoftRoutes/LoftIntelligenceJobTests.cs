@@ -194,6 +194,37 @@ public class LoftIntelligenceJobTests
     }
 
     [Fact]
+    public async Task J58_messages_dropped_into_an_interface_folder_are_observed_as_an_hl7v2_channel()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateDirectory(Path.Combine(bridge.DataPath, "adt")).FullName;
+        var created = await client.PostAsJsonAsync("/api/loft/interfaces", new { name = "adt", directoryPath = folder });
+        var id = JsonDocument.Parse(await created.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("id").GetString();
+        await client.PutAsJsonAsync($"/api/loft/interfaces/{id}", new { enabled = true });
+
+        JsonElement summary = default;
+        for (var attempt = 0; attempt < 40; attempt++)
+        {
+            if (attempt % 10 == 0) // the watcher picks the interface up on its next 5 s round
+                await File.WriteAllTextAsync(Path.Combine(folder, $"a{attempt}.hl7"),
+                    "MSH|^~\\&|A|B|C|D|20261201080000||ADT^A01|C1|P|2.5\rEVN|A01|20261201080000\rPID|1||P-58^^^H^MR||Roe^Ann\rPV1|1|I\r");
+            await Task.Delay(500);
+            using var body = JsonDocument.Parse(await client.GetStringAsync("/api/v1/loft/channels/recognition"));
+            summary = body.RootElement.Clone();
+            if (summary.GetProperty("total").GetInt32() > 0) break;
+        }
+        var channel = summary.GetProperty("channels")[0];
+        using var detail = JsonDocument.Parse(await client.GetStringAsync(
+            $"/api/v1/loft/channels/{channel.GetProperty("interfaceId").GetString()}/recognition"));
+
+        Assert.Equal(1, summary.GetProperty("learning").GetInt32());
+        Assert.Equal("HL7v2", channel.GetProperty("detectedStandard").GetString());
+        Assert.True(channel.GetProperty("messagesObserved").GetInt32() >= 1);
+        Assert.Equal("HL7v2", detail.RootElement.GetProperty("detectedStandard").GetString());
+    }
+
+    [Fact]
     public async Task J60_local_binding_is_bound_resolved_against_the_artifact_digest_and_unbound()
     {
         using var factory = new BridgeFactory();
@@ -266,6 +297,62 @@ public class LoftIntelligenceJobTests
         catch (System.Net.Sockets.SocketException)
         {
             return false;
+        }
+    }
+}
+
+/// <summary>The Loft intelligence routes that run on PostgreSQL (<c>ConnectionStrings:loft</c>).</summary>
+[Collection(Belrorex.Tests.Flock.PostgresCollection.Name)]
+public class LoftIntelligencePostgresJobTests
+{
+    [Belrorex.Tests.Flock.PostgresFact]
+    public async Task J52_a_patient_sent_through_two_interfaces_is_traced_on_the_postgres_correlation_engine()
+    {
+        var postgres = Environment.GetEnvironmentVariable(Belrorex.Tests.Flock.PostgresFactAttribute.Variable)!;
+        var schema = "loft_trace_" + Guid.NewGuid().ToString("N")[..8];
+        await using (var admin = Npgsql.NpgsqlDataSource.Create(postgres))
+            await admin.CreateCommand($"CREATE SCHEMA {schema}").ExecuteNonQueryAsync();
+        try
+        {
+            using var factory = new BridgeFactory();
+            using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:loft", $"{postgres};Search Path={schema}"));
+            var client = bridge.CreateClient();
+            var folders = new[] { "adt", "orm" }.Select(name => Directory.CreateDirectory(Path.Combine(factory.DataPath, name)).FullName).ToArray();
+            foreach (var folder in folders)
+            {
+                var created = await client.PostAsJsonAsync("/api/loft/interfaces", new { name = Path.GetFileName(folder), directoryPath = folder });
+                var id = JsonDocument.Parse(await created.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("id").GetString();
+                await client.PutAsJsonAsync($"/api/loft/interfaces/{id}", new { enabled = true });
+            }
+
+            JsonElement trace = default;
+            for (var attempt = 0; attempt < 40; attempt++)
+            {
+                if (attempt % 10 == 0) // the watcher picks the interfaces up on its next 5 s round
+                {
+                    await File.WriteAllTextAsync(Path.Combine(folders[0], $"a{attempt}.hl7"),
+                        "MSH|^~\\&|A|B|C|D|20261201080000||ADT^A01|C1|P|2.5\rEVN|A01|20261201080000\rPID|1||P-52^^^H^MR||Roe^Ann||19700101|F\rPV1|1|I\r");
+                    await File.WriteAllTextAsync(Path.Combine(folders[1], $"o{attempt}.hl7"),
+                        "MSH|^~\\&|A|B|C|D|20261201081000||ORM^O01|C2|P|2.5\rPID|1||P-52^^^H^MR||Roe^Ann\rORC|NW|ORD-1\rOBR|1|ORD-1||CBC\r");
+                }
+                await Task.Delay(500);
+                using var body = JsonDocument.Parse(await client.GetStringAsync("/api/loft/traces?patient_id=P-52"));
+                trace = body.RootElement.GetProperty("data").Clone();
+                if (trace.GetProperty("events").GetArrayLength() >= 2) break;
+            }
+            using var gaps = JsonDocument.Parse(await client.GetStringAsync("/api/loft/gaps?patient_id=P-52&sequence=Lab"));
+            var latency = await client.GetAsync($"/api/loft/latency?from_interface=adt&to_interface=orm");
+
+            var types = trace.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("messageType").GetString()).ToList();
+            Assert.Contains("ADT^A01", types);
+            Assert.Contains("ORM^O01", types);
+            Assert.Equal("ORU^R01", gaps.RootElement.GetProperty("data")[0].GetProperty("expectedStep").GetString());
+            Assert.Equal(HttpStatusCode.OK, latency.StatusCode);
+        }
+        finally
+        {
+            await using var admin = Npgsql.NpgsqlDataSource.Create(postgres);
+            await admin.CreateCommand($"DROP SCHEMA IF EXISTS {schema} CASCADE").ExecuteNonQueryAsync();
         }
     }
 }
