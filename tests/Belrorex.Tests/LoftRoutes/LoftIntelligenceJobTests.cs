@@ -164,6 +164,47 @@ public class LoftIntelligenceJobTests
         Assert.Contains("RULE_NOT_FOUND", await approve.Content.ReadAsStringAsync());
     }
     [Fact]
+    public async Task J56_a_proposed_healing_rule_is_approved_once_and_another_is_rejected()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var services = bridge.Services;
+        var (_, fingerprint) = await services.GetRequiredService<IFingerprintService>().RecordDeviationAsync(
+            new ClassifiedDeviation
+            {
+                InterfaceId = "adt-in", Type = DeviationType.FieldFormatChange, FieldPath = "PID.7",
+                Severity = DeviationSeverity.Warning, Description = "PID-7 date format changed",
+                ExpectedPattern = "YYYYMMDD", ObservedPattern = "YYYY-MM-DD"
+            }, "adt-in");
+        var ids = new List<string>();
+        for (var i = 0; i < 2; i++) // what a remediation proposes: a rule, stored and queued for review
+        {
+            var rule = (await services.GetRequiredService<Belrorex.Loft.Healing.IHealingRuleEngine>().GenerateRuleAsync(fingerprint,
+                new RemediationResult { RemediationId = "r", FingerprintKey = fingerprint.FingerprintKey, InterfaceId = "adt-in",
+                    Explanation = "date format", LikelyRootCause = "upgrade", RecommendedSteps = [],
+                    Hl7SpecReferences = [], Confidence = 0.9, AiEnriched = false, GeneratedAt = DateTime.UtcNow }))!;
+            await services.GetRequiredService<Belrorex.Loft.Healing.IHealingReviewRepository>().SaveRuleAsync(rule);
+            await services.GetRequiredService<Belrorex.Loft.Healing.IReviewQueue>().EnqueueAsync(new Belrorex.Loft.Healing.Models.ReviewQueueEntry
+            {
+                Id = $"q{i}", RuleId = rule.Id, InterfaceId = "adt-in", Severity = "Warning",
+                DeviationSummary = "PID-7 date format changed", RuleType = rule.RuleType, CreatedAt = DateTime.UtcNow
+            });
+            ids.Add(rule.Id);
+        }
+
+        using var listed = JsonDocument.Parse(await client.GetStringAsync("/api/loft/healing/rules"));
+        var approved = await client.PostAsJsonAsync($"/api/loft/healing/rules/{ids[0]}/approve", new { approvedBy = "ana" });
+        var again = await client.PostAsJsonAsync($"/api/loft/healing/rules/{ids[0]}/approve", new { approvedBy = "ana" });
+        var rejected = await client.PostAsJsonAsync($"/api/loft/healing/rules/{ids[1]}/reject", new { rejectedBy = "ana", reason = "wrong field" });
+
+        Assert.Equal(2, listed.RootElement.GetProperty("data").GetArrayLength());
+        Assert.Equal("FormatNormalization", listed.RootElement.GetProperty("data")[0].GetProperty("ruleType").GetString());
+        Assert.Equal("Approved", JsonDocument.Parse(await approved.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("state").GetString());
+        Assert.Contains("INVALID_STATE", await again.Content.ReadAsStringAsync());
+        Assert.Equal("Retired", JsonDocument.Parse(await rejected.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("state").GetString());
+    }
+
+    [Fact]
     public async Task J57_commission_drift_lists_none_and_an_unknown_commission_is_not_found()
     {
         using var bridge = new BridgeFactory();
