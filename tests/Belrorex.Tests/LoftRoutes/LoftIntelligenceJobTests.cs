@@ -314,12 +314,15 @@ public class LoftIntelligenceJobTests
                 validationErrors = new[] { new { location = "PID-7", severity = "Error", message = "PID-7 invalid" } }
             });
             using var body = JsonDocument.Parse(await triage.Content.ReadAsStringAsync());
+            using var narrated = JsonDocument.Parse(await (await bridge.CreateClient().PostAsJsonAsync("/api/ai/triage/narrate",
+                new { findingMessage = "PID-7 invalid", proceduralFix = "Send PID-7 as YYYYMMDD" })).Content.ReadAsStringAsync());
 
             Assert.Equal(HttpStatusCode.OK, triage.StatusCode);
             var data = body.RootElement.GetProperty("data");
             Assert.True(data.GetProperty("aiEnriched").GetBoolean());
             Assert.Contains("PID-7", data.GetProperty("rootCause").GetString());
             Assert.Equal("stub", data.GetProperty("tokenUsage").GetProperty("provider").GetString());
+            Assert.Equal("stub", narrated.RootElement.GetProperty("data").GetProperty("providerId").GetString());
         }
         finally
         {
