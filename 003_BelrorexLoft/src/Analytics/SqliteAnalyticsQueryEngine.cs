@@ -49,14 +49,15 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
             // average. The count columns are summed.
             var aggregateFunc = query.Metric == "avg_processing_ms" ? "AVG" : "SUM";
             var sql = $"SELECT {bucketExpr} AS bucket, {aggregateFunc}({metricColumn}) AS value, SUM(sample_count) AS cnt " +
-                      $"FROM {table} WHERE {bucketColumn} >= @since AND {bucketColumn} < @until";
+                      $"FROM {table} WHERE {bucketColumn} >= @since AND {bucketColumn} <= @until";
 
             using var cmd = _connection.CreateCommand();
             // Bounds are truncated to the bucket text format before comparing. For hourly data, a
-            // Since of 14:37 becomes "14:00", so the 14:00 bucket is included. An Until of 14:37
-            // also becomes "14:00", and the strict < leaves that partial hour out.
+            // Since of 14:37 becomes "14:00", so the 14:00 bucket is included. The window is
+            // half-open as in the PostgreSQL engine: a bucket counts when it starts before Until, so
+            // an Until of 14:37 keeps the 14:00 bucket and one of 14:00 sharp leaves it out.
             cmd.Parameters.AddWithValue("@since", FormatTimestamp(query.Since, query.Granularity));
-            cmd.Parameters.AddWithValue("@until", FormatTimestamp(query.Until, query.Granularity));
+            cmd.Parameters.AddWithValue("@until", FormatTimestamp(query.Until.AddTicks(-1), query.Granularity));
 
             if (query.InterfaceId.HasValue)
             {
@@ -130,11 +131,11 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
             var sql = $"SELECT h.interface_id, i.name, {aggregateFunc}(h.{metricColumn}) AS value\r\n" +
                       "                FROM analytics_hourly_summary h\r\n" +
                       "                LEFT JOIN analytics_interfaces i ON i.id = h.interface_id\r\n" +
-                      "                WHERE h.hour_bucket >= @since AND h.hour_bucket < @until";
+                      "                WHERE h.hour_bucket >= @since AND h.hour_bucket <= @until";
 
             using var cmd = _connection.CreateCommand();
             cmd.Parameters.AddWithValue("@since", query.Since.UtcDateTime.ToString("yyyy-MM-dd HH:00"));
-            cmd.Parameters.AddWithValue("@until", query.Until.UtcDateTime.ToString("yyyy-MM-dd HH:00"));
+            cmd.Parameters.AddWithValue("@until", query.Until.AddTicks(-1).UtcDateTime.ToString("yyyy-MM-dd HH:00"));
 
             if (query.OrgId.HasValue)
             {
@@ -221,8 +222,8 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
 
             if (query.Until.HasValue)
             {
-                sql += " AND h.hour_bucket < @until";
-                cmd.Parameters.AddWithValue("@until", query.Until.Value.UtcDateTime.ToString("yyyy-MM-dd HH:00"));
+                sql += " AND h.hour_bucket <= @until";
+                cmd.Parameters.AddWithValue("@until", query.Until.Value.AddTicks(-1).UtcDateTime.ToString("yyyy-MM-dd HH:00"));
             }
 
             sql += " GROUP BY h.interface_id, i.name ORDER BY messages_total DESC";

@@ -12,6 +12,9 @@ public class TradingPartnerDetector : ITradingPartnerDetector
     private readonly ITradingPartnerRepository _repository;
     private readonly ILogger<TradingPartnerDetector> _logger;
 
+    /// <summary>Serialises find-or-create, so messages processed at once from one sender share one partner.</summary>
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
     public TradingPartnerDetector(
         ITradingPartnerRepository repository,
         ILogger<TradingPartnerDetector> logger)
@@ -24,6 +27,21 @@ public class TradingPartnerDetector : ITradingPartnerDetector
     /// Detect trading partner from an inbound message and create/update the partner record.
     /// </summary>
     public async Task<TradingPartner?> DetectOrCreateAsync(
+        IngestedMessage message,
+        CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            return await DetectOrCreateLockedAsync(message, ct);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private async Task<TradingPartner?> DetectOrCreateLockedAsync(
         IngestedMessage message,
         CancellationToken ct)
     {
@@ -62,8 +80,6 @@ public class TradingPartnerDetector : ITradingPartnerDetector
                     UpdatedAt = DateTimeOffset.UtcNow
                 };
 
-                // Check-then-add is not atomic here. Two concurrent messages from a new interface
-                // can each read the old list, and the later update can drop the other's interface.
                 await _repository.UpdateAsync(updated, ct);
                 _logger.LogInformation(
                     "Added interface {Interface} to trading partner {Partner}",
@@ -90,8 +106,6 @@ public class TradingPartnerDetector : ITradingPartnerDetector
             UpdatedAt = DateTimeOffset.UtcNow
         };
 
-        // Two concurrent first messages from the same sender can both miss the lookup and each
-        // create a partner. Nothing in this method prevents the duplicate.
         await _repository.CreateAsync(newPartner, ct);
 
         _logger.LogInformation(
