@@ -13,7 +13,7 @@ public class SqliteAnalyticsQueryTests
         var dataSource = $"Data Source={Path.Combine(Path.GetTempPath(), $"metrics-{Guid.NewGuid():N}.db")}";
         using var connection = new SqliteConnection(dataSource);
         connection.Open();
-        var hour = DateTime.UtcNow.AddHours(-2);
+        var hour = DateTime.UtcNow; // the current hour counts while Until falls inside it
         var bucket = hour.ToString("yyyy-MM-dd HH:00");
         using (var seed = connection.CreateCommand())
         {

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Belrorex.Tests.Bridge;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
 namespace Belrorex.Tests.LoftRoutes;
@@ -12,7 +14,7 @@ public class LoftRoutesJobTests
     private const string ValidAdt =
         "MSH|^~\\&|A|B|C|D|20240101120000||ADT^A01^ADT_A01|M1|P|2.5\rEVN|A01|20240101120000\rPID|1||123^^^H^MR||Doe^John||19800101|M\rPV1|1|I\r";
 
-    private const string AdtMissingSegments =
+    internal const string AdtMissingSegments =
         "MSH|^~\\&|A|B|C|D|20240101120000||ADT^A01|M2|P|2.5\rPID|1||123^^^H^MR||Doe^John\r";
 
     [Fact]
@@ -203,16 +205,176 @@ public class LoftRoutesJobTests
         }
     }
 
-    private static async Task<string> CreateInterfaceAsync(HttpClient client, string name, string folder)
+    [Fact]
+    public async Task Saved_alert_views_are_kept_per_workspace_for_its_members_updated_and_deleted()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        const string views = "/api/loft/workspaces/local/alert-views";
+
+        var view = await DataAsync(await client.PostAsJsonAsync(views, new { name = "Open errors", status = "open", severity = "error" }));
+        Assert.Equal("Open", view.GetProperty("query").GetProperty("statuses")[0].GetString());
+        var id = view.GetProperty("id").GetGuid();
+        var updated = await DataAsync(await client.PutAsJsonAsync($"{views}/{id}", new { name = "Criticals", severity = "critical", visibility = "shared" }));
+        Assert.Equal("Shared", updated.GetProperty("visibility").GetString());
+        Assert.Equal("critical", (await DataAsync(await client.GetAsync(views)))[0].GetProperty("query").GetProperty("severity").GetString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"{views}?actorId=stranger")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{views}/{id}")).StatusCode);
+        Assert.Equal(0, (await DataAsync(await client.GetAsync(views))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Alert_evidence_is_masked_until_revealed_and_the_reveal_is_recorded()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-evidence-").FullName;
+        try
+        {
+            await WatchAsync(client, folder);
+            await File.WriteAllTextAsync(Path.Combine(folder, "bad.hl7"), AdtMissingSegments);
+            JsonElement items = default;
+            for (var i = 0; i < 40 && (items.ValueKind != JsonValueKind.Array || items.GetArrayLength() == 0); i++)
+            {
+                await Task.Delay(500);
+                items = (await DataAsync(await client.GetAsync("/api/loft/alerts/workbench"))).GetProperty("items");
+            }
+            var occurrence = items[0].GetProperty("latestOccurrenceId").GetGuid();
+
+            var masked = await DataAsync(await client.GetAsync($"/api/loft/alert-occurrences/{occurrence}/evidence"));
+            Assert.True(masked.GetProperty("isMasked").GetBoolean());
+            Assert.DoesNotContain("Doe^John", masked.GetProperty("content").GetString());
+            var revealed = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alert-occurrences/{occurrence}/evidence/reveal", new { expectedVersion = 1 }));
+            Assert.False(revealed.GetProperty("isMasked").GetBoolean());
+            Assert.Contains("Doe^John", revealed.GetProperty("content").GetString());
+
+            var activity = await DataAsync(await client.GetAsync($"/api/loft/alerts/{items[0].GetProperty("id").GetGuid()}/activity"));
+            Assert.Contains(activity.EnumerateArray(), a => a.GetProperty("kind").GetString() == "evidence_revealed");
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Partners_are_detected_once_per_sender_when_files_arrive_together_and_are_managed_by_id()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-partners-").FullName;
+        var staging = Directory.CreateTempSubdirectory("loft-staging-").FullName;
+        try
+        {
+            await WatchAsync(client, folder);
+            await File.WriteAllTextAsync(Path.Combine(staging, "good.hl7"), ValidAdt);
+            await File.WriteAllTextAsync(Path.Combine(staging, "bad.hl7"), AdtMissingSegments);
+            File.Move(Path.Combine(staging, "good.hl7"), Path.Combine(folder, "good.hl7"));
+            File.Move(Path.Combine(staging, "bad.hl7"), Path.Combine(folder, "bad.hl7"));
+            JsonElement partners = default;
+            for (var i = 0; i < 40 && (partners.ValueKind != JsonValueKind.Array
+                     || partners.EnumerateArray().Sum(p => p.GetProperty("totalMessages").GetInt64()) < 2); i++)
+            {
+                await Task.Delay(500);
+                partners = await DataAsync(await client.GetAsync("/api/loft/partners"));
+            }
+
+            var detected = Assert.Single(partners.EnumerateArray());
+            Assert.Equal("A @ B", detected.GetProperty("name").GetString());
+            var metrics = await DataAsync(await client.GetAsync($"/api/loft/partners/{detected.GetProperty("id").GetString()}/metrics"));
+            Assert.Equal(2, metrics.GetProperty("totalMessages").GetInt64());
+            Assert.Equal(1, metrics.GetProperty("totalErrors").GetInt64());
+
+            var created = await client.PostAsJsonAsync("/api/loft/partners", new { name = "Lab", sendingApplication = "LAB" });
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            var id = (await DataAsync(created)).GetProperty("id").GetString();
+            Assert.Equal("Lab", (await DataAsync(await client.GetAsync($"/api/loft/partners/{id}"))).GetProperty("name").GetString());
+            Assert.Equal("Lab", (await DataAsync(await client.GetAsync("/api/loft/partners/Lab/scorecard"))).GetProperty("partnerId").GetString());
+            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/loft/partners/{id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/loft/partners/{id}")).StatusCode);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+            Directory.Delete(staging, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Source_configuration_is_read_from_the_data_folder_updated_there_and_reloaded()
+    {
+        using var bridge = new BridgeFactory();
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(bridge.DataPath, "loft")).FullName, "sources.yaml");
+        await File.WriteAllTextAsync(file, "sources:\n  - name: lab-drop\n    type: file_watcher\n    path: /tmp\n    validation_mode: strict\n");
+        var client = bridge.CreateClient();
+
+        var configured = await DataAsync(await client.GetAsync("/api/loft/sources/config"));
+        Assert.Equal("strict", Assert.Single(configured.EnumerateArray()).GetProperty("validationMode").GetString());
+        var updated = await DataAsync(await client.PutAsJsonAsync("/api/loft/sources/lab-drop/config", new { validationMode = "compatibility", silenceThreshold = "30m" }));
+        Assert.Equal("30m", updated.GetProperty("silenceThreshold").GetString());
+        Assert.Contains("validation_mode: compatibility", await File.ReadAllTextAsync(file));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/api/loft/sources/nope/config", new { })).StatusCode);
+
+        Assert.Equal(1, (await DataAsync(await client.PostAsync("/api/loft/sources/reload", null))).GetProperty("count").GetInt32());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/loft/sources")).StatusCode);
+    }
+
+    /// <summary>Creates an enabled interface on the folder and waits out the watcher's 5 s round.</summary>
+    internal static async Task WatchAsync(HttpClient client, string folder)
+    {
+        var id = await CreateInterfaceAsync(client, "Watched", folder);
+        await client.PutAsJsonAsync($"/api/loft/interfaces/{id}", new { enabled = true });
+        await Task.Delay(TimeSpan.FromSeconds(6));
+    }
+
+    internal static async Task<string> CreateInterfaceAsync(HttpClient client, string name, string folder)
     {
         var response = await client.PostAsJsonAsync("/api/loft/interfaces", new { name, directoryPath = folder });
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         return (await DataAsync(response)).GetProperty("id").GetString()!;
     }
 
-    private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
+    internal static async Task<JsonElement> DataAsync(HttpResponseMessage response)
     {
         using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         return body.RootElement.GetProperty("data").Clone();
+    }
+}
+
+/// <summary>Live Loft monitoring (J6) over the /hubs/loft hub; its own class so its minute-long wait runs beside the others.</summary>
+public class LoftHubJobTests
+{
+    [Fact]
+    public async Task A_hub_client_receives_the_error_rate_alert_raised_by_bad_files_dropped_into_a_watched_folder()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var folder = Directory.CreateTempSubdirectory("loft-hub-").FullName;
+        await using var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(bridge.Server.BaseAddress, "hubs/loft"), options =>
+            {
+                options.HttpMessageHandlerFactory = _ => bridge.Server.CreateHandler();
+                options.Transports = HttpTransportType.LongPolling;
+            })
+            .Build();
+        var received = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<JsonElement>("AlertReceived", alert => received.TrySetResult(alert));
+        await hub.StartAsync();
+        try
+        {
+            await LoftRoutesJobTests.WatchAsync(client, folder);
+            for (var i = 0; i < 5; i++)
+                await File.WriteAllTextAsync(Path.Combine(folder, $"bad{i}.hl7"), LoftRoutesJobTests.AdtMissingSegments);
+
+            // The monitor checks the current hour's window once a minute.
+            var alert = await received.Task.WaitAsync(TimeSpan.FromSeconds(150));
+            Assert.Equal("error-rate", alert.GetProperty("messageType").GetString());
+            Assert.Equal("Critical", alert.GetProperty("severity").GetString());
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
     }
 }
