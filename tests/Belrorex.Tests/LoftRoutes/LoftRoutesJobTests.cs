@@ -121,7 +121,7 @@ public class LoftRoutesJobTests
             var note = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/notes", new { expectedVersion = 3, body = "looked" }));
             Assert.Equal("looked", note.GetProperty("body").GetString());
             var stale = await client.PostAsJsonAsync($"/api/loft/alerts/{first}/resolve", new { expectedVersion = 3, resolutionCode = "falsePositive", note = "fine" });
-            Assert.Equal(HttpStatusCode.BadRequest, stale.StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
             var resolved = await DataAsync(await client.PostAsJsonAsync($"/api/loft/alerts/{first}/resolve", new { expectedVersion = 4, resolutionCode = "falsePositive", note = "fine" }));
             Assert.Equal("Resolved", resolved.GetProperty("status").GetString());
             Assert.Equal("FalsePositive", resolved.GetProperty("resolutionCode").GetString());

@@ -351,7 +351,7 @@ VALUES(@id,@alert,@scope,@fingerprint,@interface,@rule,@expires,@payload)
             var current = await LoadCaseAsync(connection, transaction, alertId);
             if (current is null) return Result<AlertCaseRecord>.Failure(NotFound(alertId));
             if (current.Version != expectedVersion)
-                return Result<AlertCaseRecord>.Failure($"Alert {alertId} was changed by someone else (version {current.Version}, expected {expectedVersion}). Reload and try again.");
+                return Result<AlertCaseRecord>.Failure($"Alert {alertId} version conflict: it was changed by someone else (version {current.Version}, expected {expectedVersion}). Reload and try again.");
             var updated = change(current) with { Version = current.Version + 1 };
             if (alongside is not null) await alongside(connection, transaction, updated);
             var ruleId = await ScalarAsync(connection, transaction, "SELECT rule_id FROM loft_alert_cases WHERE id=@id", ("@id", alertId.ToString())) as string;
