@@ -20,21 +20,16 @@ public sealed partial class OpenAiCompatibleProviderClient : IToolCallingAIProvi
         IReadOnlyList<AgentStep> priorSteps,
         CancellationToken cancellationToken = default)
     {
-        using var message = NewRequest(HttpMethod.Post, "v1/chat/completions");
-        message.Content = ToolBody(request, tools, priorSteps);
-        using var timeout = TimeoutToken(cancellationToken, TimeSpan.FromSeconds(_settings.TimeoutSeconds));
+        var completed = await CompleteAsync(ToolBody(request, tools, priorSteps), cancellationToken).ConfigureAwait(false);
+        if (completed.IsFailure)
+            return Result<ToolCallingResult>.Failure(completed.Error);
+
         try
         {
-            using var response = await _httpClient.SendAsync(message, timeout.Token).ConfigureAwait(false);
-            var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-                return Result<ToolCallingResult>.Failure(ProviderError(response, text));
-
-            var root = JsonNode.Parse(text);
+            var root = completed.Value;
             var answer = root?["choices"] is JsonArray { Count: > 0 } choices ? choices[0]?["message"] : null;
             if (answer is null)
-                return Result<ToolCallingResult>.Failure(Error.Create("AI_PROVIDER_BAD_RESPONSE",
-                    $"AI provider '{ProviderId}' answered without a message."));
+                return Result<ToolCallingResult>.Failure(NoMessage());
 
             var calls = new List<ToolTurn>();
             if (answer["tool_calls"] is JsonArray toolCalls)
@@ -65,18 +60,9 @@ public sealed partial class OpenAiCompatibleProviderClient : IToolCallingAIProvi
                 TokensUsed = TotalTokens(root?["usage"]),
             });
         }
-        catch (HttpRequestException ex)
+        catch (InvalidOperationException ex)
         {
-            return Result<ToolCallingResult>.Failure(Unreachable(ex));
-        }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
-        {
-            return Result<ToolCallingResult>.Failure(Error.Create("AI_PROVIDER_BAD_RESPONSE",
-                $"AI provider '{ProviderId}' answered with invalid JSON: {ex.Message}"));
-        }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            return Result<ToolCallingResult>.Failure(TimedOut());
+            return Result<ToolCallingResult>.Failure(InvalidJson(ex));
         }
     }
 

@@ -62,45 +62,55 @@ public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, 
     public async Task<Result<AnalysisResult>> AnalyzeAsync(AnalysisRequest request, CancellationToken cancellationToken = default)
     {
         var stopwatch = Stopwatch.StartNew();
+        var completed = await CompleteAsync(Body(request, stream: false), cancellationToken).ConfigureAwait(false);
+        if (completed.IsFailure)
+            return Result<AnalysisResult>.Failure(completed.Error);
+
+        var root = completed.Value;
+        var content = root?["choices"] is JsonArray { Count: > 0 } choices
+            ? choices[0]?["message"]?["content"]?.GetValue<string>()
+            : null;
+        if (content is null)
+            return Result<AnalysisResult>.Failure(NoMessage());
+
+        return Result<AnalysisResult>.Success(new AnalysisResult
+        {
+            Response = content,
+            TokensUsed = TotalTokens(root?["usage"]),
+            ProviderId = ProviderId,
+            ModelId = root?["model"]?.GetValue<string>() ?? _settings.Model,
+            ProcessingTime = stopwatch.Elapsed,
+        });
+    }
+
+    /// <summary>
+    /// Posts a chat-completions body and returns the parsed answer. A refusal, an unreachable provider,
+    /// a timeout or a body that is not JSON comes back as the matching failure.
+    /// </summary>
+    private async Task<Result<JsonNode?>> CompleteAsync(HttpContent body, CancellationToken cancellationToken)
+    {
         using var message = NewRequest(HttpMethod.Post, "v1/chat/completions");
-        message.Content = Body(request, stream: false);
+        message.Content = body;
         using var timeout = TimeoutToken(cancellationToken, TimeSpan.FromSeconds(_settings.TimeoutSeconds));
         try
         {
             using var response = await _httpClient.SendAsync(message, timeout.Token).ConfigureAwait(false);
             var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-                return Result<AnalysisResult>.Failure(ProviderError(response, text));
-
-            var root = JsonNode.Parse(text);
-            var content = root?["choices"] is JsonArray { Count: > 0 } choices
-                ? choices[0]?["message"]?["content"]?.GetValue<string>()
-                : null;
-            if (content is null)
-                return Result<AnalysisResult>.Failure(Error.Create("AI_PROVIDER_BAD_RESPONSE",
-                    $"AI provider '{ProviderId}' answered without a message."));
-
-            return Result<AnalysisResult>.Success(new AnalysisResult
-            {
-                Response = content,
-                TokensUsed = TotalTokens(root?["usage"]),
-                ProviderId = ProviderId,
-                ModelId = root?["model"]?.GetValue<string>() ?? _settings.Model,
-                ProcessingTime = stopwatch.Elapsed,
-            });
+            return response.IsSuccessStatusCode
+                ? Result<JsonNode?>.Success(JsonNode.Parse(text))
+                : Result<JsonNode?>.Failure(ProviderError(response, text));
         }
         catch (HttpRequestException ex)
         {
-            return Result<AnalysisResult>.Failure(Unreachable(ex));
+            return Result<JsonNode?>.Failure(Unreachable(ex));
         }
         catch (JsonException ex)
         {
-            return Result<AnalysisResult>.Failure(Error.Create("AI_PROVIDER_BAD_RESPONSE",
-                $"AI provider '{ProviderId}' answered with invalid JSON: {ex.Message}"));
+            return Result<JsonNode?>.Failure(InvalidJson(ex));
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return Result<AnalysisResult>.Failure(TimedOut());
+            return Result<JsonNode?>.Failure(TimedOut());
         }
     }
 
@@ -280,6 +290,12 @@ public sealed partial class OpenAiCompatibleProviderClient : IAIProviderClient, 
         return Error.Create("AI_PROVIDER_ERROR",
             $"AI provider '{ProviderId}' returned {(int)response.StatusCode} {response.ReasonPhrase}: {detail}".TrimEnd(' ', ':'));
     }
+
+    private Error NoMessage() =>
+        Error.Create("AI_PROVIDER_BAD_RESPONSE", $"AI provider '{ProviderId}' answered without a message.");
+
+    private Error InvalidJson(Exception ex) =>
+        Error.Create("AI_PROVIDER_BAD_RESPONSE", $"AI provider '{ProviderId}' answered with invalid JSON: {ex.Message}");
 
     private Error Unreachable(HttpRequestException ex) =>
         Error.Create("AI_PROVIDER_UNREACHABLE", $"AI provider '{ProviderId}' could not be reached at {_settings.Endpoint}: {ex.Message}");
