@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Belrorex.Core.Application.Interfaces.Conformance;
 using Belrorex.Core.Domain.Codes;
+using Belrorex.Core.Infrastructure.Standards.HL7;
 
 namespace Belrorex.Core.Application.Services.Conformance;
 
@@ -30,7 +31,7 @@ public sealed class CmsApplicabilityMatrixProvider : ICmsApplicabilityMatrixProv
 
         try
         {
-            using var stream = ConformJson.OpenShipped(file)!;
+            using var stream = ReferenceDataJson.Open(file);
             var matrix = JsonSerializer.Deserialize<CmsApplicabilityMatrix>(stream, ConformJson.Options);
             return matrix is not null && matrix.Version == version
                 ? Result<CmsApplicabilityMatrix>.Success(matrix)

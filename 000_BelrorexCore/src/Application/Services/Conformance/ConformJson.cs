@@ -15,10 +15,6 @@ internal static class ConformJson
         Converters = { new JsonStringEnumConverter() },
     };
 
-    /// <summary>Opens a shipped data file by its file name.</summary>
-    public static Stream? OpenShipped(string fileName) =>
-        typeof(ConformJson).Assembly.GetManifestResourceStream("Belrorex.Core.Data." + fileName);
-
     /// <summary>The file names of the shipped data files that start with <paramref name="prefix"/>.</summary>
     public static IEnumerable<string> ShippedFiles(string prefix)
     {

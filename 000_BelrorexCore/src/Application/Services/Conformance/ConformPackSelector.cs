@@ -2,6 +2,7 @@ using System.Text.Json;
 using Belrorex.Core.Application.Interfaces.Conformance;
 using Belrorex.Core.Domain.Conformance;
 using Belrorex.Core.Domain.Conformance.Project;
+using Belrorex.Core.Infrastructure.Standards.HL7;
 
 namespace Belrorex.Core.Application.Services.Conformance;
 
@@ -87,8 +88,7 @@ public sealed class ConformPackSelector : IConformPackSelector
 
     private static IReadOnlyList<ConformPackOption> Load()
     {
-        using var stream = ConformJson.OpenShipped(PacksFile)
-            ?? throw new InvalidOperationException($"The pack data '{PacksFile}' is missing from the assembly.");
+        using var stream = ReferenceDataJson.Open(PacksFile);
         return JsonSerializer.Deserialize<List<ConformPackOption>>(stream, ConformJson.Options) ?? [];
     }
 }
