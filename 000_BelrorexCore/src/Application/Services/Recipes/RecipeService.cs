@@ -83,10 +83,7 @@ public sealed class RecipeService : IRecipeService
             violations.Add(new RecipeViolation("RCP-ID", $"the recipe id {envelope.RecipeId} does not match its contents ({computed}); it was changed after it was built"));
 
         violations.AddRange(MetaViolations(envelope.Meta));
-        violations.AddRange(RecipeGuards.CollectRegexPatterns(envelope.Payload)
-            .Select(r => (Path: r.Item1, Problem: RecipeGuards.Problem(r.Item2)))
-            .Where(r => r.Problem is not null)
-            .Select(r => new RecipeViolation("RCP-REGEX", $"{r.Path}: {r.Problem}")));
+        violations.AddRange(RegexProblems(envelope.Payload).Select(p => new RecipeViolation("RCP-REGEX", p)));
 
         var validation = new RecipeInstallValidation();
         try
@@ -139,11 +136,7 @@ public sealed class RecipeService : IRecipeService
     {
         if (scanMeta) violations.AddRange(MetaViolations(meta));
 
-        var regexWarnings = RecipeGuards.CollectRegexPatterns(payload)
-            .Select(r => (Path: r.Item1, Problem: RecipeGuards.Problem(r.Item2)))
-            .Where(r => r.Problem is not null)
-            .Select(r => $"{r.Path}: {r.Problem}")
-            .ToList();
+        var regexWarnings = RegexProblems(payload).ToList();
 
         var envelope = RecipeIdentity.Seal(new RecipeEnvelope
         {
@@ -165,6 +158,13 @@ public sealed class RecipeService : IRecipeService
             Warnings = warnings,
         };
     }
+
+    /// <summary>Each unsafe regex pattern in the payload, as <c>path: problem</c>.</summary>
+    private static IEnumerable<string> RegexProblems(JsonElement payload) =>
+        RecipeGuards.CollectRegexPatterns(payload)
+            .Select(r => (Path: r.Item1, Problem: RecipeGuards.Problem(r.Item2)))
+            .Where(r => r.Problem is not null)
+            .Select(r => $"{r.Path}: {r.Problem}");
 
     private IEnumerable<RecipeViolation> MetaViolations(RunMeta meta)
     {
@@ -212,6 +212,7 @@ public sealed class RecipeService : IRecipeService
     private static string StripUrlSecrets(string url, string path, List<string> stripped)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return url;
+        var strippedBefore = stripped.Count;
         var builder = new UriBuilder(uri);
         if (!string.IsNullOrEmpty(uri.UserInfo))
         {
@@ -235,7 +236,7 @@ public sealed class RecipeService : IRecipeService
             builder.Query = string.Join('&', kept);
         }
 
-        return stripped.Any(s => s.StartsWith(path, StringComparison.Ordinal)) ? builder.Uri.ToString() : url;
+        return stripped.Count > strippedBefore ? builder.Uri.ToString() : url;
     }
 
     private static bool LooksLikeConnectionString(string? value) =>
