@@ -5,6 +5,7 @@ using Belrorex.Core.Domain.Standards.HL7;
 using Belrorex.Core.Generation;
 using Belrorex.Core.Infrastructure.Standards.HL7;
 using Belrorex.Core.Infrastructure.Standards.HL7.MessageComposition;
+using Belrorex.Core.Infrastructure.Standards.HL7.Validation;
 
 namespace Belrorex.Core.Services.MessageGeneration;
 
@@ -96,6 +97,12 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
         public string PlacerId { get; } = "PL" + Random.Next(100000, 999999).ToString(CultureInfo.InvariantCulture);
 
         public string FillerId { get; } = "FL" + Random.Next(100000, 999999).ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>The message's own time, as written in MSH-7 and the other "now" fields.</summary>
+        public string Now { get; } = HL7DateTime.Format(AsOf);
+
+        /// <summary>The attending doctor as an XCN.</summary>
+        public string Provider { get; } = $"{Patient.AttendingId}^{Patient.AttendingFamily}^{Patient.AttendingGiven}^^^DR";
     }
 
     private string BuildMessage(HL7TriggerEvent structure, GenerationOptions options, MessageContext context)
@@ -106,7 +113,7 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
         {
             var definition = _data.FindSegment(entry.SegmentCode);
             if (definition is null) continue;
-            if (!IsRequired(entry, groups))
+            if (!HL7v2StructureValidator.IsRequired(entry, groups))
             {
                 var probability = options.SegmentProbabilities?.GetValueOrDefault(entry.SegmentCode)
                     ?? HL7SegmentStatistics.DefaultProbability(entry.SegmentCode, entry.Optionality, entry.GroupPath);
@@ -134,11 +141,6 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
         return message.ToString();
     }
 
-    private static bool IsRequired(HL7MessageSegment entry, Dictionary<string, HL7MessageSegment> groups) =>
-        entry.Optionality == "R"
-        && (entry.GroupPath is null
-            || entry.GroupPath.Split('/').All(g => groups.TryGetValue(g, out var group) && group.Optionality == "R"));
-
     private string BuildSegment(HL7SegmentDefinition definition, int occurrence, MessageContext context)
     {
         var fields = new string[definition.Fields.Count + 1];
@@ -164,8 +166,8 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
     {
         var p = c.Patient;
         var seq = occurrence.ToString(CultureInfo.InvariantCulture);
-        var now = HL7DateTime.Format(c.AsOf);
-        var provider = $"{p.AttendingId}^{p.AttendingFamily}^{p.AttendingGiven}^^^DR";
+        var now = c.Now;
+        var provider = c.Provider;
         return (segment, position) switch
         {
             ("MSH", 1) => "|",

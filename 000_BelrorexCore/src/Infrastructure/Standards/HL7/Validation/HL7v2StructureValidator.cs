@@ -131,7 +131,7 @@ public sealed class HL7v2StructureValidator
     }
 
     /// <summary>Required when the segment and every group it sits in are required.</summary>
-    private static bool IsRequired(HL7MessageSegment leaf, Dictionary<string, HL7MessageSegment> groups)
+    internal static bool IsRequired(HL7MessageSegment leaf, Dictionary<string, HL7MessageSegment> groups)
     {
         if (leaf.Optionality != "R") return false;
         if (leaf.GroupPath is null) return true;
