@@ -28,10 +28,10 @@ public static class HL7SegmentStatistics
     public static double DefaultProbability(string segmentCode, string? optionality, string? groupPath)
     {
         if (string.Equals(optionality, "R", StringComparison.OrdinalIgnoreCase)) return 1.0;
-        var presence = OptionalSegmentPresence.TryGetValue(segmentCode, out var p) ? p : 0.25;
+        if (OptionalSegmentPresence.TryGetValue(segmentCode, out var presence)) return presence;
         // Each nesting level below the first group halves an unlisted segment's chance.
         var depth = string.IsNullOrEmpty(groupPath) ? 0 : groupPath.Count(c => c == '/');
-        return OptionalSegmentPresence.ContainsKey(segmentCode) ? presence : presence / (1 << depth);
+        return 0.25 / (1 << depth);
     }
 
     /// <summary>The default (minimum, maximum) number of occurrences when the segment is present.</summary>
