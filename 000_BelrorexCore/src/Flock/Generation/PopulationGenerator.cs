@@ -166,7 +166,8 @@ public sealed class PopulationGenerator
         return values[^1];
     }
 
-    private static Guid NextGuid(Random random)
+    /// <summary>A version-4 GUID from the seeded random source, so the same seed gives the same ids.</summary>
+    internal static Guid NextGuid(Random random)
     {
         Span<byte> bytes = stackalloc byte[16];
         random.NextBytes(bytes);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Belrorex.Flock.Core.Model;
+using Belrorex.Flock.Generation;
 
 namespace Belrorex.Flock.Seeding;
 
@@ -82,22 +83,12 @@ public static class ColumnValues
             "date" => asOf.AddDays(-random.Next(0, 3 * 365)),
             "timestamp without time zone" or "timestamp with time zone" => asOf.AddDays(-random.Next(0, 3 * 365)).ToDateTime(new TimeOnly(random.Next(0, 24), random.Next(0, 60))),
             "time without time zone" => new TimeOnly(random.Next(0, 24), random.Next(0, 60)).ToString("HH:mm", CultureInfo.InvariantCulture),
-            "uuid" => NewGuid(random),
+            "uuid" => PopulationGenerator.NextGuid(random),
             "json" or "jsonb" => "{}",
             _ when IsText(column) => $"{column.Name}-{row + 1}-{runTag}",
             _ => null,
         };
         return TryCoerce(value, column, out var coerced) ? coerced : null;
-    }
-
-    /// <summary>A GUID from the seeded random source.</summary>
-    public static Guid NewGuid(Random random)
-    {
-        Span<byte> bytes = stackalloc byte[16];
-        random.NextBytes(bytes);
-        bytes[7] = (byte)((bytes[7] & 0x0F) | 0x40);
-        bytes[8] = (byte)((bytes[8] & 0x3F) | 0x80);
-        return new Guid(bytes);
     }
 
     /// <summary>The value as a PostgreSQL literal; a <see cref="KeyRef"/> prints as <c>:table[row].column</c>.</summary>

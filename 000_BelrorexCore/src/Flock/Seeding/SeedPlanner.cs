@@ -177,10 +177,10 @@ public static class SeedPlanner
             if (ColumnValues.IsInteger(column))
                 return ColumnValues.TryCoerce(keyBase + row + 1, column, out var number) ? number : null;
             if (column.DataType == "uuid")
-                return source.ItemId ?? ColumnValues.NewGuid(random);
+                return source.ItemId ?? PopulationGenerator.NextGuid(random);
             if (ColumnValues.IsText(column) && PopulationColumnMap.Value(table.Classification, column.Name, source) is string mapped)
                 return mapped;
-            return ColumnValues.TryCoerce((source.ItemId ?? ColumnValues.NewGuid(random)).ToString("N"), column, out var text) ? text : null;
+            return ColumnValues.TryCoerce((source.ItemId ?? PopulationGenerator.NextGuid(random)).ToString("N"), column, out var text) ? text : null;
         }
 
         var learned = profile?.Columns.FirstOrDefault(c => string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase));
