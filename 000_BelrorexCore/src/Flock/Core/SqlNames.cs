@@ -9,6 +9,9 @@ public static class SqlNames
     public static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
 
     /// <summary>The table's quoted, schema-qualified name.</summary>
-    public static string Table(TableSchema table) =>
-        table.Schema is null ? Quote(table.Name) : Quote(table.Schema) + "." + Quote(table.Name);
+    public static string Table(TableSchema table) => Table(table.Schema, table.Name);
+
+    /// <summary>The quoted name of table <paramref name="name"/>, qualified by <paramref name="schema"/> when there is one.</summary>
+    public static string Table(string? schema, string name) =>
+        schema is null ? Quote(name) : Quote(schema) + "." + Quote(name);
 }

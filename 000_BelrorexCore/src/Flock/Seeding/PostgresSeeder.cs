@@ -155,7 +155,7 @@ public static class PostgresSeeder
         {
             foreach (var fk in table.ForeignKeys)
             {
-                var parent = fk.ReferencedSchema is null ? SqlNames.Quote(fk.ReferencedTable) : SqlNames.Quote(fk.ReferencedSchema) + "." + SqlNames.Quote(fk.ReferencedTable);
+                var parent = SqlNames.Table(fk.ReferencedSchema, fk.ReferencedTable);
                 var notNull = string.Join(" AND ", fk.Columns.Select(c => "c." + SqlNames.Quote(c) + " IS NOT NULL"));
                 var join = string.Join(" AND ", fk.Columns.Zip(fk.ReferencedColumns).Select(p => $"p.{SqlNames.Quote(p.Second)} = c.{SqlNames.Quote(p.First)}"));
                 await using var command = new NpgsqlCommand(
@@ -181,7 +181,7 @@ public static class PostgresSeeder
                 {
                     if (table.Keys.Count == 0)
                         continue;
-                    var name = table.Schema is null ? SqlNames.Quote(table.Table) : SqlNames.Quote(table.Schema) + "." + SqlNames.Quote(table.Table);
+                    var name = SqlNames.Table(table.Schema, table.Table);
                     var columns = string.Join(", ", table.KeyColumns.Select(c => SqlNames.Quote(c) + "::text"));
                     var arrays = string.Join(", ", table.KeyColumns.Select((_, i) => $"${i + 1}::text[]"));
                     await using var command = new NpgsqlCommand($"DELETE FROM {name} WHERE ({columns}) IN (SELECT * FROM unnest({arrays}))", connection, transaction);
