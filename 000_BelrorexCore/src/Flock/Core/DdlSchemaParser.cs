@@ -96,8 +96,6 @@ public static class DdlSchemaParser
         {
             table.PrimaryKey.Clear();
             table.PrimaryKey.AddRange(reader.ParenthesizedNames());
-            foreach (var column in table.Columns.Where(c => table.PrimaryKey.Contains(c.Name, StringComparer.OrdinalIgnoreCase)))
-                column.IsNullable = false;
         }
         else if (reader.TakeWords("FOREIGN", "KEY"))
         {
@@ -165,7 +163,6 @@ public static class DdlSchemaParser
                 column.IsNullable = false;
             else if (reader.TakeWords("PRIMARY", "KEY"))
             {
-                column.IsNullable = false;
                 table.PrimaryKey.Clear();
                 table.PrimaryKey.Add(name);
             }
