@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Belrorex.Core;
@@ -8,6 +7,7 @@ using Belrorex.Core.Application.Services.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
 using Belrorex.Core.Application.Services.Intelligence.Agent.Runs;
 using Belrorex.Core.Domain.Intelligence;
+using Belrorex.Tests.Bridge;
 using Xunit;
 
 namespace Belrorex.Tests.Ai;
@@ -79,19 +79,14 @@ public class AgentLoopTests
     }
 
     /// <summary>A chat-completions endpoint on 127.0.0.1 that answers each request with <c>answer(body)</c>.</summary>
-    private sealed class FakeProvider : IAIProviderResolver, IDisposable
+    internal sealed class FakeProvider : IAIProviderResolver, IDisposable
     {
         private readonly HttpListener _listener = new();
-        private readonly string _endpoint;
 
         public FakeProvider(Func<JsonObject, JsonObject> answer)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _endpoint = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(_endpoint + "/");
+            Endpoint = $"http://127.0.0.1:{Loopback.FreePort()}";
+            _listener.Prefixes.Add(Endpoint + "/");
             _listener.Start();
             _ = Task.Run(async () =>
             {
@@ -111,13 +106,15 @@ public class AgentLoopTests
             });
         }
 
+        public string Endpoint { get; }
+
         public List<JsonObject> Requests { get; } = [];
 
         public IAIProviderResolver Resolver => this;
 
         public Task<Result<IAIProviderClient>> CreateProviderAsync(CancellationToken cancellationToken = default) =>
             Task.FromResult(Result<IAIProviderClient>.Success(new OpenAiCompatibleProviderClient(
-                "fake", new AIProviderSettings { Endpoint = _endpoint, TimeoutSeconds = 10 }, new HttpClient())));
+                "fake", new AIProviderSettings { Endpoint = Endpoint, TimeoutSeconds = 10 }, new HttpClient())));
 
         public void Dispose() => _listener.Close();
     }

@@ -1,8 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,184 +36,136 @@ public class AiJobTests
     public async Task A_model_pulled_through_the_ollama_runtime_is_listed_as_pulled()
     {
         const int port = 5263;
-        using var stub = StartStub(Path.Combine("ollama", "ollama_stub.py"), port);
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var app = bridge.WithWebHostBuilder(builder => builder.UseSetting("Ollama:BaseUrl", $"http://127.0.0.1:{port}"));
-            var client = app.CreateClient();
+        using var stub = await StandIn.StartAsync(Path.Combine("ollama", "ollama_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var app = bridge.WithWebHostBuilder(builder => builder.UseSetting("Ollama:BaseUrl", $"http://127.0.0.1:{port}"));
+        var client = app.CreateClient();
 
-            var catalog = await DataAsync(await client.GetAsync("/api/ai/models/catalog"));
-            Assert.Contains(catalog.GetProperty("models").EnumerateArray(), m => m.GetProperty("id").GetString() == "llama3.2-3b");
+        var catalog = await DataAsync(await client.GetAsync("/api/ai/models/catalog"));
+        Assert.Contains(catalog.GetProperty("models").EnumerateArray(), m => m.GetProperty("id").GetString() == "llama3.2-3b");
 
-            var pulled = await DataAsync(await client.PostAsJsonAsync("/api/ai/models/pull", new { modelId = "llama3.2-3b" }));
-            Assert.Equal("llama3.2:3b", pulled.GetProperty("tag").GetString());
-            Assert.True(pulled.GetProperty("active").GetBoolean());
-            Assert.NotNull(app.Services.GetRequiredService<IOllamaActivityMonitor>().LastActivityUtc); // the idle stop may now release it
+        var pulled = await DataAsync(await client.PostAsJsonAsync("/api/ai/models/pull", new { modelId = "llama3.2-3b" }));
+        Assert.Equal("llama3.2:3b", pulled.GetProperty("tag").GetString());
+        Assert.True(pulled.GetProperty("active").GetBoolean());
+        Assert.NotNull(app.Services.GetRequiredService<IOllamaActivityMonitor>().LastActivityUtc); // the idle stop may now release it
 
-            var streamed = await client.PostAsJsonAsync("/api/ai/models/pull/stream", new { modelId = "qwen2.5-7b" });
-            var lines = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-            Assert.Equal("done", lines[^1].GetProperty("type").GetString());
-            Assert.Equal("qwen2.5:7b", lines[^1].GetProperty("model").GetProperty("tag").GetString());
+        var streamed = await client.PostAsJsonAsync("/api/ai/models/pull/stream", new { modelId = "qwen2.5-7b" });
+        var lines = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        Assert.Equal("done", lines[^1].GetProperty("type").GetString());
+        Assert.Equal("qwen2.5:7b", lines[^1].GetProperty("model").GetProperty("tag").GetString());
 
-            var status = await DataAsync(await client.GetAsync("/api/ai/models/status"));
-            Assert.True(status.GetProperty("ollamaAvailable").GetBoolean());
-            Assert.Equal(["llama3.2:3b", "qwen2.5:7b"], status.GetProperty("pulledTags").EnumerateArray().Select(t => t.GetString()).Order());
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        var status = await DataAsync(await client.GetAsync("/api/ai/models/status"));
+        Assert.True(status.GetProperty("ollamaAvailable").GetBoolean());
+        Assert.Equal(["llama3.2:3b", "qwen2.5:7b"], status.GetProperty("pulledTags").EnumerateArray().Select(t => t.GetString()).Order());
     }
 
     [Fact]
     public async Task Chat_answers_from_the_provider_whole_and_streamed_and_refuses_an_empty_conversation()
     {
         const int port = 5264;
-        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = AiClient(bridge, port);
-            var chat = new { messages = new[] { new { role = "user", content = "hello there" } } };
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var client = AiClient(bridge, port);
+        var chat = new { messages = new[] { new { role = "user", content = "hello there" } } };
 
-            var reply = await DataAsync(await client.PostAsJsonAsync("/api/ai/chat", chat));
-            Assert.Equal("stub", reply.GetProperty("providerId").GetString());
-            Assert.Contains("\"hello there\" (2 words", reply.GetProperty("response").GetString());
+        var reply = await DataAsync(await client.PostAsJsonAsync("/api/ai/chat", chat));
+        Assert.Equal("stub", reply.GetProperty("providerId").GetString());
+        Assert.Contains("\"hello there\" (2 words", reply.GetProperty("response").GetString());
 
-            var streamed = await client.PostAsJsonAsync("/api/ai/chat-stream", chat);
-            var chunks = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-            Assert.Equal(reply.GetProperty("response").GetString(), string.Concat(chunks.Where(c => c.TryGetProperty("delta", out _)).Select(c => c.GetProperty("delta").GetString())).Trim());
-            Assert.True(chunks[^1].GetProperty("done").GetBoolean());
+        var streamed = await client.PostAsJsonAsync("/api/ai/chat-stream", chat);
+        var chunks = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        Assert.Equal(reply.GetProperty("response").GetString(), string.Concat(chunks.Where(c => c.TryGetProperty("delta", out _)).Select(c => c.GetProperty("delta").GetString())).Trim());
+        Assert.True(chunks[^1].GetProperty("done").GetBoolean());
 
-            var empty = await client.PostAsJsonAsync("/api/ai/chat", new { messages = Array.Empty<object>() });
-            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        var empty = await client.PostAsJsonAsync("/api/ai/chat", new { messages = Array.Empty<object>() });
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
     }
 
     [Fact]
     public async Task The_agent_answers_whole_and_streamed_from_the_provider()
     {
         const int port = 5265;
-        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = AiClient(bridge, port);
-            var run = new { prompt = "hello agent", product = "Loft" };
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var client = AiClient(bridge, port);
+        var run = new { prompt = "hello agent", product = "Loft" };
 
-            var whole = await DataAsync(await client.PostAsJsonAsync("/api/ai/agent", run));
-            Assert.Equal("Completed", whole.GetProperty("status").GetString());
-            Assert.Contains("\"hello agent\" (2 words", whole.GetProperty("finalAnswer").GetString());
+        var whole = await DataAsync(await client.PostAsJsonAsync("/api/ai/agent", run));
+        Assert.Equal("Completed", whole.GetProperty("status").GetString());
+        Assert.Contains("\"hello agent\" (2 words", whole.GetProperty("finalAnswer").GetString());
 
-            var streamed = await client.PostAsJsonAsync("/api/ai/agent-stream", run);
-            var events = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-            Assert.True(events[^1].GetProperty("done").GetBoolean());
-            Assert.Equal(whole.GetProperty("finalAnswer").GetString(), events[^1].GetProperty("finalAnswer").GetString());
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        var streamed = await client.PostAsJsonAsync("/api/ai/agent-stream", run);
+        var events = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        Assert.True(events[^1].GetProperty("done").GetBoolean());
+        Assert.Equal(whole.GetProperty("finalAnswer").GetString(), events[^1].GetProperty("finalAnswer").GetString());
     }
 
     [Fact]
     public async Task A_started_agent_run_completes_and_then_can_be_neither_stopped_nor_resumed()
     {
         const int port = 5266;
-        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = AiClient(bridge, port);
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var client = AiClient(bridge, port);
 
-            var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello run", product = "Loft" }))).GetProperty("runId").GetString();
-            JsonElement snapshot = default;
-            for (var waited = 0; waited < 200; waited++)
-            {
-                snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
-                if (snapshot.GetProperty("state").GetString() == "Completed")
-                    break;
-                await Task.Delay(50);
-            }
-
-            Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
-            Assert.Contains("\"hello run\"", snapshot.GetProperty("finalAnswer").GetString());
-            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null)).StatusCode);
-            Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null)).StatusCode);
-        }
-        finally
+        var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello run", product = "Loft" }))).GetProperty("runId").GetString();
+        JsonElement snapshot = default;
+        for (var waited = 0; waited < 200; waited++)
         {
-            stub.Kill();
+            snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
+            if (snapshot.GetProperty("state").GetString() == "Completed")
+                break;
+            await Task.Delay(50);
         }
+
+        Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
+        Assert.Contains("\"hello run\"", snapshot.GetProperty("finalAnswer").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null)).StatusCode);
     }
 
     [Fact]
     public async Task A_run_stopped_while_the_provider_is_still_answering_pauses_and_resumes_to_completion()
     {
         const int port = 5268;
-        using var stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", "ai-provider", "ai_provider_stub.py")}\" {port} --delay 2") { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        try
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port, "--delay", "2");
+        using var bridge = new BridgeFactory();
+        var client = AiClient(bridge, port);
+
+        var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello slow run", product = "Loft" }))).GetProperty("runId").GetString();
+        var stopped = await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null));
+        Assert.Equal("Paused", stopped.GetProperty("state").GetString());
+        Assert.Equal("stopped-by-user", stopped.GetProperty("pauseReason").GetString());
+
+        Assert.Equal("Running", (await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null))).GetProperty("state").GetString());
+        var snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
+        for (var waited = 0; waited < 200 && snapshot.GetProperty("state").GetString() == "Running"; waited++)
         {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = AiClient(bridge, port);
-
-            var runId = (await DataAsync(await client.PostAsJsonAsync("/api/ai/agent-runs", new { prompt = "hello slow run", product = "Loft" }))).GetProperty("runId").GetString();
-            var stopped = await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/stop", null));
-            Assert.Equal("Paused", stopped.GetProperty("state").GetString());
-            Assert.Equal("stopped-by-user", stopped.GetProperty("pauseReason").GetString());
-
-            Assert.Equal("Running", (await DataAsync(await client.PostAsync($"/api/ai/agent-runs/{runId}/resume", null))).GetProperty("state").GetString());
-            var snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
-            for (var waited = 0; waited < 200 && snapshot.GetProperty("state").GetString() == "Running"; waited++)
-            {
-                await Task.Delay(50);
-                snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
-            }
-
-            Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
-            Assert.Contains("\"hello slow run\"", snapshot.GetProperty("finalAnswer").GetString());
+            await Task.Delay(50);
+            snapshot = await DataAsync(await client.GetAsync($"/api/ai/agent-runs/{runId}"));
         }
-        finally
-        {
-            stub.Kill();
-        }
+
+        Assert.Equal("Completed", snapshot.GetProperty("state").GetString());
+        Assert.Contains("\"hello slow run\"", snapshot.GetProperty("finalAnswer").GetString());
     }
 
     [Fact]
     public async Task Health_asks_for_the_capability_test_until_the_probe_grades_the_provider()
     {
         const int port = 5267;
-        using var stub = StartStub(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = AiClient(bridge, port);
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var client = AiClient(bridge, port);
 
-            var before = await DataAsync(await client.GetAsync("/api/ai/health"));
-            Assert.True(before.GetProperty("capability").GetProperty("probeRequired").GetBoolean());
+        var before = await DataAsync(await client.GetAsync("/api/ai/health"));
+        Assert.True(before.GetProperty("capability").GetProperty("probeRequired").GetBoolean());
 
-            var probe = await DataAsync(await client.PostAsJsonAsync("/api/ai/config/probe", new { provider = "stub" }));
-            Assert.Equal("native", probe.GetProperty("probe").GetProperty("grade").GetString());
+        var probe = await DataAsync(await client.PostAsJsonAsync("/api/ai/config/probe", new { provider = "stub" }));
+        Assert.Equal("native", probe.GetProperty("probe").GetProperty("grade").GetString());
 
-            var after = await DataAsync(await client.GetAsync("/api/ai/health"));
-            Assert.True(after.GetProperty("capability").GetProperty("capable").GetBoolean());
-            Assert.Equal("probe", after.GetProperty("capability").GetProperty("evidence").GetString());
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        var after = await DataAsync(await client.GetAsync("/api/ai/health"));
+        Assert.True(after.GetProperty("capability").GetProperty("capable").GetBoolean());
+        Assert.Equal("probe", after.GetProperty("capability").GetProperty("evidence").GetString());
     }
 
     [Fact]
@@ -238,39 +187,28 @@ public class AiJobTests
     public async Task A_device_enrolls_with_the_account_control_plane_syncs_its_policy_and_disconnects()
     {
         const int port = 5270;
-        using var stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", "account-control-plane", "account_control_plane_stub.py")}\" {port} --org t1:Acme:acme:admin") { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("LumenAdmin:Enabled", "true").UseSetting("LumenAdmin:AccountBaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
-            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "account-token");
+        using var stub = await StandIn.StartAsync(Path.Combine("account-control-plane", "account_control_plane_stub.py"), port, "--org", "t1:Acme:acme:admin");
+        using var bridge = new BridgeFactory();
+        var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("LumenAdmin:Enabled", "true").UseSetting("LumenAdmin:AccountBaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "account-token");
 
-            var organizations = await DataAsync(await client.GetAsync("/api/ai/admin/organizations"));
-            Assert.Equal("Acme", organizations[0].GetProperty("name").GetString());
+        var organizations = await DataAsync(await client.GetAsync("/api/ai/admin/organizations"));
+        Assert.Equal("Acme", organizations[0].GetProperty("name").GetString());
 
-            var enrolled = await DataAsync(await client.PostAsJsonAsync("/api/ai/admin/enrollment/start", new { tenantId = "t1", displayName = "Dev box" }));
-            Assert.Equal("managed", enrolled.GetProperty("managementMode").GetString());
-            Assert.Equal("active", enrolled.GetProperty("deviceStatus").GetString());
+        var enrolled = await DataAsync(await client.PostAsJsonAsync("/api/ai/admin/enrollment/start", new { tenantId = "t1", displayName = "Dev box" }));
+        Assert.Equal("managed", enrolled.GetProperty("managementMode").GetString());
+        Assert.Equal("active", enrolled.GetProperty("deviceStatus").GetString());
 
-            var synced = await DataAsync(await client.PostAsync("/api/ai/admin/sync", null));
-            Assert.Equal(1, synced.GetProperty("policyRevision").GetInt32());
-            Assert.Equal("fresh", synced.GetProperty("policyFreshness").GetString());
+        var synced = await DataAsync(await client.PostAsync("/api/ai/admin/sync", null));
+        Assert.Equal(1, synced.GetProperty("policyRevision").GetInt32());
+        Assert.Equal("fresh", synced.GetProperty("policyFreshness").GetString());
 
-            Assert.True((await DataAsync(await client.DeleteAsync("/api/ai/admin/enrollment"))).GetProperty("removed").GetBoolean());
-            Assert.False((await DataAsync(await client.GetAsync("/api/ai/admin/status"))).GetProperty("enrolled").GetBoolean());
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        Assert.True((await DataAsync(await client.DeleteAsync("/api/ai/admin/enrollment"))).GetProperty("removed").GetBoolean());
+        Assert.False((await DataAsync(await client.GetAsync("/api/ai/admin/status"))).GetProperty("enrolled").GetBoolean());
     }
 
     private static HttpClient AiClient(BridgeFactory bridge, int port) =>
         bridge.WithWebHostBuilder(builder => builder.UseSetting("AI:Providers:stub:Endpoint", $"http://127.0.0.1:{port}")).CreateClient();
-
-    private static Process StartStub(string script, int port) =>
-        Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", script)}\" {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
 
     private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
     {
@@ -280,25 +218,4 @@ public class AiJobTests
         Assert.True(root.GetProperty("success").GetBoolean(), body);
         return root.GetProperty("data");
     }
-
-    private static async Task WaitForPortAsync(int port)
-    {
-        for (var attempt = 0; attempt < 100; attempt++)
-        {
-            try
-            {
-                using var probe = new TcpClient();
-                await probe.ConnectAsync("127.0.0.1", port);
-                return;
-            }
-            catch (SocketException)
-            {
-                await Task.Delay(50);
-            }
-        }
-    }
-
-    private static string RepositoryRoot() => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "..", ".."));
-
-    private static string ThisFile([CallerFilePath] string path = "") => path;
 }

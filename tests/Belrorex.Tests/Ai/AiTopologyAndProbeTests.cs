@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using Belrorex.Core.Application.Services.Intelligence;
 using Belrorex.Core.Application.Services.Intelligence.Agent;
@@ -34,7 +31,7 @@ public class AiTopologyAndProbeTests
     public async Task The_probe_grades_a_provider_that_calls_tools_natively_and_the_verdict_reads_the_stored_record()
     {
         // Answers a tool request with a call of the first tool, echoing the JSON the prompt names.
-        using var provider = new Provider(body =>
+        using var provider = new AgentLoopTests.FakeProvider(body =>
         {
             var prompt = (string)body["messages"]!.AsArray().Last()!["content"]!;
             if (body["tools"] is null)
@@ -108,38 +105,4 @@ public class AiTopologyAndProbeTests
         ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message }),
         ["usage"] = new JsonObject { ["total_tokens"] = 4 },
     };
-
-    /// <summary>A chat-completions endpoint on 127.0.0.1 answering each request with <c>answer(body)</c>.</summary>
-    private sealed class Provider : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public Provider(Func<JsonObject, JsonObject> answer)
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Endpoint = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
-            free.Stop();
-            _listener.Prefixes.Add(Endpoint + "/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    using var reader = new StreamReader(context.Request.InputStream);
-                    var bytes = Encoding.UTF8.GetBytes(answer(JsonNode.Parse(await reader.ReadToEndAsync())!.AsObject()).ToJsonString());
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Endpoint { get; }
-
-        public void Dispose() => _listener.Close();
-    }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Belrorex.Bridge.Services.ServiceHost;
 using Belrorex.Loft.Metrics;
@@ -17,7 +16,7 @@ public class ServiceModeTests
     {
         var root = Directory.CreateTempSubdirectory("belrorex-service-").FullName;
         var inbox = Directory.CreateDirectory(Path.Combine(root, "inbox")).FullName;
-        var port = FreePort();
+        var port = Loopback.FreePort();
         var config = Path.Combine(root, "config.yaml");
         await File.WriteAllTextAsync(config, $"""
             loft:
@@ -80,14 +79,5 @@ public class ServiceModeTests
             await host.StopAsync();
             Directory.Delete(root, recursive: true);
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -9,6 +9,7 @@ using Belrorex.Loft.Commissioning.Drift;
 using Belrorex.Loft.Commissioning.Drift.Monitors;
 using Belrorex.Loft.Commissioning.Health;
 using Belrorex.Loft.Commissioning.Reachability;
+using Belrorex.Tests.Bridge;
 using Xunit;
 
 namespace Belrorex.Tests.Commissioning;
@@ -73,7 +74,7 @@ public sealed class CommissioningTests : IDisposable
     public async Task Health_budget_opens_an_alert_on_the_second_failing_search()
     {
         using var server = new HttpListener();
-        var port = FreePort();
+        var port = Loopback.FreePort();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         _ = Task.Run(async () =>
@@ -192,15 +193,6 @@ public sealed class CommissioningTests : IDisposable
         }, T0.AddHours(-1));
         Assert.True(imported.IsSuccess, imported.IsFailure ? imported.Error.Message : null);
         return imported.Value;
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     /// <summary>The endpoint's published OpenID Connect discovery, as the drift sweep reads it.</summary>

@@ -1,11 +1,11 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Belrorex.Core.Application.Services.Conformance;
 using Belrorex.Core.Application.Services.Conformance.Rendering;
 using Belrorex.Core.Domain.Codes;
 using Belrorex.Core.Domain.Conformance;
 using Belrorex.Core.Infrastructure.Standards.FHIR.R4.Validation;
+using Belrorex.Tests.Bridge;
 using Xunit;
 
 namespace Belrorex.Tests.Conform;
@@ -88,11 +88,7 @@ public class ConformRulesTests
 
         public FhirListener(IReadOnlyDictionary<string, string> bodies)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}";
+            BaseUrl = $"http://127.0.0.1:{Loopback.FreePort()}";
             _listener.Prefixes.Add(BaseUrl + "/");
             _listener.Start();
             _ = Task.Run(async () =>

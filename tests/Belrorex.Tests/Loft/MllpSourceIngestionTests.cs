@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Belrorex.Core.Infrastructure.Transport.Mllp;
 using Belrorex.Loft.Configuration;
 using Belrorex.Loft.Ingestion;
+using Belrorex.Tests.Bridge;
 using Xunit;
 
 namespace Belrorex.Tests.Loft;
@@ -14,7 +15,7 @@ public class MllpSourceIngestionTests
     public async Task An_mllp_source_from_configuration_acks_a_framed_message_and_publishes_it()
     {
         const string hl7 = "MSH|^~\\&|LAB|HOSP|LOFT|HOSP|20260101120000||ORU^R01|MSG0001|P|2.5\rPID|1||12345";
-        var port = FreePort();
+        var port = Loopback.FreePort();
         var config = new YamlSourceConfigurationLoader(NullLogger<YamlSourceConfigurationLoader>.Instance).Parse(
             $"sources:\n  - name: lab\n    type: mllp\n    port: {port}\n");
 
@@ -77,14 +78,5 @@ public class MllpSourceIngestionTests
                 await Task.Delay(50, ct);
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -298,50 +298,24 @@ public class LoftIntelligenceJobTests
     [Fact]
     public async Task J59_triage_is_enriched_by_the_ai_provider_stand_in()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "ai-provider"))) root = Path.GetDirectoryName(root)!;
-        using var stub = System.Diagnostics.Process.Start("python3",
-            [Path.Combine(root, "stubs", "ai-provider", "ai_provider_stub.py"), "5231"])!;
-        try
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), 5231);
+        using var factory = new BridgeFactory();
+        using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("AI:Providers:stub:Endpoint", "http://127.0.0.1:5231"));
+        var triage = await bridge.CreateClient().PostAsJsonAsync("/api/loft/triage", new
         {
-            for (var attempt = 0; attempt < 100 && !PortAnswers(5231); attempt++)
-                await Task.Delay(50); // the stand-in is still starting
-            using var factory = new BridgeFactory();
-            using var bridge = factory.WithWebHostBuilder(b => b.UseSetting("AI:Providers:stub:Endpoint", "http://127.0.0.1:5231"));
-            var triage = await bridge.CreateClient().PostAsJsonAsync("/api/loft/triage", new
-            {
-                messageContent = "MSH|^~\\&|LAB|H|EHR|H|20260101||ORU^R01|1|P|2.5",
-                validationErrors = new[] { new { location = "PID-7", severity = "Error", message = "PID-7 invalid" } }
-            });
-            using var body = JsonDocument.Parse(await triage.Content.ReadAsStringAsync());
-            using var narrated = JsonDocument.Parse(await (await bridge.CreateClient().PostAsJsonAsync("/api/ai/triage/narrate",
-                new { findingMessage = "PID-7 invalid", proceduralFix = "Send PID-7 as YYYYMMDD" })).Content.ReadAsStringAsync());
+            messageContent = "MSH|^~\\&|LAB|H|EHR|H|20260101||ORU^R01|1|P|2.5",
+            validationErrors = new[] { new { location = "PID-7", severity = "Error", message = "PID-7 invalid" } }
+        });
+        using var body = JsonDocument.Parse(await triage.Content.ReadAsStringAsync());
+        using var narrated = JsonDocument.Parse(await (await bridge.CreateClient().PostAsJsonAsync("/api/ai/triage/narrate",
+            new { findingMessage = "PID-7 invalid", proceduralFix = "Send PID-7 as YYYYMMDD" })).Content.ReadAsStringAsync());
 
-            Assert.Equal(HttpStatusCode.OK, triage.StatusCode);
-            var data = body.RootElement.GetProperty("data");
-            Assert.True(data.GetProperty("aiEnriched").GetBoolean());
-            Assert.Contains("PID-7", data.GetProperty("rootCause").GetString());
-            Assert.Equal("stub", data.GetProperty("tokenUsage").GetProperty("provider").GetString());
-            Assert.Equal("stub", narrated.RootElement.GetProperty("data").GetProperty("providerId").GetString());
-        }
-        finally
-        {
-            stub.Kill();
-        }
-    }
-
-    private static bool PortAnswers(int port)
-    {
-        try
-        {
-            using var probe = new System.Net.Sockets.TcpClient();
-            probe.Connect("127.0.0.1", port);
-            return true;
-        }
-        catch (System.Net.Sockets.SocketException)
-        {
-            return false;
-        }
+        Assert.Equal(HttpStatusCode.OK, triage.StatusCode);
+        var data = body.RootElement.GetProperty("data");
+        Assert.True(data.GetProperty("aiEnriched").GetBoolean());
+        Assert.Contains("PID-7", data.GetProperty("rootCause").GetString());
+        Assert.Equal("stub", data.GetProperty("tokenUsage").GetProperty("provider").GetString());
+        Assert.Equal("stub", narrated.RootElement.GetProperty("data").GetProperty("providerId").GetString());
     }
 }
 

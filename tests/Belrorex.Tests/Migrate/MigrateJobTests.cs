@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
@@ -106,27 +104,19 @@ public class MigrateJobTests : IAsyncLifetime
     public async Task The_analyst_assesses_the_source_from_a_sample_and_the_ai_provider_adds_the_narrative()
     {
         const int port = 5182;
-        using var stub = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepositoryRoot(), "stubs", "ai-provider", "ai_provider_stub.py")}\" {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        try
-        {
-            await WaitForPortAsync(port);
-            using var bridge = new BridgeFactory();
-            var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("AI:Providers:stub:Endpoint", $"http://127.0.0.1:{port}")).CreateClient();
+        using var stub = await StandIn.StartAsync(Path.Combine("ai-provider", "ai_provider_stub.py"), port);
+        using var bridge = new BridgeFactory();
+        var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("AI:Providers:stub:Endpoint", $"http://127.0.0.1:{port}")).CreateClient();
 
-            var assessment = await DataAsync(await client.PostAsJsonAsync("/api/migrate/analyst/assess", new { source = Source, resources = new[] { "Patient", "Encounter" }, rowsPerResource = 5 }));
+        var assessment = await DataAsync(await client.PostAsJsonAsync("/api/migrate/analyst/assess", new { source = Source, resources = new[] { "Patient", "Encounter" }, rowsPerResource = 5 }));
 
-            var facts = assessment.GetProperty("machine").GetProperty("facts");
-            Assert.Equal("centricity", facts.GetProperty("adapter").GetString());
-            Assert.Equal(["Patient:3:2:1", "Encounter:2:2:0"], facts.GetProperty("resources").EnumerateArray().Select(resource =>
-                $"{resource.GetProperty("resource").GetString()}:{resource.GetProperty("rowsSampled").GetInt32()}:{resource.GetProperty("converted").GetInt32()}:{resource.GetProperty("failed").GetInt32()}"));
-            var narrative = assessment.GetProperty("machine").GetProperty("narrative");
-            Assert.True(narrative.GetProperty("aiEnriched").GetBoolean());
-            Assert.Equal("stub", narrative.GetProperty("provider").GetString());
-        }
-        finally
-        {
-            stub.Kill();
-        }
+        var facts = assessment.GetProperty("machine").GetProperty("facts");
+        Assert.Equal("centricity", facts.GetProperty("adapter").GetString());
+        Assert.Equal(["Patient:3:2:1", "Encounter:2:2:0"], facts.GetProperty("resources").EnumerateArray().Select(resource =>
+            $"{resource.GetProperty("resource").GetString()}:{resource.GetProperty("rowsSampled").GetInt32()}:{resource.GetProperty("converted").GetInt32()}:{resource.GetProperty("failed").GetInt32()}"));
+        var narrative = assessment.GetProperty("machine").GetProperty("narrative");
+        Assert.True(narrative.GetProperty("aiEnriched").GetBoolean());
+        Assert.Equal("stub", narrative.GetProperty("provider").GetString());
     }
 
     private async Task<string> StartAsync(HttpClient client, string folder, string[] resources, bool deidentify, bool resume)
@@ -165,23 +155,6 @@ public class MigrateJobTests : IAsyncLifetime
         return JsonDocument.Parse(body).RootElement.GetProperty("data");
     }
 
-    private static async Task WaitForPortAsync(int port)
-    {
-        for (var attempt = 0; attempt < 100; attempt++)
-        {
-            try
-            {
-                using var probe = new TcpClient();
-                await probe.ConnectAsync("127.0.0.1", port);
-                return;
-            }
-            catch (SocketException)
-            {
-                await Task.Delay(50);
-            }
-        }
-    }
-
     private static async Task ExecuteAsync(string sql)
     {
         await using var connection = new NpgsqlConnection(Postgres);
@@ -189,8 +162,6 @@ public class MigrateJobTests : IAsyncLifetime
         await using var command = new NpgsqlCommand(sql, connection);
         await command.ExecuteNonQueryAsync();
     }
-
-    private static string RepositoryRoot() => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "..", ".."));
 
     private static string ThisFile([CallerFilePath] string path = "") => path;
 }
