@@ -1,4 +1,4 @@
-using System.Text.Json;
+using Belrorex.Migrate.Bulk;
 
 namespace Belrorex.Migrate.Reconciliation;
 
@@ -7,8 +7,6 @@ public static class ReconciliationWriter
 {
     /// <summary>Name of the report file inside the output directory.</summary>
     public const string FileName = "reconciliation.json";
-
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
     /// <summary>
     /// Writes the report under a temporary name, forces it to disk and renames it into place.
@@ -20,15 +18,7 @@ public static class ReconciliationWriter
         ArgumentException.ThrowIfNullOrWhiteSpace(outputDirectory);
 
         var path = Path.GetFullPath(Path.Combine(outputDirectory, FileName));
-        var temporary = path + ".tmp";
-        await using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
-        {
-            await JsonSerializer.SerializeAsync(stream, report, Options, cancellationToken).ConfigureAwait(false);
-            await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-            stream.Flush(flushToDisk: true);
-        }
-
-        File.Move(temporary, path, overwrite: true);
+        await AtomicJsonFile.WriteAsync(path, report, cancellationToken).ConfigureAwait(false);
         return path;
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Belrorex.Migrate.Bulk;
 
 namespace Belrorex.Migrate.Resume;
 
@@ -96,25 +97,7 @@ public sealed class CheckpointStore : IExportCheckpoint
     {
         var path = PathFor(outputDirectory);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
-        try
-        {
-            await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                await JsonSerializer.SerializeAsync(stream, state, Options, cancellationToken).ConfigureAwait(false);
-                await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-                stream.Flush(flushToDisk: true);
-            }
-
-            File.Move(temporary, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporary))
-            {
-                File.Delete(temporary);
-            }
-        }
+        await AtomicJsonFile.WriteAsync(path, state, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task UpdateViewAsync(
