@@ -48,37 +48,9 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         return Convert.ToInt32(await cmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture);
     });
 
-    public Task<FlowSeriesCensus> GetFlowSeriesCensusAsync(int seriesBudget) => RunLockedAsync(async () =>
-    {
-        // Negative budgets are treated as zero, so the census then lists no keys but still reports
-        // the stored count.
-        var representable = Math.Max(0, seriesBudget);
-        await using var countCmd = _connection.CreateCommand();
-        countCmd.CommandText = "SELECT COUNT(*) FROM loft_flow_last_seen";
-        // COUNT(*) is the complete lifetime set; the detail query below is budgeted.
-        var stored = Math.Max(0, Convert.ToInt32(await countCmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture));
-        await using var cmd = _connection.CreateCommand();
-        cmd.CommandText = "SELECT interface_id, source, standard, message_class FROM loft_flow_last_seen LIMIT @budget";
-        // Asks for one row past the budget so that reading a row once the list already holds the
-        // budget proves truncation, rather than guessing it from the count. The Math.Min keeps
-        // budget + 1 from overflowing when the budget is int.MaxValue.
-        cmd.Parameters.AddWithValue("@budget", Math.Min(int.MaxValue - 1, representable) + 1);
-        // The capacity is capped at both the stored count and the budget, so a large budget over a
-        // small table does not preallocate a huge list.
-        var keys = new List<FlowKey>(Math.Min(stored, representable));
-        var identityTruncated = false;
-        await using var reader = await cmd.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            // Reaching this row means the table holds more than the budget. With a budget of 0,
-            // the first row read sets the flag and no key is kept.
-            if (keys.Count == representable) { identityTruncated = true; break; }
-            keys.Add(new FlowKey(reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3)));
-        }
-        // The unlisted count comes from the lifetime COUNT(*), not from the rows read. For
-        // example, 500 stored with a budget of 100 gives 100 listed and 400 unlisted.
-        return await GetFlowSeriesCensusAsyncImpl(seriesBudget);
-    });
+    /// <summary>The census by standard, as <see cref="GetFlowSeriesCensusAsyncImpl"/> reads it, under the store's lock.</summary>
+    public Task<FlowSeriesCensus> GetFlowSeriesCensusAsync(int seriesBudget) =>
+        RunLockedAsync(() => GetFlowSeriesCensusAsyncImpl(seriesBudget));
 
     /// <summary>
     /// Folds the hourly buckets into daily buckets. Idempotent (INSERT OR REPLACE), so
@@ -329,19 +301,12 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         return HasCoverageAsync(interfaceId, asOfUtc - _changeRules.AttributionWindow, asOfUtc, ct);
     }
 
+    /// <summary>The full census (<see cref="CountChangeMarkersAsync"/>, one snapshot of its own), under the store's lock.</summary>
     public Task<ChangeMarkerCensus> GetChangeMarkerCensusAsync(int subjectBudget, CancellationToken ct = default) =>
-        RunLockedAsync(async () =>
+        RunLockedAsync(() =>
         {
             ct.ThrowIfCancellationRequested();
-            // A single read transaction makes the subject count and the coverage check one
-            // consistent snapshot.
-            await using var transaction = _connection.BeginTransaction(true);
-            var trackedSubjects = await CountTrackedSubjectsAsync(ct, transaction);
-            var visibleTrackedSubjects = Math.Min(Math.Max(0, subjectBudget), trackedSubjects);
-            var hasCoverage = await HasCoverageCoreAsync(null, DateTime.MinValue, DateTime.MaxValue, ct, transaction, true);
-            // The full census reads its own snapshot, so this read transaction ends first.
-            await transaction.DisposeAsync();
-            return await CountChangeMarkersAsync(subjectBudget, ct);
+            return CountChangeMarkersAsync(subjectBudget, ct);
         });
 
     public Task<int> PurgeChangeMarkersOlderThanAsync(TimeSpan retention, CancellationToken ct = default) =>
