@@ -4,52 +4,53 @@ using Belrorex.Loft.Ingestion;
 namespace Belrorex.Loft.Sources;
 
 /// <summary>
-/// Polls a remote folder. Each cycle lists the files matching the glob (oldest first, at most
-/// <see cref="MaxFilesPerCycle"/>), reads each one, moves it into the processed subfolder and emits
-/// it. A file that cannot be moved is not emitted, so it is picked up again on a later cycle instead
-/// of being emitted twice. The SFTP and SMB sources supply the file system calls, their settings and
-/// their log lines.
+/// Polls a remote folder. Each cycle lists the files matching the glob (oldest first, at most the
+/// per-cycle cap), reads each one, moves it into the processed subfolder and emits it. A file that
+/// cannot be moved is not emitted, so it is picked up again on a later cycle instead of being
+/// emitted twice. The SFTP and SMB sources pass their settings in and supply the file system calls
+/// and their log lines.
 /// </summary>
-/// <typeparam name="TEntry">The file system's listed file entry.</typeparam>
-public abstract class PolledFolderSource<TEntry> : IMessageSource, IHealthCheckable
+public abstract class PolledFolderSource : IMessageSource, IHealthCheckable
 {
     private static readonly TimeSpan DefaultPollInterval = TimeSpan.FromSeconds(30);
 
+    private readonly string _interfaceId;
+    private readonly string _folder;
+    private readonly string _fileGlob;
+    private readonly string _processedSubdir;
+    private readonly int _maxFilesPerCycle;
+    private readonly TimeSpan _pollInterval;
     private volatile bool _lastCycleSucceeded = true;
+
+    /// <param name="interfaceId">Loft interface id every message is stamped with.</param>
+    /// <param name="folder">The polled folder.</param>
+    /// <param name="fileGlob">File glob listed in <paramref name="folder"/>.</param>
+    /// <param name="processedSubdir">Subfolder of <paramref name="folder"/> that read files are moved into.</param>
+    /// <param name="maxFilesPerCycle">Cap on how many files one cycle handles.</param>
+    /// <param name="pollInterval">Poll interval override; 30 seconds when null.</param>
+    protected PolledFolderSource(
+        string interfaceId, string folder, string fileGlob, string processedSubdir, int maxFilesPerCycle, TimeSpan? pollInterval)
+    {
+        _interfaceId = interfaceId;
+        _folder = folder;
+        _fileGlob = fileGlob;
+        _processedSubdir = processedSubdir;
+        _maxFilesPerCycle = maxFilesPerCycle;
+        _pollInterval = pollInterval ?? DefaultPollInterval;
+    }
 
     /// <inheritdoc />
     public abstract string SourceType { get; }
-
-    /// <summary>Loft interface id every message is stamped with.</summary>
-    protected abstract string InterfaceId { get; }
-
-    /// <summary>The polled folder.</summary>
-    protected abstract string Folder { get; }
-
-    /// <summary>File glob listed in <see cref="Folder"/>.</summary>
-    protected abstract string FileGlob { get; }
-
-    /// <summary>Subfolder of <see cref="Folder"/> that read files are moved into.</summary>
-    protected abstract string ProcessedSubdir { get; }
-
-    /// <summary>Cap on how many files one cycle handles.</summary>
-    protected abstract int MaxFilesPerCycle { get; }
-
-    /// <summary>Poll interval override; 30 seconds when null.</summary>
-    protected abstract TimeSpan? PollInterval { get; }
 
     protected abstract Task ConnectAsync(CancellationToken ct);
 
     protected abstract Task<bool> EnsureDirectoryAsync(string path, CancellationToken ct);
 
-    protected abstract IAsyncEnumerable<TEntry> ListFilesAsync(string path, string glob, CancellationToken ct);
+    protected abstract IAsyncEnumerable<IPolledFileEntry> ListFilesAsync(string path, string glob, CancellationToken ct);
 
     protected abstract Task<string> ReadFileAsync(string path, CancellationToken ct);
 
     protected abstract Task MoveFileAsync(string from, string to, CancellationToken ct);
-
-    /// <summary>The entry's full path, its file name and its last write time.</summary>
-    protected abstract (string FullPath, string Name, DateTimeOffset LastModified) Describe(TEntry entry);
 
     /// <summary>Joins a folder and a name with the file system's separator.</summary>
     protected abstract string Join(string folder, string name);
@@ -72,8 +73,7 @@ public abstract class PolledFolderSource<TEntry> : IMessageSource, IHealthChecka
     /// <inheritdoc />
     public async IAsyncEnumerable<IngestedMessage> StreamMessagesAsync([EnumeratorCancellation] CancellationToken ct)
     {
-        var interval = PollInterval ?? DefaultPollInterval;
-        LogPolling(interval);
+        LogPolling(_pollInterval);
 
         while (!ct.IsCancellationRequested)
         {
@@ -99,7 +99,7 @@ public abstract class PolledFolderSource<TEntry> : IMessageSource, IHealthChecka
 
             try
             {
-                await Task.Delay(interval, ct);
+                await Task.Delay(_pollInterval, ct);
             }
             catch (OperationCanceledException)
             {
@@ -111,16 +111,16 @@ public abstract class PolledFolderSource<TEntry> : IMessageSource, IHealthChecka
     private async Task<IReadOnlyList<IngestedMessage>> PollOnceAsync(CancellationToken ct)
     {
         await ConnectAsync(ct);
-        var processedFolder = Join(Folder, ProcessedSubdir);
+        var processedFolder = Join(_folder, _processedSubdir);
         if (!await EnsureDirectoryAsync(processedFolder, ct))
             throw new InvalidOperationException($"Processed folder '{processedFolder}' could not be created");
 
-        var entries = new List<(string FullPath, string Name, DateTimeOffset LastModified)>();
-        await foreach (var entry in ListFilesAsync(Folder, FileGlob, ct))
-            entries.Add(Describe(entry));
+        var entries = new List<IPolledFileEntry>();
+        await foreach (var entry in ListFilesAsync(_folder, _fileGlob, ct))
+            entries.Add(entry);
 
         var messages = new List<IngestedMessage>();
-        foreach (var entry in entries.OrderBy(e => e.LastModified).Take(MaxFilesPerCycle))
+        foreach (var entry in entries.OrderBy(e => e.LastModified).Take(_maxFilesPerCycle))
         {
             string content;
             try
@@ -135,7 +135,7 @@ public abstract class PolledFolderSource<TEntry> : IMessageSource, IHealthChecka
             }
 
             messages.Add(new IngestedMessage(
-                InterfaceId: InterfaceId,
+                InterfaceId: _interfaceId,
                 RawContent: content,
                 SourceType: SourceType,
                 FilePath: entry.FullPath,

@@ -7,4 +7,4 @@ namespace Belrorex.Loft.Sources.Sftp;
 /// <param name="Name">File name without folder.</param>
 /// <param name="LastModified">Last write time (UTC).</param>
 /// <param name="Size">Size in bytes.</param>
-public sealed record SftpFileEntry(string FullPath, string Name, DateTimeOffset LastModified, long Size);
+public sealed record SftpFileEntry(string FullPath, string Name, DateTimeOffset LastModified, long Size) : IPolledFileEntry;

@@ -7,4 +7,4 @@ namespace Belrorex.Loft.Sources.Smb;
 /// <param name="Name">File name without folder.</param>
 /// <param name="LastModified">Last write time (UTC).</param>
 /// <param name="Size">Size in bytes.</param>
-public sealed record SmbFileEntry(string FullPath, string Name, DateTimeOffset LastModified, long Size);
+public sealed record SmbFileEntry(string FullPath, string Name, DateTimeOffset LastModified, long Size) : IPolledFileEntry;

@@ -9,7 +9,7 @@ namespace Belrorex.Loft.Sources.Smb;
 /// processed subfolder and emits it. A file that cannot be moved is not emitted, so it is picked up
 /// again on a later cycle instead of being emitted twice.
 /// </summary>
-public sealed class SmbShareSource : PolledFolderSource<SmbFileEntry>
+public sealed class SmbShareSource : PolledFolderSource
 {
     private readonly SmbShareSourceOptions _options;
     private readonly ISmbFileSystem _fileSystem;
@@ -19,25 +19,19 @@ public sealed class SmbShareSource : PolledFolderSource<SmbFileEntry>
     public override string SourceType => "smb_share";
 
     public SmbShareSource(SmbShareSourceOptions options, ISmbFileSystem fileSystem, ILogger<SmbShareSource> logger)
+        : base((options ?? throw new ArgumentNullException(nameof(options))).InterfaceId, options.SharePath,
+            options.FileGlob, options.ProcessedSubdir, options.MaxFilesPerCycle, options.PollInterval)
     {
-        _options = options ?? throw new ArgumentNullException(nameof(options));
+        _options = options;
         _fileSystem = fileSystem ?? throw new ArgumentNullException(nameof(fileSystem));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
-    protected override string InterfaceId => _options.InterfaceId;
-    protected override string Folder => _options.SharePath;
-    protected override string FileGlob => _options.FileGlob;
-    protected override string ProcessedSubdir => _options.ProcessedSubdir;
-    protected override int MaxFilesPerCycle => _options.MaxFilesPerCycle;
-    protected override TimeSpan? PollInterval => _options.PollInterval;
-
     protected override Task ConnectAsync(CancellationToken ct) => _fileSystem.ConnectAsync(ct);
     protected override Task<bool> EnsureDirectoryAsync(string path, CancellationToken ct) => _fileSystem.EnsureDirectoryAsync(path, ct);
-    protected override IAsyncEnumerable<SmbFileEntry> ListFilesAsync(string path, string glob, CancellationToken ct) => _fileSystem.ListFilesAsync(path, glob, ct);
+    protected override IAsyncEnumerable<IPolledFileEntry> ListFilesAsync(string path, string glob, CancellationToken ct) => _fileSystem.ListFilesAsync(path, glob, ct);
     protected override Task<string> ReadFileAsync(string path, CancellationToken ct) => _fileSystem.ReadFileAsync(path, ct);
     protected override Task MoveFileAsync(string from, string to, CancellationToken ct) => _fileSystem.MoveFileAsync(from, to, ct);
-    protected override (string FullPath, string Name, DateTimeOffset LastModified) Describe(SmbFileEntry entry) => (entry.FullPath, entry.Name, entry.LastModified);
 
     protected override string Join(string folder, string name) =>
         $"{folder.TrimEnd('\\', '/')}\\{name.TrimStart('\\', '/')}";
