@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using Belrorex.Core.Application.Interfaces.Delivery;
+using Belrorex.Loft.Sources.Sftp;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -40,20 +41,7 @@ public sealed class ScopedSftpAuthenticationCheck : ISftpAuthenticationCheck
         using var client = new SshClient(connection);
         client.HostKeyReceived += (_, e) =>
         {
-            var presented = e.FingerPrintSHA256;
-            if (_hostKeys.GetFingerprint(host, port) is { Length: > 0 } known)
-            {
-                e.CanTrust = string.Equals(Normalize(known), Normalize(presented), StringComparison.Ordinal);
-            }
-            else
-            {
-                e.CanTrust = _trustPolicy.TrustUnknownHost(host, port, presented);
-                if (e.CanTrust)
-                {
-                    _hostKeys.SaveFingerprint(host, port, presented);
-                }
-            }
-
+            e.CanTrust = SftpHostKeyTrust.Trusts(_hostKeys, _trustPolicy, host, port, e.FingerPrintSHA256);
             hostKeyRefused = !e.CanTrust;
         };
 
@@ -82,16 +70,5 @@ public sealed class ScopedSftpAuthenticationCheck : ISftpAuthenticationCheck
                     ? "The SSH handshake did not complete in time."
                     : "The SSH handshake did not complete.");
         }
-    }
-
-    private static string Normalize(string fingerprint)
-    {
-        var value = fingerprint.Trim();
-        if (value.StartsWith("SHA256:", StringComparison.OrdinalIgnoreCase))
-        {
-            value = value["SHA256:".Length..];
-        }
-
-        return value.TrimEnd('=');
     }
 }

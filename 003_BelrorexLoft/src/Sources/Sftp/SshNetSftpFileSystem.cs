@@ -172,39 +172,13 @@ public sealed class SshNetSftpFileSystem : ISftpFileSystem
 
     private void OnHostKeyReceived(object? sender, HostKeyEventArgs e)
     {
-        var presented = e.FingerPrintSHA256;
-        var pinned = Normalize(_options.HostKeyFingerprint);
-        if (pinned is not null)
-        {
-            e.CanTrust = string.Equals(pinned, presented, StringComparison.Ordinal);
-        }
-        else if (Normalize(_hostKeyStore.GetFingerprint(_options.Host, _options.Port)) is { } known)
-        {
-            e.CanTrust = string.Equals(known, presented, StringComparison.Ordinal);
-        }
-        else
-        {
-            e.CanTrust = _trustPolicy.TrustUnknownHost(_options.Host, _options.Port, presented);
-            if (e.CanTrust)
-                _hostKeyStore.SaveFingerprint(_options.Host, _options.Port, presented);
-        }
-
+        e.CanTrust = SftpHostKeyTrust.Trusts(
+            _hostKeyStore, _trustPolicy, _options.Host, _options.Port, e.FingerPrintSHA256, _options.HostKeyFingerprint);
         if (!e.CanTrust)
         {
             _logger.LogError("SFTP host key of {Host}:{Port} ({Fingerprint}) is not trusted; connection refused",
-                _options.Host, _options.Port, presented);
+                _options.Host, _options.Port, e.FingerPrintSHA256);
         }
-    }
-
-    private static string? Normalize(string? fingerprint)
-    {
-        if (string.IsNullOrWhiteSpace(fingerprint))
-            return null;
-
-        var value = fingerprint.Trim();
-        if (value.StartsWith("SHA256:", StringComparison.OrdinalIgnoreCase))
-            value = value["SHA256:".Length..];
-        return value.TrimEnd('=');
     }
 
     private static Regex GlobToRegex(string glob)
