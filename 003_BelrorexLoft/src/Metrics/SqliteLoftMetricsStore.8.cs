@@ -223,13 +223,14 @@ public partial class SqliteLoftMetricsStore
         => RunLockedAsync(async () =>
         {
             await using var transaction = _connection.BeginTransaction();
+            var cutoff = (nowUtc.ToUniversalTime() - deadline).ToString("O");
             var expired = new List<AcceptancePending>();
             await using (var cmd = _connection.CreateCommand())
             {
                 cmd.Transaction = transaction;
                 cmd.CommandText = @"SELECT interface_id, partner, standard, message_class, correlation_id, dispatched_at
                     FROM loft_acceptance_pending WHERE dispatched_at < @cutoff";
-                cmd.Parameters.AddWithValue("@cutoff", (nowUtc.ToUniversalTime() - deadline).ToString("O"));
+                cmd.Parameters.AddWithValue("@cutoff", cutoff);
                 await using var reader = await cmd.ExecuteReaderAsync(ct);
                 while (await reader.ReadAsync(ct))
                     expired.Add(new AcceptancePending
@@ -244,13 +245,13 @@ public partial class SqliteLoftMetricsStore
                 ct.ThrowIfCancellationRequested();
                 await WriteAcceptanceRowAsync(pending.Key, pending.DispatchedAt, "unacknowledged", null, transaction);
                 await WriteReasonRowAsync(pending.Key, pending.DispatchedAt, AcceptanceReasonCodes.NoResponse, transaction);
-                await using var delete = _connection.CreateCommand();
+            }
+            // The same cutoff in the same transaction removes exactly the rows read above.
+            await using (var delete = _connection.CreateCommand())
+            {
                 delete.Transaction = transaction;
-                delete.CommandText = @"DELETE FROM loft_acceptance_pending WHERE interface_id = @interfaceId
-                    AND standard = @standard AND partner = @partner AND message_class = @messageClass
-                    AND correlation_id = @correlationId";
-                BindAcceptanceKey(delete, pending.Key);
-                delete.Parameters.AddWithValue("@correlationId", pending.CorrelationId);
+                delete.CommandText = "DELETE FROM loft_acceptance_pending WHERE dispatched_at < @cutoff";
+                delete.Parameters.AddWithValue("@cutoff", cutoff);
                 await delete.ExecuteNonQueryAsync(ct);
             }
             transaction.Commit();
