@@ -86,7 +86,6 @@ public static class ServiceRegistration
         IConfiguration configuration,
         IHostEnvironment environment)
     {
-        services.AddHttpClient();
         services.AddMemoryCache();
 
         // Local state lives under the data folder (Belrorex:DataPath); the settings below name files in it
@@ -199,10 +198,10 @@ public static class ServiceRegistration
         services.TryAddSingleton<LumenCrossAppJourneyCatalog>();
         services.TryAddSingleton<IModelManagementService, ModelManagementService>();
         services.TryAddSingleton<IOnDeviceModelRecommender, OnDeviceModelRecommender>();
-        services.TryAddSingleton<IOllamaModelPuller>(new OllamaModelPuller(new HttpClient(), configuration["Ollama:BaseUrl"] ?? "http://127.0.0.1:11434"));
+        var ollamaBaseUrl = configuration["Ollama:BaseUrl"] ?? "http://127.0.0.1:11434";
+        services.TryAddSingleton<IOllamaModelPuller>(new OllamaModelPuller(new HttpClient(), ollamaBaseUrl));
         services.TryAddSingleton<IOnDeviceModelSetup, OnDeviceModelSetup>();
         services.TryAddSingleton<InvestigationLocalBindingStore>();
-        services.TryAddSingleton(TimeProvider.System);
 
         // Migrate: Centricity mappers and exportables, runs and their jobs, the analyst and its agent tools.
         services.TryAddSingleton<ISensitiveChartPolicy, RestrictedMetaSecurityPolicy>();
@@ -235,7 +234,7 @@ public static class ServiceRegistration
         services.TryAddSingleton<ILumenTopologyAdmissionService, LumenTopologyAdmissionService>();
         services.TryAddSingleton<IAiHealthService, AiHealthService>();
         services.TryAddSingleton<IOllamaActivityMonitor, OllamaActivityMonitor>();
-        services.TryAddSingleton<IOllamaDaemonManager>(new OllamaDaemonManager(new HttpClient(), configuration["Ollama:BaseUrl"] ?? "http://127.0.0.1:11434"));
+        services.TryAddSingleton<IOllamaDaemonManager>(new OllamaDaemonManager(new HttpClient(), ollamaBaseUrl));
         services.TryAddSingleton(OllamaDaemonLifecycleOptions.Default());
         services.AddHostedService<OllamaDaemonLifecycleService>();
         var lumenAdmin = configuration.GetSection(LumenAdminConfiguration.SectionName).Get<LumenAdminConfiguration>() ?? new();
