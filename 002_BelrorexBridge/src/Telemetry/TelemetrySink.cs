@@ -12,23 +12,16 @@ public sealed class TelemetrySink : ITelemetrySink
     public const int Capacity = 1000;
 
     private readonly ConcurrentQueue<BufferedTelemetryEvent> _queue = new();
-    private int _dropped;
 
     /// <inheritdoc />
     public bool ForwardingConfigured => true;
-
-    /// <summary>Events dropped because the buffer was full.</summary>
-    public int DroppedCount => Volatile.Read(ref _dropped);
-
-    /// <summary>Events waiting to be forwarded.</summary>
-    public int Count => _queue.Count;
 
     /// <inheritdoc />
     public Task SendAsync(string distinctId, BelrorexTelemetryEvent evt, CancellationToken cancellationToken = default)
     {
         _queue.Enqueue(new BufferedTelemetryEvent(distinctId, evt));
-        while (_queue.Count > Capacity && _queue.TryDequeue(out _))
-            Interlocked.Increment(ref _dropped);
+        while (_queue.Count > Capacity)
+            _queue.TryDequeue(out _);
         return Task.CompletedTask;
     }
 
