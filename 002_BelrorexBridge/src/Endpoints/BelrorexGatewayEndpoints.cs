@@ -13,9 +13,6 @@ namespace Belrorex.Bridge.Endpoints;
 /// </summary>
 public static class BelrorexGatewayEndpoints
 {
-    /// <summary>The usage event generated messages are metered under (as <c>/api/generate</c> does).</summary>
-    public const string GenerateEventType = "message_generated";
-
     /// <summary>Maps <c>POST /v1/engine/generate/batch</c>.</summary>
     public static IEndpointRouteBuilder MapBelrorexGatewayEndpoints(this IEndpointRouteBuilder app)
     {
@@ -62,7 +59,8 @@ public static class BelrorexGatewayEndpoints
             var total = results.Sum(r => r.Messages.Count);
             if (total > 0)
             {
-                await metering.RecordEventAsync(GenerateEventType, total,
+                // Metered under the same event as /api/generate.
+                await metering.RecordEventAsync(GenerateEndpoints.GenerateEventType, total,
                     System.Text.Json.JsonSerializer.Serialize(new { batchItems = request.Items.Count }));
             }
 
