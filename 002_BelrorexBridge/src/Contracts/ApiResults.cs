@@ -12,6 +12,12 @@ public static class ApiResults
     public static IResult BadRequest(string code, string message) =>
         Results.BadRequest(ApiResponse<object>.Fail(code, message));
 
+    /// <summary>200 OK with the result's value, or 400 Bad Request with the failure's code and message.</summary>
+    public static IResult FromResult<T>(Belrorex.Core.Result<T> result) =>
+        result.IsSuccess
+            ? Results.Ok(ApiResponse<T>.Ok(result.Value))
+            : BadRequest(result.Error.Code, result.Error.Message);
+
     /// <summary>404 Not Found with the code NOT_FOUND.</summary>
     public static IResult NotFound(string message) => NotFound("NOT_FOUND", message);
 

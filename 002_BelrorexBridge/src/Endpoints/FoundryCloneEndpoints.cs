@@ -20,7 +20,7 @@ public static class FoundryCloneEndpoints
         var foundry = app.MapGroup("/foundry");
 
         foundry.MapGet("/groups", async ([FromServices] IFoundryCloneService service, CancellationToken ct) =>
-                ToResult(await service.GetGroupsAsync(ct)))
+                ApiResults.FromResult(await service.GetGroupsAsync(ct)))
             .Produces<ApiResponse<IReadOnlyList<InterfaceGroupView>>>();
 
         foundry.MapGet("/metrics", async (int? hours, [FromServices] IFoundryCloneService service) =>
@@ -33,17 +33,17 @@ public static class FoundryCloneEndpoints
                 Guid interfaceId, string? messageType, int? limit, [FromServices] IFoundryCloneService service, CancellationToken ct) =>
             limit is <= 0
                 ? ApiResults.BadRequest("INVALID_PARAMETER", "limit must be positive.")
-                : ToResult(await service.GetCorpusAsync(interfaceId, messageType, limit ?? 100, ct)))
+                : ApiResults.FromResult(await service.GetCorpusAsync(interfaceId, messageType, limit ?? 100, ct)))
             .Produces<ApiResponse<IReadOnlyList<MessageRecord>>>();
 
         foundry.MapPost("/templates/extract", async (ExtractTemplateRequest request, [FromServices] IFoundryCloneService service) =>
             string.IsNullOrWhiteSpace(request.Message)
                 ? ApiResults.BadRequest("INVALID_REQUEST", "A message is required.")
-                : ToResult(await service.ExtractTemplateAsync(request.Message)))
+                : ApiResults.FromResult(await service.ExtractTemplateAsync(request.Message)))
             .Produces<ApiResponse<MessageTemplateRecord>>();
 
         foundry.MapGet("/packages/{contextId}/history", (string contextId, [FromServices] IFoundryCloneService service) =>
-                ToResult(service.GetPackageHistory(contextId)))
+                ApiResults.FromResult(service.GetPackageHistory(contextId)))
             .Produces<ApiResponse<IReadOnlyList<PackageHistoryEntry>>>();
 
         foundry.MapGet("/cohorts/{cohortId}/documents", async (
@@ -60,9 +60,4 @@ public static class FoundryCloneEndpoints
 
         return app;
     }
-
-    private static IResult ToResult<T>(Belrorex.Core.Result<T> result) =>
-        result.IsSuccess
-            ? Results.Ok(ApiResponse<T>.Ok(result.Value))
-            : ApiResults.BadRequest(result.Error.Code, result.Error.Message);
 }

@@ -22,21 +22,21 @@ public static class McpConsumerEndpoints
             .Produces<ApiResponse<McpToolAdvertisementResponse>>();
 
         v3.MapPost("/tools/generate_message", async (McpGenerateMessageArgs args, [FromServices] IMcpConsumerService mcp) =>
-                ToResult(await mcp.GenerateMessageAsync(args)))
+                ApiResults.FromResult(await mcp.GenerateMessageAsync(args)))
             .Produces<ApiResponse<McpGenerateMessageResult>>();
 
         v3.MapPost("/tools/validate_message", async (
                 McpValidateMessageArgs args, [FromServices] IMcpConsumerService mcp, CancellationToken ct) =>
             string.IsNullOrWhiteSpace(args.Message)
                 ? ApiResults.BadRequest("INVALID_REQUEST", "A message to validate is required.")
-                : ToResult(await mcp.ValidateMessageAsync(args, ct)))
+                : ApiResults.FromResult(await mcp.ValidateMessageAsync(args, ct)))
             .Produces<ApiResponse<McpValidateMessageResult>>();
 
         v3.MapPost("/tools/deidentify_message", async (
                 McpDeidentifyMessageArgs args, [FromServices] IMcpConsumerService mcp, CancellationToken ct) =>
             string.IsNullOrWhiteSpace(args.Message)
                 ? ApiResults.BadRequest("INVALID_REQUEST", "A message to de-identify is required.")
-                : ToResult(await mcp.DeidentifyMessageAsync(args, ct)))
+                : ApiResults.FromResult(await mcp.DeidentifyMessageAsync(args, ct)))
             .Produces<ApiResponse<McpDeidentifyMessageResult>>();
 
         v3.MapGet("/personas", async ([FromServices] IPersonaProfileStore store, CancellationToken ct) =>
@@ -89,9 +89,4 @@ public static class McpConsumerEndpoints
 
         return app;
     }
-
-    private static IResult ToResult<T>(Belrorex.Core.Result<T> result) =>
-        result.IsSuccess
-            ? Results.Ok(ApiResponse<T>.Ok(result.Value))
-            : ApiResults.BadRequest(result.Error.Code, result.Error.Message);
 }
