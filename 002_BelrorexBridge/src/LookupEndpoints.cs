@@ -47,7 +47,7 @@ public static class LookupEndpoints
         group.MapGet("/lookup/field", async (
             [FromQuery] string segment,
             [FromQuery] int? position,
-            [FromQuery] string version,
+            [FromQuery] string? version,
             [FromServices] IHL7DataProviderFactory providers) =>
         {
             if (string.IsNullOrWhiteSpace(segment) || position is null)
@@ -106,7 +106,7 @@ public static class LookupEndpoints
 
         group.MapGet("/lookup/table", async (
             [FromQuery] string id,
-            [FromQuery] string version,
+            [FromQuery] string? version,
             [FromServices] IHL7DataProviderFactory providers) =>
         {
             // Leading zeros are accepted, so "0076" and "76" both load table 76.
@@ -137,7 +137,7 @@ public static class LookupEndpoints
 
         group.MapGet("/lookup/datatype", async (
             [FromQuery] string code,
-            [FromQuery] string version,
+            [FromQuery] string? version,
             [FromServices] IHL7DataProviderFactory providers) =>
         {
             if (string.IsNullOrWhiteSpace(code))

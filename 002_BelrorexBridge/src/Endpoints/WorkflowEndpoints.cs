@@ -87,13 +87,15 @@ public static class WorkflowEndpoints
             var steps = new List<WorkflowStepResultDto>();
             for (int iteration = 0; iteration < repeat; iteration++)
             {
+                // One seed and clock for the steps of this repeat, so they share the patient and visit.
+                var run = Belrorex.Core.Generation.GenerationDeterminism.ResolveRun(options);
                 foreach (var step in scenario.Steps.OrderBy(s => s.Order))
                 {
                     var messageType = step.Parameters.GetValueOrDefault("messageType")?.ToString() ?? "ADT^A01";
                     var standard = step.Parameters.GetValueOrDefault("standard")?.ToString() ?? "hl7";
 
                     // Step-scoped overlay applied before generation
-                    var stepOptions = WorkflowStepConditions.OverlayCondition(step, options);
+                    var stepOptions = WorkflowStepConditions.OverlayCondition(step, run);
 
                     var genResult = await generationService.GenerateSyntheticDataAsync(standard, messageType, 1, stepOptions);
                     if (genResult.IsFailure)

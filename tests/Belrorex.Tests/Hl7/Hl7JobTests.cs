@@ -32,6 +32,19 @@ public class Hl7JobTests : IClassFixture<BridgeFactory>
         Assert.Equal("ADT^A01", steps[0].GetProperty("messageType").GetString());
         Assert.All(steps, s => Assert.Contains("|" + s.GetProperty("messageType").GetString() + "|",
             s.GetProperty("message").GetString()!.Split('\r')[0]));
+        // One patient's story: the same identity and visit in every step.
+        Assert.Single(steps.Select(s => Field(s, "PID", 3) + Field(s, "PID", 5)).Distinct());
+        Assert.Single(steps.Select(s => Field(s, "PV1", 19)).OfType<string>().Distinct());
+    }
+
+    [Fact]
+    public async Task Generate_with_one_segments_probability_keeps_the_defaults_of_the_others()
+    {
+        var messages = (await Post("/api/generate", new { messageType = "ORU^R01", seed = 7, count = 5, segmentProbabilities = new Dictionary<string, double> { ["NTE"] = 1.0 } }))
+            .GetProperty("data").EnumerateArray().Select(m => m.GetString()!.Split('\r')).ToList();
+
+        Assert.All(messages, segments => Assert.Contains(segments, s => s.StartsWith("NTE|")));
+        Assert.All(messages, segments => Assert.Contains(segments, s => s.StartsWith("PID|")));
     }
 
     [Theory]
@@ -64,7 +77,7 @@ public class Hl7JobTests : IClassFixture<BridgeFactory>
     [Fact]
     public async Task Validate_passes_a_good_message_and_names_a_missing_required_field()
     {
-        var good = (await Post("/api/validate", new { messageContent = Admit, standard = "hl7" })).GetProperty("data");
+        var good = (await Post("/api/validate", new { messageContent = Admit })).GetProperty("data");
         var bad = (await Post("/api/validate", new { messageContent = Admit.Replace("DOE^JOHN", ""), standard = "hl7" }))
             .GetProperty("data");
 
@@ -73,6 +86,8 @@ public class Hl7JobTests : IClassFixture<BridgeFactory>
         var issue = Assert.Single(bad.GetProperty("issues").EnumerateArray());
         Assert.Equal("PID.5", issue.GetProperty("location").GetString());
         Assert.Equal("Error", issue.GetProperty("severity").GetString());
+        var unknown = await Post("/api/validate", new { messageContent = Admit, standard = "x12" }, HttpStatusCode.BadRequest);
+        Assert.Equal("UNSUPPORTED_STANDARD", unknown.GetProperty("error").GetProperty("code").GetString());
     }
 
     [Fact]
@@ -131,9 +146,9 @@ public class Hl7JobTests : IClassFixture<BridgeFactory>
     public async Task Lookups_answer_icd10_field_table_and_datatype_queries()
     {
         var icd = await Get("/api/lookup/icd10?q=gestational");
-        var field = await Get("/api/lookup/field?segment=PID&position=5&version=2.5");
-        var table = await Get("/api/lookup/table?id=0001&version=2.5");
-        var datatype = await Get("/api/lookup/datatype?code=XPN&version=2.5");
+        var field = await Get("/api/lookup/field?segment=PID&position=5");
+        var table = await Get("/api/lookup/table?id=0001");
+        var datatype = await Get("/api/lookup/datatype?code=XPN");
 
         Assert.Contains("O24.419", icd.EnumerateArray().Select(d => d.GetProperty("code").GetString()));
         Assert.Equal("XPN", field.GetProperty("dataType").GetString());
@@ -154,4 +169,8 @@ public class Hl7JobTests : IClassFixture<BridgeFactory>
         => await Data(await _client.PostAsJsonAsync(route, request), status);
 
     private async Task<JsonElement> Get(string route) => (await Data(await _client.GetAsync(route))).GetProperty("data");
+
+    /// <summary>A field of a step's message, or null when the segment is absent.</summary>
+    private static string? Field(JsonElement step, string segment, int position) =>
+        step.GetProperty("message").GetString()!.Split('\r').FirstOrDefault(s => s.StartsWith(segment + "|"))?.Split('|')[position];
 }

@@ -14,13 +14,13 @@ public interface IMessageValidationService
     /// validated at all (unknown standard, unreadable content).
     /// </summary>
     /// <param name="message">The raw message.</param>
-    /// <param name="standard">The standard, e.g. <c>hl7</c> or <c>HL7v2</c>.</param>
+    /// <param name="standard">The standard, e.g. <c>hl7</c> or <c>HL7v2</c>; null or blank is HL7 v2.</param>
     /// <param name="profileName">A vendor profile (<c>vendor.interface</c>) to apply on top, or null.</param>
     /// <param name="mode">How strictly the definitions are applied.</param>
     /// <param name="cancellationToken">Cancels the run.</param>
     Task<Result<ValidationResult>> ValidateAsync(
         string message,
-        string standard,
+        string? standard,
         string? profileName,
         ValidationMode mode = ValidationMode.Conformance,
         CancellationToken cancellationToken = default);

@@ -69,7 +69,10 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
                 $"HL7 version '{options.Hl7Version}' is not supported. Supported versions: {string.Join(", ", _data.Versions)}."));
         }
 
-        var random = new Random(options.Seed ?? Random.Shared.Next());
+        var seed = options.Seed ?? Random.Shared.Next();
+        // A cohort sequence draws its patient from the seed alone, so calls that share the seed and clock (the
+        // steps of one workflow run) tell one patient's story; each message type then draws from a source of its own.
+        var random = new Random(options.IsCohortSequence ? structure.Code.Aggregate(seed, (hash, c) => unchecked(hash * 31 + c)) : seed);
         var asOf = (options.AsOf ?? DateTimeOffset.UtcNow).UtcDateTime;
         var diagnoses = _diagnoses.GetDiagnosisCodesAsync().GetAwaiter().GetResult();
         var messages = new List<string>(count);
@@ -77,7 +80,7 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
         for (var i = 0; i < count; i++)
         {
             if (patient is null || !options.IsCohortSequence)
-                patient = SyntheticPatient.Create(random, options.Type, asOf);
+                patient = SyntheticPatient.Create(options.IsCohortSequence ? new Random(seed) : random, options.Type, asOf);
             var context = new MessageContext(random, patient, asOf, structure.Code, options.Hl7Version, diagnoses);
             messages.Add(BuildMessage(structure, options, context));
         }
@@ -115,8 +118,9 @@ public sealed class HL7MessageGenerationPlugin : IMessageGenerationPlugin
             if (definition is null) continue;
             if (!HL7v2StructureValidator.IsRequired(entry, groups))
             {
-                var probability = options.SegmentProbabilities?.GetValueOrDefault(entry.SegmentCode)
-                    ?? HL7SegmentStatistics.DefaultProbability(entry.SegmentCode, entry.Optionality, entry.GroupPath);
+                var probability = options.SegmentProbabilities is { } chosen && chosen.TryGetValue(entry.SegmentCode, out var p)
+                    ? p
+                    : HL7SegmentStatistics.DefaultProbability(entry.SegmentCode, entry.Optionality, entry.GroupPath);
                 if (context.Random.NextDouble() >= probability) continue;
             }
 

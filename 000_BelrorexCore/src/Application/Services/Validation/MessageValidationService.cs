@@ -30,13 +30,13 @@ public sealed class MessageValidationService : IMessageValidationService
 
     public Task<Result<ValidationResult>> ValidateAsync(
         string message,
-        string standard,
+        string? standard,
         string? profileName,
         ValidationMode mode = ValidationMode.Conformance,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!Hl7v2Names.Contains(standard?.Trim() ?? string.Empty))
+        if (!string.IsNullOrWhiteSpace(standard) && !Hl7v2Names.Contains(standard.Trim()))
         {
             return Task.FromResult(Result<ValidationResult>.Failure(Error.Create(
                 "UNSUPPORTED_STANDARD", $"Standard '{standard}' cannot be validated here; only HL7 v2 ('hl7') can.")));
