@@ -66,7 +66,7 @@ public class Program
         //   MODE=bridge-host (default) → 0.0.0.0
         //   ASPNETCORE_URLS or MODE=bridge-loopback → 127.0.0.1:*
         // WebApplicationBuilder binds 0.0.0.0 by default; LOFT_HOST change alone does not move Kestrel off all interfaces.
-        BelrorexProcessMode.EnforceDeliveryHostContract();
+        BelrorexProcessMode.EnforceDeliveryHostContract(args);
 
         var builder = WebApplication.CreateBuilder(args);
 

@@ -58,12 +58,12 @@ public class AuditMiddleware
                 ActionType = context.Request.Method,
                 ResourceType = ExtractResourceType(path),
                 ResourceId = ExtractResourceId(path),
-                AfterState = JsonSerializer.Serialize(new Dictionary<string, object>
+                Details = new Dictionary<string, object>
                 {
                     ["statusCode"] = context.Response.StatusCode,
                     ["method"] = context.Request.Method,
                     ["path"] = path,
-                }),
+                },
                 IpAddress = context.Connection.RemoteIpAddress?.ToString(),
                 UserAgent = context.Request.Headers.UserAgent.ToString(),
                 CreatedAt = DateTime.UtcNow

@@ -94,7 +94,8 @@ public class AiJobTests
         Assert.Equal("Completed", whole.GetProperty("status").GetString());
         Assert.Contains("\"hello agent\" (2 words", whole.GetProperty("finalAnswer").GetString());
 
-        var streamed = await client.PostAsJsonAsync("/api/ai/agent-stream", run);
+        // A product with no tools of its own gets a turn without them.
+        var streamed = await client.PostAsJsonAsync("/api/ai/agent-stream", new { prompt = "hello agent", product = "post" });
         var events = (await streamed.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
         Assert.True(events[^1].GetProperty("done").GetBoolean());
         Assert.Equal(whole.GetProperty("finalAnswer").GetString(), events[^1].GetProperty("finalAnswer").GetString());
@@ -175,7 +176,7 @@ public class AiJobTests
         var client = bridge.CreateClient();
 
         var admitted = await DataAsync(await client.PostAsJsonAsync("/api/ai/topology/verdict", new { capabilityId = "loft.triage.alert-cluster", product = "loft", dataClass = "OperationalEvidence", requiredContextTokens = 1000 }));
-        var refused = await DataAsync(await client.PostAsJsonAsync("/api/ai/topology/verdict", new { capabilityId = "loft.triage.alert-cluster", product = "migrate", dataClass = "OperationalEvidence", requiredContextTokens = 1000 }));
+        var refused = await DataAsync(await client.PostAsJsonAsync("/api/ai/topology/verdict", new { capabilityId = "loft.triage.alert-cluster", product = "post", dataClass = "OperationalEvidence", requiredContextTokens = 1000 }));
 
         Assert.True(admitted.GetProperty("admitted").GetBoolean());
         Assert.False(refused.GetProperty("admitted").GetBoolean());
@@ -184,12 +185,19 @@ public class AiJobTests
     }
 
     [Fact]
-    public async Task A_device_enrolls_with_the_account_control_plane_syncs_its_policy_and_disconnects()
+    public async Task A_device_enrolls_with_the_account_control_plane_syncs_its_policy_finds_its_vault_unreachable_and_disconnects()
     {
         const int port = 5270;
-        using var stub = await StandIn.StartAsync(Path.Combine("account-control-plane", "account_control_plane_stub.py"), port, "--org", "t1:Acme:acme:admin");
         using var bridge = new BridgeFactory();
-        var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("LumenAdmin:Enabled", "true").UseSetting("LumenAdmin:AccountBaseUrl", $"http://127.0.0.1:{port}")).CreateClient();
+        var policy = Path.Combine(bridge.DataPath, "policy.json");
+        var descriptor = Path.Combine(bridge.DataPath, "credential-references.json");
+        await File.WriteAllTextAsync(policy, """
+            {"revision": 1, "credentialReferences": [{"referenceId": "ref-1", "version": "v1", "updatedAt": "2026-12-13T10:00:00Z",
+             "kind": "azure-key-vault", "providerId": "openai", "custodyMode": "customer-vault"}]}
+            """);
+        using var stub = await StandIn.StartAsync(Path.Combine("account-control-plane", "account_control_plane_stub.py"), port, "--org", "t1:Acme:acme:admin", "--policy", policy);
+        var client = bridge.WithWebHostBuilder(builder => builder.UseSetting("LumenAdmin:Enabled", "true").UseSetting("LumenAdmin:AccountBaseUrl", $"http://127.0.0.1:{port}")
+            .UseSetting("LumenCredentials:CustomerVaultEnabled", "true").UseSetting("LumenCredentials:DescriptorPath", descriptor)).CreateClient();
         client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "account-token");
 
         var organizations = await DataAsync(await client.GetAsync("/api/ai/admin/organizations"));
@@ -202,6 +210,17 @@ public class AiJobTests
         var synced = await DataAsync(await client.PostAsync("/api/ai/admin/sync", null));
         Assert.Equal(1, synced.GetProperty("policyRevision").GetInt32());
         Assert.Equal("fresh", synced.GetProperty("policyFreshness").GetString());
+
+        // The descriptor names a vault nothing listens at: the client's retries fail and the reference reads unhealthy.
+        await File.WriteAllTextAsync(descriptor, $$"""
+            {"contractVersion": 1, "references": {"ref-1": {"kind": "azure-key-vault", "providerId": "openai", "tenantId": "t1",
+             "deviceId": "{{enrolled.GetProperty("deviceId").GetString()}}", "vaultUri": "https://127.0.0.1:{{Loopback.FreePort()}}",
+             "secretName": "openai-key", "identity": {"mode": "managed-identity"} } } }
+            """);
+        File.SetUnixFileMode(descriptor, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        var credential = (await DataAsync(await client.GetAsync("/api/ai/admin/credentials")))[0];
+        Assert.Equal("unhealthy", credential.GetProperty("status").GetString());
+        Assert.Equal("VAULT_PROVIDER_UNAVAILABLE", credential.GetProperty("reasonCode").GetString());
 
         Assert.True((await DataAsync(await client.DeleteAsync("/api/ai/admin/enrollment"))).GetProperty("removed").GetBoolean());
         Assert.False((await DataAsync(await client.GetAsync("/api/ai/admin/status"))).GetProperty("enrolled").GetBoolean());

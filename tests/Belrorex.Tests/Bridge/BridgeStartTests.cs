@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Claims;
@@ -26,6 +27,45 @@ public class BridgeStartTests
         Assert.Equal(100, body.RootElement.GetProperty("usage").GetProperty("messageGenerated").GetProperty("cap").GetInt32());
         Assert.True(File.Exists(Path.Combine(bridge.DataPath, "usage.db")));
         Assert.True(File.Exists(Path.Combine(bridge.DataPath, "loft", "metrics.db")));
+    }
+
+    [Fact]
+    public async Task The_program_started_with_urls_listens_reports_and_publishes_that_address()
+    {
+        var home = Directory.CreateTempSubdirectory("belrorex-start-").FullName;
+        var url = $"http://127.0.0.1:{Loopback.FreePort()}";
+        var bridgeDll = typeof(Belrorex.Bridge.Program).Assembly.Location;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(bridgeDll)! };
+        foreach (var argument in new[] { bridgeDll, "--urls", url })
+            start.ArgumentList.Add(argument);
+        start.Environment["HOME"] = home;
+        start.Environment["Belrorex__DataPath"] = Path.Combine(home, "data");
+        start.Environment["ASPNETCORE_ENVIRONMENT"] = "Development";
+        start.Environment.Remove("ASPNETCORE_URLS");
+        using var bridge = Process.Start(start)!;
+        bridge.BeginOutputReadLine();
+        try
+        {
+            string? line;
+            while ((line = await bridge.StandardError.ReadLineAsync()) is not null && !line.Contains(" started  grant="))
+            {
+            }
+
+            var active = Path.Combine(home, ".belrorex", "bridge", "active.json");
+            for (var attempt = 0; attempt < 100 && !File.Exists(active); attempt++)
+                await Task.Delay(100);
+            using var http = new HttpClient();
+
+            Assert.Contains($"listen={url} ", line);
+            Assert.Equal(url, JsonDocument.Parse(await File.ReadAllTextAsync(active)).RootElement.GetProperty("ApiBase").GetString());
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync($"{url}/api/v1/health")).StatusCode);
+        }
+        finally
+        {
+            bridge.Kill(entireProcessTree: true);
+            await bridge.WaitForExitAsync();
+            Directory.Delete(home, recursive: true);
+        }
     }
 
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Belrorex.Tests.Bridge;
 
-/// <summary>Service mode (J5): <c>--service --config FILE.yaml</c> hosts the Loft ingestion, processor, alerting and health listener.</summary>
+/// <summary>Service mode (J5): <c>--service --config FILE.yaml</c> hosts the Loft ingestion, processor, alerting, health listener and file log.</summary>
 public class ServiceModeTests
 {
     [Fact]
@@ -73,6 +73,8 @@ public class ServiceModeTests
             Assert.Equal(1, metrics.TotalMessagesProcessed);
             Assert.Equal(0, metrics.TotalSuccesses);
             Assert.True(File.Exists(Path.Combine(root, "data", "loft", "metrics.db")));
+            var log = Path.Combine(root, "logs", LogFileNaming.GetLogFileName("belrorex-loft", DateOnly.FromDateTime(DateTime.Today)));
+            Assert.Contains($"Health endpoint started on port {port}", await File.ReadAllTextAsync(log));
         }
         finally
         {

@@ -32,7 +32,7 @@ public sealed class AzureKeyVaultSecretReader : IAzureKeyVaultSecretReader
         {
             return Failed(Error.Create("VAULT_PROVIDER_UNAVAILABLE", "Customer vault credential retrieval was cancelled.", "cancelled"));
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or RequestFailedException or System.Net.Http.HttpRequestException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or RequestFailedException or System.Net.Http.HttpRequestException or AggregateException)
         {
             return Failed(Error.Create("VAULT_PROVIDER_UNAVAILABLE", "Customer vault credential retrieval failed.", "redacted"));
         }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using NLog.Extensions.Logging;
 using Belrorex.Loft.Extensions;
 using Belrorex.Loft.Ingestion;
 
@@ -31,6 +32,13 @@ public static class ServiceHostExtensions
 
         // HttpClient factory used by the alert channels.
         services.AddHttpClient();
+
+        // Rotating file log: the host's log goes to that day's file in log.path, named as LogFileNaming names it
+        // (NLog's ${shortdate} is yyyy-MM-dd); FileLogRotationService keeps the folder and its retention.
+        var fileLog = new NLog.Config.LoggingConfiguration();
+        fileLog.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal,
+            new NLog.Targets.FileTarget("file") { FileName = Path.Combine(config.Log.Path, "belrorex-loft-${shortdate}.log") });
+        services.AddLogging(logging => logging.AddNLog(fileLog));
 
         // Background services.
         services.AddHostedService<FileLogRotationService>();

@@ -62,12 +62,8 @@ public sealed class AgentLoopService : IAgentLoopService
         AgentProduct product, string prompt, AgentRunOptions options,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
+        // A product without an executor has no tools (AgentToolCatalog.For gives none): its turn runs without them.
         var executor = _executors.FirstOrDefault(candidate => candidate.Product == product);
-        if (executor is null)
-        {
-            yield return new AgentStreamEvent { Error = $"No agent tools are available for {product}." };
-            yield break;
-        }
 
         var resolved = await _providers.CreateProviderAsync(cancellationToken).ConfigureAwait(false);
         if (resolved.IsFailure)
@@ -139,12 +135,14 @@ public sealed class AgentLoopService : IAgentLoopService
 
     /// <summary>Runs one call; a failure (or a throwing tool) becomes the call's result so the model sees it.</summary>
     private static async Task<ToolTurn> ExecuteAsync(
-        IAgentToolExecutor executor, ToolTurn call, AgentRunOptions options, CancellationToken cancellationToken)
+        IAgentToolExecutor? executor, ToolTurn call, AgentRunOptions options, CancellationToken cancellationToken)
     {
         Result<string> result;
         try
         {
-            result = await executor.ExecuteAsync(call, cancellationToken).ConfigureAwait(false);
+            result = executor is null
+                ? Result<string>.Failure($"Tool '{call.ToolName}' is not available for this product.")
+                : await executor.ExecuteAsync(call, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -155,7 +153,7 @@ public sealed class AgentLoopService : IAgentLoopService
             return call with { Result = "Error: " + result.Error.Message, ExecutionStatus = AgentToolExecutionStatus.Failed };
 
         var executed = call with { Result = result.Value, ExecutionStatus = AgentToolExecutionStatus.Succeeded };
-        var receipt = await executor.VerifyArtifactAsync(executed, options.ValidationMode, cancellationToken).ConfigureAwait(false);
+        var receipt = await executor!.VerifyArtifactAsync(executed, options.ValidationMode, cancellationToken).ConfigureAwait(false);
         return receipt is null
             ? executed
             : executed with { Verification = receipt.Summary, VerificationStatus = receipt.Status.ToString() };
