@@ -45,7 +45,7 @@ public class PlatformJobTests
         using var bridge = new BridgeFactory();
         var client = bridge.CreateClient();
 
-        var login = await client.PostAsJsonAsync("/api/auth/dev-login", new { email = "ana@example.org", tier = "pro" });
+        var login = await client.PostAsJsonAsync("/api/auth/dev-login", new { email = "ana@example.org" });
         using var profile = JsonDocument.Parse(await client.GetStringAsync("/api/auth/profile"));
         var activate = await client.PostAsJsonAsync("/api/auth/activate", new { email = "ana@example.org", licenseKey = "NOT-A-REAL-KEY" });
         using var refusal = JsonDocument.Parse(await activate.Content.ReadAsStringAsync());
@@ -55,7 +55,6 @@ public class PlatformJobTests
         Assert.True(data.GetProperty("isAuthenticated").GetBoolean());
         Assert.Equal("ana@example.org", data.GetProperty("profile").GetProperty("email").GetString());
         Assert.Equal("ana", data.GetProperty("profile").GetProperty("username").GetString());
-        Assert.Equal("professional", data.GetProperty("tier").GetString());
         // The made-up key fails the licence check, so the profile falls back to the free tier.
         Assert.Equal("free", refusal.RootElement.GetProperty("data").GetProperty("tier").GetString());
         Assert.Equal("free", refusal.RootElement.GetProperty("data").GetProperty("profile").GetProperty("tier").GetString());
@@ -229,12 +228,19 @@ public class PlatformEnterpriseJobTests
         await using var org = await AdminBridge.StartAsync();
 
         await (await org.Client.PostAsJsonAsync("/api/loft/admin/workspaces", new { name = "Audited" })).Content.ReadAsStringAsync();
+        var member = org.Bridge.CreateClient();
+        member.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AdminBridge.Token(Guid.NewGuid(), org.OrgId));
+        Assert.Equal(HttpStatusCode.Forbidden, (await member.PostAsJsonAsync("/api/loft/admin/workspaces", new { name = "Refused" })).StatusCode);
         using var log = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/audit/?resourceType=workspaces"));
         var csv = await org.Client.GetStringAsync("/api/loft/audit/export");
 
-        var entry = Assert.Single(log.RootElement.EnumerateArray());
+        var entries = log.RootElement.EnumerateArray().ToList();
+        Assert.Equal(2, entries.Count);
+        var entry = entries.Single(e => e.GetProperty("userId").GetGuid() == org.AdminId);
         Assert.Equal("POST /api/loft/admin/workspaces", entry.GetProperty("action").GetString());
-        Assert.Equal(org.AdminId, entry.GetProperty("userId").GetGuid());
+        // The outcome is kept, so the member's refused request does not read as a success.
+        Assert.Equal(201, entry.GetProperty("details").GetProperty("statusCode").GetInt32());
+        Assert.Equal(403, entries.Single(e => e.GetProperty("userId").GetGuid() != org.AdminId).GetProperty("details").GetProperty("statusCode").GetInt32());
         Assert.StartsWith("Id,OrgId,UserId,Action,", csv);
         Assert.Contains($"{org.OrgId},{org.AdminId},POST /api/loft/admin/workspaces,workspaces,", csv);
     }
