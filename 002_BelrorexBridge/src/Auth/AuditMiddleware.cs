@@ -79,8 +79,9 @@ public class AuditMiddleware
     }
 
     /// <summary>
-    /// Paths with fewer than three non-empty segments give "unknown". For example,
-    /// /api/v1/pipelines gives "pipelines".
+    /// Paths with fewer than three non-empty segments give "unknown". The segment before the
+    /// first GUID names the collection, else the last one: /api/v1/pipelines and
+    /// /api/v1/pipelines/{id}/run both give "pipelines".
     /// </summary>
     private static string ExtractResourceType(string path)
     {
@@ -88,7 +89,8 @@ public class AuditMiddleware
         if (segments.Length < 3)
             return "unknown";
 
-        return segments[^1];
+        var idIndex = Array.FindIndex(segments, segment => Guid.TryParse(segment, out _));
+        return idIndex > 0 ? segments[idIndex - 1] : segments[^1];
     }
 
     /// <summary>
