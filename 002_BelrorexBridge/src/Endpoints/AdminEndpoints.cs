@@ -69,23 +69,32 @@ public static class AdminEndpoints
                 : Results.Problem(result.Error!.Message);
         });
 
-        admin.MapPost("/workspaces/{workspaceId:guid}/members", async (Guid workspaceId, WorkspaceMemberRequest request, [FromServices] IEnterpriseRepository repo) =>
+        admin.MapPost("/workspaces/{workspaceId:guid}/members", async (Guid workspaceId, WorkspaceMemberRequest request, TenantContext tenant, [FromServices] IEnterpriseRepository repo) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var orgId)) return Results.BadRequest("Invalid org context");
+            var owned = await repo.GetWorkspacesAsync(orgId);
+            if (!owned.IsSuccess) return Results.Problem(owned.Error!.Message);
+            if (!owned.Value!.Any(w => w.Id == workspaceId)) return Results.NotFound();
             var result = await repo.AddWorkspaceMemberAsync(workspaceId, request.UserId);
             return result.IsSuccess ? Results.NoContent() : Results.Problem(result.Error!.Message);
         });
 
-        admin.MapPost("/workspaces/{workspaceId:guid}/interfaces", async (Guid workspaceId, WorkspaceInterfaceRequest request, [FromServices] IEnterpriseRepository repo) =>
+        admin.MapPost("/workspaces/{workspaceId:guid}/interfaces", async (Guid workspaceId, WorkspaceInterfaceRequest request, TenantContext tenant, [FromServices] IEnterpriseRepository repo) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var orgId)) return Results.BadRequest("Invalid org context");
+            var owned = await repo.GetWorkspacesAsync(orgId);
+            if (!owned.IsSuccess) return Results.Problem(owned.Error!.Message);
+            if (!owned.Value!.Any(w => w.Id == workspaceId)) return Results.NotFound();
             var result = await repo.AddWorkspaceInterfaceAsync(workspaceId, request.InterfaceId);
             return result.IsSuccess ? Results.NoContent() : Results.Problem(result.Error!.Message);
         });
 
         // SLA
-        admin.MapGet("/sla/{interfaceId:guid}", async (Guid interfaceId, [FromServices] ISlaService sla) =>
+        admin.MapGet("/sla/{interfaceId:guid}", async (Guid interfaceId, TenantContext tenant, [FromServices] ISlaService sla) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var orgId)) return Results.BadRequest("Invalid org context");
             var result = await sla.GetDefinitionAsync(interfaceId);
-            return result.IsSuccess
+            return result.IsSuccess && result.Value!.OrgId == orgId
                 ? Results.Ok(SlaDefinitionResponse.From(result.Value!))
                 : Results.NotFound();
         });
@@ -107,8 +116,11 @@ public static class AdminEndpoints
                 : Results.Problem(result.Error!.Message);
         });
 
-        admin.MapGet("/sla/{interfaceId:guid}/report", async (Guid interfaceId, DateTime? from, DateTime? to, [FromServices] ISlaService sla) =>
+        admin.MapGet("/sla/{interfaceId:guid}/report", async (Guid interfaceId, DateTime? from, DateTime? to, TenantContext tenant, [FromServices] ISlaService sla) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var orgId)) return Results.BadRequest("Invalid org context");
+            var definition = await sla.GetDefinitionAsync(interfaceId);
+            if (!definition.IsSuccess || definition.Value!.OrgId != orgId) return Results.NotFound();
             var fromDate = from ?? DateTime.UtcNow.AddDays(-30);
             var toDate = to ?? DateTime.UtcNow;
             var result = await sla.CalculateReportAsync(interfaceId, fromDate, toDate);

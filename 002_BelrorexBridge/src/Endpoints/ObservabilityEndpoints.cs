@@ -2,6 +2,7 @@ namespace Belrorex.Bridge.Endpoints;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Belrorex.Bridge.Auth;
 using Belrorex.Bridge.Contracts;
 using Belrorex.Loft.Enterprise;
 
@@ -22,9 +23,11 @@ public static class ObservabilityEndpoints
             Guid orgId,
             DateTime? from,
             DateTime? to,
+            TenantContext tenant,
             [FromServices] ISlaService sla,
             [FromServices] IEnterpriseRepository repo) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var ownOrgId) || ownOrgId != orgId) return Results.NotFound();
             // With no range given, the report covers the last 30 days up to now, in UTC; a
             // supplied bound is used as given.
             var periodFrom = from ?? DateTime.UtcNow.AddDays(-30);
@@ -78,8 +81,10 @@ public static class ObservabilityEndpoints
             Guid orgId,
             DateTime? from,
             DateTime? to,
+            TenantContext tenant,
             [FromServices] IEnterpriseRepository repo) =>
         {
+            if (!Guid.TryParse(tenant.OrgId, out var ownOrgId) || ownOrgId != orgId) return Results.NotFound();
             var definitionsResult = await repo.GetSlaDefinitionsByOrgAsync(orgId);
             if (!definitionsResult.IsSuccess)
                 return Results.Problem(definitionsResult.Error.Message);
