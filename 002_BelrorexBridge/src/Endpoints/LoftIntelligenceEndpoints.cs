@@ -64,15 +64,14 @@ public static class LoftIntelligenceEndpoints
         group.MapGet("/loft/deviations/{key}", async (
             string key,
             [FromServices] IFingerprintService fingerprintService,
+            [FromServices] IFingerprintRepository fingerprintRepo,
             [FromServices] IRemediationRepository remediationRepo) =>
         {
             // Find the fingerprint by key
             var allQuery = new FingerprintQuery { Limit = 1 };
             var all = await fingerprintService.GetFingerprintsAsync(allQuery);
-            // Looks up a key by loading at most 10000 fingerprints and scanning them in memory, so
-            // a key outside that result set returns 404.
-            var fingerprints = await fingerprintService.GetFingerprintsAsync(new FingerprintQuery { Limit = 10000 });
-            var fp = fingerprints.FirstOrDefault(f => f.FingerprintKey == key);
+            // Looks up the fingerprint directly by key, so an unknown key returns 404.
+            var fp = await fingerprintRepo.GetFingerprintAsync(key);
 
             if (fp is null)
             {
@@ -112,12 +111,11 @@ public static class LoftIntelligenceEndpoints
 
         group.MapPost("/loft/deviations/{key}/suppress", async (
             string key,
-            [FromServices] IFingerprintService fingerprintService) =>
+            [FromServices] IFingerprintService fingerprintService,
+            [FromServices] IFingerprintRepository fingerprintRepo) =>
         {
-            // Uses the same 10000-item scan as the detail endpoint, so a key outside that set gets
-            // 404 here even when the repository holds it.
-            var fingerprints = await fingerprintService.GetFingerprintsAsync(new FingerprintQuery { Limit = 10000 });
-            var fp = fingerprints.FirstOrDefault(f => f.FingerprintKey == key);
+            // Uses the same keyed lookup as the detail endpoint, so only an unknown key gets 404.
+            var fp = await fingerprintRepo.GetFingerprintAsync(key);
 
             if (fp is null)
             {
