@@ -61,16 +61,16 @@ public static class ObservabilityEndpoints
                 }
             }
 
-            // Uptime is the mean over all definitions, rounded to four places: 99.9 and 99.5 give
-            // 99.7. With no definitions it reports 100 instead of dividing by zero.
+            // Uptime is the mean over the successfully calculated reports, rounded to four places:
+            // 99.9 and 99.5 give 99.7. With no reports it reports 100 instead of dividing by zero.
             return Results.Ok(new OrgSlaOverviewResponse
             {
                 OrgId = orgId,
                 InterfaceCount = definitions.Count,
                 CompliantCount = compliant,
                 ViolatingCount = definitions.Count - compliant,
-                OverallUptimePercent = definitions.Count > 0
-                    ? Math.Round(uptimeSum / definitions.Count, 4)
+                OverallUptimePercent = reports.Count > 0
+                    ? Math.Round(uptimeSum / reports.Count, 4)
                     : 100.0,
                 TotalBreaches = totalBreaches,
                 InterfaceReports = reports
