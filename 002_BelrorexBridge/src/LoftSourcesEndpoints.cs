@@ -39,10 +39,9 @@ public static class LoftSourcesEndpoints
             }
 
             var statuses = registry.GetSourceStatuses();
-            // Health matches on SourceType, not Name, ignoring case; if several sources share a
-            // type, the first one listed is returned.
+            // Health matches on Name, ignoring case, like the config routes.
             var status = statuses.FirstOrDefault(s =>
-                s.SourceType.Equals(name, StringComparison.OrdinalIgnoreCase));
+                string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
 
             if (status is null)
             {
@@ -84,7 +83,7 @@ public static class LoftSourcesEndpoints
             }
 
             var config = configLoader.Load();
-            // Config lookups match on Name, ignoring case, unlike the health route.
+            // Config lookups match on Name, ignoring case, like the health route.
             var source = config.Sources.FirstOrDefault(s =>
                 string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
 
