@@ -91,7 +91,7 @@ public static class RunEndpoints
             var artifact = resolved.Value!;
             var envelope = artifact.Envelope;
             // A bare manifest has no recorded hash to check against, so verify needs an envelope.
-            if (envelope is null)
+            if (envelope?.Verification is null)
             {
                 return Results.BadRequest(new RunErrorResponse { Error = "no verification block" });
             }

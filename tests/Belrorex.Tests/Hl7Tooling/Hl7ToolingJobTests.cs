@@ -168,6 +168,11 @@ public class Hl7ToolingJobTests
         altered["verification"]!["outputHash"] = new string('0', 64);
         var verified = await Json(await client.PostAsJsonAsync("/api/run/verify", new { artifact = altered.ToJsonString() }));
         Assert.False(verified["verified"]!.GetValue<bool>());
+
+        altered["verification"] = null;
+        var unverifiable = await client.PostAsJsonAsync("/api/run/verify", new { artifact = altered.ToJsonString() });
+        Assert.Equal(HttpStatusCode.BadRequest, unverifiable.StatusCode);
+        Assert.Contains("no verification block", await unverifiable.Content.ReadAsStringAsync());
     }
 
     [Fact]
