@@ -194,7 +194,8 @@ public sealed class AgentRunJob
 
             // A record rebuilt through FromSnapshot has no prompt or options, and a history record
             // may lack them too. Without both, no execution can be started.
-            if (Prompt is null || Options is null)
+            // Steps restored without their core counterparts cannot seed a continuation either.
+            if (Prompt is null || Options is null || _coreSteps.Count != _steps.Count)
             {
                 return Belrorex.Core.Result.Failure(Belrorex.Core.Error.Create(
                     "AGENT_RUN_LEGACY_HISTORY",
