@@ -103,8 +103,14 @@ public sealed class InvestigationLocalBindingStore
 
     public Result<InvestigationResolvedBinding> Resolve(
         string handle,
-        InvestigationBindingExpectationRequest expectation)
+        InvestigationBindingExpectationRequest expectation) => Resolve(handle, expectation, out _);
+
+    private Result<InvestigationResolvedBinding> Resolve(
+        string handle,
+        InvestigationBindingExpectationRequest expectation,
+        out long generation)
     {
+        generation = 0;
         LocalBinding binding;
         var now = _timeProvider.GetUtcNow();
         lock (_gate)
@@ -167,6 +173,8 @@ public sealed class InvestigationLocalBindingStore
             }
         }
 
+        generation = binding.Generation;
+
         return Result<InvestigationResolvedBinding>.Success(new InvestigationResolvedBinding(
             binding.Handle,
             binding.BundleId,
@@ -194,7 +202,7 @@ public sealed class InvestigationLocalBindingStore
                 "The requested local Investigation operation is not supported."));
         }
 
-        var resolved = Resolve(handle, request);
+        var resolved = Resolve(handle, request, out var verifiedGeneration);
         if (resolved.IsFailure)
         {
             return Result<InvestigationRerunPlan>.Failure(resolved.Error);
@@ -216,7 +224,12 @@ public sealed class InvestigationLocalBindingStore
                     "The local Investigation plan registry is full."));
             }
 
-            var binding = _bindings[handle];
+            if (!_bindings.TryGetValue(handle, out var binding) || binding.Generation != verifiedGeneration)
+            {
+                return Result<InvestigationRerunPlan>.Failure(
+                    Stale("The local Investigation binding changed or expired.").Error);
+            }
+
             _plans[planId] = new LocalPlan(planId, handle, binding.Generation, request.Operation, expiresAtUtc);
         }
 
