@@ -188,7 +188,7 @@ namespace Belrorex.Bridge.Services.ServiceHost
                 status.SourceType, status.ConsecutiveFailures);
 
             var alert = BuildTransportDeathAlert(status);
-            await FireAsync(alert, cancellationToken).ConfigureAwait(false);
+            await TryFireAsync(alert, key, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace Belrorex.Bridge.Services.ServiceHost
                     {
                         // Minutes are truncated, so 47.9 minutes is reported as 47m.
                         int minutes = (int)(now - lastMessage).TotalMinutes;
-                        await FireAsync(BuildTrafficSilenceAlert(status, label, minutes), cancellationToken).ConfigureAwait(false);
+                        await TryFireAsync(BuildTrafficSilenceAlert(status, label, minutes), silenceKey, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 else
@@ -249,7 +249,7 @@ namespace Belrorex.Bridge.Services.ServiceHost
                     if ((now - _serviceStart) > firstMessageWindow
                         && _alerted.Add(neverKey))
                     {
-                        await FireAsync(BuildNeverAliveAlert(status, label, firstMessageWindow), cancellationToken).ConfigureAwait(false);
+                        await TryFireAsync(BuildNeverAliveAlert(status, label, firstMessageWindow), neverKey, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 else
@@ -276,6 +276,20 @@ namespace Belrorex.Bridge.Services.ServiceHost
             }
 
             return null;
+        }
+
+        private async Task TryFireAsync(LoftAlert alert, string key, CancellationToken cancellationToken)
+        {
+            try
+            {
+                await FireAsync(alert, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                // Clear the guard so the alert is attempted again on the next pass.
+                _alerted.Remove(key);
+                _logger.LogWarning(ex, "Dead-interface alert could not be sent");
+            }
         }
 
         private async Task FireAsync(LoftAlert alert, CancellationToken cancellationToken)
