@@ -135,6 +135,7 @@ namespace Belrorex.Bridge.Services.ServiceHost
                 return;
             }
 
+            var stopTask = Task.Delay(-1, stoppingToken);
             while (!stoppingToken.IsCancellationRequested)
             {
                 try
@@ -143,7 +144,7 @@ namespace Belrorex.Bridge.Services.ServiceHost
                     // GetContextAsync takes no token, so it races against an endless delay that
                     // completes only when stopping. WhenAny returns the cancelled delay without
                     // throwing.
-                    var completed = await Task.WhenAny(contextTask, Task.Delay(-1, stoppingToken)).ConfigureAwait(false);
+                    var completed = await Task.WhenAny(contextTask, stopTask).ConfigureAwait(false);
 
                     if (completed != contextTask)
                     {
