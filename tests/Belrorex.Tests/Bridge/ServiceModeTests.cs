@@ -82,4 +82,30 @@ public class ServiceModeTests
             Directory.Delete(root, recursive: true);
         }
     }
+
+    [Fact]
+    public void Sources_listed_at_the_key_indent_with_a_comment_between_are_all_read()
+    {
+        var config = Path.GetTempFileName();
+        File.WriteAllText(config, """
+            loft:
+              sources:
+              - name: adt-inbox
+            # the lab feed follows
+                type: file_watcher
+                path: /tmp
+              - name: lab-inbox
+                type: file_watcher
+                path: /tmp
+            """);
+        try
+        {
+            var sources = YamlConfigurationProvider.Load(config, optional: false).Sources.Sources;
+            Assert.Equal(["adt-inbox", "lab-inbox"], sources.Select(s => s.Name));
+        }
+        finally
+        {
+            File.Delete(config);
+        }
+    }
 }

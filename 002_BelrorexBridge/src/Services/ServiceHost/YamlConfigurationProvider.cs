@@ -354,6 +354,8 @@ public static class YamlConfigurationProvider
         var parentIndent = -1;
         var childIndent = -1;
         var first = -1;
+        // Smallest indent among the block's non-comment lines; the block is dedented by it.
+        var dedent = int.MaxValue;
         // end defaults to the file length, so a block that runs to the end of the file is taken
         // whole.
         var end = lines.Length;
@@ -402,13 +404,16 @@ public static class YamlConfigurationProvider
                 continue;
             }
 
-            // The block ends at the first non-comment line at or left of the child key. Comment
-            // lines at any indent do not end it.
-            if (indent <= childIndent)
+            // The block ends at the first non-comment line at or left of the child key, except a
+            // sequence dash at the child key's indent. Comment lines at any indent do not end it.
+            if (indent < childIndent ||
+                (indent == childIndent && !(trimmed.StartsWith("- ") || trimmed == "-")))
             {
                 end = i;
                 break;
             }
+
+            dedent = Math.Min(dedent, indent);
         }
 
         if (first < 0)
@@ -426,10 +431,11 @@ public static class YamlConfigurationProvider
                 continue;
             }
 
-            // The code assumes entries sit two columns past the child key. With the child at 2, "
-            // - name: a" becomes "- name: a", and shorter lines are trimmed entirely.
-            body.Add(line.Length >= childIndent + 2
-                ? line[(childIndent + 2)..]
+            // Lines are dedented by the block's smallest entry indent. With entries at 4, "
+            // - name: a" becomes "- name: a", and less indented lines are trimmed entirely.
+            var lineIndent = line.Length - line.TrimStart().Length;
+            body.Add(lineIndent >= dedent
+                ? line[dedent..]
                 : line.TrimStart());
         }
 
