@@ -529,8 +529,10 @@ SET messages_total    = EXCLUDED.messages_total,
             {
                 // Minute buckets older than this cutoff are gone for good. Any hour still
                 // unaggregated when its minute rows are purged will never reach metrics_1h, so
-                // this retention should outlast the roll-up interval.
-                cmd.Parameters.AddWithValue("cutoff", now - minuteMetricsRetention);
+                // this retention should outlast the roll-up interval. The cutoff falls on a whole
+                // hour, so the roll-up never re-sums a partly purged hour.
+                var minuteCutoff = now - minuteMetricsRetention;
+                cmd.Parameters.AddWithValue("cutoff", minuteCutoff.AddTicks(-(minuteCutoff.Ticks % TimeSpan.TicksPerHour)));
                 var rows = await cmd.ExecuteNonQueryAsync(ct);
                 _logger.LogDebug("Purged {Rows} old 1m metric buckets", rows);
             }

@@ -471,7 +471,9 @@ SET messages_total    = excluded.messages_total,
                 _logger.LogDebug("Purged {Rows} old message records", rows);
             }
 
-            await using (var cmd = Command(conn, "DELETE FROM loft_metrics_1m WHERE bucket < @cutoff", ("@cutoff", Text(now - minuteMetricsRetention))))
+            // Minute rows go by whole hours, so the hourly roll-up never re-sums a partly purged hour.
+            var minuteCutoff = now - minuteMetricsRetention;
+            await using (var cmd = Command(conn, "DELETE FROM loft_metrics_1m WHERE bucket < @cutoff", ("@cutoff", Text(minuteCutoff.AddTicks(-(minuteCutoff.Ticks % TimeSpan.TicksPerHour))))))
             {
                 var rows = await cmd.ExecuteNonQueryAsync(ct);
                 _logger.LogDebug("Purged {Rows} old 1m metric buckets", rows);

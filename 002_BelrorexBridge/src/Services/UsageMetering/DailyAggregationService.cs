@@ -78,7 +78,7 @@ public sealed class DailyAggregationService : BackgroundService
             }
 
             // Prune raw events older than retention period
-            var cutoff = DateTime.UtcNow.Subtract(RetentionPeriod).ToString("O");
+            var cutoff = DateTime.UtcNow.Date.Subtract(RetentionPeriod).ToString("O");
             // The cutoff is an ISO 8601 "O" string compared as text. The ordering holds only while
             // stored timestamps use the same format.
             await using (var aggregateCmd = connection.CreateCommand())
