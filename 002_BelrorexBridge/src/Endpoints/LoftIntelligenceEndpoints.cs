@@ -406,9 +406,9 @@ public static class LoftIntelligenceEndpoints
         var trimmed = since.Trim().ToLowerInvariant();
         // The suffix check runs after lowercasing, so "24H" works. A fractional amount is allowed:
         // "1.5d" means 36 hours before now in UTC.
-        if (trimmed.EndsWith("h") && double.TryParse(trimmed[..^1], out var hours))
+        if (trimmed.EndsWith("h") && double.TryParse(trimmed[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hours))
             return DateTime.UtcNow.AddHours(-hours);
-        if (trimmed.EndsWith("d") && double.TryParse(trimmed[..^1], out var days))
+        if (trimmed.EndsWith("d") && double.TryParse(trimmed[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var days))
             return DateTime.UtcNow.AddDays(-days);
         // Try parsing as DateTime
         if (DateTime.TryParse(since, out var dt))

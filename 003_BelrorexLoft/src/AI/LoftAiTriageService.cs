@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging;
 using Belrorex.Core;
 using Belrorex.Core.Domain.Validation;
@@ -359,9 +360,9 @@ public class LoftAiTriageService : ILoftAiTriageService
             else if (line.StartsWith("CONFIDENCE:", StringComparison.OrdinalIgnoreCase))
             {
                 var value = line.Substring("CONFIDENCE:".Length).Trim();
-                // TryParse uses the current culture, so a decimal separator that does not match it
+                // TryParse uses the invariant culture, so a value that is not a dotted decimal
                 // leaves the confidence unset rather than failing.
-                if (double.TryParse(value, out var parsed))
+                if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
                 {
                     confidence = parsed;
                 }

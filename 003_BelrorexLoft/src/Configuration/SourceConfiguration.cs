@@ -569,7 +569,7 @@ internal static class SourceMonitoringParsing
 
         // "5ms" ends in 's', but "5m" then fails to parse as a number, so it returns null rather
         // than 5 minutes.
-        if (!double.TryParse(s[..^1], out var amount) || amount < 0)
+        if (!double.TryParse(s[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var amount) || amount < 0)
             return null;
 
         return suffix switch
