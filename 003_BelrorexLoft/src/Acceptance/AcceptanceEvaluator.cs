@@ -76,7 +76,10 @@ namespace Belrorex.Loft.Acceptance
                 && baseline.HasLatencyBaseline(_rules)
                 && bucket.MeanLatencyMs is double meanLatencyMs
                 && meanLatencyMs >= _rules.MinimumAlertableLatency.TotalMilliseconds
-                && meanLatencyMs > baseline.MeanLatencyMs + _rules.LatencySigmaThreshold * baseline.LatencyStdDevMs)
+                && meanLatencyMs > baseline.MeanLatencyMs + _rules.LatencySigmaThreshold * baseline.LatencyStdDevMs
+                && !(bucket.Answered >= _rules.MinimumAnsweredForRateAlert
+                    && bucket.RejectionRate >= _rules.MinimumAlertableRejectionRate
+                    && bucket.RejectionRate > RejectionCeiling(baseline)))
             {
                 return Finding(baseline, bucket, hour, topReasonCode, AcceptanceFindingKind.AcknowledgementSlow,
                     $"{describe}: mean acknowledgement latency {Seconds(meanLatencyMs)} against a learned " +
