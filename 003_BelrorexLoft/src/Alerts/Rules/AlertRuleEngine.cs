@@ -112,7 +112,7 @@ public class AlertRuleEngine : IAlertRuleEngine
         lock (_lock)
         {
             // Preserve state of existing rules that still exist
-            var existingStates = _rules.ToDictionary(
+            var existingStates = _rules.DistinctBy(r => r.Name).ToDictionary(
                 r => r.Name,
                 r => (r.State, r.FiredAt, r.ResolvedAt));
 
