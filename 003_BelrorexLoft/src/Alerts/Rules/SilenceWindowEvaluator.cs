@@ -92,15 +92,16 @@ public partial class SilenceWindowEvaluator : ISilenceWindowEvaluator
         // gives UTC, not local time.
         var currentTime = TimeOnly.FromTimeSpan(now.TimeOfDay);
 
-        // For a range crossing midnight, the day is checked against the current day, so "Wed
-        // 22:00-02:00" also matches 00:00–02:00 on Wednesday, not on Thursday.
+        // For a range crossing midnight, the part after midnight is checked against the previous
+        // day, so "Wed 22:00-02:00" matches 00:00–02:00 on Thursday, not on Wednesday.
+        // An end at or before the start wraps past midnight; an equal start and end silences a
+        // full 24 hours from the start.
+        if (endTime <= startTime)
+            return (currentTime >= startTime && MatchesDay(dayPart, now.DayOfWeek))
+                || (currentTime < endTime && MatchesDay(dayPart, (DayOfWeek)(((int)now.DayOfWeek + 6) % 7)));
+
         if (!MatchesDay(dayPart, now.DayOfWeek))
             return false;
-
-        // An end at or before the start wraps past midnight; an equal start and end silences the
-        // whole day.
-        if (endTime <= startTime)
-            return currentTime >= startTime || currentTime < endTime;
 
         return currentTime >= startTime && currentTime < endTime;
     }
