@@ -92,7 +92,7 @@ public static class LoftExportEndpoints
         sb.AppendLine("rank,interface_id,interface_name,value");
         foreach (var item in result.Items)
         {
-            sb.AppendLine($"{item.Rank},{item.InterfaceId},{Escape(item.InterfaceName)},{item.Value}");
+            sb.AppendLine(System.FormattableString.Invariant($"{item.Rank},{item.InterfaceId},{Escape(item.InterfaceName)},{item.Value}"));
         }
         // Written as UTF-8 without a byte order mark.
         return System.Text.Encoding.UTF8.GetBytes(sb.ToString());

@@ -9,7 +9,7 @@ public static class CsvExporter
         var sb = new StringBuilder();
         sb.AppendLine("bucket,value");
         foreach (var row in result.DataPoints)
-            sb.AppendLine($"{row.Bucket:O},{row.Value}");
+            sb.AppendLine(System.FormattableString.Invariant($"{row.Bucket:O},{row.Value}"));
         // UTF8.GetBytes writes no byte-order mark.
         return Encoding.UTF8.GetBytes(sb.ToString());
     }
@@ -19,7 +19,7 @@ public static class CsvExporter
         var sb = new StringBuilder();
         sb.AppendLine("interface_id,interface_name,messages_total,messages_passed,messages_failed,avg_processing_ms");
         foreach (var row in result.Rows)
-            sb.AppendLine($"{row.InterfaceId},{Escape(row.InterfaceName)},{row.MessagesTotal},{row.MessagesPassed},{row.MessagesFailed},{row.AvgProcessingMs}");
+            sb.AppendLine(System.FormattableString.Invariant($"{row.InterfaceId},{Escape(row.InterfaceName)},{row.MessagesTotal},{row.MessagesPassed},{row.MessagesFailed},{row.AvgProcessingMs}"));
         return Encoding.UTF8.GetBytes(sb.ToString());
     }
 
