@@ -197,8 +197,12 @@ public sealed class InMemoryReportScheduler : IReportScheduler
         }
 
         var html = RenderDashboardHtml(dashboardResult.Value, start, end);
-        // The fallback is always HTML, whatever format was requested, so an email labelled .pdf or
-        // .xlsx may carry HTML bytes.
+        // The fallback is always HTML, so a request for any other format fails here rather than
+        // returning HTML bytes under a .pdf or .xlsx label.
+        if (ParseFormat(format) != ReportFormat.Html)
+        {
+            return Result<byte[]>.Failure($"No renderer available for report format '{format}'");
+        }
         return Result<byte[]>.Success(System.Text.Encoding.UTF8.GetBytes(html));
     }
 
