@@ -61,6 +61,12 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
                 parameters.Add(new("interfaceId", query.InterfaceId.Value));
             }
 
+            if (query.OrgId.HasValue)
+            {
+                sql += " AND interface_id IN (SELECT id FROM interfaces WHERE org_id = @orgId)";
+                parameters.Add(new("orgId", query.OrgId.Value));
+            }
+
             // GROUP BY repeats the full expression because a bare "bucket" there would resolve to
             // the raw input column and group nothing. In ORDER BY, PostgreSQL resolves "bucket" to
             // the output alias first, so it sorts by the bucketed value.

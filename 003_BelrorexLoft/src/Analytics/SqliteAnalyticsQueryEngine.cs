@@ -67,6 +67,12 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
                 cmd.Parameters.AddWithValue("@interfaceId", query.InterfaceId.Value.ToString());
             }
 
+            if (query.OrgId.HasValue)
+            {
+                sql += " AND interface_id IN (SELECT id FROM analytics_interfaces WHERE org_id = @orgId)";
+                cmd.Parameters.AddWithValue("@orgId", query.OrgId.Value.ToString());
+            }
+
             // The bucket text has a fixed width, so text order here is chronological order.
             sql += $" GROUP BY {bucketExpr} ORDER BY bucket";
             cmd.CommandText = sql;

@@ -8,6 +8,9 @@ public record TimeSeriesQuery
     /// <summary>Constrain to one interface, or null for all.</summary>
     public Guid? InterfaceId { get; init; }
 
+    /// <summary>Constrain to the interfaces of one organization, or null for all.</summary>
+    public Guid? OrgId { get; init; }
+
     /// <summary>Start of the time window (UTC).</summary>
     public DateTimeOffset Since { get; init; }
 

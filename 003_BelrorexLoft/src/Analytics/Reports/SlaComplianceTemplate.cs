@@ -94,6 +94,7 @@ public sealed class SlaComplianceTemplate : IReportTemplate
         var errorTrendResult = await queryEngine.QueryTimeSeriesAsync(new TimeSeriesQuery
         {
             InterfaceId = definition.InterfaceId,
+            OrgId = definition.OrgId,
             Since = start,
             Until = end,
             Granularity = "1h",
@@ -116,6 +117,7 @@ public sealed class SlaComplianceTemplate : IReportTemplate
         var latencyTrendResult = await queryEngine.QueryTimeSeriesAsync(new TimeSeriesQuery
         {
             InterfaceId = definition.InterfaceId,
+            OrgId = definition.OrgId,
             Since = start,
             Until = end,
             Granularity = "1h",

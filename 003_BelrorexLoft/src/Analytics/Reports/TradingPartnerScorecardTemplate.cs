@@ -72,12 +72,12 @@ public sealed class TradingPartnerScorecardTemplate : IReportTemplate
         var failedTrend = await queryEngine.QueryTimeSeriesAsync(new TimeSeriesQuery
         {
             InterfaceId = definition.InterfaceId,
+            OrgId = definition.OrgId,
             Since = start, Until = end,
             Granularity = "1h", Metric = "messages_failed"
         }, ct);
 
-        // An empty series is skipped rather than rendered as a blank chart. Both trend queries
-        // filter by interface only, not by organization.
+        // An empty series is skipped rather than rendered as a blank chart.
         if (failedTrend.IsSuccess && failedTrend.Value.DataPoints.Count > 0)
         {
             sections.Add(new TimeSeriesSection
@@ -92,6 +92,7 @@ public sealed class TradingPartnerScorecardTemplate : IReportTemplate
         var volumeTrend = await queryEngine.QueryTimeSeriesAsync(new TimeSeriesQuery
         {
             InterfaceId = definition.InterfaceId,
+            OrgId = definition.OrgId,
             Since = start, Until = end,
             Granularity = "1h", Metric = "messages_total"
         }, ct);
