@@ -102,15 +102,21 @@ public sealed class SqliteReportScheduleStore : IReportScheduleStore, IDisposabl
         await EnsureInitializedAsync();
 
         using var cmd = _connection!.CreateCommand();
-        // INSERT OR REPLACE keys on id, so saving a schedule whose Id already exists overwrites
+        // The upsert keys on id, so saving a schedule whose Id already exists overwrites
         // every column of that row, including created_at, with the values passed in.
         cmd.CommandText = @"
-            INSERT OR REPLACE INTO loft_report_schedules
+            INSERT INTO loft_report_schedules
                 (id, org_id, name, cron_expression, template, interface_id, filter_org_id,
                  message_type, lookback_window_seconds, recipients, format, enabled, created_at, last_run_at, next_run_at)
             VALUES
                 (@id, @orgId, @name, @cron, @template, @interfaceId, @filterOrgId,
                  @messageType, @lookback, @recipients, @format, @enabled, @createdAt, @lastRunAt, @nextRunAt)
+            ON CONFLICT(id) DO UPDATE SET
+                org_id = excluded.org_id, name = excluded.name, cron_expression = excluded.cron_expression,
+                template = excluded.template, interface_id = excluded.interface_id, filter_org_id = excluded.filter_org_id,
+                message_type = excluded.message_type, lookback_window_seconds = excluded.lookback_window_seconds,
+                recipients = excluded.recipients, format = excluded.format, enabled = excluded.enabled,
+                created_at = excluded.created_at, last_run_at = excluded.last_run_at, next_run_at = excluded.next_run_at
         ";
         cmd.Parameters.AddWithValue("@id", schedule.Id.ToString());
         cmd.Parameters.AddWithValue("@orgId", schedule.OrgId.ToString());
