@@ -227,12 +227,18 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
                 parameters.Add(new("validationStatus", query.ValidationStatus));
             }
 
-            // Limit and Offset page over interface groups, not over individual messages.
+            // Limit and Offset page over interface groups, not over individual messages. The total
+            // counts every matching group, not just those on this page.
+            var countSql = $"SELECT COUNT(*) FROM ({sql} GROUP BY m.interface_id, i.name) AS groups";
             sql += " GROUP BY m.interface_id, i.name ORDER BY messages_total DESC LIMIT @limit OFFSET @offset";
             parameters.Add(new("limit", query.Limit));
             parameters.Add(new("offset", query.Offset));
 
             await using var conn = await _dataSource.OpenConnectionAsync(ct);
+            await using var countCmd = new NpgsqlCommand(countSql, conn);
+            countCmd.Parameters.AddRange(parameters.Select(parameter => parameter.Clone()).ToArray());
+            var totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync(ct));
+
             await using var cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.AddRange(parameters.ToArray());
 
@@ -254,7 +260,7 @@ public sealed class PostgresAnalyticsQueryEngine : IAnalyticsQueryEngine
             return Result<FilteredResult>.Success(new FilteredResult
             {
                 Rows = rows,
-                TotalCount = rows.Count,
+                TotalCount = totalCount,
             });
         }
         catch (Exception ex)

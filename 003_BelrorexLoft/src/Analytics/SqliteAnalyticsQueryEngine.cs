@@ -232,10 +232,16 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
                 cmd.Parameters.AddWithValue("@until", query.Until.Value.AddTicks(-1).UtcDateTime.ToString("yyyy-MM-dd HH:00"));
             }
 
+            // The total counts the groups that k-anonymity keeps, on every page.
+            var countSql = $"SELECT COUNT(*) FROM ({sql} GROUP BY h.interface_id, i.name HAVING SUM(h.messages_total) >= @minK)";
+            cmd.Parameters.AddWithValue("@minK", _kAnonymityFilter.MinK);
             sql += " GROUP BY h.interface_id, i.name ORDER BY messages_total DESC";
             sql += " LIMIT @limit OFFSET @offset";
             cmd.Parameters.AddWithValue("@limit", query.Limit);
             cmd.Parameters.AddWithValue("@offset", query.Offset);
+
+            cmd.CommandText = countSql;
+            var totalCount = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
 
             cmd.CommandText = sql;
 
@@ -258,10 +264,10 @@ public sealed class SqliteAnalyticsQueryEngine : IAnalyticsQueryEngine
             var result = new FilteredResult
             {
                 Rows = rows,
-                TotalCount = rows.Count,
+                TotalCount = totalCount,
             };
 
-            result = _kAnonymityFilter.Apply(result);
+            result = _kAnonymityFilter.Apply(result) with { TotalCount = totalCount };
 
             return Result<FilteredResult>.Success(result);
         }

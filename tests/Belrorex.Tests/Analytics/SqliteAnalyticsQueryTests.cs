@@ -51,8 +51,16 @@ public class SqliteAnalyticsQueryTests
                 Since = hour.AddHours(-1), Until = DateTimeOffset.UtcNow, Metric = "messages_total", N = 5,
             });
 
+            var page = await engine.QueryFilteredAsync(new FilterQuery
+            {
+                Since = hour.AddHours(-1), Until = DateTimeOffset.UtcNow, Limit = 1,
+            });
+
             Assert.Equal(15, Assert.Single(series.Value.DataPoints).Value);
             Assert.Equal(["ADT_IN", "ORU_IN"], top.Value.Items.Select(i => i.InterfaceName));
+            // A page of one still reports both interfaces as the total.
+            Assert.Equal("ADT_IN", Assert.Single(page.Value.Rows).InterfaceName);
+            Assert.Equal(2, page.Value.TotalCount);
         }
         finally
         {
