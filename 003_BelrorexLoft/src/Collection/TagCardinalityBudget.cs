@@ -59,6 +59,7 @@ public sealed class TagCardinalityBudget
     {
         if (!CanonicalTagKeys.IsCanonical(key))
             return false;
+        key = CanonicalTagKeys.Find(key).Key;
         var ceiling = CeilingFor(key);
 
         lock (_gate)
