@@ -265,7 +265,7 @@ public sealed class MetadataDriftEvaluator : IMetadataDriftEvaluator
         // Prior and current values are left out, so a value that keeps changing under the same
         // subject throttles as one change. Newline-joined, a null subject hashes the same as an
         // empty one.
-        var material = string.Join('\n', commissionId, finding.Family, finding.Signal, finding.Subject ?? string.Empty);
+        var material = string.Join('\n', commissionId, finding.Family, finding.Signal, finding.Subject ?? string.Empty, finding.Classification.ToString());
         // Lowercase hex of SHA-256, 64 characters, the same string on every run for the same
         // input.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material))).ToLowerInvariant();
