@@ -122,7 +122,7 @@ public sealed class JwksRotationDriftMonitor : IMetadataDriftMonitor
             {
                 Family = Family,
                 Signal = "LOFT_DRIFT_SIGNING_KEY_WITHDRAWN",
-                Classification = MetadataDriftClassification.Benign,
+                Classification = kept.Length + published.Length == 0 ? MetadataDriftClassification.Breaking : MetadataDriftClassification.Benign,
                 Summary = $"Key {keyId} was withdrawn while {kept.Length + published.Length} other keys remain published.",
                 Subject = keyId,
                 PriorValue = "published",
