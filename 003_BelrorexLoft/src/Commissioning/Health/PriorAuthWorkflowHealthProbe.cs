@@ -69,7 +69,7 @@ public sealed class PriorAuthWorkflowHealthProbe : ICommissionHealthProbe
     public string FamilyId => Family;
 
     /// <inheritdoc />
-    public ProbeEffect Effect => ProbeEffect.Mutating;
+    public ProbeEffect Effect => ProbeEffect.Read;
 
     /// <summary>
     /// Decides which assertions this family owns. StartsWith throws on a null id, so ids must be
