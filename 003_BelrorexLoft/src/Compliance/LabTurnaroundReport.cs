@@ -17,7 +17,9 @@ public sealed class LabTurnaroundReport : ILabTurnaroundReport
         DateTimeOffset periodEnd)
     {
         // Match orders to results by order_id
-        var orders = events.OfType<OrderEvent>().ToList();
+        var orders = events.OfType<OrderEvent>()
+            .Where(o => o.Timestamp >= periodStart && o.Timestamp < periodEnd)
+            .ToList();
         // Only the earliest result per order counts, so later corrected or repeat results never
         // lengthen the measured turnaround. Results whose order ID matches no order event are
         // ignored.

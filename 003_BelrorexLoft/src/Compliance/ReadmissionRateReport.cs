@@ -27,9 +27,10 @@ public sealed class ReadmissionRateReport : IReadmissionRateReport
             .OrderBy(a => a.Timestamp)
             .ToList();
 
-        // Every discharge counts toward the rate's denominator, whether or not it falls between
-        // periodStart and periodEnd.
+        // Only discharges from periodStart up to, not including, periodEnd count toward the rate's
+        // denominator; a readmission after periodEnd still counts.
         var discharges = events.OfType<DischargeEvent>()
+            .Where(d => d.DischargeTimestamp >= periodStart && d.DischargeTimestamp < periodEnd)
             .OrderBy(d => d.DischargeTimestamp)
             .ToList();
 

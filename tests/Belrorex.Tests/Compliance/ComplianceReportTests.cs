@@ -35,4 +35,21 @@ public class ComplianceReportTests
         Assert.Contains("Mean Length of Stay: 180 min", text);
         Assert.Contains("90th Percentile Length of Stay: 240 min", text);
     }
+
+    [Fact]
+    public void Lab_turnaround_report_counts_only_the_orders_placed_in_its_period()
+    {
+        string[] messages =
+        [
+            "MSH|^~\\&|EHR|H|L|H|202602151000||ORM^O01|1|P|2.5\rPID|1||P1\rORC|NW|O1\rOBR|1|O1",
+            "MSH|^~\\&|EHR|H|L|H|202603101000||ORM^O01|2|P|2.5\rPID|1||P2\rORC|NW|O2\rOBR|1|O2",
+        ];
+        var events = messages.SelectMany(new ComplianceDataExtractor().Extract).ToList();
+
+        var content = new LabTurnaroundReport().Generate(events,
+            new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2026, 4, 1, 0, 0, 0, TimeSpan.Zero));
+
+        var summary = content.Sections.OfType<SummaryMetricSection>().First();
+        Assert.Equal("1", summary.Metrics.Single(m => m.Key == "Total Orders").Value);
+    }
 }
