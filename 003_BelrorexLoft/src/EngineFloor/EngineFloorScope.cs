@@ -68,7 +68,7 @@ public sealed class EngineFloorScope
     };
 
     private static readonly Regex SecretShapedValue = new(
-        @"(?i)(password|passwd|pwd|secret|token|api[_-]?key|bearer\s|authorization:|client[_-]?secret)\s*[=:]",
+        @"(?i)((password|passwd|pwd|secret|token|api[_-]?key|client[_-]?secret)\s*[=:]|bearer\s|authorization:)",
         RegexOptions.Compiled);
 
     public IReadOnlyCollection<string> DeclaredPathLabels => _declaredPathLabels;
