@@ -18,17 +18,19 @@ public sealed class AuditService : IAuditService
 
     public async Task LogAsync(AuditLogEntry entry, CancellationToken ct = default)
     {
-        // Audit failures are logged and swallowed, so a failed insert never reaches the caller and
-        // the entry is lost.
+        // Audit failures are logged and rethrown, so a failed insert reaches the caller.
         try
         {
-            await _repo.InsertAuditLogAsync(entry, ct);
+            var result = await _repo.InsertAuditLogAsync(entry, ct);
+            if (!result.IsSuccess)
+                throw new InvalidOperationException(result.Error?.Message ?? "Audit log insert failed.");
         }
         catch (Exception ex)
         {
             _logger.LogError(ex,
                 "Failed to persist audit log entry for action {Action} by user {UserId}",
                 entry.Action, entry.UserId);
+            throw;
         }
     }
 
