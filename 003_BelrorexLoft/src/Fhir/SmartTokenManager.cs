@@ -6,7 +6,7 @@ namespace Belrorex.Loft.Fhir;
 
 /// <summary>
 /// Manages OAuth 2.0 client_credentials token lifecycle for SMART on FHIR backend services.
-/// Caches access tokens per token endpoint with automatic refresh at 75-85% TTL (with jitter).
+/// Caches access tokens per token endpoint, client and scopes with automatic refresh at 75-85% TTL (with jitter).
 /// Concurrent callers are serialized through a single refresh lock (no thundering herd).
 /// </summary>
 public sealed class SmartTokenManager : ISmartTokenManager
@@ -26,8 +26,8 @@ public sealed class SmartTokenManager : ISmartTokenManager
     }
 
     /// <summary>
-    /// Keyed by token endpoint only, so two configurations sharing an endpoint but differing in
-    /// client or scopes share one cached token.
+    /// Keyed by token endpoint, client id and scopes, so configurations sharing an endpoint but
+    /// differing in client or scopes keep separate cached tokens.
     /// </summary>
     private readonly ConcurrentDictionary<string, CachedToken> _tokenCache = new();
     private readonly HttpClient _httpClient;
@@ -61,7 +61,8 @@ public sealed class SmartTokenManager : ISmartTokenManager
         CancellationToken ct = default)
     {
         // Fast path: check if we have a valid cached token
-        if (_tokenCache.TryGetValue(config.TokenEndpoint, out var cached) && !cached.NeedsRefresh)
+        var cacheKey = CacheKey(config);
+        if (_tokenCache.TryGetValue(cacheKey, out var cached) && !cached.NeedsRefresh)
         {
             return cached.AccessToken;
         }
@@ -71,7 +72,7 @@ public sealed class SmartTokenManager : ISmartTokenManager
         try
         {
             // Double-check after acquiring lock (another thread may have refreshed)
-            if (_tokenCache.TryGetValue(config.TokenEndpoint, out cached) && !cached.NeedsRefresh)
+            if (_tokenCache.TryGetValue(cacheKey, out cached) && !cached.NeedsRefresh)
             {
                 // Another caller may have refreshed while this one waited, so the cache is checked
                 // again before posting.
@@ -98,8 +99,19 @@ public sealed class SmartTokenManager : ISmartTokenManager
     {
         // Removing without the lock is fine for the dictionary, but a refresh already in flight
         // can put a token back right after this.
-        _tokenCache.TryRemove(tokenEndpoint, out _);
+        foreach (var key in _tokenCache.Keys)
+        {
+            if (key.StartsWith(tokenEndpoint + "\n", StringComparison.Ordinal))
+            {
+                _tokenCache.TryRemove(key, out _);
+            }
+        }
         _logger.LogInformation("Invalidated cached token for {TokenEndpoint}", tokenEndpoint);
+    }
+
+    private static string CacheKey(SmartConfiguration config)
+    {
+        return $"{config.TokenEndpoint}\n{config.ClientId}\n{string.Join(" ", config.Scopes)}";
     }
 
     /// <summary>
@@ -165,7 +177,7 @@ public sealed class SmartTokenManager : ISmartTokenManager
             var refreshAt = DateTimeOffset.UtcNow.AddSeconds(refreshIn);
 
             // Cache and return
-            _tokenCache[config.TokenEndpoint] = new CachedToken(accessToken!, refreshAt);
+            _tokenCache[CacheKey(config)] = new CachedToken(accessToken!, refreshAt);
             _logger.LogInformation(
                 "Acquired SMART token for {TokenEndpoint}, expires in {ExpiresIn}s",
                 config.TokenEndpoint, ttlSeconds);
