@@ -43,7 +43,7 @@ public sealed record FlowAbsenceRules
     /// Rule 4: N consecutive completed empty buckets before an alert. "A 60-second gap in a flow is
     /// uninteresting; three empty hours is a symptom."
     /// </summary>
-    public int ConsecutiveEmptyBucketsToAlert { get; init; } = 1;
+    public int ConsecutiveEmptyBucketsToAlert { get; init; } = 3;
 
     /// <summary>
     /// How many baseline standard deviations away from the mean make a stated quantity an
