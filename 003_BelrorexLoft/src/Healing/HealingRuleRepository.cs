@@ -158,8 +158,8 @@ public sealed class HealingRuleRepository : IHealingRuleRepository
         await using var scope = await OpenScopeAsync(ct);
         await using var cmd = scope.Connection.CreateCommand();
 
-        var sql = "SELECT * FROM healing_rules WHERE interface_id = @interfaceId";
-        cmd.Parameters.AddWithValue("@interfaceId", interfaceId);
+        var sql = "SELECT * FROM healing_rules WHERE (@interfaceId IS NULL OR interface_id = @interfaceId)";
+        cmd.Parameters.AddWithValue("@interfaceId", (object?)interfaceId ?? DBNull.Value);
 
         if (state.HasValue)
         {
