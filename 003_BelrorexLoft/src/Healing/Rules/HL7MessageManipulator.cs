@@ -51,8 +51,8 @@ public static class HL7MessageManipulator
         var fields = targetSegment.Split(FieldDelimiter);
 
         // The field number indexes the pipe-split array directly, so for PID.3 index 0 is the
-        // segment name; MSH uses the same mapping.
-        var effectiveIndex = segmentName == "MSH" ? fieldIndex : fieldIndex;
+        // segment name; MSH is shifted by one because MSH-1 is the field separator itself.
+        var effectiveIndex = segmentName == "MSH" ? fieldIndex - 1 : fieldIndex;
 
         if (effectiveIndex < 0 || effectiveIndex >= fields.Length)
             return null;
@@ -79,6 +79,10 @@ public static class HL7MessageManipulator
         var (segmentName, fieldIndex, componentIndex) = ParseFieldPath(fieldPath);
 
         var segments = SplitSegments(message);
+
+        // MSH-1 is the field separator itself, so MSH field numbers sit one before the split index.
+        if (segmentName == "MSH" && fieldIndex > 0)
+            fieldIndex--;
 
         for (var i = 0; i < segments.Length; i++)
         {
