@@ -19,6 +19,8 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
     private readonly ILogger<DatabasePollSource> _logger;
     private readonly Func<DbConnection>? _connectionFactory;
     private long _watermark;
+    private long _pendingWatermark;
+    private readonly List<long> _skippedIds = new();
 
     /// <inheritdoc />
     public string SourceType => "database";
@@ -69,9 +71,8 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
 
             foreach (var row in rows)
             {
-                // Stopping here leaves the rest of the batch unyielded even though those rows were
-                // already committed and, with a status column, marked as processed.
-                if (ct.IsCancellationRequested) break;
+                // The whole batch is yielded even when cancellation is requested, because those rows
+                // were already committed and, with a status column, marked as processed.
                 yield return ToIngestedMessage(row);
             }
 
@@ -136,7 +137,7 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
         {
             var rows = await FetchPendingRowsAsync(conn, tx, ct);
 
-            if (rows.Count == 0)
+            if (rows.Count == 0 && _skippedIds.Count == 0)
             {
                 // An empty batch has nothing to keep, so the transaction is ended with a rollback.
                 await tx.RollbackAsync(ct);
@@ -146,13 +147,14 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
             // Mark consumed rows
             if (_options.StatusColumn is not null)
             {
-                var ids = rows.Select(r => r.Id).ToList();
+                var ids = rows.Select(r => r.Id).Concat(_skippedIds).ToList();
                 await MarkRowsProcessedAsync(conn, tx, ids, ct);
             }
 
             // The select and the status update commit together, so rows are marked only when the
             // whole batch was read without error.
             await tx.CommitAsync(ct);
+            _watermark = _pendingWatermark;
 
             _logger.LogDebug("Fetched and committed {Count} rows from {Table}", rows.Count, _options.Table);
             return rows;
@@ -183,32 +185,35 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
         AddParam(cmd, "@watermark", _watermark);
 
         var rows = new List<StagingRow>();
+        _pendingWatermark = _watermark;
+        _skippedIds.Clear();
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
         while (await reader.ReadAsync(ct))
         {
-            // GetString throws on a database NULL, which fails the whole batch rather than
-            // skipping the row.
-            var content = reader.GetString(reader.GetOrdinal(_options.ContentColumn));
-            if (string.IsNullOrWhiteSpace(content))
-            {
-                // Blank rows are dropped before the watermark check and before the id list is
-                // built, so they neither move the watermark nor get marked as processed.
-                continue;
-            }
-
             var pkOrdinal = reader.GetOrdinal(_options.PrimaryKeyColumn);
             // Convert.ToInt64 accepts any numeric key type. A non-numeric key throws, which rolls
             // back the whole batch.
             var id = Convert.ToInt64(reader.GetValue(pkOrdinal));
 
             // Advance watermark
-            if (id > _watermark)
+            if (id > _pendingWatermark)
             {
-                // The watermark moves in memory as each row is read, before the transaction
-                // commits, and is never persisted, so every new instance starts at 0 and first
-                // reads ids above 0.
-                _watermark = id;
+                // The candidate watermark moves as each row is read and is applied only after the
+                // transaction commits. It is never persisted, so every new instance starts at 0 and
+                // first reads ids above 0.
+                _pendingWatermark = id;
+            }
+
+            // A database NULL in the content column is treated as blank content.
+            var contentOrdinal = reader.GetOrdinal(_options.ContentColumn);
+            var content = reader.IsDBNull(contentOrdinal) ? null : reader.GetString(contentOrdinal);
+            if (string.IsNullOrWhiteSpace(content))
+            {
+                // Blank rows are not yielded, but they move the watermark and are marked as
+                // processed with the rest of the batch.
+                _skippedIds.Add(id);
+                continue;
             }
 
             var metadata = new Dictionary<string, string>
