@@ -96,7 +96,11 @@ public sealed class HttpListenerSource : IMessageSource, IAsyncDisposable, IHeal
 
         // Not awaited, so the caller can begin reading the channel while the host runs in the
         // background.
-        _app.RunAsync(null);
+        _ = _app.RunAsync(null).ContinueWith(t =>
+        {
+            _logger.LogError(t.Exception, "HTTP listener failed on port {Port}", _options.Port);
+            _channel.Writer.TryComplete(t.Exception?.GetBaseException());
+        }, TaskContinuationOptions.OnlyOnFaulted);
         _logger.LogInformation("HTTP listener started on port {Port}", _options.Port);
     }
 
