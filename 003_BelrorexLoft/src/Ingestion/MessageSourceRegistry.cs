@@ -25,6 +25,7 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
     private readonly ILoggerFactory? _loggerFactory;
     private CancellationTokenSource? _cts;
     private Task? _healthCheckTask;
+    private CancellationTokenSource? _healthCts;
     private bool _disposed;
 
     /// <summary>Tracks runtime state for a single source.</summary>
@@ -352,13 +353,15 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
     public Task StartHealthChecksAsync(CancellationToken ct, TimeSpan? interval = null, int maxFailures = 5)
     {
         var checkInterval = interval ?? TimeSpan.FromSeconds(30);
+        _healthCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var token = _healthCts.Token;
         _healthCheckTask = Task.Run(async () =>
         {
-            while (!ct.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
-                    await Task.Delay(checkInterval, ct);
+                    await Task.Delay(checkInterval, token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -370,7 +373,7 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
                     if (tracker.Source is not IHealthCheckable hc) continue;
                     try
                     {
-                        var ok = await hc.CheckHealthAsync(ct);
+                        var ok = await hc.CheckHealthAsync(token);
                         tracker.IsHealthy = ok;
                         if (ok)
                         {
@@ -397,7 +400,7 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
                             }
                         }
                     }
-                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                    catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
                     catch (Exception ex)
                     {
                         tracker.ConsecutiveFailures++;
@@ -406,13 +409,16 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
                     }
                 }
             }
-        }, ct);
+        }, token);
         return Task.CompletedTask;
     }
 
     /// <inheritdoc />
     public async Task StopAllAsync()
     {
+        if (_healthCts is not null)
+            await _healthCts.CancelAsync();
+
         if (_cts is not null)
         {
             await _cts.CancelAsync();
@@ -443,6 +449,9 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
             _cts.Dispose();
             _cts = null;
         }
+
+        _healthCts?.Dispose();
+        _healthCts = null;
 
         foreach (var tracker in _trackers.Values)
             tracker.IsRunning = false;
