@@ -137,9 +137,9 @@ public sealed class MirthApiSource : IMessageSource
 
     private void LogStartup()
     {
-        // This is a null check, while validation used IsNullOrWhiteSpace. Mode selection elsewhere
-        // also uses the null check.
-        if (_options.ChannelId is not null)
+        // This uses the same IsNullOrWhiteSpace check as validation. Mode selection elsewhere
+        // also uses it.
+        if (!string.IsNullOrWhiteSpace(_options.ChannelId))
         {
             _logger.LogInformation(
                 "Starting Mirth API polling for channel {ChannelId} at {BaseUrl} every {Interval}s",
@@ -160,7 +160,7 @@ public sealed class MirthApiSource : IMessageSource
     private async Task<IReadOnlyList<string>> ResolveTargetChannelsAsync(CancellationToken ct)
     {
         // Single-channel mode never touches discovery or the cached channel list.
-        if (_options.ChannelId is not null)
+        if (!string.IsNullOrWhiteSpace(_options.ChannelId))
         {
             return new[] { _options.ChannelId };
         }
@@ -258,7 +258,7 @@ public sealed class MirthApiSource : IMessageSource
                 var json = await response.Content.ReadAsStringAsync(ct);
                 return ParseMessages(channelId, json);
             }
-            catch (HttpRequestException ex) when (attempt < _options.MaxRetries)
+            catch (HttpRequestException ex)
             {
                 _logger.LogWarning(
                     ex,
@@ -266,9 +266,10 @@ public sealed class MirthApiSource : IMessageSource
                     channelId,
                     attempt,
                     _options.MaxRetries);
-                await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), ct);
+                if (attempt < _options.MaxRetries)
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), ct);
             }
-            catch (TaskCanceledException ex) when (!ct.IsCancellationRequested && attempt < _options.MaxRetries)
+            catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
             {
                 _logger.LogWarning(
                     ex,
@@ -276,7 +277,8 @@ public sealed class MirthApiSource : IMessageSource
                     channelId,
                     attempt,
                     _options.MaxRetries);
-                await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), ct);
+                if (attempt < _options.MaxRetries)
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), ct);
             }
             finally
             {
@@ -414,7 +416,7 @@ public sealed class MirthApiSource : IMessageSource
 
         // In multi-channel mode the channel id is appended, so each channel gets its own interface
         // id, for example "base-abc".
-        var interfaceId = _options.ChannelId is not null
+        var interfaceId = !string.IsNullOrWhiteSpace(_options.ChannelId)
             ? _options.ResolvedInterfaceId
             : $"{_options.ResolvedInterfaceId}-{channelId}";
 

@@ -42,6 +42,6 @@ public sealed class MirthApiSourceOptions
     /// </summary>
     public string ResolvedInterfaceId =>
         !string.IsNullOrWhiteSpace(InterfaceId) ? InterfaceId
-        : ChannelId is not null ? $"mirth-{ChannelId}"
+        : !string.IsNullOrWhiteSpace(ChannelId) ? $"mirth-{ChannelId}"
         : "mirth";
 }
