@@ -162,7 +162,7 @@ public class IntelligenceService(
             InstallationCount = _networkHealth.TotalInstallations,
             Deviations = deviations,
             FieldScores = Array.Empty<FieldPopulationScore>(),
-            KAnonymitySatisfied = true
+            KAnonymitySatisfied = _networkHealth.TotalInstallations >= 5
         });
     }
 
