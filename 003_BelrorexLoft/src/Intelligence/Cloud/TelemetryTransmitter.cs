@@ -129,6 +129,11 @@ public class TelemetryTransmitter : ITelemetryTransmitter
             {
                 return;
             }
+            catch (TaskCanceledException ex)
+            {
+                _logger.LogWarning(ex, "Batch {BatchId} transmission failed (attempt {Attempt}/{Max}): request timed out",
+                    batch.BatchId, attempt, MaxRetriesPerBatch);
+            }
 
             if (attempt < MaxRetriesPerBatch)
                 await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt)), ct);
