@@ -442,6 +442,8 @@ public sealed class RemediationService : IRemediationService
                 if (fields.Length > 7) fields[7] = "[DOB-REDACTED]";
                 if (fields.Length > 8) fields[8] = "[DOB-REDACTED]";
                 if (fields.Length > 11) fields[11] = "[PHONE-REDACTED]";
+                if (fields.Length > 13) fields[13] = "[PHONE-REDACTED]";
+                if (fields.Length > 14) fields[14] = "[PHONE-REDACTED]";
                 // PID-18 (Account number): redact
                 if (fields.Length > 18) fields[18] = "[ACCT-REDACTED]";
 
@@ -462,6 +464,11 @@ public sealed class RemediationService : IRemediationService
                 // phone placeholder. No digit-run redaction is applied to these segments.
                 if (fields.Length > 2) fields[2] = "[NAME-REDACTED]";
                 if (fields.Length > 5) fields[5] = "[PHONE-REDACTED]";
+                if (line.StartsWith("GT1", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (fields.Length > 3) fields[3] = "[NAME-REDACTED]";
+                    if (fields.Length > 6) fields[6] = "[PHONE-REDACTED]";
+                }
                 sb.AppendLine(string.Join("|", fields));
             }
             else
@@ -494,18 +501,27 @@ public sealed class RemediationService : IRemediationService
         double confidence = 0;
 
         // Each key must begin its own line. If a key appears more than once, the last occurrence
-        // wins. Lines without a known key are ignored.
+        // wins. Lines without a known key are ignored, except those following FIX_STEPS, which
+        // are taken as its steps.
         var lines = responseText.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var stepText = new StringBuilder();
+        var inSteps = false;
         foreach (var rawLine in lines)
         {
             var line = rawLine.Trim();
+            var wasInSteps = inSteps;
+            inSteps = false;
 
             if (line.StartsWith("EXPLANATION:", StringComparison.OrdinalIgnoreCase))
                 explanation = line["EXPLANATION:".Length..].Trim();
             else if (line.StartsWith("ROOT_CAUSE:", StringComparison.OrdinalIgnoreCase))
                 rootCause = line["ROOT_CAUSE:".Length..].Trim();
             else if (line.StartsWith("FIX_STEPS:", StringComparison.OrdinalIgnoreCase))
-                steps = ParseNumberedList(line["FIX_STEPS:".Length..].Trim());
+            {
+                inSteps = true;
+                stepText.Clear().Append(line["FIX_STEPS:".Length..].Trim());
+                steps = ParseNumberedList(stepText.ToString());
+            }
             else if (line.StartsWith("HL7_REFS:", StringComparison.OrdinalIgnoreCase))
             {
                 var refsText = line["HL7_REFS:".Length..].Trim();
@@ -519,6 +535,12 @@ public sealed class RemediationService : IRemediationService
                 // 1.5 to 1 and a negative value to 0, and 0 is then treated as no confidence.
                 if (double.TryParse(line["CONFIDENCE:".Length..].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var c))
                     confidence = Math.Clamp(c, 0, 1);
+            }
+            else if (wasInSteps)
+            {
+                inSteps = true;
+                stepText.Append('\n').Append(line);
+                steps = ParseNumberedList(stepText.ToString());
             }
         }
 
