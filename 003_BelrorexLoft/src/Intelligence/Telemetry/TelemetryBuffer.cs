@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Belrorex.Loft.Intelligence.Models;
@@ -142,8 +143,8 @@ public class TelemetryBuffer : ITelemetryBuffer
                 BatchId = sqliteReader.GetString(1),
                 TelemetryType = sqliteReader.GetString(2),
                 PayloadJson = sqliteReader.GetString(3),
-                CreatedAt = DateTimeOffset.Parse(sqliteReader.GetString(4)),
-                SentAt = sqliteReader.IsDBNull(5) ? null : DateTimeOffset.Parse(sqliteReader.GetString(5)),
+                CreatedAt = DateTimeOffset.Parse(sqliteReader.GetString(4), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
+                SentAt = sqliteReader.IsDBNull(5) ? null : DateTimeOffset.Parse(sqliteReader.GetString(5), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
                 SendAttempts = sqliteReader.GetInt32(6),
                 LastError = sqliteReader.IsDBNull(7) ? null : sqliteReader.GetString(7)
             });
