@@ -53,8 +53,8 @@ public class MessageTemplateExtractor : IMessageTemplateExtractor
                 Error.Validation("Empty message"));
         }
 
-        // Split into segments by carriage return
-        var segments = hl7Message.Split('\r', 
+        // Split into segments by carriage return or line feed
+        var segments = hl7Message.Split(new[] { '\r', '\n' }, 
                                        StringSplitOptions.RemoveEmptyEntries);
         var segmentOrdering = new List<string>();
         var fieldBitmaps = new Dictionary<string, bool[]>();
@@ -129,7 +129,7 @@ public class MessageTemplateExtractor : IMessageTemplateExtractor
     /// </summary>
     public string ComputeStructureFingerprint(string hl7Message)
     {
-        var segments = hl7Message.Split('\r', 
+        var segments = hl7Message.Split(new[] { '\r', '\n' }, 
                                        StringSplitOptions.RemoveEmptyEntries);
         // Each segment becomes "type:count", then one digit per field after the type, then ';'.
         // For example, "PID||123||Doe" splits into 5 fields and yields "PID:50101;". The count

@@ -75,10 +75,10 @@ public class TelemetryDeIdentifier : ITelemetryDeIdentifier
     /// redacted rather than passed through.
     /// </summary>
     private static readonly HashSet<string> NumericObxTypes = new(StringComparer.OrdinalIgnoreCase)
-    { "NM", "SN", "ST" };
+    { "NM", "SN" };
 
     private static readonly HashSet<string> TextObxTypes = new(StringComparer.OrdinalIgnoreCase)
-    { "TX", "FT", "ED" };
+    { "TX", "FT", "ED", "ST" };
 
     private static readonly HashSet<string> FacilityFields = ["MSH.3", "MSH.4", "MSH.5", "MSH.6"];
     private static readonly HashSet<string> ControlIdFields = ["MSH.10"];
@@ -97,9 +97,9 @@ public class TelemetryDeIdentifier : ITelemetryDeIdentifier
         if (string.IsNullOrWhiteSpace(hl7Message))
             return Result<string>.Failure(Error.Validation("Empty message cannot be de-identified"));
 
-        // Segments are split on carriage return only, so a message delimited by bare newlines is
-        // handled as one segment.
-        var segments = hl7Message.Split('\r', StringSplitOptions.RemoveEmptyEntries);
+        // Segments are split on carriage return and newline, so CR, LF and CR LF endings are all
+        // handled as segment breaks.
+        var segments = hl7Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         var result = new StringBuilder();
         foreach (var segment in segments)
         {
@@ -124,9 +124,10 @@ public class TelemetryDeIdentifier : ITelemetryDeIdentifier
         var deIdentified = result.ToString().TrimEnd('\r');
 
         var validation = await _phiDetector.ValidatePhiRemovalAsync(deIdentified);
-        // The template is dropped only when the scan succeeds and reports leftover PHI. A failed
-        // scan result lets the template through.
-        if (validation.IsSuccess && !validation.Value!.PassedValidation)
+        // The template is dropped when the scan fails or reports leftover PHI.
+        if (!validation.IsSuccess)
+            return Result<string>.Failure(Error.Validation("PHI scan did not complete — template rejected"));
+        if (!validation.Value!.PassedValidation)
         {
             _logger.LogWarning(
                 "PHI detected in de-identified telemetry template. Dropping record. Items found: {Count}",
@@ -244,8 +245,8 @@ public class TelemetryDeIdentifier : ITelemetryDeIdentifier
         if (DateTime.UtcNow.Year - year > 89)
             return "[AGE_90_PLUS]";
 
-        // Keeps year and month and drops the day. For example, 19850317 becomes 198503.
-        return yearMatch.Groups[1].Value + yearMatch.Groups[2].Value;
+        // Keeps the year only. For example, 19850317 becomes 1985.
+        return yearMatch.Groups[1].Value;
     }
 
     private static string GeneralizeAddress(string addressValue)
