@@ -82,8 +82,17 @@ public sealed class BatchingMetricsWriter : IBatchingMetricsWriter, IAsyncDispos
                 return;
 
             // Records drained in this pass are only in this list. If WriteBatchAsync throws, they
-            // are not put back on the queue.
-            await _store.WriteBatchAsync(records, ct);
+            // are put back on the queue for a later flush.
+            try
+            {
+                await _store.WriteBatchAsync(records, ct);
+            }
+            catch
+            {
+                foreach (var record in records)
+                    _buffer.Enqueue(record);
+                throw;
+            }
         }
         finally
         {
@@ -114,6 +123,7 @@ public sealed class BatchingMetricsWriter : IBatchingMetricsWriter, IAsyncDispos
 
         // Final flush on shutdown
         await FlushAsync();
+        await _flushLock.WaitAsync();
         _flushLock.Dispose();
     }
 }
