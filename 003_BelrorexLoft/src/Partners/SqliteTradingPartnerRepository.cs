@@ -11,6 +11,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
 {
     private readonly SqliteConnection _connection;
     private bool _disposed;
+    private readonly SemaphoreSlim _gate = new(1, 1);
 
     public SqliteTradingPartnerRepository(string connectionString)
     {
@@ -24,6 +25,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// </summary>
     public async Task InitializeAsync()
     {
+        using var held = await AcquireAsync(default);
         using var cmd = _connection.CreateCommand();
         // IF NOT EXISTS makes the schema setup safe to run again on an existing database.
         cmd.CommandText = @"
@@ -69,6 +71,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task CreateAsync(TradingPartner partner, CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         cmd.CommandText = @"
             INSERT INTO loft_trading_partners
@@ -87,6 +90,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task UpdateAsync(TradingPartner partner, CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         cmd.CommandText = @"
             UPDATE loft_trading_partners SET
@@ -112,6 +116,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task<TradingPartner?> GetByIdAsync(Guid id, CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         cmd.CommandText = "SELECT * FROM loft_trading_partners WHERE id = @id";
         // Ids are stored as Guid.ToString() text, and the lookup must use the same form because
@@ -133,6 +138,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
         string sendingFacility,
         CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         // The index on the sending fields is not unique. If several partners match, only the first
         // row read is returned, and the query does not fix which one.
@@ -154,6 +160,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task<IReadOnlyList<TradingPartner>> GetAllAsync(CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         cmd.CommandText = "SELECT * FROM loft_trading_partners ORDER BY name";
 
@@ -170,6 +177,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task DeleteAsync(Guid id, CancellationToken ct = default)
     {
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         cmd.CommandText = "DELETE FROM loft_trading_partners WHERE id = @id";
         cmd.Parameters.AddWithValue("@id", id.ToString());
@@ -187,6 +195,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
         // Truncate to hour: 2026-04-01 14:00
         var hourBucket = now.ToString("yyyy-MM-dd HH:00");
 
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         // The first message of an hour inserts the row with a count of 1. Later messages in that
         // hour add to it, so messages_processed always equals errors plus successes.
@@ -222,6 +231,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
         // "12:00", so up to about two and a half hours of buckets come back.
         var cutoffBucket = cutoff.ToString("yyyy-MM-dd HH:00");
 
+        using var held = await AcquireAsync(ct);
         using var cmd = _connection.CreateCommand();
         // Hour buckets are zero-padded and fixed-width, so comparing them as strings puts them in
         // time order, which both the >= filter and the ORDER BY rely on.
@@ -317,6 +327,17 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
             CreatedAt = DateTimeOffset.Parse(reader.GetString(reader.GetOrdinal("created_at"))),
             UpdatedAt = DateTimeOffset.Parse(reader.GetString(reader.GetOrdinal("updated_at")))
         };
+    }
+
+    private async Task<IDisposable> AcquireAsync(CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        return new GateReleaser(_gate);
+    }
+
+    private sealed class GateReleaser(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
     }
 
     public void Dispose()
