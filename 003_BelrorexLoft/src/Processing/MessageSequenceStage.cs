@@ -53,6 +53,8 @@ public sealed class MessageSequenceStage : ILoftProcessingStage
         new(StringComparer.Ordinal);
     private readonly EpisodeLatch _duplicateLatch = new();
     private readonly EpisodeLatch _sequenceLatch = new();
+    private readonly object _dispatchGate = new();
+    private Task _dispatchTail = Task.CompletedTask;
 
     public Task ExecuteAsync(LoftProcessingContext context, CancellationToken cancellationToken)
     {
@@ -64,10 +66,21 @@ public sealed class MessageSequenceStage : ILoftProcessingStage
         // Detection runs off the ingestion path and the method returns at once, so a slow alert
         // provider never delays the message. The locals above are captured first so the task never
         // reads the context after the pipeline moves on.
+        // Each dispatch waits for the one before it, so messages are examined in arrival order.
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task previous;
+        lock (_dispatchGate)
+        {
+            previous = _dispatchTail;
+            _dispatchTail = done.Task;
+        }
+
         LastDispatch = Task.Run(async () =>
         {
             try
             {
+                await previous;
+
                 // One state per interface, so the same control ID or placer on two interfaces
                 // never counts as a duplicate or as a prior order.
                 var state = _byInterface.GetOrAdd(interfaceId, _ => new InterfaceSequenceState(_cap));
@@ -124,6 +137,10 @@ public sealed class MessageSequenceStage : ILoftProcessingStage
                 // All failures are swallowed at debug level, since sequence diagnostics must never
                 // fail or slow message handling.
                 _logger.LogDebug(ex, "Sequence stage skipped for {Interface}", interfaceId);
+            }
+            finally
+            {
+                done.TrySetResult();
             }
         }, CancellationToken.None);
 
