@@ -43,8 +43,9 @@ public sealed class DriftRunChangeProjector : IDriftRunChangeProjector
             // The prior value is recorded first at its own observation time, so the current value
             // is compared against it; this is only done when the baseline time strictly precedes
             // the current time.
-            if (citation.BaselineObservedAtUtc > DateTimeOffset.MinValue && citation.BaselineObservedAtUtc < citation.CurrentObservedAtUtc)
-                await _recorder.ObserveAsync(new ChangeObservation(subject, side, ReadableVersion(alert.PriorValue), ChangeDetection.Observed,
+            if (citation.BaselineObservedAtUtc > DateTimeOffset.MinValue && citation.BaselineObservedAtUtc < citation.CurrentObservedAtUtc
+                && ReadableVersion(alert.PriorValue) is { } priorValue)
+                await _recorder.ObserveAsync(new ChangeObservation(subject, side, priorValue, ChangeDetection.Observed,
                     citation.BaselineObservedAtUtc.UtcDateTime), ct);
             var marker = await _recorder.ObserveAsync(new ChangeObservation(subject, side, currentValue, ChangeDetection.Observed, citation.CurrentObservedAtUtc.UtcDateTime), ct);
             if (marker is not null) markers.Add(marker);
