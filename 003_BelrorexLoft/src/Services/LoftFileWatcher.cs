@@ -64,12 +64,18 @@ public sealed class LoftFileWatcher : ILoftWatcher, IDisposable
             throw new DirectoryNotFoundException($"Watch directory not found: {path}");
         }
 
+        // Stop any previous watcher and its pending debounces before replacing them.
+        if (_watcher is not null)
+        {
+            StopAsync().GetAwaiter().GetResult();
+        }
+
         // Stored for all later processing and retry delays until StartAsync is called again.
         _cancellationToken = cancellationToken;
         _options = options ?? LoftProcessingOptions.Default;
         WatchedPath = path;
 
-        // A second StartAsync call replaces this field without stopping the previous watcher.
+        // Any previous watcher has been stopped above before this field is replaced.
         _watcher = new FileSystemWatcher(path)
         {
             // Watch for new/modified files with known extensions
