@@ -278,9 +278,12 @@ public class RhapsodyRestClient : IRhapsodyClient
                 yield return ev;
             }
 
-            // The start date is sent only until the first poll returns. Even an empty or failed
-            // first poll clears it, so a later poll with lastEventId still 0 sends neither filter.
-            sinceFilter = null; // After the first poll we always use minEventId, not a date.
+            // The start date is sent until a poll yields an event id, so a poll with lastEventId
+            // still 0 keeps the date filter.
+            if (lastEventId > 0)
+            {
+                sinceFilter = null; // Once an id is seen we always use minEventId, not a date.
+            }
 
             try
             {
@@ -526,6 +529,10 @@ public class RhapsodyRestClient : IRhapsodyClient
             {
                 return Result<string>.Failure($"Rhapsody login failed: {ex.Message}");
             }
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                return Result<string>.Failure($"Rhapsody login timed out after {_options.RequestTimeout}");
+            }
             finally
             {
                 response?.Dispose();
@@ -655,11 +662,11 @@ public class RhapsodyRestClient : IRhapsodyClient
 
     private static RhapsodyRoute ParseRouteObject(JsonElement element)
     {
-        // GetString throws InvalidOperationException, not JsonException, if id or name is not a
-        // string or null. That escapes the JsonException handlers in the callers.
-        var id = element.TryGetProperty("id", out var idProp) ? idProp.GetString() ?? string.Empty : string.Empty;
-        var name = element.TryGetProperty("name", out var nameProp) ? nameProp.GetString() ?? string.Empty : string.Empty;
-        var description = element.TryGetProperty("description", out var descProp) ? descProp.GetString() : null;
+        // ReadText returns a number as its text and any other non-string value as null, so an
+        // unexpected value kind does not throw.
+        var id = element.TryGetProperty("id", out var idProp) ? ReadText(idProp) ?? string.Empty : string.Empty;
+        var name = element.TryGetProperty("name", out var nameProp) ? ReadText(nameProp) ?? string.Empty : string.Empty;
+        var description = element.TryGetProperty("description", out var descProp) ? ReadText(descProp) : null;
 
         // "enabled" takes precedence over "status". If neither is present, the route is reported
         // as disabled.
@@ -677,7 +684,7 @@ public class RhapsodyRestClient : IRhapsodyClient
         }
 
         // A missing or non-integer revision becomes 0.
-        var revision = element.TryGetProperty("revision", out var rev) && rev.TryGetInt32(out var revInt) ? revInt : 0;
+        var revision = element.TryGetProperty("revision", out var rev) && rev.ValueKind == JsonValueKind.Number && rev.TryGetInt32(out var revInt) ? revInt : 0;
 
         DateTimeOffset? lastModified = null;
         if (element.TryGetProperty("lastModified", out var lm))
@@ -833,34 +840,34 @@ public class RhapsodyRestClient : IRhapsodyClient
     {
         // An event without a numeric id gets 0. The stream's cursor never advances past such an
         // event.
-        long id = element.TryGetProperty("id", out var idProp) && idProp.TryGetInt64(out var idVal)
+        long id = element.TryGetProperty("id", out var idProp) && idProp.ValueKind == JsonValueKind.Number && idProp.TryGetInt64(out var idVal)
             ? idVal
             : 0;
 
-        // "severity" takes precedence over "level". A non-string value there makes GetString throw
-        // InvalidOperationException.
+        // "severity" takes precedence over "level". A value that is neither a string nor a number
+        // there reads as Information.
         var severity = element.TryGetProperty("severity", out var sev)
-            ? ParseSeverity(sev.GetString())
+            ? ParseSeverity(ReadText(sev))
             : element.TryGetProperty("level", out var lvl)
-                ? ParseSeverity(lvl.GetString())
+                ? ParseSeverity(ReadText(lvl))
                 : RhapsodyEventSeverity.Information;
 
         var eventType = element.TryGetProperty("type", out var et)
-            ? et.GetString()
+            ? ReadText(et)
             : element.TryGetProperty("name", out var nm)
-                ? nm.GetString()
+                ? ReadText(nm)
                 : null;
 
-        var outcome = element.TryGetProperty("outcome", out var o) ? o.GetString() : null;
+        var outcome = element.TryGetProperty("outcome", out var o) ? ReadText(o) : null;
 
         var message = string.Empty;
         if (element.TryGetProperty("message", out var m))
         {
-            message = m.GetString() ?? string.Empty;
+            message = ReadText(m) ?? string.Empty;
         }
         else if (element.TryGetProperty("description", out var d))
         {
-            message = d.GetString() ?? string.Empty;
+            message = ReadText(d) ?? string.Empty;
         }
 
         // With no parsable timestamp, the time of parsing is used in its place.
@@ -878,9 +885,9 @@ public class RhapsodyRestClient : IRhapsodyClient
         }
 
         var userName = element.TryGetProperty("userName", out var user)
-            ? user.GetString()
+            ? ReadText(user)
             : element.TryGetProperty("userId", out var userId)
-                ? userId.GetString()
+                ? ReadText(userId)
                 : null;
 
         // The event's own routeId overrides the filter it was requested with.
@@ -935,6 +942,16 @@ public class RhapsodyRestClient : IRhapsodyClient
         }
 
         return Array.Empty<T>();
+    }
+
+    private static string? ReadText(JsonElement element)
+    {
+        return element.ValueKind switch
+        {
+            JsonValueKind.String => element.GetString(),
+            JsonValueKind.Number => element.GetRawText(),
+            _ => null,
+        };
     }
 
     private static bool ReadBool(JsonElement element)
