@@ -200,7 +200,7 @@ public static class FhirCcdaProjection
             RxNormCode = code.Code,
             DisplayName = code.DisplayName ?? code.Code,
             StartDate = Date(m, "authoredOn"),
-            Active = Str(m, "status") is "active" or "completed",
+            Active = Str(m, "status") is "active",
         };
     }
 
