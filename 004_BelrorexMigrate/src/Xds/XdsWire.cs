@@ -45,10 +45,31 @@ internal static class XdsWire
                 continue;
             }
 
+            // Only the line break just before the next delimiter belongs to the delimiter, so
+            // that one is removed and any other trailing CR/LF stays in the part body.
+            var end = segment.Length;
+            if (end > 0 && segment[end - 1] == (byte)'\n')
+            {
+                end--;
+            }
+
+            if (end > 0 && segment[end - 1] == (byte)'\r')
+            {
+                end--;
+            }
+
+            var start = 0;
+            while (start < end && (segment[start] == (byte)'\r' || segment[start] == (byte)'\n'))
+            {
+                start++;
+            }
+
+            var content = segment[start..end];
+
             // Headers end at the first blank line. A part with no blank line is kept whole,
             // headers included.
-            var headerEnd = IndexOf(stripped, CrLfCrLf, 0);
-            parts.Add(headerEnd >= 0 ? stripped[(headerEnd + 4)..] : stripped);
+            var headerEnd = IndexOf(content, CrLfCrLf, 0);
+            parts.Add(headerEnd >= 0 ? content[(headerEnd + 4)..] : content);
         }
 
         return parts;
