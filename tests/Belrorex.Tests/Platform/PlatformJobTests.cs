@@ -209,6 +209,15 @@ public class PlatformEnterpriseJobTests
             new { interfaceId, uptimeTargetPercent = 99.5, maxErrorRatePercent = 2.0, minMessagesPerHour = 10, maxProcessingMs = 500 });
         using var roles = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/admin/roles"));
         using var sla = JsonDocument.Parse(await org.Client.GetStringAsync($"/api/loft/admin/sla/{interfaceId}"));
+        // The admin of another org neither reaches this org's workspace nor reads its SLA data.
+        Guid otherOrg = Guid.NewGuid(), otherAdmin = Guid.NewGuid();
+        using (var otherScope = org.Bridge.Services.CreateScope())
+            await otherScope.ServiceProvider.GetRequiredService<IRbacService>().AssignRoleAsync(otherAdmin, otherOrg, LoftRole.Admin, null, otherAdmin);
+        var foreignAdmin = org.Bridge.CreateClient();
+        foreignAdmin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AdminBridge.Token(otherAdmin, otherOrg));
+        Assert.Equal(HttpStatusCode.NotFound, (await foreignAdmin.PostAsJsonAsync($"/api/loft/admin/workspaces/{workspaceId}/members", new { userId = otherAdmin })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await foreignAdmin.GetAsync($"/api/loft/admin/sla/{interfaceId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await foreignAdmin.GetAsync($"/api/admin/observability/sla/{org.OrgId}")).StatusCode);
         using var scope = org.Bridge.Services.CreateScope();
         var stored = await scope.ServiceProvider.GetRequiredService<IEnterpriseRepository>().GetWorkspaceAsync(workspaceId);
         var asMember = org.Bridge.CreateClient();
@@ -231,6 +240,8 @@ public class PlatformEnterpriseJobTests
         var member = org.Bridge.CreateClient();
         member.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AdminBridge.Token(Guid.NewGuid(), org.OrgId));
         Assert.Equal(HttpStatusCode.Forbidden, (await member.PostAsJsonAsync("/api/loft/admin/workspaces", new { name = "Refused" })).StatusCode);
+        var revoked = Guid.NewGuid();
+        await org.Client.DeleteAsync($"/api/loft/admin/roles/{revoked}");
         using var log = JsonDocument.Parse(await org.Client.GetStringAsync("/api/loft/audit/?resourceType=workspaces"));
         var csv = await org.Client.GetStringAsync("/api/loft/audit/export");
 
@@ -243,6 +254,8 @@ public class PlatformEnterpriseJobTests
         Assert.Equal(403, entries.Single(e => e.GetProperty("userId").GetGuid() != org.AdminId).GetProperty("details").GetProperty("statusCode").GetInt32());
         Assert.StartsWith("Id,OrgId,UserId,Action,", csv);
         Assert.Contains($"{org.OrgId},{org.AdminId},POST /api/loft/admin/workspaces,workspaces,", csv);
+        // An item path is filed under its collection, not under the id it ends in.
+        Assert.Contains($"{org.AdminId},DELETE /api/loft/admin/roles/{revoked},roles,", csv);
     }
 
     [PostgresFact]
