@@ -1,3 +1,0 @@
-using Belrorex.Bridge.Contracts;
-
-namespace Belrorex.Bridge.Endpoints;

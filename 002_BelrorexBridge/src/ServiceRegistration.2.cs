@@ -1,1 +1,0 @@
-using Belrorex.Flock.Core.Model;
