@@ -128,7 +128,7 @@ public static class RunEndpoints
                 Verified = verified,
                 OutputHash = recomputed.OutputHash,
                 ExpectedHash = envelopeVerification.OutputHash,
-                DeterminismVersionMatch = manifest.DeterminismVersion == 15,
+                DeterminismVersionMatch = manifest.DeterminismVersion == GenerationDeterminism.Version,
                 FirstDivergingIndex = firstDiverging
             });
         })

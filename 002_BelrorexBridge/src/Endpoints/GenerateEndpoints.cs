@@ -111,7 +111,7 @@ public static class GenerateEndpoints
                 // can tell which Belrorex build produced their deterministic
                 // outputs.
                 httpResponse.Headers["X-Belrorex-Determinism-Version"] =
-                    15.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    GenerationDeterminism.Version.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 httpResponse.Headers["X-Belrorex-As-Of"] =
                     deterministic.AsOf!.Value.ToUniversalTime()
                                              .ToString("O", System.Globalization.CultureInfo.InvariantCulture);

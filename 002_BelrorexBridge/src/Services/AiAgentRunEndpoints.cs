@@ -67,7 +67,7 @@ public static class AiAgentRunEndpoints
             Results.Ok(ApiResponse<AgentRunListResponse>.Ok(new AgentRunListResponse
             {
                 Runs = runs.ListSummaries().Select(ToSummaryResponse).ToList(),
-                RetentionLimit = 20,
+                RetentionLimit = AgentRunJobService.RetentionLimit,
             })));
 
         group.MapPost("/ai/agent-runs/{id}/stop", (string id, [FromServices] AgentRunJobService runs) =>

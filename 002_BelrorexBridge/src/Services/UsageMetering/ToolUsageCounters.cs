@@ -39,8 +39,8 @@ public sealed class ToolUsageCounters : IToolUsageCounters
 
         // Null becomes empty, then the value is trimmed and cut to 128 characters. A 200-character
         // name keeps its first 128, and a whitespace-only name becomes empty and is dropped below.
-        var toolName = Clamp(evt.ToolName, 128);
-        var sessionId = Clamp(evt.SessionId, 128);
+        var toolName = Clamp(evt.ToolName, ToolUsageVocab.MaxToolNameLength);
+        var sessionId = Clamp(evt.SessionId, ToolUsageVocab.MaxSessionIdLength);
 
         // Kind and outcome must be in the fixed vocabulary. This keeps the report queries' literal
         // 'call', 'describe' and 'arg_error' comparisons meaningful.

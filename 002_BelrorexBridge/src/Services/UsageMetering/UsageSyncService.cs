@@ -104,7 +104,7 @@ public sealed class UsageSyncService : BackgroundService
             return BaseInterval;
 
         // Exponential backoff: 15m, 30m, 60m, 120m, capped at 4h
-        var minutes = Math.Min(15.0 * Math.Pow(2, _retryCount), MaxBackoff.TotalMinutes);
+        var minutes = Math.Min(BaseInterval.TotalMinutes * Math.Pow(2, _retryCount), MaxBackoff.TotalMinutes);
         return TimeSpan.FromMinutes(minutes);
     }
 
