@@ -91,7 +91,7 @@ public static class ConformEndpoints
 
         group.MapGet("/conform/igs", ([FromServices] IFhirIGService igs) =>
         {
-            var igs_ = igs.KnownIGKeys
+            var knownIgs = igs.KnownIGKeys
                 .Select(key => new ConformIgDto
                 {
                     Key = key,
@@ -99,7 +99,7 @@ public static class ConformEndpoints
                 })
                 .ToList();
 
-            return Results.Ok(ApiResponse<IReadOnlyList<ConformIgDto>>.Ok(igs_));
+            return Results.Ok(ApiResponse<IReadOnlyList<ConformIgDto>>.Ok(knownIgs));
         });
 
         group.MapGet("/conform/packs", async (

@@ -59,9 +59,7 @@ public class InMemoryFeatureFlagService : IFeatureFlagService
             hash = (hash ^ ch) * 16777619u;
         // hash % 100 gives a bucket from 0 to 99, so a Percentage of 30 enables orgs in buckets 0
         // to 29, about 30% of them.
-        var inPercentage = (hash % 100) < entry.Percentage;
-        
-        return inPercentage;
+        return (hash % 100) < entry.Percentage;
     }
 
     /// <inheritdoc />

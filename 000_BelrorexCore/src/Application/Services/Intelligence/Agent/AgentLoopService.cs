@@ -184,11 +184,10 @@ public sealed class AgentLoopService : IAgentLoopService
     private static IReadOnlyList<string> ParsePlan(string text)
     {
         var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var items = lines
+        return lines
             .Select(line => line.TrimStart('-', '*', ' '))
             .Select(line => System.Text.RegularExpressions.Regex.Replace(line, @"^\d+[.)]\s*", string.Empty))
             .Where(line => line.Length > 0)
             .ToList();
-        return items;
     }
 }
