@@ -52,7 +52,7 @@ public class SsoProviderFactory : ISsoProviderFactory
         // The match is exact and case-sensitive, so "WorkOS" falls through to
         // ConfiguredSsoProvider.
         if (config.ProviderType == "workos" && _workosClient is not null)
-            return new WorkoSsoProvider(config, _workosClient, _logger);
+            return new WorkOSSsoProvider(config, _workosClient, _logger);
 
         return new ConfiguredSsoProvider(config, _logger);
     }

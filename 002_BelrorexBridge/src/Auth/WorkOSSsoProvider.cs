@@ -7,13 +7,13 @@ namespace Belrorex.Bridge.Auth;
 /// SSO through the hosted sign-in service: the authorization code from the sign-in redirect is
 /// exchanged for the user's profile with the org's configured client id.
 /// </summary>
-internal sealed class WorkoSsoProvider : ISsoProvider
+internal sealed class WorkOSSsoProvider : ISsoProvider
 {
     private readonly SsoProviderConfig _config;
     private readonly WorkOSClient _client;
     private readonly ILogger _logger;
 
-    public WorkoSsoProvider(SsoProviderConfig config, WorkOSClient client, ILogger logger)
+    public WorkOSSsoProvider(SsoProviderConfig config, WorkOSClient client, ILogger logger)
     {
         _config = config;
         _client = client;
