@@ -251,16 +251,16 @@ public class Program
         builder.Services.AddScoped<IPersonaSessionBridge, PersonaSessionBridge>();
         builder.Services.AddScoped<IBaselineService, BaselineService>();
 
-        // /v3/* MCP consumer endpoints (T3-287 / ADR-055) — DTO marshal over
+        // /v3/* MCP consumer endpoints (ADR-055) — DTO marshal over
         // the same Core application services.
         builder.Services.AddScoped<Belrorex.Bridge.Services.Direct.IMcpConsumerService, Belrorex.Bridge.Services.Direct.McpConsumerService>();
 
-        // T3-356 / ADR-062 — Foundry-clone endpoints.
+        // ADR-062 — Foundry-clone endpoints.
         builder.Services.AddScoped<IFoundryCloneService, FoundryCloneService>();
 
         builder.Services.AddLogging();
 
-        // ADR-035 (Phase B): on-box telemetry forwarder. Drains the ITelemetrySink ring buffer.
+        // ADR-035: on-box telemetry forwarder. Drains the ITelemetrySink ring buffer.
         // Gating:
         //   • Belrorex:Telemetry:CloudEndpoint set → cloud tier.
         //   • Loopback endpoint only + IncludeCustomerTelemetry=true → customer loopback mode.
@@ -355,7 +355,7 @@ public class Program
             isAuthenticated = tenant.IsAuthenticated
         }));
 
-        // WorkflowEndpoints — guided multi-step demo scenarios (ADR-015 R-068)
+        // WorkflowEndpoints — guided multi-step demo scenarios (ADR-015)
         WorkflowEndpoints.MapWorkflowEndpoints(app.MapGroup("/api/v1"));
         // Generation.Endpoints owns /v1/engine/generate/batch (ADR-057).
         app.MapBelrorexGatewayEndpoints();

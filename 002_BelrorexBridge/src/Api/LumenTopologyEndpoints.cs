@@ -8,7 +8,7 @@ using Belrorex.Core.Application.Services.Intelligence.Topology;
 namespace Belrorex.Bridge.Api;
 
 /// <summary>
-/// LU-301 read-only endpoint: a live-host topology admission verdict.
+/// Read-only endpoint: a live-host topology admission verdict.
 ///
 /// The verdict has no header or token for a caller to set. The tier is the
 /// server-derived <see cref="IEffectiveTier"/>, so an unsubscribed caller is

@@ -29,8 +29,8 @@ public static class AiCapabilityProbeEndpoints
                 return Results.BadRequest(ApiResponse<CapabilityProbeResponse>.Fail("INVALID_REQUEST", "provider is required."));
 
             // Optional optimistic concurrency: if the caller supplied the Revision they
-            // observed, compare it against a fresh read before probing or persisting
-            // (SETTINGS-AI-FORM R-3 / FR-N2 / US-04). Omitting it preserves last-write-wins.
+            // observed, compare it against a fresh read before probing or persisting.
+            // Omitting it preserves last-write-wins.
             if (!string.IsNullOrWhiteSpace(request.ExpectedRevision))
             {
                 // Only read when a revision was supplied, so callers that omit it skip this extra
@@ -75,13 +75,13 @@ public static class AiCapabilityProbeEndpoints
                     Grade = outcome.Value.Record.Grade.ToWireToken(),
                     ProbedAt = outcome.Value.Record.ProbedAt,
                     // Mask a private/loopback endpoint before it crosses the wire; the
-                    // envelope never carries an API key at all (FR-11).
+                    // envelope never carries an API key at all.
                     Endpoint = EffectiveAISettingsService.MaskPrivateTarget(outcome.Value.Record.Endpoint) ?? string.Empty,
                     Model = outcome.Value.Record.Model,
                     Detail = outcome.Value.Detail,
                 },
                 // Re-evaluated against the configuration that was just persisted — the
-                // single source of truth the UI reflects (SETTINGS-AI-FORM US-05).
+                // single source of truth the UI reflects.
                 AgentCapability = new AgentCapabilityDto
                 {
                     Capable = verdict.Capable,
@@ -103,8 +103,8 @@ public static class AiCapabilityProbeEndpoints
 /// <summary>
 /// Runs the in-band agent capability test for a provider and returns the short lived
 /// result (the <c>probe</c> sub-path of the <c>ai</c> configuration record), then
-/// re-evaluates the agent capability verdict against the just-persisted configuration
-/// (SETTINGS-AI-FORM US-05/FR-G10/FR-10). The envelope carries no credential (FR-11).
+/// re-evaluates the agent capability verdict against the just-persisted configuration.
+/// The envelope carries no credential.
 /// </summary>
 public record CapabilityProbeRequest
 {
@@ -114,7 +114,7 @@ public record CapabilityProbeRequest
     /// <summary>
     /// Optional client-known effective revision. When supplied and stale, the probe
     /// is refused with <c>SETTINGS_REVISION_CONFLICT</c> so the UI can re-review the
-    /// shared settings record before continuing (US-04).
+    /// shared settings record before continuing.
     /// </summary>
     public string? ExpectedRevision { get; init; }
 }
@@ -130,7 +130,7 @@ public record CapabilityProbeResponse
 
 /// <summary>
 /// Canonical tokens for the <c>probe</c> sub-path are the <c>ProbeGrade</c> wire tokens
-/// (<c>native</c> | <c>prompted</c> | <c>unavailable</c>) — see SETTINGS-AI-FORM OQ-3 /
+/// (<c>native</c> | <c>prompted</c> | <c>unavailable</c>) — see
 /// <c>ProbeGradeMapping</c>.
 /// </summary>
 public record CapabilityProbeDto

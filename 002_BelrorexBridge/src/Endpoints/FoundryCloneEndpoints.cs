@@ -8,7 +8,7 @@ using Belrorex.Loft.NetworkIntelligence;
 namespace Belrorex.Bridge.Endpoints;
 
 /// <summary>
-/// The Foundry-clone routes (T3-356 / ADR-062) under <c>/foundry</c>: interface groups, metrics,
+/// The Foundry-clone routes (ADR-062) under <c>/foundry</c>: interface groups, metrics,
 /// message corpus, message templates, installed package history and cohort documents, through
 /// <see cref="IFoundryCloneService"/>.
 /// </summary>

@@ -35,7 +35,7 @@ public static class GenerateEndpoints
             [FromServices] Belrorex.Core.Application.Interfaces.VendorIntelligence.IVendorProfileService vendorProfiles,
             [FromServices] IUsageMeteringService metering) =>
         {
-            // A10 AB-BATCH-LOCK-UX — adhoc and session modes are mutually
+            // Adhoc and session modes are mutually
             // exclusive. Silently falling through to session mode would hide
             // a client bug, so fail fast with a structured envelope error.
             if (!string.IsNullOrEmpty(request.LockSessionName) &&
@@ -71,7 +71,7 @@ public static class GenerateEndpoints
                     : null,
             };
 
-            // A10 AB-AGENT-DIG — vendor profile carries per-vendor defaults
+            // The vendor profile carries per-vendor defaults
             // (default ADT event, expected FT/OBX counts, density bias). Per-
             // request fields above take precedence over profile values
             // because ApplyProfile fills only fields the caller left unset.
@@ -91,7 +91,7 @@ public static class GenerateEndpoints
                     options = vendorProfiles.ApplyProfile(options, profile);
             }
 
-            // BZ-EMERG-SEED: pin the effective seed (caller's, or a random
+            // Pin the effective seed (caller's, or a random
             // one if unspecified) and echo it back so a random draw that
             // surfaces a bad message can be reproduced exactly.
             var deterministic = GenerationDeterminism.ResolveRun(options);
@@ -104,7 +104,7 @@ public static class GenerateEndpoints
                 // Seed and AsOf are dereferenced without a check, so ResolveRun must always fill
                 // them. Invariant culture keeps header values the same on every server locale.
                 httpResponse.Headers["X-Belrorex-Effective-Seed"] = deterministic.Seed!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                // ME-1S-TIGHTEN: surface the determinism parameters that
+                // Surface the determinism parameters that
                 // shape the deterministic responses — the engine ruleset
                 // version and the resolved clock. Engine version is the
                 // core engine assembly's InformationalVersion, so SDK callers
@@ -143,7 +143,7 @@ public static class GenerateEndpoints
             [FromServices] IUsageMeteringService metering,
             CancellationToken cancellationToken) =>
         {
-            // BZ-REFINE-SEGMENT-SCOPE (2026-06-06) — when a segment is supplied,
+            // When a segment is supplied,
             // the AI works on that one segment instead of the whole
             // multi-megabyte message. Otherwise the model answers with the
             // full message and the context budget is exceeded.
@@ -228,7 +228,7 @@ public static class GenerateEndpoints
                 // valid.
                 if (validationResult != null && validationResult.IsValid)
                 {
-                    // 2026-06-07 AG4 usage reporting — every refine is metered;
+                    // Every refine is metered;
                     // retryCount tells an unaided steer (0) from one the
                     // self-healing retry loop had to repair.
                     await metering.RecordEventAsync("message_refined", 1,
@@ -302,7 +302,7 @@ public static class GenerateEndpoints
             }));
         })
         .Produces<ApiResponse<RefineResponse>>()
-        // F-S146-FORMAT-GATE-1 (2026-07-13): refinement reaches the AI, so it
+        // Refinement reaches the AI, so it
         // is gated. Capability, not tier — a future higher tier inherits the
         // gate by satisfying it.
         .RequireCapability("post:pro");

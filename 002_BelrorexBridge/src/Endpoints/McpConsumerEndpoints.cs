@@ -6,7 +6,7 @@ using Belrorex.Bridge.Services.Direct;
 namespace Belrorex.Bridge.Endpoints;
 
 /// <summary>
-/// The <c>/v3/*</c> MCP consumer routes (T3-287 / ADR-055): the MCP tools as HTTP calls, marshalled
+/// The <c>/v3/*</c> MCP consumer routes (ADR-055): the MCP tools as HTTP calls, marshalled
 /// by <see cref="IMcpConsumerService"/> over the same Core services as <c>/api</c>, plus the
 /// agent-persona profiles and sessions (ADR-044) the MCP consumer works under.
 /// </summary>

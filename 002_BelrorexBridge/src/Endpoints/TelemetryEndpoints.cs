@@ -5,7 +5,7 @@ using Belrorex.Bridge.Telemetry;
 namespace Belrorex.Bridge.Endpoints;
 
 /// <summary>
-/// BELROREX2-1222 — HTTP surface for the gateway side of the
+/// HTTP surface for the gateway side of the
 /// first-party telemetry door. We keep the route handlers thin
 /// (validate, resolve tier, dispatch) and put the actual
 /// forwarding logic in <see cref="BridgeTelemetryEgress"/> /
@@ -16,9 +16,9 @@ public static class TelemetryEndpoints
 {
     public static RouteGroupBuilder MapTelemetryEndpoints(this RouteGroupBuilder group)
     {
-        // Tool plane retired (GIN-63B.3). This is the last telemetry consumer.
-        // /api/telemetry/event → describe_tool call events (BELROREX2 step 4
-        // instrumentation) — renders but has zero outbound consumers.
+        // Tool plane retired. This is the last telemetry consumer.
+        // /api/telemetry/event → describe_tool call events (instrumentation)
+        // — renders but has zero outbound consumers.
         // /api/telemetry/vin-batch → VIN sidecar forward.
         // Kept for compat against older DescribeTool-era binaries; new clients
         // do not send events here.

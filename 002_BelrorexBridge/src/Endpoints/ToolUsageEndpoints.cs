@@ -4,12 +4,11 @@ using Belrorex.Bridge.Services.UsageMetering;
 namespace Belrorex.Bridge.Endpoints;
 
 /// <summary>
-/// BELROREX2-1305 — MCP tool-usage counters and the Tool Placement Review
-/// query. Part of the distill endgame measurement layer (design doc
-/// BELROREX2-1302, §"Measurement artifact"; Shape Up shape BELROREX2-1301).
+/// MCP tool-usage counters and the Tool Placement Review
+/// query. Part of the distill endgame measurement layer.
 ///
 /// <para>The counters are workspace fleet telemetry — the same consent class
-/// as session health (BELROREX2-1011) and recap telemetry (BELROREX2-1271). The
+/// as session health and recap telemetry. The
 /// consent gate checks the workspace <c>productivity_tracking</c> flag and
 /// logs every decision. The reach report, by contrast, is a belrorex-internal
 /// aggregate and is not consent-gated.
@@ -17,7 +16,7 @@ namespace Belrorex.Bridge.Endpoints;
 /// </summary>
 public static class ToolUsageEndpoints
 {
-    /// <summary>Query default window (the shape's 90-day audit window).</summary>
+    /// <summary>Query default window (the 90-day audit window).</summary>
     internal const int DefaultSinceDays = 90;
 
     /// <summary>

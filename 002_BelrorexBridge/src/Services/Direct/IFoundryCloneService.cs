@@ -6,7 +6,7 @@ using Belrorex.Loft.NetworkIntelligence;
 namespace Belrorex.Bridge.Services.Direct;
 
 /// <summary>
-/// The Foundry-clone surface (T3-356 / ADR-062): the per-capability Direct services behind one
+/// The Foundry-clone surface (ADR-062): the per-capability Direct services behind one
 /// facade, scoped to the caller's organisation.
 /// </summary>
 public interface IFoundryCloneService

@@ -15,7 +15,7 @@ public static class UsageMeteringExtensions
         services.AddHostedService<DailyAggregationService>();
         services.AddHostedService<UsageSyncService>();
 
-        // Per-tool agent-harness counters (H-§5.3), registered as scoped services.
+        // Per-tool agent-harness counters, registered as scoped services.
         services.AddScoped<IConsentManager>(_ => new ConsentManager());
         services.AddScoped<IToolUsageConsentGate, ConsentToolUsageGate>();
         // Each scope builds its own ConsentManager and gate. The counters still share the
