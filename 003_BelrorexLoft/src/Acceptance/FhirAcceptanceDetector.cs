@@ -142,10 +142,10 @@ public sealed class FhirAcceptanceDetector : IAcceptanceDetector
             .ToList();
         if (contributing.Count == 0)
         {
-            var stateFullWithWarning = entryOutcomes.Any(static s => s.Outcome == AcceptanceOutcome.AcceptedWithWarning);
+            var anyAcceptedWithWarning = entryOutcomes.Any(static s => s.Outcome == AcceptanceOutcome.AcceptedWithWarning);
             return new AcceptanceSignal(
-                stateFullWithWarning ? AcceptanceOutcome.AcceptedWithWarning : AcceptanceOutcome.Accepted,
-                stateFullWithWarning ? "OO-WARNING" : entryOutcomes[0].ReasonCode,
+                anyAcceptedWithWarning ? AcceptanceOutcome.AcceptedWithWarning : AcceptanceOutcome.Accepted,
+                anyAcceptedWithWarning ? "OO-WARNING" : entryOutcomes[0].ReasonCode,
                 null,
                 identifier,
                 null);

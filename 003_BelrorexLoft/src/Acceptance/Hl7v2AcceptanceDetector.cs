@@ -46,16 +46,16 @@ public sealed class Hl7v2AcceptanceDetector : IAcceptanceDetector
         var code = _parsing.Component(_parsing.Field(msaFields, 1), '^', 0)?.ToUpperInvariant();
         var outcome = code is not null && Codes.TryGetValue(code, out var mapped) ? mapped : AcceptanceOutcome.Unclassified;
 
-        // A missing MSH segment is tolerated here: source and delivery ids are simply null while
-        // the MSA result stands.
+        // A missing MSH segment is tolerated here: the responder and message type are simply null
+        // while the MSA result stands.
         var mshFields = _parsing.Segment(content, "MSH", '|');
-        string? sourceCode = _parsing.Component(_parsing.Field(mshFields, 2), '^', 0);
+        string? responder = _parsing.Component(_parsing.Field(mshFields, 2), '^', 0);
         string? correlationId = _parsing.Component(_parsing.Field(msaFields, 2), '^', 0);
         // Field numbering follows this parser's indexing, which here places MSH-9 at 8 and MSH-10
         // at 9 because the field separator itself is MSH-1.
-        string? deliveryId = _parsing.Field(mshFields, 8);
+        string? messageType = _parsing.Field(mshFields, 8);
 
-        return new AcceptanceSignal(outcome, _reasonCodes.Normalize(code), sourceCode, correlationId, deliveryId);
+        return new AcceptanceSignal(outcome, _reasonCodes.Normalize(code), responder, correlationId, messageType);
     }
 
     public DispatchExpectation? ReadDispatch(string content)
@@ -95,7 +95,7 @@ public sealed class Hl7v2AcceptanceDetector : IAcceptanceDetector
             return null;
         }
 
-        var sendingApplication = _parsing.Component(_parsing.Field(mshFields, 4), '^', 0);
-        return new DispatchExpectation(controlId, sendingApplication);
+        var receivingApplication = _parsing.Component(_parsing.Field(mshFields, 4), '^', 0);
+        return new DispatchExpectation(controlId, receivingApplication);
     }
 }

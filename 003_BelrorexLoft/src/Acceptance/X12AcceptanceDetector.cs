@@ -21,20 +21,20 @@ public sealed class X12AcceptanceDetector : IAcceptanceDetector
     {
         var s=Segments(content);
         var results=new List<AcceptanceSignal>();
-        string? isaControl=null,groupControl=null;
+        string? isaSender=null,gsSender=null;
         for(int i=0;i<s.Count;i++)
         {
-            // A new interchange resets the group control so a previous group's value is never
+            // A new interchange resets the group sender so a previous group's value is never
             // carried over.
-            var x=s[i];if(x[0]=="ISA"){isaControl=Element(x,6);groupControl=null;continue;}
-            if(x[0]=="GS"){groupControl=Element(x,2);continue;}if(x[0]=="GE"){groupControl=null;continue;}
-            if(x[0]=="TA1")results.Add(Signal(x,4,isaControl,Element(x,1),null,"X12:interchange"));
+            var x=s[i];if(x[0]=="ISA"){isaSender=Element(x,6);gsSender=null;continue;}
+            if(x[0]=="GS"){gsSender=Element(x,2);continue;}if(x[0]=="GE"){gsSender=null;continue;}
+            if(x[0]=="TA1")results.Add(Signal(x,4,isaSender,Element(x,1),null,"X12:interchange"));
             if(x[0]=="ST")
             {
                 var end=BlockEnd(s,i);var type=Element(x,1);
-                // The group control number is preferred as responder, falling back to the
-                // interchange one.
-                if(IsAcknowledgment(type)) ReadAcknowledgmentBlock(s,i,end,groupControl??isaControl,results);
+                // The group's sender code is preferred as responder, falling back to the
+                // interchange sender.
+                if(IsAcknowledgment(type)) ReadAcknowledgmentBlock(s,i,end,gsSender??isaSender,results);
                 // Skips to the segment before the block end so the loop's increment lands on the
                 // next header.
                 i=end-1;
@@ -54,52 +54,52 @@ public sealed class X12AcceptanceDetector : IAcceptanceDetector
         // Trailer check: the block must end in SE whose control number matches the ST header.
         bool countsClose=end>start+1 && segments[end-1][0]=="SE" && Element(segments[end-1],2)==Element(segments[start],2);
         var block=segments.Skip(start+1).Take(end-start-1).ToArray();
-        var as1=block.Where(s=>s[0]=="AK1").ToArray();
-        string? transactionSetCode=as1.Length==1?Element(as1[0],2):null;
+        var ak1Segments=block.Where(s=>s[0]=="AK1").ToArray();
+        string? groupControlNumber=ak1Segments.Length==1?Element(ak1Segments[0],2):null;
         // A 997 reports transaction results in AK5, a 999 in IK5; the other kind makes the
         // transaction non-correlating.
         string target=Element(segments[start],1)=="997"?"AK5":"IK5";
-        var seenTargets=block.Select((segment,index)=>new{segment,index}).Where(x=>x.segment[0]=="AK2").Select(x=>x.index).ToArray();
-        for(int i=0;i<seenTargets.Length;i++)
+        var ak2Indexes=block.Select((segment,index)=>new{segment,index}).Where(x=>x.segment[0]=="AK2").Select(x=>x.index).ToArray();
+        for(int i=0;i<ak2Indexes.Length;i++)
         {
-            int st=seenTargets[i],next=i+1<seenTargets.Length?seenTargets[i+1]:block.Length;
+            int st=ak2Indexes[i],next=i+1<ak2Indexes.Length?ak2Indexes[i+1]:block.Length;
             // Codes are collected only up to AK9 or SE, so group-level results are not mistaken
             // for a transaction's.
             var codes=block.Skip(st+1).Take(next-st-1).TakeWhile(s=>s[0] is not ("AK9" or "SE")).Where(s=>s[0] is "IK5" or "AK5").ToArray();
             // All conditions must hold, including exactly one result code of the expected kind,
             // otherwise the transaction is reported Unclassified.
-            bool correlating=countsClose && as1.Length==1 && transactionSetCode!=null && Element(block[st],1) is not null && Element(block[st],2) is not null
+            bool correlating=countsClose && ak1Segments.Length==1 && groupControlNumber!=null && Element(block[st],1) is not null && Element(block[st],2) is not null
                 &&Array.FindIndex(block,s=>s[0]=="AK1")<st && !block.Take(st).Any(s=>s[0]=="AK9") && codes.Length==1 && codes[0][0]==target;
             results.Add(correlating
-                ? Signal(codes[0],1,responder,Element(block[st],2),Element(block[st],1),$"X12:transaction:{transactionSetCode}")
-                : new AcceptanceSignal(AcceptanceOutcome.Unclassified,AcceptanceReasonCodes.Other,responder,Element(block[st],2),Element(block[st],1)){CorrelationScope="X12:transaction:"+(transactionSetCode??"unknown")});
+                ? Signal(codes[0],1,responder,Element(block[st],2),Element(block[st],1),$"X12:transaction:{groupControlNumber}")
+                : new AcceptanceSignal(AcceptanceOutcome.Unclassified,AcceptanceReasonCodes.Other,responder,Element(block[st],2),Element(block[st],1)){CorrelationScope="X12:transaction:"+(groupControlNumber??"unknown")});
         }
         // With no AK2 entries the whole group is judged from a single AK9.
-        if(seenTargets.Length==0)
+        if(ak2Indexes.Length==0)
         {
             var finals=block.Where(s=>s[0]=="AK9").ToArray();
-            results.Add(!countsClose || as1.Length!=1 || transactionSetCode is null || finals.Length!=1
-                ? new AcceptanceSignal(AcceptanceOutcome.Unclassified,AcceptanceReasonCodes.Other,responder,transactionSetCode,null){CorrelationScope="X12:group"}
-                : Signal(finals[0],1,responder,transactionSetCode,null,"X12:group"));
+            results.Add(!countsClose || ak1Segments.Length!=1 || groupControlNumber is null || finals.Length!=1
+                ? new AcceptanceSignal(AcceptanceOutcome.Unclassified,AcceptanceReasonCodes.Other,responder,groupControlNumber,null){CorrelationScope="X12:group"}
+                : Signal(finals[0],1,responder,groupControlNumber,null,"X12:group"));
         }
     }
     public IReadOnlyList<DispatchExpectation> ReadDispatches(string content)
     {
         var s=Segments(content);
         var results=new List<DispatchExpectation>();
-        string? isaSender=null,gsSender=null,gsCode=null;
+        string? isaReceiver=null,gsReceiver=null,groupControlNumber=null;
         for(int i=0;i<s.Count;i++)
         {
             var x=s[i];
-            if(x[0]=="ISA"){isaSender=Element(x,8);gsCode=null;gsSender=null;continue;}
-            if(x[0]=="GS"){gsSender=Element(x,3);gsCode=Element(x,6);continue;}if(x[0]=="GE"){gsCode=null;gsSender=null;continue;}
+            if(x[0]=="ISA"){isaReceiver=Element(x,8);groupControlNumber=null;gsReceiver=null;continue;}
+            if(x[0]=="GS"){gsReceiver=Element(x,3);groupControlNumber=Element(x,6);continue;}if(x[0]=="GE"){groupControlNumber=null;gsReceiver=null;continue;}
             if(x[0]!="ST")continue;
             int end=BlockEnd(s,i);
             string? type=Element(x,1);string? id=Element(x,2);
             // Only complete non-acknowledgement transactions whose SE control number matches the
             // ST become dispatches.
             if(!IsAcknowledgment(type) && id!=null && s[end-1][0]=="SE" && Element(s[end-1],2)==id)
-                results.Add(new DispatchExpectation(id,gsSender??isaSender){MessageClassHint=type,CorrelationScope="X12:transaction:"+(gsCode??"unknown")});
+                results.Add(new DispatchExpectation(id,gsReceiver??isaReceiver){MessageClassHint=type,CorrelationScope="X12:transaction:"+(groupControlNumber??"unknown")});
             i=end-1;
         }
         return results;

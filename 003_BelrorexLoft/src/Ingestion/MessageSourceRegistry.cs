@@ -274,18 +274,18 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
             ApiKey = def.ApiKey
         };
         // A REST client for channel discovery is only built when there is a channel filter.
-        IMirthClient? shill = null;
+        IMirthClient? mirthClient = null;
         if (hasChannelFilter)
         {
-            var shillLogger = _loggerFactory?.CreateLogger<Belrorex.Loft.Sources.Mirth.MirthRestClient>()
+            var mirthClientLogger = _loggerFactory?.CreateLogger<Belrorex.Loft.Sources.Mirth.MirthRestClient>()
                 ?? NullLogger<Belrorex.Loft.Sources.Mirth.MirthRestClient>.Instance;
-            var shillAuth = !string.IsNullOrEmpty(def.Username)
-                ? (Belrorex.Loft.Sources.Mirth.MirthAuth)new Belrorex.Loft.Sources.Mirth.MirthAuth.Basic(def.Username, def.Password ?? string.Empty)
+            var mirthClientAuth = !string.IsNullOrEmpty(def.Username)
+                ? new Belrorex.Loft.Sources.Mirth.MirthAuth.Basic(def.Username, def.Password ?? string.Empty)
                 : new Belrorex.Loft.Sources.Mirth.MirthAuth.Basic("admin", "admin");
-            shill = new Belrorex.Loft.Sources.Mirth.MirthRestClient(
+            mirthClient = new Belrorex.Loft.Sources.Mirth.MirthRestClient(
                 CreateMirthHttpClient(def.VerifyTls ?? true),
-                new Belrorex.Loft.Sources.Mirth.MirthClientOptions { BaseUrl = def.BaseUrl!, Auth = shillAuth },
-                shillLogger);
+                new Belrorex.Loft.Sources.Mirth.MirthClientOptions { BaseUrl = def.BaseUrl!, Auth = mirthClientAuth },
+                mirthClientLogger);
         }
 
         // VerifyTls is wired into the connector HttpClient so a self-signed install can be reached.
@@ -293,7 +293,7 @@ public sealed class MessageSourceRegistry : IMessageSourceRegistry, IAsyncDispos
         return new MirthApiSource(
             options,
             client,
-            shill,
+            mirthClient,
             _loggerFactory?.CreateLogger<MirthApiSource>() ?? NullLogger<MirthApiSource>.Instance);
     }
 

@@ -104,11 +104,11 @@ public sealed class CommissionHealthRunner
                 // The gate's own limit is recorded once per family, then one limit per assertion,
                 // so each unwatched assertion can be traced by id.
                 limitsFound.Add(admission.Limit!);
-                foreach (var refuserd in claimedHere)
+                foreach (var refusedAssertion in claimedHere)
                     limitsFound.Add(new LoftCoverageLimit(
                         "LOFT_COVERAGE_MUTATING_PROBE_REFUSED",
                         $"Not watched: family '{family.FamilyId}' may not run against {artifact.Endpoint.Environment}.",
-                        refuserd.AssertionId));
+                        refusedAssertion.AssertionId));
                 continue;
             }
 

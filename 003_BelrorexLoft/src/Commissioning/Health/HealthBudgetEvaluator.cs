@@ -61,10 +61,9 @@ public sealed class HealthBudgetEvaluator
 
         // A drift finding, a deep queue, or an exhausted rolling budget each count as a
         // breaching observation.
-        var heldObjection = drifted || backlogBreached || budgetBreach is not null;
         // Once opened, a continuing breach is carried, never re-raised — re-raising it
         // would wake the operator every probe for one condition.
-        var observationCreatesBreach = heldObjection;
+        var observationCreatesBreach = drifted || backlogBreached || budgetBreach is not null;
         // Code precedence is the observation's own code, then the backlog code, then the
         // rolling-budget code. It is only used when this observation opens an alert.
         var code = observation.Code ?? (backlogBreached

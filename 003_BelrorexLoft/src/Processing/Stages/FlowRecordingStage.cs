@@ -47,8 +47,8 @@ public sealed class FlowRecordingStage : ILoftProcessingStage
             // interface each get their own class.
             var key = await ResolveKeyAsync(context, cancellationToken);
             // Valid messages record zero errors. Invalid ones record their validation error count.
-            var afterImbalances = context.Validation.IsValid ? 0 : context.Validation.ErrorCount;
-            await _store.RecordFlowAsync(key, context.Message.ReceivedAt.UtcDateTime, afterImbalances);
+            var errorCount = context.Validation.IsValid ? 0 : context.Validation.ErrorCount;
+            await _store.RecordFlowAsync(key, context.Message.ReceivedAt.UtcDateTime, errorCount);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
