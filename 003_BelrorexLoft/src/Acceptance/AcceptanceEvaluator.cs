@@ -95,11 +95,9 @@ namespace Belrorex.Loft.Acceptance
                 // The most frequent reason is appended only when the caller supplied one, so the
                 // summary never ends with an empty reason.
                 var reason = topReasonCode == null ? string.Empty : $", most often {topReasonCode}";
-                var rejectionRate = bucket.RejectionRate;
-                var rejectionBaseline = baseline.MeanRejectionRate;
                 return Finding(baseline, bucket, hour, topReasonCode, AcceptanceFindingKind.RejectionSpike,
                     $"{describe}: {bucket.NotAccepted} of {bucket.Answered} answered exchange(s) not accepted " +
-                    $"({Percent(rejectionRate)}) against a learned {Percent(rejectionBaseline)} " +
+                    $"({Percent(bucket.RejectionRate)}) against a learned {Percent(baseline.MeanRejectionRate)} " +
                     $"over {baseline.AnsweredHours} hours{reason}");
             }
 

@@ -1022,8 +1022,8 @@ public static class LoftServiceCollectionExtensions
     private static void AddLoftFlow(IServiceCollection services)
     {
         services.TryAddSingleton<FlowAbsenceRules>();
-        // This is the HolidayCalendar in the flow namespace, without custom holidays; it is
-        // separate from the Trends calendar.
+        // The Trends HolidayCalendar, without custom holidays; a calendar registered before this
+        // one is kept.
         services.TryAddSingleton<IHolidayCalendar>(_ => new HolidayCalendar());
         services.TryAddSingleton<IMessageClassResolver, MessageClassResolver>();
         // The cast requires the registered metrics store to also implement IFlowMetricsStore;

@@ -46,8 +46,8 @@ internal sealed class ReachabilityAdmission
                                && Timestamp(o.ObservedAtUtc)
                                && o.ObservedAtUtc <= asOf
                                && o.LatencyMs is null or >= 0
-                               && (o.Detail is null || o.Detail.Length <= 4096)
-                               && (o.Signature is null || o.Signature.Length <= 1024)
+                               && (o.Detail is null || o.Detail.Length <= ReachabilityObservationRedactor.MaximumDetailLength)
+                               && (o.Signature is null || o.Signature.Length <= ReachabilityObservationRedactor.MaximumSignatureLength)
                                && (o.LimitCode is null
                                    || o.LimitCode.Length is > 0 and <= 128
                                        && o.LimitCode.All(c => c is >= 'A' and <= 'Z' or >= '0' and <= '9' or '_'))

@@ -59,7 +59,7 @@ internal sealed class FhirShapeExtractor : IMessageShapeExtractor
         }
 
         // Defensive ceiling: 1 MiB.
-        if (content.Length > 1048576)
+        if (content.Length > MessageShape.MaxContentLength)
         {
             return MessageShape.Unavailable(ShapeCoverage.InputLimit);
         }

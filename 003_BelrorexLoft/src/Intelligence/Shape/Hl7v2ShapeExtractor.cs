@@ -54,7 +54,7 @@ internal sealed class Hl7v2ShapeExtractor : IMessageShapeExtractor
         }
 
         // Defensive ceiling: 1 MiB.
-        if (content.Length > 1048576)
+        if (content.Length > MessageShape.MaxContentLength)
         {
             return MessageShape.Unavailable(ShapeCoverage.InputLimit);
         }
