@@ -3,9 +3,9 @@ using Belrorex.Loft.Correlation;
 namespace Belrorex.Loft.Contracts;
 
 /// <summary>
-/// Target-supplied description of an HL7v2 interface (v14-G3, task #229).
+/// Target-supplied description of an HL7v2 interface.
 /// The adapter dispatches dynamically — it holds no per-drugset code — and
-/// consults this to (a) correlate the messages of a business process (#222) and
+/// consults this to (a) correlate the messages of a business process and
 /// (b) expose the interface contract and its conformance relative to the
 /// InterfaceContract specification. Hl7v2 can ingest any interface userland has
 /// a definition for.
@@ -24,7 +24,7 @@ public record InterfaceDefinition
     /// <summary>Definition version; baked into raised events for replay safety.</summary>
     public string Version { get; init; } = "v1";
 
-    /// <summary>Key extraction for correlating this interface's messages (#222).</summary>
+    /// <summary>Key extraction for correlating this interface's messages.</summary>
     public CorrelationKeySpec Correlation { get; init; } = CorrelationKeySpec.DefaultHl7V2;
 
     /// <summary>Contract state-machine options — learning threshold, auto-propose, etc.</summary>
@@ -33,7 +33,7 @@ public record InterfaceDefinition
 
 /// <summary>
 /// Configuration for the per-interface contract state machine
-/// (learning → proposed → locked → deprecated). Per #224 / #242 v3.
+/// (learning → proposed → locked → deprecated).
 /// </summary>
 public record InterfaceContractOptions
 {

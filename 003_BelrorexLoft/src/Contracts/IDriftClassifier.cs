@@ -9,7 +9,7 @@ namespace Belrorex.Loft.Contracts;
 /// <para>
 /// <b>Locked contracts only.</b> This classifier never consults learned or
 /// proposed contracts — those are still forming, and treating their noise as
-/// drift is exactly the no-alert-before-approval trap T-217 exists to prevent.
+/// drift is exactly the no-alert-before-approval trap.
 /// </para>
 /// </summary>
 public interface IDriftClassifier

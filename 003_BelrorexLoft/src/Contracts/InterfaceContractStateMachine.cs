@@ -2,7 +2,7 @@ namespace Belrorex.Loft.Contracts;
 
 /// <summary>
 /// Pure state-machine extensions for <see cref="InterfaceContract"/>.
-/// Methods return new instances; callers persist + emit. Per #242 v3-G1.5.
+/// Methods return new instances; callers persist + emit.
 /// </summary>
 public static class InterfaceContractStateMachine
 {
@@ -153,6 +153,6 @@ public static class InterfaceContractStateMachine
         return samples;
     }
 
-    /// <summary>Bound on per-field sample values (first-seen values kept; see #242 v3-G1.5).</summary>
+    /// <summary>Bound on per-field sample values (first-seen values kept).</summary>
     private const int SampleCap = 16;
 }

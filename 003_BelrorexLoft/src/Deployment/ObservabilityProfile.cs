@@ -1,7 +1,7 @@
 namespace Belrorex.Loft.Deployment;
 
 /// <summary>
-/// T-223: the server-controlled observability profile for a hosted Belrorex Loft
+/// The server-controlled observability profile for a hosted Belrorex Loft
 /// service.
 /// </summary>
 public enum ObservabilityProfile

@@ -4,7 +4,7 @@ namespace Belrorex.Loft.EngineFloor;
 
 /// <summary>
 /// The FLOOR collector's seam — a collector is read-only, holds no persistent
-/// credential, and reads only what is declared (T-232).
+/// credential, and reads only what is declared.
 /// </summary>
 public interface IEngineFloorCollector
 {

@@ -6,7 +6,7 @@ namespace Belrorex.Loft.Intelligence;
 
 /// <summary>
 /// Hardcoded field criticality for HL7v2 messages.
-/// PHASE-08: Designed for HL7v2; FHIR would use resource-type-based criticality.
+/// Designed for HL7v2; FHIR would use resource-type-based criticality.
 /// </summary>
 internal static class Hl7FieldCriticality
 {

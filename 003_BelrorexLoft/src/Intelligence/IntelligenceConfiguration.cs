@@ -8,7 +8,7 @@ namespace Belrorex.Loft.Intelligence;
 ///
 /// This is the contract the gateway / API hosts; concrete wiring (DI
 /// registration, hosted-service startup, configuration providers) lives
-/// in the api-host release per the milestone-6 onboarding conversation.
+/// in the api-host release.
 /// This type itself deliberately doesn't depend on
 /// <c>Belrorex.Core.Configuration.ILoader</c> or any belrorex-side
 /// configuration discovery — that wiring belongs in the api-host where

@@ -5,7 +5,7 @@ using Belrorex.Migrate.Bulk.Sources;
 namespace Belrorex.Migrate.Mapping;
 
 /// <summary>
-/// Implemented by every per-resource mapping layer (phase 2). Takes one normalised
+/// Implemented by every per-resource mapping layer. Takes one normalised
 /// <see cref="ResourceRow"/> from the reader seam and returns the equivalent FHIR R4
 /// resource — or a Validation failure the checkpoint will quarantine.
 /// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 namespace Belrorex.Tests.Ai;
 
 /// <summary>
-/// The AI routes through the started Bridge (issue 16): J71 the catalogs, J74 on-device models over the Ollama
+/// The AI routes through the started Bridge: J71 the catalogs, J74 on-device models over the Ollama
 /// stand-in, J67 chat, J68 the agent, J69 agent runs and J70 health and probe over the AI provider stand-in,
 /// J72 the topology verdict, J73 managed enrollment over the account control-plane stand-in.
 /// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Belrorex.Tests.LoftRoutes;
 
-/// <summary>The Loft intelligence routes of issue 14 (J50-J60), through the started Bridge.</summary>
+/// <summary>The Loft intelligence routes (J50-J60), through the started Bridge.</summary>
 public class LoftIntelligenceJobTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Belrorex.Tests.LoftRoutes;
 
-/// <summary>The Loft routes under /api/loft (issue 13), through the started Bridge.</summary>
+/// <summary>The Loft routes under /api/loft, through the started Bridge.</summary>
 public class LoftRoutesJobTests
 {
     private const string ValidAdt =

@@ -2,7 +2,7 @@ namespace Belrorex.Loft.Commissioning.Drift;
 
 /// <summary>
 /// Live metadata-drift signal identifiers Belrorex Loft emits to Belrorex's shared
-/// alert/intelligence machinery (T-229/HV-3). Local and inspectable — never refs,
+/// alert/intelligence machinery. Local and inspectable — never refs,
 /// review-packet cards, or promotions.
 /// </summary>
 public static class MetadataDriftSignals

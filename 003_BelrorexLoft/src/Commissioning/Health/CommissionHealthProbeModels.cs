@@ -3,7 +3,7 @@ namespace Belrorex.Loft.Commissioning.Health;
 /// <summary>
 /// Why a commissioned fact could not be observed this pass — already typed, with a
 /// citable reason. Each value surfaces as `NotObservable`, a state with its own
-/// colour and its own human reading, never a failure (T-226).
+/// colour and its own human reading, never a failure.
 /// </summary>
 public static class LoftHealthCoverageLimits
 {

@@ -1,7 +1,7 @@
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>
-/// Local signal types for the three new health drift kinds (T-229). These are local
+/// Local signal types for the three new health drift kinds. These are local
 /// Belrorex signals — never declarations, never decoded, never a Belrorex edit.
 /// </summary>
 public static class HealthDriftCodes

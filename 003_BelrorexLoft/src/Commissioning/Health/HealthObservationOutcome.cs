@@ -3,7 +3,7 @@ using Belrorex.Loft.Commissioning.Drift;
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>
-/// What one read probe observed about one commissioned fact (T-226).
+/// What one read probe observed about one commissioned fact.
 /// </summary>
 public enum HealthObservationOutcome
 {

@@ -1,7 +1,7 @@
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>
-/// Prior-pass truth for the health hysteresis (T-226). Lives beside — never
+/// Prior-pass truth for the health hysteresis. Lives beside — never
 /// inside — Belrorex client state, and apart from the reachability and metadata
 /// drift baselines: a prior-pass reading that was never written must stay
 /// distinguishable from one that was written.

@@ -8,7 +8,7 @@ namespace Belrorex.Loft.Commissioning.Health;
 /// </summary>
 public enum ProbeEffect
 {
-    /// <summary>Read-only or unauthenticated — the only effect a pass may execute (T-226).</summary>
+    /// <summary>Read-only or unauthenticated — the only effect a pass may execute.</summary>
     Read = 0,
 
     /// <summary>Consumes CapabilityStatement.rest[].operation[] itself — never executed.</summary>
@@ -16,7 +16,7 @@ public enum ProbeEffect
 }
 
 /// <summary>
-/// One commissioned family's read probe. Free from the seam (T-226): remove every
+/// One commissioned family's read probe. Free from the seam: remove every
 /// probe and the pass observes nothing, and no signal argues a commission is broken.
 /// </summary>
 public interface ICommissionHealthProbe
@@ -28,7 +28,7 @@ public interface ICommissionHealthProbe
 
     /// <summary>
     /// The capability this probe already implements for a given base. A probe
-    /// answering <see cref="ProbeEffect.Mutating"/> is never executed (T-226).
+    /// answering <see cref="ProbeEffect.Mutating"/> is never executed.
     /// </summary>
     ProbeEffect Effect { get; }
 

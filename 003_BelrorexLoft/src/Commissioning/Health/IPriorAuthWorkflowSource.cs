@@ -1,7 +1,7 @@
 namespace Belrorex.Loft.Commissioning.Health;
 
 /// <summary>
-/// Observes the prior-auth chain's stages from CommunicationRequest state (T-229).
+/// Observes the prior-auth chain's stages from CommunicationRequest state.
 /// Reads counts off the server; never touches a payer.
 /// </summary>
 public interface IPriorAuthWorkflowSource

@@ -13,7 +13,7 @@ namespace Belrorex.Loft.Commissioning.Reachability;
 // Retired where the old path was reached through the gateway: declared
 // resource endpoints (.../FHIR/<Resource>) are prefix-routed by the Kong
 // literal `/FHIR` per family — a read now tests the scaffolding, not the
-// data (Wave 4f). Nothing here crosses Ignition.
+// data. Nothing here crosses Ignition.
 // ─────────────────────────────────────────────────────────────────────────
 
 public sealed class FhirBaseDependencyProbe : IDependencyReachabilityProbe

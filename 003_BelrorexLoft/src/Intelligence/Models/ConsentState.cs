@@ -46,7 +46,7 @@ public record ConsentCategories
     public bool DeviationFingerprints { get; init; } = true;
 }
 
-/// <summary>Retention settings that also gate automatic pruning (FR-006, FR-010).</summary>
+/// <summary>Retention settings that also gate automatic pruning.</summary>
 public record ConsentRetention
 {
     /// <summary>Maximum age of MessageStructureSnapshot rows before auto-pruning (30/60/90 days; default 30).</summary>

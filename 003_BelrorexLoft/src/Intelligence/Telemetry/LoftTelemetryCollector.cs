@@ -9,7 +9,7 @@ using Belrorex.Loft.Intelligence.Models;
 namespace Belrorex.Loft.Intelligence.Telemetry;
 
 /// <summary>
-/// Coordinates telemetry collection from intelligence modules (IMP-16.2a).
+/// Coordinates telemetry collection from intelligence modules.
 /// Receives de-identified data from Values-only extraction, consent gate, and staging buffer.
 /// </summary>
 public class LoftTelemetryCollector : ILoftTelemetryCollector
