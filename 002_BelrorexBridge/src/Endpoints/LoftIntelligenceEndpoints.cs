@@ -63,13 +63,9 @@ public static class LoftIntelligenceEndpoints
 
         group.MapGet("/loft/deviations/{key}", async (
             string key,
-            [FromServices] IFingerprintService fingerprintService,
             [FromServices] IFingerprintRepository fingerprintRepo,
             [FromServices] IRemediationRepository remediationRepo) =>
         {
-            // Find the fingerprint by key
-            var allQuery = new FingerprintQuery { Limit = 1 };
-            var all = await fingerprintService.GetFingerprintsAsync(allQuery);
             // Looks up the fingerprint directly by key, so an unknown key returns 404.
             var fp = await fingerprintRepo.GetFingerprintAsync(key);
 
