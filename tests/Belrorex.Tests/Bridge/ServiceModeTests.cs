@@ -67,6 +67,7 @@ public class ServiceModeTests
 
             Assert.Equal("healthy", health.GetProperty("status").GetString());
             Assert.Equal("active", health.GetProperty("listeners")[0].GetProperty("status").GetString());
+            Assert.Equal("adt-inbox", health.GetProperty("listeners")[0].GetProperty("name").GetString());
             Assert.Equal(1, health.GetProperty("metrics").GetProperty("messages_today").GetInt32());
             Assert.Equal(1, health.GetProperty("metrics").GetProperty("alerts_today").GetInt32());
             var metrics = await host.Services.GetRequiredService<ILoftMetricsStore>().GetMetricsAsync();

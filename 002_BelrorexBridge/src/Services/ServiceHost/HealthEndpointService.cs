@@ -215,10 +215,10 @@ namespace Belrorex.Bridge.Services.ServiceHost
             // truncated to whole seconds.
             var uptimeSeconds = (int)(DateTime.UtcNow - _startTime).TotalSeconds;
 
-            // Name and Type are both filled from SourceType.
+            // Name is the configured source name, falling back to SourceType for unnamed sources.
             var listeners = statuses.Select(s => new ListenerHealthInfo
             {
-                Name = s.SourceType,
+                Name = s.Name ?? s.SourceType,
                 Type = s.SourceType,
                 Status = s.IsRunning ? "active" : "stopped",
                 LastMessage = s.LastMessageAt
