@@ -39,9 +39,7 @@ public static class RunEndpoints
             // These headers are set only after a successful replay, so failed requests never carry
             // them.
             httpResponse.Headers["X-Belrorex-Effective-Seed"] = replay.Value!.EffectiveSeed.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            // The determinism version 15 is also compared in /run/verify. Keep both values in
-            // step.
-            httpResponse.Headers["X-Belrorex-Determinism-Version"] = 15.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            httpResponse.Headers["X-Belrorex-Determinism-Version"] = GenerationDeterminism.Version.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             // Metering runs only after a successful replay. It counts the messages replayed, for
             // example 12 messages records 12.

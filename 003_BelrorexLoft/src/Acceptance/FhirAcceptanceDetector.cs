@@ -275,7 +275,7 @@ public sealed class FhirAcceptanceDetector : IAcceptanceDetector
     {
         // The length cap is checked first so oversized content is rejected without scanning it for
         // whitespace.
-        if (content.Length > 1024 * 1024 || string.IsNullOrWhiteSpace(content) || content.TrimStart().FirstOrDefault() != '{')
+        if (content.Length > AcceptanceXmlReader.MaximumCharacters || string.IsNullOrWhiteSpace(content) || content.TrimStart().FirstOrDefault() != '{')
         {
             return null;
         }

@@ -30,7 +30,7 @@ public sealed class Hl7v2AcceptanceDetector : IAcceptanceDetector
 
     public AcceptanceSignal? ReadAcceptance(string content)
     {
-        if (content.Length > 1024 * 1024 || string.IsNullOrWhiteSpace(content))
+        if (content.Length > AcceptanceXmlReader.MaximumCharacters || string.IsNullOrWhiteSpace(content))
         {
             return null;
         }
@@ -60,7 +60,7 @@ public sealed class Hl7v2AcceptanceDetector : IAcceptanceDetector
 
     public DispatchExpectation? ReadDispatch(string content)
     {
-        if (content.Length > 1024 * 1024 || string.IsNullOrWhiteSpace(content))
+        if (content.Length > AcceptanceXmlReader.MaximumCharacters || string.IsNullOrWhiteSpace(content))
         {
             return null;
         }

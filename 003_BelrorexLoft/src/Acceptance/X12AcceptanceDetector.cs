@@ -117,7 +117,7 @@ public sealed class X12AcceptanceDetector : IAcceptanceDetector
     private static IReadOnlyList<string[]> Segments(string content)
     {
         // Payloads over 1 MiB, or blank ones, yield no segments.
-        if(content.Length>1048576 || string.IsNullOrWhiteSpace(content))return Array.Empty<string[]>();
+        if(content.Length>AcceptanceXmlReader.MaximumCharacters || string.IsNullOrWhiteSpace(content))return Array.Empty<string[]>();
         string trimmed=content.TrimStart();
         // The element separator is the character right after "ISA"; without an ISA header "*" is
         // assumed.

@@ -156,7 +156,7 @@ public sealed class ReconciliationReporter : IReconciliationReporter
 
         return new ReconciliationReport
         {
-            SchemaVersion        = "1.0",
+            SchemaVersion        = ReconciliationReport.CurrentSchemaVersion,
             ExportRunId          = exportRunId,
             TransactionTime      = transactionTime,
             Elapsed              = elapsed,

@@ -163,7 +163,7 @@ public sealed class ExportRecoverySession : IAsyncDisposable
         // resume the saved one is kept, because its digest was just shown to match.
         _state = _state with
         {
-            SchemaVersion = "2.0", ViewToFhirTypes = map,
+            SchemaVersion = CheckpointState.CurrentSchemaVersion, ViewToFhirTypes = map,
             Recovery = _state.Recovery ?? new(digest, new Dictionary<string, OutputCheckpoint>(), new Dictionary<string, string>(), _reporter.Snapshot())
         };
         foreach (var view in map.Keys)

@@ -86,7 +86,7 @@ public sealed class FileReachabilityStateStore : IReachabilityStateStore
             record.Sweep?.CommissionId != expected.CommissionId ||
             record.Outcome != ReachabilityRunOutcome.Swept ||
             !_admission.Baseline(baseline, expected.CommissionId) ||
-            baseline.SchemaVersion != 2 || !_admission.Run(record, expected.CommissionId) ||
+            baseline.SchemaVersion != DependencyReachabilityBaseline.CurrentSchemaVersion || !_admission.Run(record, expected.CommissionId) ||
             baseline.ObservedAtUtc != record.AttemptedAtUtc ||
             record.Sweep.DeclaredCount != baseline.Observations.Count ||
             record.Sweep.ObservedCount != baseline.Observations.Count(o => o.Reachability != DependencyReachability.NotObserved) ||

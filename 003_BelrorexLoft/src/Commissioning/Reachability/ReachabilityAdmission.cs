@@ -63,7 +63,7 @@ internal sealed class ReachabilityAdmission
 
     internal bool Throttle(DriftThrottleState value, string id)
     {
-        if (value.CommissionId != id || value.SchemaVersion != 1 || value.Entries is null)
+        if (value.CommissionId != id || value.SchemaVersion != DriftThrottleState.CurrentSchemaVersion || value.Entries is null)
             return false;
         var fingerprints = new HashSet<string>(StringComparer.Ordinal);
         return value.Entries.All(e => e is not null

@@ -107,10 +107,10 @@ public sealed class ReachabilityEvaluator : IReachabilityEvaluator
                 limits.Add(new ReachabilityLimit(observation.LimitCode!, DriftValueRedactor.Redact(observation.Detail) ?? "No further detail.", observation.DependencyId));
             }
             prior.TryGetValue(observation.DependencyId, out DependencyObservation? before);
-            // A prior reading is only comparable when the baseline schema is 2 and the digest and
+            // A prior reading is only comparable when the baseline schema is current and the digest and
             // kind still match. Otherwise it is treated as absent, so no recovery or identity
             // change can be raised across a scope change.
-            if (before is not null && (baseline!.SchemaVersion != 2 || before.DeclarationDigest is null ||
+            if (before is not null && (baseline!.SchemaVersion != DependencyReachabilityBaseline.CurrentSchemaVersion || before.DeclarationDigest is null ||
                 before.DeclarationDigest != observation.DeclarationDigest || before.Kind != observation.Kind))
             {
                 limits.Add(new ReachabilityLimit("LOFT_REACHABILITY_SCOPE_CHANGED", "Prior observations have a different or unverified declaration scope; no recovery or identity comparison was made.", observation.DependencyId));

@@ -162,11 +162,11 @@ public class ChannelRecognitionService : IChannelRecognitionService
         // 0.8 and above counts as Recognized, 0.3 and above as Ambiguous, and anything
         // lower as still-learning (or Unknown once we've seen enough traffic to commit
         // to "this is something we don't know").
-        if (confidence >= 0.8) return ChannelRecognitionStatus.Recognized;
-        if (confidence >= 0.3) return ChannelRecognitionStatus.Ambiguous;
+        if (confidence >= ChannelRecognitionThresholds.RecognizedConfidence) return ChannelRecognitionStatus.Recognized;
+        if (confidence >= ChannelRecognitionThresholds.AmbiguousConfidence) return ChannelRecognitionStatus.Ambiguous;
         // Low confidence is read as Learning for the first four messages. From the fifth message
         // on, the channel commits to Unknown.
-        return observedCount >= 5
+        return observedCount >= ChannelRecognitionThresholds.MinObservationsBeforeUnknown
             ? ChannelRecognitionStatus.Unknown
             : ChannelRecognitionStatus.Learning;
     }
@@ -183,7 +183,7 @@ public class ChannelRecognitionService : IChannelRecognitionService
         // and any other status follows the same 5-message Learning/Unknown rule as low confidence.
         var status = existing?.Status == ChannelRecognitionStatus.Recognized
             ? ChannelRecognitionStatus.Recognized // a single miss should not demote a confident channel
-            : observedCount >= 5
+            : observedCount >= ChannelRecognitionThresholds.MinObservationsBeforeUnknown
                 ? ChannelRecognitionStatus.Unknown
                 : ChannelRecognitionStatus.Learning;
 

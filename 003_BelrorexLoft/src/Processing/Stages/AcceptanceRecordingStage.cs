@@ -54,12 +54,12 @@ public sealed class AcceptanceRecordingStage : ILoftProcessingStage
             if (active.Count == 0) return;
             // Oversized bodies are skipped before any detector parses them, so nothing is inferred
             // from truncated evidence.
-            if (context.Content.Length > 1_048_576)
+            if (context.Content.Length > AcceptanceXmlReader.MaximumCharacters)
             {
                 _logger.LogWarning(
                     "Acceptance input exceeded the character ceiling {Limit}; no receipt or dispatch was inferred. " +
                     "Evidence coverage is incomplete",
-                    1_048_576);
+                    AcceptanceXmlReader.MaximumCharacters);
                 return;
             }
 
