@@ -53,7 +53,7 @@ public sealed class InterfaceDefinitionLoader
         // the HL7 v2 correlation defaults.
         var format = string.IsNullOrWhiteSpace(raw.Format) ? "hl7v2" : raw.Format!;
 
-        var definition = new InterfaceDefinition
+        return new InterfaceDefinition
         {
             Id = raw.Id!,
             Format = format,
@@ -67,8 +67,6 @@ public sealed class InterfaceDefinitionLoader
                 ZSegmentsExpected = raw.Contract?.ZSegmentsExpected ?? new()
             }
         };
-
-        return definition;
     }
 
     private static Belrorex.Loft.Correlation.CorrelationKeySpec ResolveCorrelation(

@@ -45,14 +45,13 @@ public sealed class CorrelationKeyExtractor : ICorrelationKeyExtractor
 
         // Literal locators return their own text trimmed; an unknown locator kind resolves to null
         // instead of throwing.
-        var raw = locator.Value.Kind switch
+        return locator.Value.Kind switch
         {
             CorrelationKeyLocatorKind.Hl7Path => ResolveHl7Path(message.RawContent, locator.Value.Value),
             CorrelationKeyLocatorKind.MetadataKey => ResolveMetadata(message.Metadata, locator.Value.Value),
             CorrelationKeyLocatorKind.Literal => NullIfEmpty(locator.Value.Value),
             _ => null
         };
-        return raw;
     }
 
     private static string? ResolveMetadata(IReadOnlyDictionary<string, string> metadata, string key)

@@ -271,7 +271,7 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
         // @watermark", this keeps each id from being returned twice.
         var orderBy = "ORDER BY " + _options.PrimaryKeyColumn + " ASC";
 
-        var sql = _options.Provider switch
+        return _options.Provider switch
         {
             DatabaseProvider.SqlServer =>
                 $"SELECT TOP (@batch) * FROM {_options.Table} {where} {orderBy}",
@@ -279,8 +279,6 @@ public sealed class DatabasePollSource : IMessageSource, IAsyncDisposable, IHeal
                 $"SELECT * FROM {_options.Table} {where} {orderBy} LIMIT @batch",
             _ => throw new NotSupportedException($"Unsupported provider: {_options.Provider}")
         };
-
-        return sql;
     }
 
     private DbConnection CreateConnection()

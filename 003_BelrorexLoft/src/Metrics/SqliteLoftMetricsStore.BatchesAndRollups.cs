@@ -18,7 +18,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
     /// </summary>
     private static LoftCatch MapCatch(DbDataReader reader)
     {
-        var catchRecord = new LoftCatch
+        return new LoftCatch
         {
             CatchId = reader.GetString(0),
             Timestamp = ReadInstant(reader.GetString(1)),
@@ -41,8 +41,6 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
             LaborTicketHours = reader.IsDBNull(17) ? null : reader.GetDouble(17),
             LaborTraceHours = reader.IsDBNull(18) ? null : reader.GetDouble(18)
         };
-
-        return catchRecord;
     }
 
     /// <summary>

@@ -101,12 +101,11 @@ public sealed partial class HostedInferenceSettingsService : IHostedInferenceSet
                 "Workspace scope must be an opaque 1-128 character identifier using letters, digits, '.', '_', ':', or '-'."));
         }
 
-        var saved = await _configuration.SetVerifiedProjectionAuthorizationAsync(
+        return await _configuration.SetVerifiedProjectionAuthorizationAsync(
             model,
             workspaceId,
             update.WorkspaceAdminAuthorized,
             cancellationToken);
-        return saved;
     }
 
     /// <summary>

@@ -64,10 +64,9 @@ public class MirthRestClient : IMirthClient
         if (string.IsNullOrWhiteSpace(channelId))
             return Result<MirthChannel>.Failure(Error.Validation("channelId is required"));
 
-        var result = await GetJsonAsync($"channels/{Uri.EscapeDataString(channelId)}",
+        return await GetJsonAsync($"channels/{Uri.EscapeDataString(channelId)}",
             root => root.TryGetProperty("channel", out var channel) ? ParseChannel(channel) : ParseChannel(root),
             cancellationToken);
-        return result;
     }
 
     /// <inheritdoc />
