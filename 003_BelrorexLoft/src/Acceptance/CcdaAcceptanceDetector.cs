@@ -113,10 +113,10 @@ public sealed class CcdaAcceptanceDetector : IAcceptanceDetector
                 : AcceptanceOutcome.Unclassified;
         }
 
-        var sourceCode = errors.Select(e => (string?)e.Attribute("errorCode")).FirstOrDefault(c => c is not null);
+        var errorCode = errors.Select(e => (string?)e.Attribute("errorCode")).FirstOrDefault(c => c is not null);
         // Without an errorCode the reason falls back to the status, e.g. "XDS-Failure"; an
         // unrecognised status text passes through unchanged after the prefix strip.
-        var reason = _reasonCodes.Normalize(sourceCode ?? "XDS-" + status);
+        var reason = _reasonCodes.Normalize(errorCode ?? "XDS-" + status);
         return new AcceptanceSignal(outcome, reason, Responder: null, AcknowledgedCorrelationId: correlationId, AcknowledgedClassHint: null);
     }
 

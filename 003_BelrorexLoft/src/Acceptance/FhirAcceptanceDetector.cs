@@ -153,7 +153,7 @@ public sealed class FhirAcceptanceDetector : IAcceptanceDetector
 
         // Rejected entries outrank Errored ones; ties break on the ordinally greatest reason code
         // so the result does not depend on entry order.
-        var message = contributing
+        var decisive = contributing
             .OrderByDescending(static s => s.Outcome == AcceptanceOutcome.Rejected)
             .ThenByDescending(static s => s.ReasonCode, StringComparer.Ordinal)
             .First();
@@ -162,9 +162,9 @@ public sealed class FhirAcceptanceDetector : IAcceptanceDetector
         // reports the chosen failure's own outcome.
         var aggregate = contributing.Count < entryOutcomes.Count
             ? AcceptanceOutcome.PartiallyAccepted
-            : message.Outcome;
+            : decisive.Outcome;
 
-        return new AcceptanceSignal(aggregate, message.ReasonCode, null, identifier, null);
+        return new AcceptanceSignal(aggregate, decisive.ReasonCode, null, identifier, null);
     }
 
     private AcceptanceSignal FromOperationOutcome(JsonElement root, bool positiveContext = false)

@@ -454,9 +454,9 @@ public sealed class MirthApiSource : IMessageSource
                 if (string.IsNullOrEmpty(content))
                     continue;
 
-                if (entry.TryGetProperty("int", out var signedConnectorMessageId)
-                    && signedConnectorMessageId.ValueKind == JsonValueKind.Number
-                    && signedConnectorMessageId.GetInt32() == 0)
+                if (entry.TryGetProperty("int", out var connectorId)
+                    && connectorId.ValueKind == JsonValueKind.Number
+                    && connectorId.GetInt32() == 0)
                 {
                     return content;
                 }

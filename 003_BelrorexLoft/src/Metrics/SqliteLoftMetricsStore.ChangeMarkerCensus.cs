@@ -18,7 +18,7 @@ namespace Belrorex.Loft.Metrics
             // All the marker counts and the storage row are read inside one deferred transaction,
             // so the totals and the by-kind and by-side splits all come from one snapshot.
             using var tx = _connection.BeginTransaction(deferred: true);
-            var unverified = await CountTrackedSubjectsAsync(ct, tx);
+            var subjectCount = await CountTrackedSubjectsAsync(ct, tx);
             var legacy = await ReadLegacyChangeCountsAsync(tx, ct);
             long markerCount;
             using (var cmd = _connection.CreateCommand())
@@ -73,7 +73,7 @@ namespace Belrorex.Loft.Metrics
             // gives 0.
             return new ChangeMarkerCensus
             {
-                UnverifiedLegacyRows = legacy, SubjectCount = unverified,
+                UnverifiedLegacyRows = legacy, SubjectCount = subjectCount,
                 SubjectBudget = Math.Max(0, Math.Min(subjectBudget, _changeRules.SubjectBudget)),
                 MarkerCount = markerCount, MarkersByKind = byKind, MarkersBySide = bySide,
                 RefusedSubjectCount = refused, MarkerBudget = Math.Max(0, _changeRules.MarkerBudget),

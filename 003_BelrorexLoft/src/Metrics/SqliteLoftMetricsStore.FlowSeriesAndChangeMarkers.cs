@@ -407,10 +407,10 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
                 continue;
             }
 
-            var observedSubjectId = reader.GetString(1);
+            var storedInterfaceId = reader.GetString(1);
             // A stored empty interface id maps back to a null subject interface, which is the
             // deployment-wide form.
-            var subject = new ChangeSubject(observedSubjectId.Length == 0 ? null : observedSubjectId, kind, reader.GetString(3));
+            var subject = new ChangeSubject(storedInterfaceId.Length == 0 ? null : storedInterfaceId, kind, reader.GetString(3));
             var prior = reader.IsDBNull(6) || reader.IsDBNull(7) ? null : ReadToken(reader.GetString(6), reader.GetString(7));
             var current = ReadToken(reader.GetString(8), reader.GetString(9));
             // The row is rejected unless the subject round-trips through normalisation unchanged,

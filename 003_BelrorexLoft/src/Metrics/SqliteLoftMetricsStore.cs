@@ -18,10 +18,10 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
         // key survives ordinary, idempotent schema creation below.
         await using var transaction = _connection.BeginTransaction();
         var primary = new List<string>();
-        await using var cmd0 = _connection.CreateCommand();
-        cmd0.Transaction = transaction; cmd0.CommandText = "PRAGMA table_info(loft_acceptance_pending)";
+        await using var tableInfo = _connection.CreateCommand();
+        tableInfo.Transaction = transaction; tableInfo.CommandText = "PRAGMA table_info(loft_acceptance_pending)";
         // Column 5 of table_info is the primary key position, non-zero only for key columns.
-        await using (var reader = await cmd0.ExecuteReaderAsync()) while (await reader.ReadAsync()) if (reader.GetInt32(5) > 0) primary.Add(reader.GetString(1));
+        await using (var reader = await tableInfo.ExecuteReaderAsync()) while (await reader.ReadAsync()) if (reader.GetInt32(5) > 0) primary.Add(reader.GetString(1));
         await using var command = _connection.CreateCommand();
         command.Transaction = transaction;
         // Only the exact two-column key (interface_id, correlation_id) is rebuilt; any other shape

@@ -87,30 +87,30 @@ public sealed class HighWaterMarkTracker
         var restored = new Dictionary<string, ViewMarks>(StringComparer.Ordinal);
         foreach (var (view, window) in plannedViews)
         {
-            var saved_view = saved.PerView[view];
+            var savedView = saved.PerView[view];
             // Each check mirrors what Observe can produce: High exists exactly when some readable
             // row was seen, EarliestFailure exactly when a readable failure was seen, and both lie
             // within since and High.
-            if (saved_view is null || saved_view.WatermarkColumn != window.WatermarkColumn ||
-                saved_view.RowsObserved < 0 ||
-                saved_view.RowsObserved != committedRows.GetValueOrDefault(view) ||
-                saved_view.UnreadableWatermarkValues < 0 || saved_view.UnreadableWatermarkValues > saved_view.RowsObserved ||
-                saved_view.ReadableFailedRows < 0 || saved_view.ReadableFailedRows > saved_view.RowsObserved - saved_view.UnreadableWatermarkValues ||
-                saved_view.HighWaterMark.HasValue != (saved_view.RowsObserved > saved_view.UnreadableWatermarkValues) ||
-                saved_view.EarliestFailure.HasValue != (saved_view.ReadableFailedRows > 0L) ||
-                saved_view.HighWaterMark is { } retainedHigh && retainedHigh < since ||
-                saved_view.EarliestFailure is { } retainedFailure &&
-                    (retainedFailure < since || (saved_view.HighWaterMark is { } retainedMax && retainedFailure > retainedMax)))
+            if (savedView is null || savedView.WatermarkColumn != window.WatermarkColumn ||
+                savedView.RowsObserved < 0 ||
+                savedView.RowsObserved != committedRows.GetValueOrDefault(view) ||
+                savedView.UnreadableWatermarkValues < 0 || savedView.UnreadableWatermarkValues > savedView.RowsObserved ||
+                savedView.ReadableFailedRows < 0 || savedView.ReadableFailedRows > savedView.RowsObserved - savedView.UnreadableWatermarkValues ||
+                savedView.HighWaterMark.HasValue != (savedView.RowsObserved > savedView.UnreadableWatermarkValues) ||
+                savedView.EarliestFailure.HasValue != (savedView.ReadableFailedRows > 0L) ||
+                savedView.HighWaterMark is { } retainedHigh && retainedHigh < since ||
+                savedView.EarliestFailure is { } retainedFailure &&
+                    (retainedFailure < since || (savedView.HighWaterMark is { } retainedMax && retainedFailure > retainedMax)))
                 throw new InvalidDataException("Delta cursor checkpoint disagrees with committed rows or watermark bounds.");
             // The whole checkpoint is validated into a side dictionary first, so a bad view leaves
             // the tracker untouched.
-            restored.Add(view, new ViewMarks(saved_view.WatermarkColumn)
+            restored.Add(view, new ViewMarks(savedView.WatermarkColumn)
             {
-                Rows = saved_view.RowsObserved,
-                High = saved_view.HighWaterMark,
-                EarliestFailure = saved_view.EarliestFailure,
-                ReadableFailures = saved_view.ReadableFailedRows,
-                Unreadable = saved_view.UnreadableWatermarkValues
+                Rows = savedView.RowsObserved,
+                High = savedView.HighWaterMark,
+                EarliestFailure = savedView.EarliestFailure,
+                ReadableFailures = savedView.ReadableFailedRows,
+                Unreadable = savedView.UnreadableWatermarkValues
             });
         }
         lock (_gate)

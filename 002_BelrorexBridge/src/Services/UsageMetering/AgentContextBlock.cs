@@ -27,11 +27,11 @@ public static class AgentContextBlock
     /// <summary>Assembles the budgeted block from an already-bound focused artifact, using an explicit budget.</summary>
     public static string Build(AgentFocusedArtifact? artifact, ChatContext? context, int budgetChars)
     {
-        var artifactText = !string.IsNullOrWhiteSpace(artifact?.Message);
+        var hasArtifactText = !string.IsNullOrWhiteSpace(artifact?.Message);
         var contextText = AiChatEndpoints.BuildContextBlock(context).Trim();
 
         // Nothing to inject → nothing injected (the prompt stays as-typed).
-        if (!artifactText && contextText.Length == 0) return string.Empty;
+        if (!hasArtifactText && contextText.Length == 0) return string.Empty;
 
         var sb = new StringBuilder();
         sb.AppendLine(ContextHeader);
@@ -39,7 +39,7 @@ public static class AgentContextBlock
 
         // 1) Focused artifact — injected first, middle-truncated so that a
         //    share of the budget is left for the context below.
-        if (artifactText)
+        if (hasArtifactText)
         {
             var surface = string.IsNullOrWhiteSpace(artifact!.Surface) ? string.Empty : $" ({artifact.Surface})";
             sb.Append("## Focused message").AppendLine(surface);

@@ -172,7 +172,7 @@ public sealed class LoftDriftService : ILoftDriftService
         CancellationToken ct)
     {
         var remaining = record.PendingChangeProjections!;
-        int attempts = 0;
+        int projectedCount = 0;
         // Sweeps are projected in queue order and the first failure stops the batch, so only a
         // leading prefix is removed. Example: batch 3, queue of 5, second projection throws, so 1
         // is dropped and 4 remain.
@@ -188,7 +188,7 @@ public sealed class LoftDriftService : ILoftDriftService
                     PendingChangeProjections = Array.Empty<MetadataDriftSweep>()
                 };
                 await _changeProjector!.ProjectAsync(projected, ct);
-                attempts++;
+                projectedCount++;
             }
             catch (Exception) when (!ct.IsCancellationRequested)
             {
@@ -197,9 +197,9 @@ public sealed class LoftDriftService : ILoftDriftService
         }
         // When nothing was projected the record is returned without saving again, leaving the
         // stored run as it was.
-        return attempts == 0
+        return projectedCount == 0
             ? Result<MetadataDriftRunRecord>.Success(record)
-            : Record(record with { PendingChangeProjections = remaining.Skip(attempts).ToArray() });
+            : Record(record with { PendingChangeProjections = remaining.Skip(projectedCount).ToArray() });
     }
 
     public Result<MetadataDriftRunRecord?> GetLastRun(string commissionId)

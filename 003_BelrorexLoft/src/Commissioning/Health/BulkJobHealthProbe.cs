@@ -94,14 +94,14 @@ public sealed class BulkJobHealthProbe : ICommissionHealthProbe
             job.State == BulkJobState.Failed || job.ErrorEntryCount > 0);
         if (errored is not null)
         {
-            string outcome = errored.State == BulkJobState.Failed
+            string detail = errored.State == BulkJobState.Failed
                 ? $"Export job '{errored.JobId}' failed."
                 : $"Export job '{errored.JobId}' completed with {errored.ErrorEntryCount} error entries.";
             return new HealthObservation(
                 AssertionId: assertion.AssertionId,
                 FamilyId: Family,
                 Outcome: HealthObservationOutcome.Drifted,
-                Detail: outcome,
+                Detail: detail,
                 Latency: NoRequestLatency,
                 BacklogDepth: backlog,
                 Code: "LOFT_HEALTH_BULK_JOB_ERRORED");

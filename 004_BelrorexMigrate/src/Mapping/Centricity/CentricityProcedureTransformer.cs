@@ -56,8 +56,8 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         ArgumentNullException.ThrowIfNull(row);
 
         // OID is required because it becomes the id of whichever resource type is built.
-        var orgIdOid = row.Get<string>("OID");
-        if (string.IsNullOrWhiteSpace(orgIdOid))
+        var resourceId = row.Get<string>("OID");
+        if (string.IsNullOrWhiteSpace(resourceId))
         {
             return Result<Resource>.Failure(Error.Validation(
                 $"{SourceViewName} row is missing required column OID.",
@@ -75,10 +75,10 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         // falls through to BuildProcedure.
         var resource = (classifiedType switch
         {
-            _ when classifiedType == typeof(Immunization) => BuildImmunization(row, orgIdOid),
-            _ when classifiedType == typeof(MedicationAdministration) => BuildMedicationAdministration(row, orgIdOid),
-            _ when classifiedType == typeof(ServiceRequest) => BuildServiceRequest(row, orgIdOid),
-            _ => (Resource)BuildProcedure(row, orgIdOid),
+            _ when classifiedType == typeof(Immunization) => BuildImmunization(row, resourceId),
+            _ when classifiedType == typeof(MedicationAdministration) => BuildMedicationAdministration(row, resourceId),
+            _ when classifiedType == typeof(ServiceRequest) => BuildServiceRequest(row, resourceId),
+            _ => (Resource)BuildProcedure(row, resourceId),
         })!;
 
         // Sensitive policy is applied last, once the resource is fully built.
@@ -98,11 +98,11 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         return Result<Resource>.Success(resource);
     }
 
-    private static Procedure BuildProcedure(ResourceRow row, string orgIdOid)
+    private static Procedure BuildProcedure(ResourceRow row, string resourceId)
     {
         var procedure = new Procedure
         {
-            Id = orgIdOid,
+            Id = resourceId,
             Status = StatusMaps.CentricityProcedureStatusMap.Map(
                 row.Get<string>("STATUS"),
                 row.Get<int?>("CHANGE")),
@@ -130,11 +130,11 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         return procedure;
     }
 
-    private static Immunization BuildImmunization(ResourceRow row, string orgIdOid)
+    private static Immunization BuildImmunization(ResourceRow row, string resourceId)
     {
         var immunization = new Immunization
         {
-            Id = orgIdOid,
+            Id = resourceId,
             Status = Immunization.ImmunizationStatusCodes.Completed,
             VaccineCode = BuildCptCoding(row),
             Patient = BuildSubject(row) ?? new ResourceReference(),
@@ -158,11 +158,11 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         return immunization;
     }
 
-    private static MedicationAdministration BuildMedicationAdministration(ResourceRow row, string orgIdOid)
+    private static MedicationAdministration BuildMedicationAdministration(ResourceRow row, string resourceId)
     {
         var medicationAdministration = new MedicationAdministration
         {
-            Id = orgIdOid,
+            Id = resourceId,
             Status = MedicationAdministration.MedicationAdministrationStatusCodes.Completed,
             Medication = BuildCptCoding(row),
             Subject = BuildSubject(row) ?? new ResourceReference(),
@@ -186,11 +186,11 @@ public sealed class CentricityProcedureTransformer : IResourceTransformer<Resour
         return medicationAdministration;
     }
 
-    private static ServiceRequest BuildServiceRequest(ResourceRow row, string orgIdOid)
+    private static ServiceRequest BuildServiceRequest(ResourceRow row, string resourceId)
     {
         var serviceRequest = new ServiceRequest
         {
-            Id = orgIdOid,
+            Id = resourceId,
             Status = RequestStatus.Active,
             Intent = RequestIntent.Order,
             Code = BuildCptCoding(row),

@@ -106,14 +106,14 @@ public sealed class VendorProfileService : IVendorProfileService
                     "a value", "(empty)");
             }
             else if (quirk.Rule.StartsWith(ValuePrefix, StringComparison.OrdinalIgnoreCase)
-                     && !string.Equals(Components(message, value), quirk.Rule[ValuePrefix.Length..], StringComparison.Ordinal))
+                     && !string.Equals(FirstComponent(message, value), quirk.Rule[ValuePrefix.Length..], StringComparison.Ordinal))
             {
                 yield return Issue(quirk.Field, ValidationSeverity.Warning,
                     $"{quirk.Field} differs from what interface {profile.Key} sends: {quirk.Description}.", "PROFILE_FIELD_VALUE",
                     quirk.Rule[ValuePrefix.Length..], value);
             }
             else if (quirk.Rule.StartsWith(PatternPrefix, StringComparison.OrdinalIgnoreCase) && value.Length > 0
-                     && !Regex.IsMatch(Components(message, value), quirk.Rule[PatternPrefix.Length..]))
+                     && !Regex.IsMatch(FirstComponent(message, value), quirk.Rule[PatternPrefix.Length..]))
             {
                 yield return Issue(quirk.Field, ValidationSeverity.Error,
                     $"{quirk.Field} does not have the form interface {profile.Key} uses: {quirk.Description}.", "PROFILE_FIELD_PATTERN",
@@ -123,7 +123,7 @@ public sealed class VendorProfileService : IVendorProfileService
     }
 
     /// <summary>The first component of a field's first repetition.</summary>
-    private static string Components(HL7v2Message message, string value) =>
+    private static string FirstComponent(HL7v2Message message, string value) =>
         message.Components(message.Repetitions(value)[0])[0];
 
     private static ValidationIssue Issue(string location, ValidationSeverity severity, string message, string ruleId, string? expected, string? actual) => new()
