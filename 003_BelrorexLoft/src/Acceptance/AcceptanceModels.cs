@@ -5,7 +5,7 @@ namespace Belrorex.Loft.Acceptance;
 /// plain value types only, so the data store laundering invariant holds.
 /// Every aggregate a read consumer evaluates — the rejection rate and its
 /// denominators, the unacknowledged rate, the mean acknowledgement latency —
-/// is CARRIED by the bucket, not derived at query time (brief §7). The five
+/// is CARRIED by the bucket, not derived at query time. The five
 /// outcome counters sum to <see cref="Answered"/>; <see cref="Unacknowledged"/>
 /// is DISPATCHES that drew no classifiable answer and is value-disjoint from
 /// the five outcomes.
@@ -74,7 +74,7 @@ public sealed record AcceptanceHourlyBucket
 
     /// <summary>
     /// Dispatches that produced a receipt but drew no classifiable answer,
-    /// OR a schema-invalid answer, recorded visibly (brief §5 inv.11). Value
+    /// OR a schema-invalid answer, recorded visibly. Value
     /// disjoint from the five outcomes; NOT a rejection. On an EBICS band this
     /// is the 3-State Handshake's sent-but-unknown count (Decision DXV, §1), a
     /// parallel reading of the same per-protocol source the handshake reports;
@@ -147,7 +147,7 @@ public sealed record AcceptanceHourlyBucket
 /// acknowledgement code) composite key — plain value types only. Reason
 /// FIDELITY: a parsed acknowledgement's typed code is laundered into its own
 /// column, and the bounded verbatim reason text into a sibling census, neither
-/// folded into the bucket's five counters (brief §5 inv.15).
+/// folded into the bucket's five counters.
 /// </summary>
 public sealed record AcceptanceReasonCount
 {
@@ -179,7 +179,7 @@ public sealed record AcceptanceReasonCount
 /// <summary>
 /// A pending (in-hand) dispatch the sweep re-credits as Unacknowledged once it
 /// has been quiet past the horizon — plain value types only, correlation reason
-/// text excluded per §9.
+/// text excluded.
 /// </summary>
 public sealed record AcceptancePending
 {
@@ -227,8 +227,8 @@ public sealed record AcceptanceLastSeen
 
 /// <summary>
 /// A per-consumer census snapshot the rollup consumer publishes so the read
-/// surface can report a ceiling-overflow marker without owning the count
-/// (brief §7). Plain value types only — no profile type in the shape.
+/// surface can report a ceiling-overflow marker without owning the count.
+/// Plain value types only — no profile type in the shape.
 /// </summary>
 public sealed record AcceptanceSeriesCensus
 {
@@ -278,8 +278,8 @@ public sealed record AcceptanceSeriesCensus
     /// True when <see cref="SeriesCount"/> has reached
     /// <see cref="SeriesBudget"/> — the fold is discarding
     /// never-before-seen series until old keys are pruned or the ceiling is
-    /// raised by config and the process re-armed (brief §7). The read surface
-    /// reads this so the ceiling is never a silence (brief §5 inv.14).
+    /// raised by config and the process re-armed. The read surface
+    /// reads this so the ceiling is never a silence.
     /// </summary>
     public bool AtBudget => SeriesCount >= SeriesBudget;
 }

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace Belrorex.Loft.EngineFloor;
 
 /// <summary>
-/// The resolver's verdict on <em>why</em> a flock is silent (P9.1) — a
+/// The resolver's verdict on <em>why</em> a flock is silent — a
 /// cited, ranked, structured identification of the silence's cause, produced
 /// by <see cref="AbsenceResolver"/> as a PURE FUNCTION of an
 /// <see cref="AbsenceEvidence"/> snapshot.
 ///
-/// <para><b>Convention (note 08) — resolution AFTER certainty.</b> The
+/// <para><b>Convention — resolution AFTER certainty.</b> The
 /// resolver is the second inference step in the chain doctrine
 /// (<see cref="Witness.ChainOutcome"/>): present evidence →
 /// <strong>identified cause (with confidence)</strong> → classified
@@ -17,7 +17,7 @@ namespace Belrorex.Loft.EngineFloor;
 /// policy-surfaced, NEVER self-played) → application only.</para>
 ///
 /// <para><b>"I waited and you never spoke" closed by presumption is the
-/// anti-goal (note 08 P9.1).</b> This record REFUSES the closer-word
+/// anti-goal.</b> This record REFUSES the closer-word
 /// presumption: <see cref="Reason"/> names the fault ONLY when
 /// <see cref="Confidence"/> is <see cref="ResolutionConfidence.Definite"/>
 /// on NAMED second-order evidence; an evidence-short verdict is FORCED to
@@ -26,7 +26,7 @@ namespace Belrorex.Loft.EngineFloor;
 /// Question whose answer would settle certainty. <em>Short or contradictory
 /// evidence never yields a clean cause and never an invented one.</em></para>
 ///
-/// <para><b>The local/remote unknown names a package DEFECT (note 08).</b>
+/// <para><b>The local/remote unknown names a package DEFECT.</b>
 /// <see cref="NamesALocalFault"/> is false exactly when the verdict EXCUSES
 /// the local flock — the case the chaos-reconcile captain killed despite
 /// the +24h margin held, because "remote and unknown" closed scored as
@@ -68,7 +68,7 @@ public sealed record AbsenceResolution(
     IReadOnlyList<string> UnobservedSignals)
 {
     /// <summary>
-    /// <strong>THE UNKNOWN-IS-LOCAL-DEFECT INVARIANT</strong> (P9.1,
+    /// <strong>THE UNKNOWN-IS-LOCAL-DEFECT INVARIANT</strong> (
     /// chaos-reconcile captain scenario 1): false exactly when this verdict
     /// EXCUSES the local flock — the cause is
     /// <see cref="AbsenceCause.PartnerSilent"/> (remote response

@@ -64,7 +64,7 @@ public record IntelligenceConfiguration
     public DeviationSeverity MinAlertSeverity { get; init; }
 
     /// <summary>
-    /// Master kill-switch for FG1-C field drift detection specifically.
+    /// Master kill-switch for field drift detection specifically.
     /// New field sets appearing or disappearing under the assigned repository
     /// independently gated by this — a deployment over-fingerprinting drift
     /// events can silence drift without disabling the rest of the
@@ -119,7 +119,7 @@ public record IntelligenceConfiguration
     public double ContainerPresenceThreshold { get; init; } = 0.9;
 
     /// <summary>
-    /// Master kill-switch for FG3 Population daily-snapshot tracking.
+    /// Master kill-switch for population daily-snapshot tracking.
     /// When false, <see cref="Loft.Intelligence.Population.PopulationWorker"/>
     /// still ticks but no-ops on every cycle. Use when a deployment
     /// doesn't want the daily aggregation work or the

@@ -1,7 +1,7 @@
 namespace Belrorex.Loft.Intelligence;
 
 /// <summary>
-/// Loft-flavoured snapshot of FG1-C field-drift state for one
+/// Loft-flavoured snapshot of field-drift state for one
 /// "scope" (global aggregate or per-project). Mirrors the WAL-side
 /// <c>Loft.Wal.Api.Intelligence.FieldDriftSummary</c> contract
 /// without the WAL dependency — the API layer maps between them when

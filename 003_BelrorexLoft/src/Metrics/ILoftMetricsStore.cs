@@ -52,9 +52,9 @@ public interface ILoftMetricsStore : Belrorex.Loft.Alerts.IAlertHistorySink, IDi
     Task RecordCatchAsync(LoftCatch loftCatch);
 
     /// <summary>
-    /// Pre-rule-41.6 Loft-side observed-metrics read model (Prism's away-summary and anomalies
+    /// Loft-side observed-metrics read model (Prism's away-summary and anomalies
     /// views), <paramref name="category"/> omitted = all locally modeled classes. Adoption /
-    /// Kit-parity consumers must NOT use this (AUDIT_DISCIPLINE.md rule 41.7).
+    /// Kit-parity consumers must NOT use this.
     /// </summary>
     Task<IReadOnlyList<LoftCatch>> GetRecentCatchesAsync(TimeSpan since, CatchCategory? category = null);
 

@@ -12,7 +12,7 @@ namespace Belrorex.Migrate.Bulk;
 /// <summary>
 /// The concrete <see cref="IBulkExporter"/>: reads source view(s) through <see cref="IRowSource"/>,
 /// transforms each row through every transformer that claims its source view, writes one
-/// NDJSON file per resource family, maintains the v2 §5.6.1 high-water marks, and writes
+/// NDJSON file per resource family, maintains the high-water marks, and writes
 /// the <c>manifest.json</c> under <see cref="ManifestBuilder.ManifestName"/>. Multiple views
 /// export concurrently when <see cref="ExportRequest.Parallelism"/> exceeds one. The core-mapping
 /// adapter and any future breadth adapter both supply <see cref="IExportableTransformer"/>s

@@ -3,8 +3,8 @@ using Belrorex.Migrate.Bulk;
 namespace Belrorex.Migrate.Reconciliation;
 
 /// <summary>
-/// Structured, JSON-serialisable summary of a completed migration run
-/// (<c>docs/roadmap.md</c> §0.6.1). Mirrors the shape of
+/// Structured, JSON-serialisable summary of a completed migration run.
+/// Mirrors the shape of
 /// <c>belrorex-migrate</c>'s <c>ExportRunReport</c>.
 /// </summary>
 public sealed record ReconciliationReport
@@ -18,7 +18,7 @@ public sealed record ReconciliationReport
     /// <summary>Unique identifier for this run.</summary>
     public required string ExportRunId { get; init; }
 
-    /// <summary>Reproducible transaction time (<c>docs/roadmap.md</c> §0.4).</summary>
+    /// <summary>Reproducible transaction time.</summary>
     public required DateTimeOffset TransactionTime { get; init; }
 
     /// <summary>Wall-clock duration of the run.</summary>
@@ -34,8 +34,7 @@ public sealed record ReconciliationReport
     public required IReadOnlyList<FailureEntry> Failures { get; init; }
 
     /// <summary>
-    /// True when the run was de-identified (per
-    /// <c>docs/roadmap.md</c> §5.4).
+    /// True when the run was de-identified.
     /// </summary>
     public bool Deidentified { get; init; }
 

@@ -6,7 +6,7 @@ namespace Belrorex.Loft.Commissioning.Health;
 /// <param name="AssertionId">The assertion observed.</param>
 /// <param name="FamilyId">Its family (used for absence-vs-violation classification).</param>
 /// <param name="Outcome">Pass / NotMet / Indeterminate.</param>
-/// <param name="Detail">A plain, root-cause-first reason (the one-sentence why discipline, DD-11) for NotMet/Indeterminate.</param>
+/// <param name="Detail">A plain, root-cause-first reason (the one-sentence why) for NotMet/Indeterminate.</param>
 /// <param name="Latency">How long the probe took.</param>
 /// <param name="BacklogDepth">The family-specific backlog/pending depth when known (delivery absence).</param>
 /// <param name="Code">The stable code carried with the failing evidence (never the live result).</param>
@@ -19,7 +19,7 @@ public sealed record HealthObservation(
     int? BacklogDepth = null,
     string? Code = null);
 
-/// <summary>A health alert: what failed, what it means, and the REFERENCE to the failing evidence (DD-09/DD-11). Carries no results and no doctrine ids; no verdict implication (posture/promise independence).</summary>
+/// <summary>A health alert: what failed, what it means, and the REFERENCE to the failing evidence. Carries no results and no doctrine ids; no verdict implication (posture/promise independence).</summary>
 public sealed record CommissionHealthAlert
 {
     /// <summary>The commission.</summary>
@@ -31,7 +31,7 @@ public sealed record CommissionHealthAlert
     /// <summary>Its neutral family.</summary>
     public required string FamilyId { get; init; }
 
-    /// <summary>Which drift kind (enforcement vs delivery) - presented distinctly and never collapsed (DD-09).</summary>
+    /// <summary>Which drift kind (enforcement vs delivery) - presented distinctly and never collapsed.</summary>
     public required HealthAlertKind Kind { get; init; }
 
     /// <summary>The stable code carried with the failing evidence.</summary>
@@ -43,13 +43,13 @@ public sealed record CommissionHealthAlert
     /// <summary>The commissioned status carried forward.</summary>
     public required AssertionStatus CommissionedStatus { get; init; }
 
-    /// <summary>The one-sentence why (root-cause-first; DD-11).</summary>
+    /// <summary>The one-sentence why (root-cause-first).</summary>
     public required string Detail { get; init; }
 
     /// <summary>Reference to the retained failing evidence envelope id (not the body).</summary>
     public required string EvidenceEnvelopeId { get; init; }
 
-    /// <summary>The SHA-256 over the failing evidence canonical payload bytes (the §5 tie-back question, answered by reference).</summary>
+    /// <summary>The SHA-256 over the failing evidence canonical payload bytes (the tie-back question, answered by reference).</summary>
     public required string EvidenceSha256 { get; init; }
 
     /// <summary>How many consecutive contradicting observations were seen (before alerting).</summary>

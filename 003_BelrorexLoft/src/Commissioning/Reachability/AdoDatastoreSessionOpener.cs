@@ -3,7 +3,7 @@ using Belrorex.Core;
 namespace Belrorex.Loft.Commissioning.Reachability;
 
 // ─────────────────────────────────────────────────────────────────────────
-// The one production opener (§S4): the provider's own client.
+// The one production opener: the provider's own client.
 //
 // Discipline:
 //   - The connection string is the admitted shape only (server, database,
@@ -12,14 +12,14 @@ namespace Belrorex.Loft.Commissioning.Reachability;
 //     the persistence boundary.
 //   - One provider client per call, opened once, closed and DISPOSED in a
 //     finally whatever happened — the string does not survive the call
-//     through this object (§S3 hard rule: no cached connection object).
+//     through this object (no cached connection object).
 //   - Failure classification: an authentication error class →
 //     Refused + admission-reason detail; any other provider 'could not
 //     connect' class → Unreachable + detail; a connection string neither
 //     provider accepts → NotAttempted. Anything else propagates.
 //   - The passed timeout bounds the open: the string's own
 //     timeout/connect-timeout attributes are never extended by it
-//     (§B12 — admission reasons out loud).
+//     (admission reasons out loud).
 // ─────────────────────────────────────────────────────────────────────────
 
 public sealed class AdoDatastoreSessionOpener : IDatastoreSessionOpener
@@ -90,7 +90,7 @@ public sealed class AdoDatastoreSessionOpener : IDatastoreSessionOpener
     // SQL Server: 18456 "Login failed for user". PostgreSQL: SQLSTATE class
     // 28 (invalid authorization specification / invalid password). Anything
     // else from either provider is a different failure class — never
-    // reclassified here (§B12).
+    // reclassified here.
     private static bool IsAuthenticationFailure(System.Data.Common.DbException ex) => ex switch
     {
         Microsoft.Data.SqlClient.SqlException sql => sql.Number == 18456,

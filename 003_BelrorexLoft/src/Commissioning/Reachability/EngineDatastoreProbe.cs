@@ -3,7 +3,7 @@ using Belrorex.Core;
 namespace Belrorex.Loft.Commissioning.Reachability;
 
 // ─────────────────────────────────────────────────────────────────────────
-// The engine datastore probe (MVPF-0 §S3).
+// The engine datastore probe.
 //
 // Answerable from inside Loft — read directly against a declared engine
 // host, no Ignition gateway configuration. The admitted shape, exactly the
@@ -11,9 +11,9 @@ namespace Belrorex.Loft.Commissioning.Reachability;
 // string, and a redacted audit label. The string is read from the store,
 // handed to one provider client for one open, and disposed — not logged, not
 // cached past the call, absent from every observation. No credential is
-// bound for the commissioning-active case (cluster C4): the datastore
+// bound for the commissioning-active case: the datastore
 // credential is staged for later readiness surfaces, and absence is NOT an
-// observation of password rotation (§S3 non-goal).
+// observation of password rotation.
 // ─────────────────────────────────────────────────────────────────────────
 
 public sealed class EngineDatastoreProbe : IDependencyReachabilityProbe
@@ -92,7 +92,7 @@ public sealed class EngineDatastoreProbe : IDependencyReachabilityProbe
             {
                 // The binding re-validates the target profile, so a string
                 // belonging to another store is refused outright — mislabeled
-                // credentials are never silently accepted (§S2).
+                // credentials are never silently accepted.
                 var bound = _binding.Bind(dependency, credential);
                 // A binding failure returns before any TCP dial. A credential that does not match
                 // this target is never paired with a connect.
@@ -110,7 +110,7 @@ public sealed class EngineDatastoreProbe : IDependencyReachabilityProbe
         cancellationToken.ThrowIfCancellationRequested();
         // The probe uses the binding's dial address when the engine reported
         // serverless — the declared host:port then being a placeholder that
-        // would dial a wrong host. Nothing else changes in shape (§S21).
+        // would dial a wrong host. Nothing else changes in shape.
         var dialAt = connection?.Address ?? hostPort.Value;
         // When a binding exists its Address wins over the declared host:port. TCP and session then
         // dial the same place.

@@ -5,7 +5,7 @@ using Belrorex.Loft.Commissioning.Health;
 namespace Belrorex.Loft.Commissioning.Reachability;
 
 // ─────────────────────────────────────────────────────────────────────────
-// The FHIR-base probe (MVPF-0 §S6). One GET of {base}/metadata carrying no
+// The FHIR-base probe. One GET of {base}/metadata carrying no
 // credential and no account header. A 200 with a CapabilityStatement is Up,
 // with that statement's identity for display. A 401/403 is Unauthenticated
 // now because the workload identity is not part of this declaration.
@@ -82,7 +82,7 @@ public sealed class FhirBaseDependencyProbe : IDependencyReachabilityProbe
                 $"The base answered {response.StatusCode} for its metadata request.");
         }
 
-        // Frame the 200 BEFORE it becomes Up (MVPF-0 §S6). Awaiting a
+        // Frame the 200 BEFORE it becomes Up. Awaiting a
         // response and reading a body are not the same observation.
         var capability = response is { BodyUnavailable: false }
             ? ReadCapabilityIdentity(response.Body)

@@ -4,7 +4,7 @@ using Belrorex.Loft.Commissioning.Drift;
 namespace Belrorex.Loft.Commissioning.Reachability;
 
 /// <summary>
-/// STORELOC-REACHABILITY-001 — reachability_state.v1: the reconstructable snapshot the cron loop commits after
+/// reachability_state.v1: the reconstructable snapshot the cron loop commits after
 /// each pass. Baseline + throttle + last-run record travel together so the loop's resume/throttle/no-alert
 /// choice is one coherent decision from one durable source (no dual-truth between ledger and snapshot).
 /// </summary>

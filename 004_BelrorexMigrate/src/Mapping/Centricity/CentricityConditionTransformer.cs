@@ -32,7 +32,7 @@ namespace Belrorex.Migrate.Mapping.Centricity;
 /// </para>
 /// <para>
 /// Sensitive-chart posture: this transformer consults the injected
-/// <see cref="ISensitiveChartPolicy"/> after composing the Condition; per spec §8 U2 the
+/// <see cref="ISensitiveChartPolicy"/> after composing the Condition; the
 /// <see cref="Belrorex.Migrate.Mapping.Policies.RestrictedMetaSecurityPolicy"/>
 /// tags <c>SENSITIVECHART = 1</c> rows with the FHIR-native RESTRICTED confidentiality code.
 /// </para>

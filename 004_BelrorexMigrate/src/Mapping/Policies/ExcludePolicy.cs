@@ -3,8 +3,8 @@ using Hl7.Fhir.Model;
 namespace Belrorex.Migrate.Mapping.Policies;
 
 /// <summary>
-/// Drops any resource whose source row carries <c>SENSITIVECHART = 1</c>
-/// (spec §8 U2). <see cref="IncludeWithoutFlagPolicy"/>
+/// Drops any resource whose source row carries <c>SENSITIVECHART = 1</c>.
+/// <see cref="IncludeWithoutFlagPolicy"/>
 /// is the alternative and <see cref="RestrictedMetaSecurityPolicy"/> is the alternative
 /// that preserves data with a FHIR-native restriction tag.
 /// </summary>

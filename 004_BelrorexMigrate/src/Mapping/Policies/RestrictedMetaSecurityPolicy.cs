@@ -6,7 +6,7 @@ namespace Belrorex.Migrate.Mapping.Policies;
 /// Preserves sensitive-chart resources and stamps each one with the FHIR-native
 /// restriction tag (<c>meta.security</c> with <c>http://terminology.hl7.org/CodeSystem/v3-Confidentiality#R</c>)
 /// so EHR-side consent enforcement can treat them restricted by default
-/// (spec §8 U2 consent-posture alternative).
+/// (the consent-posture alternative).
 /// </summary>
 /// <remarks>
 /// This implementation is intentionally category-agnostic: every sensitive-chart row
