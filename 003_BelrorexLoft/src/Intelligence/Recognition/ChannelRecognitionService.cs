@@ -123,7 +123,7 @@ public class ChannelRecognitionService : IChannelRecognitionService
             MatchedProfile = signature.MatchedPatternId ?? existing?.MatchedProfile,
             MessagesObserved = observedCount,
             FirstObservedAt = existing?.FirstObservedAt ?? now,
-            LastDetectedAt = confidence >= 0.3 ? now : existing?.LastDetectedAt,
+            LastDetectedAt = confidence >= ChannelRecognitionThresholds.AmbiguousConfidence ? now : existing?.LastDetectedAt,
             LastObservedAt = now
         };
 
