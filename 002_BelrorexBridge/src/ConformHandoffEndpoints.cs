@@ -102,6 +102,7 @@ public static class ConformHandoffEndpoints
 
                 if (imported.IsFailure)
                 {
+                    await handoffStore.ReleaseAsync(handoffId, cancellationToken);
                     return Fail<ConformHandoffImportResponse>(imported.Error.Code, imported.Error.Message);
                 }
 
@@ -111,6 +112,7 @@ public static class ConformHandoffEndpoints
 
                 if (saved.IsFailure)
                 {
+                    await handoffStore.ReleaseAsync(handoffId, cancellationToken);
                     return Fail<ConformHandoffImportResponse>(saved.Error.Code, saved.Error.Message);
                 }
 

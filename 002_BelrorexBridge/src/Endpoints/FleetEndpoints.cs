@@ -21,10 +21,13 @@ public static class FleetEndpoints
         fleet.MapPost("/register", async (
             RegisterAgentRequest request,
             [Microsoft.AspNetCore.Mvc.FromServices] IFleetRepository repo,
+            [Microsoft.AspNetCore.Mvc.FromServices] Belrorex.Bridge.Auth.IApiKeyValidator apiKeys,
             CancellationToken ct) =>
         {
             if (string.IsNullOrWhiteSpace(request.ApiKey))
                 return Results.BadRequest(new { error = "api_key is required" });
+            if (await apiKeys.ValidateAsync(request.ApiKey) is null)
+                return Results.Unauthorized();
             if (string.IsNullOrWhiteSpace(request.Hostname))
                 return Results.BadRequest(new { error = "hostname is required" });
 

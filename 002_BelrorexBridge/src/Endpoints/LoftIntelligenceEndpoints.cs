@@ -238,9 +238,7 @@ public static class LoftIntelligenceEndpoints
             [FromServices] IBaselineService baselineService,
             [FromServices] ILoftMetricsStore metricsStore) =>
         {
-            // The seven days of hourly metrics are fetched without an interface filter. Only the
-            // baseline service receives interfaceId.
-            var hourlyData = await metricsStore.GetHourlyMetricsAsync(TimeSpan.FromDays(7));
+            var hourlyData = await metricsStore.GetHourlyMetricsAsync(TimeSpan.FromDays(7), interfaceId);
             var result = await baselineService.ComputeAndSaveBaselineAsync(interfaceId, hourlyData);
 
             if (result.IsFailure)

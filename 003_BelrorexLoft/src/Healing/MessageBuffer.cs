@@ -41,14 +41,8 @@ public sealed class MessageBuffer(
             var buffered = await repository.GetBufferedMessagesAsync(ruleId, ct);
             if (buffered.Count > 0)
             {
-                // The buffer is cleared and refilled rather than deleting one entry; the original
-                // ReceivedAt is passed back so TTL expiry still sees true ages.
-                await repository.ClearBufferAsync(ruleId, ct);
-                // Re-buffer all except oldest
-                for (var i = 1; i < buffered.Count; i++)
-                {
-                    await repository.BufferMessageAsync(ruleId, buffered[i].MessageId, buffered[i].Content, buffered[i].ReceivedAt, ct);
-                }
+                // Only the oldest entry is deleted (received no later than it); the others stay stored.
+                await repository.RemoveExpiredMessagesAsync(ruleId, buffered[0].ReceivedAt.AddTicks(1), ct);
                 await auditService.LogAsync(ruleId, interfaceId, "buffer_overflow", null, null,
                     $"{{\"releasedMessageId\":\"{buffered[0].MessageId}\"}}", ct);
 

@@ -255,9 +255,6 @@ public sealed class MllpListenerSource : IMessageSource, IAsyncDisposable
                     // Parse MSH for sending app and control ID for ACK
                     var (sendingApp, controlId) = ExtractMshFields(hl7Content);
 
-                    // Send ACK
-                    await SendAckAsync(stream, sendingApp, controlId, ct);
-
                     // Queue the parsed message for downstream processing
                     var metadata = new Dictionary<string, string>
                     {
@@ -273,6 +270,9 @@ public sealed class MllpListenerSource : IMessageSource, IAsyncDisposable
                         metadata);
 
                     await _channel.Writer.WriteAsync(msg, ct);
+
+                    // ACK only once the message is queued, so a write that fails leaves the sender to resend
+                    await SendAckAsync(stream, sendingApp, controlId, ct);
                 }
                 else
                 {

@@ -73,7 +73,15 @@ public sealed class BaselineRefreshService : BackgroundService
                 break;
             }
 
-            await RunRefreshAsync(stoppingToken);
+            try
+            {
+                await RunRefreshAsync(stoppingToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // A failed run is logged and the next day's refresh still runs.
+                _logger.LogError(ex, "Daily baseline refresh failed");
+            }
         }
     }
 
@@ -103,9 +111,7 @@ public sealed class BaselineRefreshService : BackgroundService
             IReadOnlyList<HourlyMetricsBucket> hourlyData;
             try
             {
-                // The query takes only the window and no interface id, so every interface is
-                // computed from the same hourly data.
-                hourlyData = await _metricsStore.GetHourlyMetricsAsync(TimeSpan.FromDays(_options.WindowDays));
+                hourlyData = await _metricsStore.GetHourlyMetricsAsync(TimeSpan.FromDays(_options.WindowDays), interfaceId);
             }
             catch (Exception ex)
             {

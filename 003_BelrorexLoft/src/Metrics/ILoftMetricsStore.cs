@@ -41,9 +41,9 @@ public interface ILoftMetricsStore : Belrorex.Loft.Alerts.IAlertHistorySink, IDi
     Task<int> GetAlertCountAsync(TimeSpan since);
 
     /// <summary>
-    /// Get hourly metrics for the specified time period.
+    /// Get hourly metrics for the specified time period, for one interface when interfaceId is given.
     /// </summary>
-    Task<IReadOnlyList<HourlyMetricsBucket>> GetHourlyMetricsAsync(TimeSpan since);
+    Task<IReadOnlyList<HourlyMetricsBucket>> GetHourlyMetricsAsync(TimeSpan since, string? interfaceId = null);
 
     /// <summary>
     /// Persists an <see cref="LoftCatch"/> row. Called by Loft's processing path when a catch is

@@ -261,7 +261,7 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
 
     // ─── Hourly metrics ───────────────────────────────────────────────
 
-    public Task<IReadOnlyList<HourlyMetricsBucket>> GetHourlyMetricsAsync(TimeSpan since)
+    public Task<IReadOnlyList<HourlyMetricsBucket>> GetHourlyMetricsAsync(TimeSpan since, string? interfaceId = null)
         => RunLockedAsync(async () =>
         {
             var cutoff = DateTime.UtcNow - since;
@@ -273,10 +273,11 @@ public partial class SqliteLoftMetricsStore : IAcceptanceMetricsStore, ILoftMetr
             cmd.CommandText = """
             SELECT hour_bucket, messages_processed, errors, successes
             FROM loft_hourly_metrics
-            WHERE hour_bucket >= @cutoff
+            WHERE hour_bucket >= @cutoff AND (@interfaceId IS NULL OR interface_id = @interfaceId)
             ORDER BY hour_bucket ASC
             """;
             cmd.Parameters.AddWithValue("@cutoff", cutoffStr);
+            cmd.Parameters.AddWithValue("@interfaceId", (object?)interfaceId ?? DBNull.Value);
 
             var buckets = new List<HourlyMetricsBucket>();
             using var reader = await cmd.ExecuteReaderAsync();

@@ -135,7 +135,7 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
     /// <inheritdoc />
     public async Task<TradingPartner?> FindBySendingFieldsAsync(
         string sendingApplication,
-        string sendingFacility,
+        string? sendingFacility,
         CancellationToken ct = default)
     {
         using var held = await AcquireAsync(ct);
@@ -144,9 +144,9 @@ public class SqliteTradingPartnerRepository : ITradingPartnerRepository, IDispos
         // row read is returned, and the query does not fix which one.
         cmd.CommandText = @"
             SELECT * FROM loft_trading_partners
-            WHERE sending_application = @sendingApp AND sending_facility = @sendingFac";
+            WHERE sending_application = @sendingApp AND (@sendingFac IS NULL OR sending_facility = @sendingFac)";
         cmd.Parameters.AddWithValue("@sendingApp", sendingApplication);
-        cmd.Parameters.AddWithValue("@sendingFac", sendingFacility);
+        cmd.Parameters.AddWithValue("@sendingFac", (object?)sendingFacility ?? DBNull.Value);
 
         using var reader = await cmd.ExecuteReaderAsync(ct);
         if (!await reader.ReadAsync(ct))

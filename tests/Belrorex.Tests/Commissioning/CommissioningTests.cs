@@ -71,6 +71,25 @@ public sealed class CommissioningTests : IDisposable
     }
 
     [Fact]
+    public async Task Capability_claims_drift_does_not_claim_a_profile_assertion_it_never_compares()
+    {
+        var commission = Import("https://fhir.example.org/r4", new CommissionedAssertion
+        {
+            AssertionId = "patient-profile", Kind = "profile", Description = "Patient reads conform to the declared profile",
+            Severity = CommissionedAssertionSeverity.Critical, LastStatus = AssertionStatus.Passing,
+        });
+        var driftStore = new FileMetadataDriftStateStore(Path.Combine(_root, "drift"));
+        var drift = new LoftDriftService(_store, _scheduler, new PublishedOidc("https://auth.example.org/jwks"),
+            new MetadataDriftEvaluator([new CapabilityClaimsDriftMonitor()], _authorizer, driftStore, new DriftAlertThrottle()), driftStore);
+
+        await drift.RunAsync(commission.CommissionId, T0);
+        var second = await drift.RunAsync(commission.CommissionId, T0.AddMinutes(61));
+
+        var limit = Assert.Single(second.Value.Sweep!.Limits);
+        Assert.Equal(("LOFT_DRIFT_FAMILY_NOT_COMMISSIONED", "capability-claims"), (limit.Code, limit.Family));
+    }
+
+    [Fact]
     public async Task Health_budget_opens_an_alert_on_the_second_failing_search()
     {
         using var server = new HttpListener();
@@ -208,6 +227,7 @@ public sealed class CommissioningTests : IDisposable
                 ObservedAtUtc = nowUtc,
                 Publication = new EndpointPublicationObservation { Reachable = true, StatusCode = 200 },
                 Oidc = new OidcDiscoveryObservation { Discovered = true, Issuer = "https://auth.example.org", JwksUri = JwksUri },
+                Capability = new CapabilityClaimsObservation { FhirVersion = "4.0.1" },
             });
     }
 }

@@ -131,6 +131,26 @@ public class ConformJobTests
         Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
     }
 
+    [Fact]
+    public async Task Handoff_whose_import_fails_stays_pending_and_can_be_tried_again()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var project = await Data(await client.PostAsJsonAsync("/api/conform/projects", new { name = "Target" }));
+        var folder = Directory.CreateDirectory(Path.Combine(bridge.DataPath, "conform", "handoffs")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, "h1.conform-handoff.json"),
+            """{"schemaVersion":1,"handoff":{"handoffId":"h1","sourceApp":"desk","createdAtUtc":"2026-01-01T00:00:00Z","endpoints":[{"baseUrl":"not a url","runs":[]}],"omissions":[]}}""");
+        var target = new { projectId = project.GetProperty("projectId").GetString() };
+
+        var first = await client.PostAsJsonAsync("/api/conform/handoff/h1/import", target);
+        var pending = await Data(await client.GetAsync("/api/conform/handoff"));
+        var again = await client.PostAsJsonAsync("/api/conform/handoff/h1/import", target);
+
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, first.StatusCode);
+        Assert.Equal("h1", pending.EnumerateArray().Single().GetProperty("handoffId").GetString());
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, again.StatusCode);
+    }
+
     private static async Task<JsonElement> Data(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Belrorex.Loft.Intelligence;
+using Belrorex.Loft.Metrics;
 using Belrorex.Tests.Bridge;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
@@ -82,6 +83,23 @@ public class LoftIntelligenceJobTests
         Assert.Equal("Admission", admission.GetProperty("name").GetString());
         Assert.Equal("ORM^O01", admission.GetProperty("steps")[1].GetProperty("messageType").GetString());
     }
+    [Fact]
+    public async Task J53_baseline_refresh_learns_from_the_named_interface_hours_only()
+    {
+        using var bridge = new BridgeFactory();
+        var client = bridge.CreateClient();
+        var store = (SqliteLoftMetricsStore)bridge.Services.GetRequiredService<ILoftMetricsStore>();
+        for (var hour = 1; hour <= 48; hour++)
+        {
+            store.InsertHourlyMetricWithInterface(DateTime.UtcNow.AddHours(-hour), "adt-in", 100, 0, 100);
+            store.InsertHourlyMetricWithInterface(DateTime.UtcNow.AddHours(-hour), "lab-in", 10, 0, 10);
+        }
+
+        using var refreshed = JsonDocument.Parse(await (await client.PostAsync("/api/loft/baselines/adt-in/refresh", null)).Content.ReadAsStringAsync());
+
+        Assert.Equal(48, refreshed.RootElement.GetProperty("data").GetProperty("dataPointCount").GetInt32());
+    }
+
     [Fact]
     public async Task J53_recorded_deviation_is_listed_detailed_suppressed_and_gets_a_remediation()
     {

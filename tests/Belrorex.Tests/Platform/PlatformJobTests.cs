@@ -5,11 +5,13 @@ using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using Belrorex.Bridge;
+using Belrorex.Bridge.Auth;
 using Belrorex.Loft.Enterprise;
 using Belrorex.Tests.Bridge;
 using Belrorex.Tests.Flock;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
@@ -82,7 +84,10 @@ public class PlatformJobTests
     public async Task Fleet_registers_agents_takes_heartbeats_and_aggregates_summarises_and_queues_a_command()
     {
         using var bridge = new BridgeFactory();
-        var client = bridge.CreateClient();
+        var client = bridge.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IApiKeyValidator>(
+            new InMemoryApiKeyValidator(new() { ["k"] = new ApiKeyInfo("u-1", "org-1", "ops@example.org") })))).CreateClient();
+        var unknownKey = await client.PostAsJsonAsync("/api/fleet/register",
+            new { hostname = "lab-0", os = "linux", bridgeVersion = "1.0", listenerCount = 1, apiKey = "made-up" });
 
         async Task<string> Register(string host, int listeners)
         {
@@ -109,6 +114,7 @@ public class PlatformJobTests
         using var commandBody = JsonDocument.Parse(await command.Content.ReadAsStringAsync());
         using var pendingBody = JsonDocument.Parse(await pending.Content.ReadAsStringAsync());
 
+        Assert.Equal(HttpStatusCode.Unauthorized, unknownKey.StatusCode);
         Assert.Equal(HttpStatusCode.OK, heartbeat.StatusCode);
         Assert.Equal(HttpStatusCode.OK, aggregate.StatusCode);
         Assert.Equal(2, summary.RootElement.GetProperty("totalAgents").GetInt32());

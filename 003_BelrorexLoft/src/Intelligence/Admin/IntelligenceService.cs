@@ -146,6 +146,8 @@ public class IntelligenceService(
         var vendor = query.Vendor ?? string.Empty;
         var deviations = _proactiveAlerts
             .Where(a => string.IsNullOrEmpty(query.Vendor) || a.Vendor.Equals(query.Vendor, StringComparison.OrdinalIgnoreCase))
+            .Where(a => (query.FromDate is null || a.DetectedAt >= query.FromDate) && (query.ToDate is null || a.DetectedAt <= query.ToDate))
+            .Where(a => string.IsNullOrEmpty(query.DeviationType) || query.DeviationType.Equals("FieldFormatChange", StringComparison.OrdinalIgnoreCase))
             .Select(a => new DeviationPatternSummary
             {
                 FingerprintKey = a.FingerprintKey,

@@ -16,4 +16,7 @@ public interface IConformHandoffStore
     /// <c>CONFORM_HANDOFF_ALREADY_CLAIMED</c>.
     /// </summary>
     Task<Result<ConformHandoff>> ClaimAsync(string handoffId, CancellationToken cancellationToken = default);
+
+    /// <summary>Returns a claimed handoff to the pending ones, so an import that failed can be tried again.</summary>
+    Task ReleaseAsync(string handoffId, CancellationToken cancellationToken = default);
 }

@@ -97,6 +97,13 @@ public sealed class FileConformHandoffStore : IConformHandoffStore
         return await ReadAsync(claimed, cancellationToken);
     }
 
+    /// <inheritdoc />
+    public Task ReleaseAsync(string handoffId, CancellationToken cancellationToken = default)
+    {
+        File.Move(Path.Combine(_root, handoffId + ClaimedExtension), Path.Combine(_root, handoffId + PendingExtension), overwrite: false);
+        return Task.CompletedTask;
+    }
+
     private static async Task<Result<ConformHandoff>> ReadAsync(string path, CancellationToken cancellationToken)
     {
         var name = Path.GetFileName(path);

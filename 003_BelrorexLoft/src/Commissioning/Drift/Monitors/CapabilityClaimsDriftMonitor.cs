@@ -5,7 +5,7 @@ namespace Belrorex.Loft.Commissioning.Drift.Monitors;
 /// each declared resource type, each of its declared interactions and search parameters, and the declared security
 /// services — against what the fresh CapabilityStatement claims now. A withdrawal or a changed version is Breaking;
 /// a newly declared type or a changed software identity is Benign. Its covered assertion kinds are <c>capability</c>,
-/// <c>interaction</c>, <c>search</c>, <c>profile</c>, and <c>mustsupport</c>.
+/// <c>interaction</c>, and <c>search</c>.
 /// </summary>
 public sealed class CapabilityClaimsDriftMonitor : IMetadataDriftMonitor
 {
@@ -13,7 +13,7 @@ public sealed class CapabilityClaimsDriftMonitor : IMetadataDriftMonitor
     public string Family => "capability-claims";
 
     /// <inheritdoc />
-    public IReadOnlyList<string> CoveredAssertionKinds { get; } = ["capability", "interaction", "search", "profile", "mustsupport"];
+    public IReadOnlyList<string> CoveredAssertionKinds { get; } = ["capability", "interaction", "search"];
 
     /// <inheritdoc />
     public bool ObservesSurface(EndpointMetadataObservation observation) => observation.Capability is not null;
